@@ -1,0 +1,14 @@
+/*
+ * Four directions: up, down, left and right.
+ */
+namespace FormulaTextEditor.Controls
+{
+    internal enum MoveDirection
+    {
+        Up,
+        Down,
+        Left,
+        Right,
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace WPFMindControls.Node
+{
+    public enum FoldBtnPosition
+    {
+        Left,
+        Right,
+        Bottom
+    }
+}
