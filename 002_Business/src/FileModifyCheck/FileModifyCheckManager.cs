@@ -336,7 +336,7 @@ namespace Business.FileModifyCheck
             {
                 // Errors are published as a message and not rethrown. The snapshot pool entry is
                 // left as it was either way.
-                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage(this.GetType().FullName, MessageType.EXCEPTION, e, false));
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage(this.GetType().FullName, MessageType.Exception, e, false));
             }
         }
 

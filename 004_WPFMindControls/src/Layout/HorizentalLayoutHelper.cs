@@ -501,7 +501,7 @@ namespace WPFMindControls.Layout
                 // Each recursive call has its own handler, so a failure drops only that node's
                 // subtree. The failure is published as an error message through the Prism event
                 // aggregator instead of being thrown.
-                TrackedMessage message = new TrackedMessage("绘制节点连线时出错！", MessageType.ERROR, ex);
+                TrackedMessage message = new TrackedMessage("绘制节点连线时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
 

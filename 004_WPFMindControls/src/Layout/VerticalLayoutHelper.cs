@@ -114,7 +114,7 @@ namespace WPFMindControls.Layout
                      {
                          // A failure is published as an error message through the Prism event
                          // aggregator, and the indexes found so far are returned.
-                         TrackedMessage message = new TrackedMessage(GetType().FullName, MessageType.ERROR, ex);
+                         TrackedMessage message = new TrackedMessage(GetType().FullName, MessageType.Error, ex);
                          EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                      }
                  }
@@ -151,7 +151,7 @@ namespace WPFMindControls.Layout
                     }
                     catch (Exception ex)
                     {
-                        TrackedMessage message = new TrackedMessage(GetType().FullName, MessageType.ERROR, ex);
+                        TrackedMessage message = new TrackedMessage(GetType().FullName, MessageType.Error, ex);
                         EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                     }
                 }

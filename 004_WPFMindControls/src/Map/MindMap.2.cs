@@ -556,7 +556,7 @@ namespace WPFMindControls.Map
                         }
                         catch (Exception ex)
                         {
-                            TrackedMessage message = new TrackedMessage(this.GetType().FullName, MessageType.EXCEPTION, ex);
+                            TrackedMessage message = new TrackedMessage(this.GetType().FullName, MessageType.Exception, ex);
                             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                         }
                     }
@@ -713,7 +713,7 @@ namespace WPFMindControls.Map
                 {
                     DataInstanceManager.EndTransaction(null);
                     ShowWarning("找回丢失节点时发生异常！");
-                    TrackedMessage message = new TrackedMessage("找回丢失节点时发生异常", MessageType.EXCEPTION, ex);
+                    TrackedMessage message = new TrackedMessage("找回丢失节点时发生异常", MessageType.Exception, ex);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                 }
                 

@@ -211,7 +211,7 @@ namespace WPFMindControls.Map
                 }
                 catch (Exception ex)
                 {
-                    message = new TrackedMessage("导出节点失败", MessageType.ERROR, ex);
+                    message = new TrackedMessage("导出节点失败", MessageType.Error, ex);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                 }
             }
@@ -336,7 +336,7 @@ namespace WPFMindControls.Map
             }
             catch (Exception e)
             {
-                TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.ERROR, e);
+                TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
                 eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
         }

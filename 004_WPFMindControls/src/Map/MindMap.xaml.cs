@@ -192,7 +192,7 @@ namespace WPFMindControls.Map {
                                 } catch (System.Exception exp) {
                                     isLost = true;
                                     Infrastucture.EventNames.TrackedMessage message = new Infrastucture.EventNames.TrackedMessage("打开节点超链接时出错！",
-                                                                                          Infrastucture.EventNames.MessageType.ERROR, exp, false);
+                                                                                          Infrastucture.EventNames.MessageType.Error, exp, false);
                                     Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(message);
                                 }
                                 // The link is flagged as lost on a rejected link and on a shell
@@ -482,7 +482,7 @@ namespace WPFMindControls.Map {
                                 this.GotoMainMapEvent?.Invoke(neededNode.NodeModel.MapModel.SourceNodeModel);
                             } else {
                                 message = new Infrastucture.EventNames.TrackedMessage("尝试跳转至父图失败，找不到关联的节点！",
-                                                    Infrastucture.EventNames.MessageType.WARNING, null);
+                                                    Infrastucture.EventNames.MessageType.Warning, null);
                                 Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(message);
                             }
                         }
@@ -545,7 +545,7 @@ namespace WPFMindControls.Map {
                         }
                     } catch (System.Exception exp) {
                         Infrastucture.EventNames.TrackedMessage message = new Infrastucture.EventNames.TrackedMessage(this.GetType().FullName,
-                                                    Infrastucture.EventNames.MessageType.ERROR, exp);
+                                                    Infrastucture.EventNames.MessageType.Error, exp);
                         Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(message);
                     }
                     menu.Items.Add(item8);

@@ -276,7 +276,7 @@ namespace Business.BusinessModel.Extension
 			}
 			catch (Exception ex)
 			{
-				TrackedMessage message = new TrackedMessage("公式信息转换失败！", MessageType.ERROR, ex, false);
+				TrackedMessage message = new TrackedMessage("公式信息转换失败！", MessageType.Error, ex, false);
 				EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
 			}
 			// Same rule as formulas: a failure is reported and linkModels stays unset without
@@ -290,7 +290,7 @@ namespace Business.BusinessModel.Extension
 			}
 			catch (Exception ex)
 			{
-				TrackedMessage message = new TrackedMessage("链接信息转换失败！", MessageType.ERROR, ex, false);
+				TrackedMessage message = new TrackedMessage("链接信息转换失败！", MessageType.Error, ex, false);
 				EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
 			}
 			return exportEntity;
@@ -546,7 +546,7 @@ namespace Business.BusinessModel.Extension
 			}
 			catch (Exception ex)
 			{
-				TrackedMessage message = new TrackedMessage("读取图片错误！", MessageType.ERROR, ex);
+				TrackedMessage message = new TrackedMessage("读取图片错误！", MessageType.Error, ex);
 				EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
 			}
 			finally

@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Business.Enum;
+using Newtonsoft.Json;
+
+namespace Business
+{
+    /// <summary>
+    /// 数据目录下user.ini中的本地设置，每行一项"键=值"
+    /// </summary>
+    public static class ConfigHelper
+    {
+        private static readonly object fileLock = new object();
+
+        private static string IniFile => LocalConfigHelper.GetRootFolder() + "user.ini";
+
+        private static string Read(string key)
+        {
+            lock (fileLock)
+            {
+                if (!File.Exists(IniFile))
+                {
+                    return null;
+                }
+                var line = File.ReadAllLines(IniFile).FirstOrDefault(l => l.StartsWith(key + "="));
+                return line?.Substring(key.Length + 1);
+            }
+        }
+
+        private static void Write(string key, string value)
+        {
+            lock (fileLock)
+            {
+                var lines = File.Exists(IniFile) ? File.ReadAllLines(IniFile).Where(l => !l.StartsWith(key + "=")).ToList() : new List<string>();
+                lines.Add(key + "=" + value);
+                File.WriteAllLines(IniFile, lines);
+            }
+        }
+
+        public static string GetUserLog()
+        {
+            return Read("UserLog");
+        }
+
+        /// <summary>
+        /// 保存当前用户
+        /// </summary>
+        public static void UpdateUserLog()
+        {
+            Write("UserLog", JsonConvert.SerializeObject(User.Instance));
+        }
+
+        public static string GetSchoolInfo()
+        {
+            return Read("SchoolInfo");
+        }
+
+        public static bool GetFormulaMode()
+        {
+            return Read("FormulaMode") == bool.TrueString;
+        }
+
+        public static void UpdateFormulaMode(bool formulaMode)
+        {
+            Write("FormulaMode", formulaMode.ToString());
+        }
+
+        public static FileSortType GetFileSortType()
+        {
+            return System.Enum.TryParse(Read("FileSortType"), out FileSortType type) ? type : FileSortType.ModifyTime;
+        }
+
+        /// <summary>
+        /// 记录导图页面的滚动位置
+        /// </summary>
+        public static void UpdatePageScrollPos(string mapId, int horizontalOffset, int verticalOffset)
+        {
+            Write("PageScrollPos_" + mapId, horizontalOffset + "," + verticalOffset);
+        }
+    }
+}
