@@ -8,22 +8,18 @@
  * node with deep copies. MapComparer treats two entries as equal when their Identifier strings
  * match, which also holds for an entry and its copy.
  */
-using Business.Common.Enum;
 using Business.Enum;
-using Common.CommandManager;
 using DAL;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Application = System.Windows.Application;
 using System.Collections.ObjectModel;
-using SelectMode = Business.Enum.SelectMode;
 using System.ComponentModel;
 using System.Windows;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using Business.BusinessModel.Model;
-using Business.Common.CursorManager;
 using Common;
 using System.Windows.Controls;
 using System.Linq;
@@ -762,7 +758,7 @@ namespace Business.BusinessModel
             // Walks up the ParentFileModel chain and returns this entry when it is itself a
             // folder. For example, map M inside folder F inside root folder R returns F, and a map
             // with no parent returns null.
-            if (this.FileType == MMMapType.Folder)
+            if (this.FileType == MMMapType.Group)
             {
                 return this;
             }
@@ -772,7 +768,7 @@ namespace Business.BusinessModel
             }
             else
             {
-                if (this.ParentFileModel.FileType == MMMapType.Folder) { return this.ParentFileModel; }
+                if (this.ParentFileModel.FileType == MMMapType.Group) { return this.ParentFileModel; }
                 else { return this.ParentFileModel.GetFirstFolderMap(); }
             }
         }

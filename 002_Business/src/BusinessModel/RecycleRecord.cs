@@ -33,9 +33,9 @@ namespace Business.BusinessModel
         public RecycleRecord(MapModel source)
         {
             identifier = source.Identifier;
-            // A MapModel whose FileType is neither Folder nor has the numeric value 1 leaves type
+            // A MapModel whose FileType is neither Group nor has the numeric value 1 leaves type
             // at the enum's default value.
-            if (source.FileType == FileType.Folder)
+            if (source.FileType == MMMapType.Group)
             {
                 type = RecycleRecordType.Group;
             }

@@ -3,24 +3,17 @@
  * map list is fetched from the root on each access, the map to show on load is chosen from that
  * list, and image saving is passed on to it. DataUpdate copies every public writable property from
  * another instance by reflection. CopyInstance builds a new instance through DataUpdate and then
- * hands the root model over to the copy.
+ * gives it a deep copy of the root model.
  */
 using System;
 using System.Reflection;
 using System.Collections.Generic;
-using Business.BusinessModel.AuthOrder;
-using Business.BusinessModel.Configuration;
 using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using Entity.DbEntities;
-using Infrastucture.Common;
 using Newtonsoft.Json;
-using NetworkSupport.PointHandle;
-using Common.PointHandle;
-using NetworkSupport.Extension;
-using Business.BusinessModel.DataModel;
-using Common.POCO;
 using Business.BusinessModel.Undo;
+using Business.Enum;
 
 namespace Business.BusinessModel
 {
@@ -173,7 +166,7 @@ namespace Business.BusinessModel
             {
                 foreach (MapModel mapModel in MapModels)
                 {
-                    if (mapModel.Identifier.Equals(lastOpenFileID) && mapModel.FileType != MapFileType.MapFolder
+                    if (mapModel.Identifier.Equals(lastOpenFileID) && mapModel.FileType != MMMapType.Group
                         && mapModel.RootNodeModel!=null)
                     {
                         return mapModel;
@@ -183,7 +176,7 @@ namespace Business.BusinessModel
 
             foreach (MapModel mapMode in MapModels)
             {
-                if (mapMode != null && mapMode.FileType != MapFileType.MapFolder
+                if (mapMode != null && mapMode.FileType != MMMapType.Group
                     && mapMode.RootNodeModel != null)
                 {
                     return mapMode;
@@ -231,9 +224,8 @@ namespace Business.BusinessModel
         }
 
         /// <summary>
-        /// The copy receives the same rootFileModel object, and that root's WorkSpaceModel
-        /// back-reference is switched to the copy, so afterwards the root belongs to the copy
-        /// rather than to this instance. Any exception is swallowed and null is returned.
+        /// The copy receives a deep copy of rootFileModel whose WorkSpaceModel back-reference points
+        /// at the copy; this instance keeps its own root. Any exception is swallowed and null is returned.
         /// </summary>
         public WorkSpaceModel CopyInstance()
         {
@@ -243,11 +235,11 @@ namespace Business.BusinessModel
 
                 deepCopy.DataUpdate(this);
 
-                rootFileModel?.CopyInstance();
-                if (rootFileModel != null)
+                var rootCopy = rootFileModel?.CopyInstance();
+                if (rootCopy != null)
                 {
-                    deepCopy.rootFileModel = rootFileModel;
-                    rootFileModel.WorkSpaceModel = deepCopy;
+                    deepCopy.rootFileModel = rootCopy;
+                    rootCopy.WorkSpaceModel = deepCopy;
                 }
 
                 return deepCopy;

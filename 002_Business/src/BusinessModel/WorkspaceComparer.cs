@@ -6,7 +6,6 @@
 using System.Collections.Generic;
 using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
-using Common.BusinessModel;
 
 namespace Business.BusinessModel
 {

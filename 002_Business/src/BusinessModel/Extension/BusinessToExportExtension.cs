@@ -210,8 +210,11 @@ namespace Business.BusinessModel.Extension
 				exportEntity.nodeString = null;
 				exportEntity.contentImageURL = source.ContentImageUrl;
 			}
+			else
+			{
+				exportEntity.nodeString = source.NodeString;
+			}
 			exportEntity.hideSubNode = source.HideSubNode;
-			exportEntity.nodeString = source.NodeString;
 			exportEntity.subNodeIdentifiers = source.SubNodeIdentifiers.ToList();
 			// The keys "Name", "size" and "style" must match the ones ToModel looks up, or the
 			// font is silently dropped on reload.
@@ -374,8 +377,14 @@ namespace Business.BusinessModel.Extension
 			{
 				nodeModel.RightNodeIDs = new System.Collections.ObjectModel.ObservableCollection<string>(source.rightNodeIDs);
 			}
-			nodeModel.FormulaModels = new System.Collections.ObjectModel.ObservableCollection<FormulaModel>(source.formulaString);
-			nodeModel.LinkModels = new System.Collections.ObjectModel.ObservableCollection<LinkModel>(source.linkModels);
+			if (source.formulaString != null)
+			{
+				nodeModel.FormulaModels = new System.Collections.ObjectModel.ObservableCollection<FormulaModel>(source.formulaString);
+			}
+			if (source.linkModels != null)
+			{
+				nodeModel.LinkModels = new System.Collections.ObjectModel.ObservableCollection<LinkModel>(source.linkModels);
+			}
 			// An image node gets its bytes from the temp folder, keyed by the node identifier; if
 			// no file is found, ContentImage is left untouched.
 			if (source.nodeType == (int)MMNodeType.Image)

@@ -293,6 +293,8 @@ namespace Business.BusinessModel.Extension {
                 nodeModel.Alignment = (MMTextAlignment)source.alignment;
                 if (!string.IsNullOrEmpty(source.imageUrl)) {
                     nodeModel.ContentImageUrl = source.imageUrl;
+                } else {
+                    nodeModel.ContentImageUrl = source.contentImageURL;
                 }
                 if (source.formulaString != null) {
                     nodeModel.FormulaModels = JsonConvert.DeserializeObject<ObservableCollection<FormulaModel>>(source.formulaString);

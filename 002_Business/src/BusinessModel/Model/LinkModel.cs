@@ -31,7 +31,8 @@ namespace Business.BusinessModel.Model
                 LinkText = this.LinkText,
                 LinkNodeId = this.LinkNodeId,
                 LinkPath = this.LinkPath,
-                LinkUri = this.LinkUri
+                LinkUri = this.LinkUri,
+                LinkIsLost = this.LinkIsLost
             };
         }
     }
