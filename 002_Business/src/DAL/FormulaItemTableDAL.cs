@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using Entity.DbEntities;
+
+namespace DAL
+{
+    /// <summary>
+    /// 公式符号表（formuladata.sqlite）
+    /// </summary>
+    public class FormulaItemTableDAL
+    {
+        public IEnumerable<FormulaItemTable> GetAllOrderByIndex(string groupIdentifier, bool isAsc)
+        {
+            return SQLiteHelper.Query<FormulaItemTable>(SQLiteHelper.FormulaStore, "WHERE groupIdentifier = @p0 ORDER BY itemindex " + (isAsc ? "ASC" : "DESC"), groupIdentifier);
+        }
+
+        public bool DeleteByGroup(string groupIdentifier)
+        {
+            SQLiteHelper.Execute(SQLiteHelper.FormulaStore, "DELETE FROM FormulaItemTable WHERE groupIdentifier = @p0", groupIdentifier);
+            return true;
+        }
+
+        public bool Save(FormulaItemTable model)
+        {
+            return Save(new List<FormulaItemTable> { model });
+        }
+
+        public bool Save(IList<FormulaItemTable> list)
+        {
+            SQLiteHelper.Save(SQLiteHelper.FormulaStore, list);
+            return true;
+        }
+    }
+}
