@@ -160,7 +160,7 @@ namespace Business.BusinessModel
         /// </summary>
         /// <param name="action">原子处理方法</param>
         /// <param name="taskResult">操作结束后回调</param>
-        public static void DataTransactionChangeAction(Action action, CallBack taskResult)
+        public static void DataTransactionChangeAction(Action action, CallBack taskResult = null)
         {
             var manager = GetInstance();
             // The counter goes up before the action runs, so any nested
@@ -171,11 +171,18 @@ namespace Business.BusinessModel
             {
                 action.Invoke();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // On an exception the counter is restored and taskResult is never invoked. Diffs
-                // already queued stay in currentChangedDataInfos for the next flush.
+                // On an exception the counter is restored and taskResult reports false. When the
+                // failed call is the outermost one, the diffs it queued are dropped, so nothing of
+                // it reaches the store.
                 manager.DataChangeCount--;
+                if (manager.DataChangeCount == 0)
+                {
+                    manager.currentChangedDataInfos.Clear();
+                }
+                Logger.LogException("数据操作出错", e);
+                taskResult?.Invoke(false);
                 return;
             }
             manager.DataChangeCount--;
@@ -214,7 +221,7 @@ namespace Business.BusinessModel
         ///     结束一次事务
         /// </summary>
         /// <param name="taskResult"></param>
-        public static void EndTransaction(CallBack taskResult)
+        public static void EndTransaction(CallBack taskResult = null)
         {
             var manager = GetInstance();
             // The flag is cleared before the check, so the !TransectionBegin test below always

@@ -11,7 +11,6 @@ using Infrastucture.EventNames;
 using Common;
 using DAL;
 using Newtonsoft.Json;
-using NetworkSupport;
 
 namespace Business.FileModifyCheck
 {
@@ -252,9 +251,9 @@ namespace Business.FileModifyCheck
         /// <param name="mapModel"></param>
         public void CheckFileModifyState(MapModel mapModel, DatabaseType databaseType, ModifyPriority checkPriority = ModifyPriority.High)
         {
-            // Only maps in the local desktop store are rated. Any other store, or a null map,
+            // Only maps in the local store are rated. Any other store, or a null map,
             // returns with nothing changed or saved.
-            if(mapModel == null || databaseType != DatabaseType.MindMapperDesktop) return;
+            if(mapModel == null || databaseType != DatabaseType.Local) return;
 
             try
             {
@@ -325,17 +324,20 @@ namespace Business.FileModifyCheck
                         // in one transaction.
                         DataInstanceManager.DataTransactionChangeAction(delegate()
                             {
-                                var mapRepository = new BusinessModel.Repository.MapRepository(DatabaseType.MindMapperDesktop);
-                                mapRepository.SaveToDatabase(needSaveMaps, null);
+                                var mapRepository = new BusinessModel.Repository.MapRepository(DatabaseType.Local);
+                                mapRepository.SaveToDatabase(needSaveMaps);
                                 mapRepository.UpdateMapsWorkspaceModifyTime(mapModel, true);
                             }, null);
+                        // The rating is saved, so the snapshots are dropped and the next change of
+                        // this map is measured from its saved state.
+                        RemoveNodesFromModifiedCheckPool(map);
                     }
                 }
             }
             catch (Exception e)
             {
                 // Errors are published as a message and not rethrown. The snapshot pool entry is
-                // left as it was either way.
+                // then left as it was.
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage(this.GetType().FullName, MessageType.Exception, e, false));
             }
         }
@@ -709,7 +711,7 @@ namespace Business.FileModifyCheck
                 }
             }
 
-            if (nodeModel.NodeType != MMNodeType.Image || nodeModel.NodeType != MMNodeType.Label)
+            if (nodeModel.NodeType != MMNodeType.Image && nodeModel.NodeType != MMNodeType.Label)
             {
                 if (nodeModel.ContentMapModels?.Count != modifiedNode.ContentMapModels?.Count)
                 {

@@ -48,7 +48,7 @@ public class DownloadModel
                 // published.
                 if (this.tworkspaces == null && this.tfiles == null)
                     return;
-                var databaseType = DAL.DatabaseType.LocalClient;
+                var databaseType = DAL.DatabaseType.Local;
                 if (clientType == Business.Enum.ClientType.Cloud)
                 {
                     databaseType = DAL.DatabaseType.CloudClient;
@@ -104,12 +104,17 @@ public class DownloadModel
                 }
                 // Workspaces are saved first, then maps, then nodes, all inside one change
                 // transaction.
+                // A failed save is reported through the callback and thrown here, so the catch below
+                // publishes it.
+                var saved = true;
                 BusinessModel.DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     workSpaceRepository.SaveToDatabase(spaceModels);
                     mapRepository.SaveToDatabase(mapModels);
                     nodeRepository.SaveToDatabase(nodeModels);
-                });
+                }, success => saved = success);
+                if (!saved)
+                    throw new InvalidOperationException("downloaded data not saved");
                 
             });
         }
@@ -135,7 +140,7 @@ public class DownloadModel
                 // inside the try.
                 if (this.tworkspaces == null && this.tfiles == null)
                     return new List<BusinessModel.WorkSpaceModel>();
-                var databaseType = DAL.DatabaseType.LocalClient;
+                var databaseType = DAL.DatabaseType.Local;
                 if (clientType == Business.Enum.ClientType.Cloud)
                 {
                     databaseType = DAL.DatabaseType.CloudClient;
@@ -183,12 +188,17 @@ public class DownloadModel
                         }
                     });
                 }
+                // A failed save is reported through the callback and thrown here, so the catch below
+                // publishes it.
+                var saved = true;
                 BusinessModel.DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     workSpaceRepository.SaveToDatabase(spaceModels);
                     mapRepository.SaveToDatabase(mapModels);
                     nodeRepository.SaveToDatabase(nodeModels);
-                });
+                }, success => saved = success);
+                if (!saved)
+                    throw new InvalidOperationException("downloaded data not saved");
                 // Links are rebuilt after the save, so only the returned objects carry the object
                 // references.
                 spaceModels = RebuildRelationship(spaceModels, mapModels, nodeModels);

@@ -76,7 +76,7 @@ namespace Business.LinkNode
             var linkText = AllText.LastOrDefault();
 
             // 2020-04-26 然后移除该值
-            AllText.Remove(linkText);
+            AllText.RemoveAt(AllText.Count - 1);
 
 
             // The last segment only needs to be a substring, so "ab" matches nodes "abc" and
@@ -203,7 +203,7 @@ namespace Business.LinkNode
 
                 // The tail is measured by running the same search on the reversed string, so iLast
                 // counts characters taken from the end.
-                string linkReverse = String.Concat(linkPath.ToCharArray().Reverse());
+                string linkReverse = String.Concat(linkPath.Reverse());
 
                 var iLast = FindPosition(linkReverse, typeface);
 
@@ -531,9 +531,7 @@ namespace Business.LinkNode
                 return rs;
             }
 
-            // Remove drops the first equal item, not the last one; if an earlier segment has the
-            // same text, the wrong position is removed and ancestor matching is shifted.
-            arr.Remove(currentString);
+            arr.RemoveAt(arr.Count - 1);
 
             foreach (var node in sameTextNodes)
             {
@@ -574,9 +572,7 @@ namespace Business.LinkNode
 
                     if(txt.Equals(parNodeStr))
                     {
-                        // Same first-match removal as above, so repeated segment texts can make a
-                        // real match fail.
-                        currentArr.Remove(txt);
+                        currentArr.RemoveAt(currentArr.Count - 1);
                         parNode = parNode.ParentNodeModel;
                     }
                     else

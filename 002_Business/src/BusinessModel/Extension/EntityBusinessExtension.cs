@@ -98,9 +98,9 @@ namespace Business.BusinessModel.Extension
             model.LineType = (Enum.MMLineType)source.lineType;
             model.Name = source.name;
             model.ParentIdentifier = source.parentIdentifier;
-            // A null column gives an empty collection. An empty string gives one empty id, because
-            // Split always returns at least one element; "a,b" gives two ids.
-            model.ChildsIdentifiers = source.childsIdentifiers == null ? new ObservableCollection<string>() : new ObservableCollection<string>(source.childsIdentifiers.Split(',').ToList());
+            // A null or empty column (ToTable writes "" for an empty list) gives an empty
+            // collection; "a,b" gives two ids.
+            model.ChildsIdentifiers = string.IsNullOrEmpty(source.childsIdentifiers) ? new ObservableCollection<string>() : new ObservableCollection<string>(source.childsIdentifiers.Split(',').ToList());
             model.Expanded = source.expanded;
             model.FileType = (Enum.MMMapType)source.fileType;
             model.SkinIndex = source.skinIndex;
@@ -692,7 +692,7 @@ namespace Business.BusinessModel.Extension
 
         private static byte[] ImageToByte(string imagePath)
         {
-            return null;
+            return File.ReadAllBytes(imagePath);
         }
         #endregion
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DAL.Repository.DAO;
 using DAL;
 
 namespace Business.BusinessModel.ORM

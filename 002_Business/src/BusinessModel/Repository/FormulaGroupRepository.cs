@@ -14,10 +14,8 @@ using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using DAL;
 using Entity.DbEntities;
-using Microsoft.Practices.Prism.Practices.ServiceLocation;
 using Infrastucture;
 using Infrastucture.EventNames;
-using Business.BusinessModel.DataModel;
 
 namespace Business.BusinessModel.Repository
 {

@@ -12,7 +12,6 @@ using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using DAL;
 using Entity.DbEntities;
-using Microsoft.Practices.Prism.Practices.ServiceLocation;
 using Infrastucture;
 using Infrastucture.EventNames;
 

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Business.BusinessModel.Extension;
+using Business.BusinessModel.Repository;
+using DAL;
+using Infrastucture;
+using Infrastucture.EventNames;
+
+namespace Business.BusinessModel.Sync
+{
+    /// <summary>
+    /// 本地数据的加载与写入：把工作空间读成模型树，把数据差异写入存储，按顺序运行后台任务
+    /// </summary>
+    public class ORMDataManager
+    {
+        private static ORMDataManager _instance;
+
+        /// <summary>
+        /// 后台任务依次排在这个任务之后，保证写入顺序
+        /// </summary>
+        private Task _lastTask = Task.FromResult(true);
+
+        public string UserAccount { get; set; }
+
+        public static ORMDataManager GetInstance()
+        {
+            if (_instance == null)
+            {
+                _instance = new ORMDataManager();
+            }
+            return _instance;
+        }
+
+        /// <summary>
+        /// 关闭已打开的存储，之后按当前账户的数据目录重新打开
+        /// </summary>
+        public void ClearDataCatch()
+        {
+            SQLiteHelper.CloseAll();
+        }
+
+        /// <summary>
+        /// 读取本地存储中的全部工作空间（含导图树与节点）
+        /// </summary>
+        public void LoadLocalData(DataInstanceManager.Completion completion, bool runAsync)
+        {
+            if (runAsync)
+            {
+                RunTask(null, () => LoadLocalData(completion, false));
+                return;
+            }
+            var repository = new WorkSpaceRepository(DatabaseType.Local);
+            completion?.Invoke(repository.GetAll().Select(p => repository.GetWorkSpaceModel(p.identifier, false)).ToList());
+        }
+
+        /// <summary>
+        /// 在后台依次执行任务，结束后以是否成功回调
+        /// </summary>
+        public void RunTask(Action<bool> done, Action work)
+        {
+            lock (this)
+            {
+                _lastTask = _lastTask.ContinueWith(t =>
+                {
+                    bool success = true;
+                    try
+                    {
+                        work();
+                    }
+                    catch (Exception e)
+                    {
+                        success = false;
+                        Logger.LogException("后台任务出错", e);
+                    }
+                    done?.Invoke(success);
+                });
+            }
+        }
+
+        /// <summary>
+        /// 把用户的数据差异在一次事务中写入本地存储
+        /// </summary>
+        public void LocalChange(List<DataInfo> dataInfos, Action<bool> finished)
+        {
+            bool success = true;
+            try
+            {
+                Apply(DatabaseType.Local, dataInfos);
+            }
+            catch (Exception e)
+            {
+                success = false;
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage("本地数据保存出错！", MessageType.Exception, e));
+            }
+            finished?.Invoke(success);
+        }
+
+        /// <summary>
+        /// 上传数据差异到云端；云端同步接入之前不发送任何数据，回调false
+        /// </summary>
+        public void CloudChange(List<DataInfo> dataInfos, Action<bool> finished)
+        {
+            finished?.Invoke(false);
+        }
+
+        /// <summary>
+        /// 仓储的写入：本地存储经数据管理器排队（同步的起点），其他存储直接写入
+        /// </summary>
+        internal static void Change(DatabaseType databaseType, DataInfo dataInfo)
+        {
+            if (databaseType == DatabaseType.Local)
+            {
+                DataInstanceManager.DataTransactionChangeAction(() => DataInstanceManager.GetInstance().UpdateDataSource(dataInfo));
+            }
+            else
+            {
+                Apply(databaseType, new List<DataInfo> { dataInfo });
+            }
+        }
+
+        private static void Apply(DatabaseType databaseType, List<DataInfo> dataInfos)
+        {
+            string store = SQLiteHelper.StoreName(databaseType);
+            SQLiteHelper.InTransaction(store, () =>
+            {
+                foreach (var dataInfo in dataInfos)
+                {
+                    if (dataInfo.DataType == DataInfoType.InsertOrReplace)
+                    {
+                        SQLiteHelper.Save(store, dataInfo.WorkSpaceModels.ToTableList());
+                        SQLiteHelper.Save(store, dataInfo.MapModels.ToTableList());
+                        SQLiteHelper.Save(store, dataInfo.NodeModels.ToTableList());
+                        continue;
+                    }
+                    dataInfo.WorkSpaceModels.ForEach(p => SQLiteHelper.Execute(store, "DELETE FROM WorkSpaceTable WHERE identifier = @p0", p.identifier));
+                    dataInfo.MapModels.ForEach(p => SQLiteHelper.Execute(store, "DELETE FROM FileTable WHERE identifier = @p0", p.Identifier));
+                    dataInfo.NodeModels.ForEach(p => SQLiteHelper.Execute(store, "DELETE FROM NodeTable WHERE identifier = @p0", p.Identifier));
+                    dataInfo.DeleteMapBySpaceIDs.ForEach(id => SQLiteHelper.Execute(store, "DELETE FROM FileTable WHERE workSpaceIdentifier = @p0", id));
+                    dataInfo.DeleteNodeByMapIDs.ForEach(id => SQLiteHelper.Execute(store, "DELETE FROM NodeTable WHERE mapIdentifier = @p0", id));
+                }
+            });
+        }
+    }
+}
