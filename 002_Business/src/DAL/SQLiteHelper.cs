@@ -174,19 +174,26 @@ namespace DAL
             }
         }
 
+        /// <summary>
+        /// 在一次事务中执行action，期间其他线程不能写这个存储；出错时撤销并抛出
+        /// </summary>
         public static void InTransaction(string storeName, Action action)
         {
-            Begin(storeName);
-            try
+            var store = Open(storeName);
+            lock (store)
             {
-                action();
+                Begin(storeName);
+                try
+                {
+                    action();
+                }
+                catch
+                {
+                    Rollback(storeName);
+                    throw;
+                }
+                End(storeName);
             }
-            catch
-            {
-                Rollback(storeName);
-                throw;
-            }
-            End(storeName);
         }
 
         /// <summary>
@@ -198,7 +205,10 @@ namespace DAL
             {
                 foreach (var store in stores.Values)
                 {
-                    store.Connection.Dispose();
+                    lock (store)
+                    {
+                        store.Connection.Dispose();
+                    }
                 }
                 stores.Clear();
             }
