@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
-using Microsoft.Practices.Prism.Regions;
-using NetworkSupport;
 using Newtonsoft.Json;
 
 namespace Business.ICloud;
