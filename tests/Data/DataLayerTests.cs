@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
@@ -107,7 +108,7 @@ namespace MindNet.Tests.Data
         }
 
         [Fact]
-        public void DownloadReplacesLocalWorkSpaceAndRecyclesTheOldOne()
+        public async Task DownloadReplacesLocalWorkSpaceAndRecyclesTheOldOne()
         {
             TestFolders.NewDataRoot();
             var old = NewWorkSpace("old", out _);
@@ -127,7 +128,7 @@ namespace MindNet.Tests.Data
                 }
             };
 
-            var saved = Assert.Single(download.SaveData(ClientType.Teacher).Result);
+            var saved = Assert.Single(await download.SaveData(ClientType.Teacher));
             Assert.Equal("x", saved.rootFileModel.ChildFileModels.Single().RootNodeModel.SubNodeModels.Single().NodeString);
 
             var local = new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel(old.identifier, false);
@@ -139,7 +140,7 @@ namespace MindNet.Tests.Data
         }
 
         [Fact]
-        public void FailedSavesLeaveTheStoresAsTheyWere()
+        public async Task FailedSavesLeaveTheStoresAsTheyWere()
         {
             var rootFolder = TestFolders.NewDataRoot();
             var workSpace = NewWorkSpace("old", out var map);
@@ -177,7 +178,7 @@ namespace MindNet.Tests.Data
                 tfiles = new List<ServerMapModel>(),
                 tnodes = new List<ServerNodeModel> { new ServerNodeModel { identifier = "n1", nodeString = "x" } }
             };
-            Assert.Empty(download.SaveData(ClientType.Teacher).Result);
+            Assert.Empty(await download.SaveData(ClientType.Teacher));
             Assert.Equal("old", spaces.GetWorkSpaceModel(workSpace.identifier, true).name);
         }
 
