@@ -118,14 +118,18 @@ namespace Business.ICloud
                     maps.Add(map);
                 }
             var nodes = maps.SelectMany(m => nodeRepository.GetNodeModelsByMap(m)).ToList();
-            var images = nodes.Where(n => n.NodeType == MMNodeType.Image)
-                .Select(n => new ImageRecord { identifier = n.Identifier, imagePath = LocalConfigHelper.GetImageNodeResFile(n.Identifier) })
-                .Where(r => !string.IsNullOrEmpty(r.imagePath)).ToList();
+            var images = ImageRecords(nodes);
             if (images.Any() && UploadImageData(User.Instance, images) != "200")
                 return false;
             state = (string)Post("uploadproject", new { tworkspaces = spaces.ToEntityList(), tfiles = maps.ToEntityList(), tnodes = nodes.ToEntityList() })["state"];
             return state == "200";
         }
+
+        /// <summary>The local image files of the image nodes that have one.</summary>
+        internal static List<ImageRecord> ImageRecords(IEnumerable<NodeModel> nodes) =>
+            nodes.Where(n => n.NodeType == MMNodeType.Image)
+                .Select(n => new ImageRecord { identifier = n.Identifier, imagePath = LocalConfigHelper.GetImageNodeResFile(n.Identifier) })
+                .Where(r => !string.IsNullOrEmpty(r.imagePath)).ToList();
 
         /// <summary>增量上传: the images first, then workspaces, maps (each with all its nodes) and nodes.</summary>
         public void UploadFileData(User user, UploadDataInfo uploadDataInfo, out DataUploadResult dataUploadResult)

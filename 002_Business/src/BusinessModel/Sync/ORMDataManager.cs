@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Business.BusinessModel.Extension;
+using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
+using Business.ICloud;
 using DAL;
 using Infrastucture;
 using Infrastucture.EventNames;
@@ -98,11 +100,43 @@ namespace Business.BusinessModel.Sync
         }
 
         /// <summary>
-        /// 上传数据差异到云端；云端同步接入之前不发送任何数据，回调false
+        /// 把已存入本地的数据差异推送到云端：新增与修改的工作空间、导图（连同本地存储中它的全部节点）和节点经增量上传发送，
+        /// 有删除时整体上传本地存储；以是否成功回调
         /// </summary>
         public void CloudChange(List<DataInfo> dataInfos, Action<bool> finished)
         {
-            finished?.Invoke(false);
+            bool success = true;
+            try
+            {
+                var serverHelp = new ServerHelp();
+                var changes = dataInfos.Where(p => p.DataType == DataInfoType.InsertOrReplace).ToList();
+                if (changes.Any())
+                {
+                    var maps = changes.SelectMany(p => p.MapModels).Distinct().ToList();
+                    var nodeRepository = new NodeRepository(DatabaseType.Local);
+                    var nodes = maps.SelectMany(nodeRepository.GetNodeModelsByMap).Concat(changes.SelectMany(p => p.NodeModels)
+                        .Where(n => !maps.Any(m => m.Identifier == n.MapIdentifier))).Distinct().ToList();
+                    var uploadDataInfo = new UploadDataInfo();
+                    uploadDataInfo.ServerSpaceModels.AddRange(changes.SelectMany(p => p.WorkSpaceModels).Distinct().ToList().ToEntityList());
+                    uploadDataInfo.ServerMapModels.AddRange(maps.ToEntityList());
+                    uploadDataInfo.ServerNodeModels.AddRange(nodes.ToEntityList());
+                    uploadDataInfo.ImageRecords.AddRange(ServerHelp.ImageRecords(nodes));
+                    DataUploadResult dataUploadResult;
+                    serverHelp.UploadFileData(User.Instance, uploadDataInfo, out dataUploadResult);
+                    success = !string.IsNullOrEmpty(dataUploadResult.UploadTime);
+                }
+                if (dataInfos.Any(p => p.DataType == DataInfoType.Delete))
+                {
+                    string state = "";
+                    success = serverHelp.UploadProjectData(ref state) && success;
+                }
+            }
+            catch (Exception e)
+            {
+                success = false;
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage("云端数据同步出错！", MessageType.Exception, e));
+            }
+            finished?.Invoke(success);
         }
 
         /// <summary>
