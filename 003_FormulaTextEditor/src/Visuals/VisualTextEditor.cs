@@ -7,7 +7,6 @@ using FormulaTextEditor.Drawer;
 using FormulaTextEditor.Drawer.TextLayout;
 using Infrastucture;
 using MindMath.Controls;
-using MindMath.Core;
 using MindMath.Data;
 using System;
 using System.Collections.Generic;
@@ -1202,7 +1201,7 @@ namespace FormulaTextEditor.Visuals
             {
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 {
-                    if (AssociateNodeType != MMNodeType.Remark)
+                    if (AssociateNodeType != MMNodeType.Label)
                     {
                         if (null != ActiveFormula)
                         {
@@ -1216,7 +1215,7 @@ namespace FormulaTextEditor.Visuals
                 }
                 else
                 {
-                    if (AssociateNodeType == MMNodeType.UnitName)
+                    if (AssociateNodeType == MMNodeType.Root)
                     {
                         if (null != ActiveFormula)
                         {
@@ -1225,7 +1224,7 @@ namespace FormulaTextEditor.Visuals
                         }
                         return;
                     }
-                    else if (AssociateNodeType != MMNodeType.Remark)
+                    else if (AssociateNodeType != MMNodeType.Label)
                     {
                         if (null != ActiveFormula)
                         {
@@ -1318,7 +1317,7 @@ namespace FormulaTextEditor.Visuals
 
                         case Key.Return:
                             {
-                                if (AssociateNodeType != MMNodeType.UnitName)
+                                if (AssociateNodeType != MMNodeType.Root)
                                 {
                                     if (null != ActiveFormula)
                                     {
@@ -4708,7 +4707,7 @@ namespace FormulaTextEditor.Visuals
             dc.DrawRectangle(brush, null, r1);
         }
 
-        public void RenderInContext(DrawingContext context, Size size, bool usingOutContext)
+        public void RenderInContext(DrawingContext context, Size size, bool usingOutContext = true)
         {
             try
             {

@@ -36,9 +36,9 @@ namespace FormulaTextEditor.Drawer.TextLayout
             Formulas = formulaInfos;
             LinkInfos = linkInfos;
             FontSize = fontSize;
-            // The caret reads the layout's own line list, so it sees lines added later without
-            // being rebuilt.
-            EditPlace = new TextPlace(TextLayout.GlyphRunLines);
+            // The caret is the place the layout sets, on the layout's own line list, so it sees
+            // lines added later without being rebuilt.
+            EditPlace = TextLayout.EditPlace;
         }
     }
 }
