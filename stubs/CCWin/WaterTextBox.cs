@@ -1,0 +1,50 @@
+// Stands in for CSkin's inner text box of SkinTextBox: a WinForms TextBox that draws its watermark
+// text while it is empty and has no focus.
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace CCWin.SkinControl
+{
+    public class WaterTextBox : TextBox
+    {
+        private string _waterText = "";
+
+        public Color WaterColor { get; set; } = Color.DarkGray;
+
+        public string WaterText
+        {
+            get { return _waterText; }
+            set { _waterText = value; Invalidate(); }
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg == 0xF && Text.Length == 0 && !Focused && !string.IsNullOrEmpty(_waterText))
+            {
+                using (Graphics g = CreateGraphics())
+                {
+                    TextRenderer.DrawText(g, _waterText, Font, ClientRectangle, WaterColor, TextFormatFlags.Left | TextFormatFlags.NoPadding);
+                }
+            }
+        }
+
+        protected override void OnTextChanged(System.EventArgs e)
+        {
+            base.OnTextChanged(e);
+            Invalidate();
+        }
+
+        protected override void OnGotFocus(System.EventArgs e)
+        {
+            base.OnGotFocus(e);
+            Invalidate();
+        }
+
+        protected override void OnLostFocus(System.EventArgs e)
+        {
+            base.OnLostFocus(e);
+            Invalidate();
+        }
+    }
+}
