@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using Business;
 using Business.Enum;
 using Business.JsonData;
-using Business.Manager;
 using Business.Model;
 using System.Configuration;
 using Infrastucture;

@@ -6,7 +6,6 @@ using CCWin.SkinControl;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using LANVOTRA.Business;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace MindNetCommon.FormAndCtrls

@@ -15,11 +15,11 @@ using System.Windows.Forms;
 using CCWin.SkinControl;
 
 using Business;
+using Business.JsonData;
 using Common;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using LANVOTRA.Business;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace MindNetCommon.FormAndCtrls

@@ -86,14 +86,14 @@ namespace MindNetCommon.Helper
 
             // Folders show the same image when selected, while normal maps switch to the click
             // image on selection. Any other FileType keeps the TreeView's default images and font.
-            if (mapModel.FileType == MMMapType.Folder)
+            if (mapModel.FileType == MMMapType.Group)
             {
                
                 newNode.ImageIndex = FolderTreeViewNodeImageIndex;
                 newNode.SelectedImageIndex = FolderTreeViewNodeImageIndex;
                 newNode.NodeFont = DefFolderNodeFont;
             }
-            else if (mapModel.FileType == MMMapType.Normal)
+            else if (mapModel.FileType == MMMapType.Item)
             {
                 newNode.ImageIndex = NormalTreeViewNodeImageIndex;
                 newNode.SelectedImageIndex = NormalTreeViewNodeClickImageIndex;
@@ -348,7 +348,7 @@ namespace MindNetCommon.Helper
                 return false;
             }
 
-            if (mapModel.FileType == MMMapType.Folder)
+            if (mapModel.FileType == MMMapType.Group)
             {
                 return true;
             }

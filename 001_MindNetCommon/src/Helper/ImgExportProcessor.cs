@@ -256,12 +256,14 @@ namespace MindNetCommon.Helper
                 lock (locker)
                 {
                     // Queued tasks are dropped without any callback; running ones are asked to
-                    // cancel through their token.
+                    // cancel through their token and give up their pool slots, since a cancelled
+                    // task may never call back.
                     ImgExportTaskQueue.Clear();
                     foreach(var task in ImgExportTaskPool)
                     {
                         task.Cancel();
                     }
+                    ImgExportTaskPool.Clear();
 
                 }
                 isClearing = false;

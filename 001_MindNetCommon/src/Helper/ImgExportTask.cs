@@ -73,10 +73,12 @@ namespace MindNetCommon.Helper
                                 // size. With m at 2097152 and a 4194304-byte image, the quality is
                                 // 50.
                                 long compressQualityRate = m * 100 / NodeModel.ContentImage.Length;
-                                SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath);
+                                SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath ?? ImagePath);
                                 // The compressed image is written over contentImagePath, the
-                                // cached file, and that file is then copied to ImagePath.
-                                File.Copy(contentImagePath, ImagePath);
+                                // cached file, and that file is then copied to ImagePath; with no
+                                // cached file it is written to ImagePath directly.
+                                if (contentImagePath != null)
+                                    File.Copy(contentImagePath, ImagePath, true);
                             }
                             else
                             {
