@@ -126,6 +126,7 @@ namespace MindNet.Tests.Common
         [Fact]
         public void TaskRecompressesOnlyImagesOverImageMaxSize()
         {
+            TestFolders.NewDataRoot();
             var dir = TempDir();
             try
             {
@@ -158,6 +159,7 @@ namespace MindNet.Tests.Common
         [Fact]
         public void ProcessorExportsEveryImageOfMapAndSubMapsAndFinishesOnceAfterRestart()
         {
+            TestFolders.NewDataRoot();
             var png = Png(32, 32, false);
             var root = new MapModel { RootNodeModel = new NodeModel { NodeType = MMNodeType.Root } };
             var sub = new MapModel { RootNodeModel = new NodeModel { NodeType = MMNodeType.Root } };
