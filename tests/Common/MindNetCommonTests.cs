@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -37,8 +36,9 @@ namespace MindNet.Tests.Common
             {
                 var ctrl = new ChangePasswordForm();
                 form.Controls.Add(ctrl);
+                form.ClientSize = ctrl.Size;
                 form.Show();
-                for (int i = 0; i < 5; i++) Application.DoEvents();
+                for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
                 var oldBox = Field<SkinTextBox>(ctrl, "OldPasswordTextBox");
                 var newBox = Field<SkinTextBox>(ctrl, "NewPasswordTextBox");
                 var verifyBox = Field<SkinTextBox>(ctrl, "VerifyPWTextBox");
@@ -86,16 +86,9 @@ namespace MindNet.Tests.Common
         }
     }
 
-    /// <summary>Image export of 001 (one class: they share the ImageMaxSize setting and the processor singleton).</summary>
+    /// <summary>Image export of 001 (ImageMaxSize is 1 MB in the tests' App.config).</summary>
     public class MindNetCommonImageExportTests
     {
-        static void SetImageMaxSize(string value)
-        {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            if (value == null) settings.Remove("ImageMaxSize"); else settings["ImageMaxSize"] = value;
-        }
-
         static byte[] Png(int w, int h, bool noise)
         {
             using (var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb))
@@ -130,7 +123,7 @@ namespace MindNet.Tests.Common
             var dir = TempDir();
             try
             {
-                SetImageMaxSize("1");
+                Assert.Equal("1", ConfigurationManager.AppSettings["ImageMaxSize"]);
                 byte[] big = Png(640, 480, true), small = Png(16, 16, false);
                 Assert.True(big.Length > 1048576);
                 foreach (var bytes in new[] { big, small })
@@ -151,7 +144,6 @@ namespace MindNet.Tests.Common
             }
             finally
             {
-                SetImageMaxSize(null);
                 Directory.Delete(dir, true);
             }
         }
@@ -173,25 +165,24 @@ namespace MindNet.Tests.Common
             }
             var text = new NodeModel { NodeType = MMNodeType.Normal };
             root.RootNodeModel.SubNodeModels.Add(text);
-            var dirs = new[] { TempDir(), TempDir(), TempDir() };
+            var dirs = new[] { TempDir(), TempDir() };
             try
             {
+                // Each round starts an export and a second one at once: the first is cancelled and
+                // the second must still finish, once, and leave the processor usable for the next round.
                 var processor = ImgExportProcessor.GetInstance();
-                int second = 0, third = 0;
-                var secondDone = new ManualResetEventSlim();
-                var thirdDone = new ManualResetEventSlim();
-                processor.ExportImgForMapModel(root, dirs[0], () => { });
-                processor.ExportImgForMapModel(root, dirs[1], () => { Interlocked.Increment(ref second); secondDone.Set(); });
-                Assert.True(secondDone.Wait(30000));
-                processor.ExportImgForMapModel(root, dirs[2], () => { Interlocked.Increment(ref third); thirdDone.Set(); });
-                Assert.True(thirdDone.Wait(30000));
-                Thread.Sleep(300);
-                Assert.Equal(1, second);
-                Assert.Equal(1, third);
-                foreach (var dir in dirs.Skip(1))
+                var calls = new int[8];
+                for (int round = 0; round < calls.Length; round++)
                 {
-                    Assert.Equal(images.Select(n => n.Identifier).OrderBy(s => s), Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(s => s));
+                    int r = round;
+                    var done = new ManualResetEventSlim();
+                    processor.ExportImgForMapModel(root, dirs[0], () => { });
+                    processor.ExportImgForMapModel(root, dirs[1], () => { Interlocked.Increment(ref calls[r]); done.Set(); });
+                    Assert.True(done.Wait(10000), "round " + r);
                 }
+                Thread.Sleep(300);
+                Assert.All(calls, c => Assert.Equal(1, c));
+                Assert.Equal(images.Select(n => n.Identifier).OrderBy(s => s), Directory.GetFiles(dirs[1]).Select(Path.GetFileName).OrderBy(s => s));
             }
             finally
             {
