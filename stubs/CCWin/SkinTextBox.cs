@@ -1,7 +1,6 @@
 // Stands in for CSkin's CCWin.SkinControl.SkinTextBox: a white container whose inner SkinTxt
 // (a watermark TextBox) fills it inside its padding; the text-box members forward to SkinTxt and
 // the skin images and mouse states are kept without being drawn.
-using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using CCWin.SkinClass;
@@ -17,7 +16,6 @@ namespace CCWin.SkinControl
             Controls.Add(SkinTxt);
         }
 
-        [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
         public WaterTextBox SkinTxt { get; } = new WaterTextBox();
 
         public ControlState MouseState { get; set; }
@@ -28,7 +26,6 @@ namespace CCWin.SkinControl
         public Image MouseBack { get; set; }
         public Image DownBack { get; set; }
 
-        [Browsable(true)]
         public override string Text
         {
             get { return SkinTxt.Text; }
