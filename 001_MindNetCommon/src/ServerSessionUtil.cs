@@ -8,6 +8,7 @@ using Infrastucture;
 using DAL;
 using Business.BusinessModel;
 using Business.BusinessModel.Repository;
+using Business.BusinessModel.Extension;
 using Business.ICloud;
 using Business.JsonData;
 using Business.Enum;
@@ -686,9 +687,9 @@ namespace MindNetCommon
                 var identifiers = new List<string>();
                 var mapModelList = new List<MapModel>();
                 var nodeModelList = new List<NodeModel>();
-                var spaceRepository = new WorkSpaceRepository(DatabaseType.Client);
-                var mapRepository = new MapRepository(DatabaseType.Client);
-                var nodeRepository = new NodeRepository(DatabaseType.Client);
+                var spaceRepository = new WorkSpaceRepository(DatabaseType.Local);
+                var mapRepository = new MapRepository(DatabaseType.Local);
+                var nodeRepository = new NodeRepository(DatabaseType.Local);
 
                 if (workSpaceModels == null || !workSpaceModels.Any())
                 {
@@ -822,13 +823,13 @@ namespace MindNetCommon
                         foreach (var uploadMap in uploadMapList)
                         {
                             // All nodes of a changed map are sent, not just the edited ones.
-                            // Images are collected only from GRAPH nodes that have a resource
+                            // Images are collected only from image nodes that have a resource
                             // file.
                             var mapNodeModels = nodeRepository.GetNodeModelsByMap(uploadMap);
                             uploadNodeList.AddRange(mapNodeModels);
                             foreach (var nodeModel in mapNodeModels)
                             {
-                                if (nodeModel.NodeType == MMNodeType.GRAPH)
+                                if (nodeModel.NodeType == MMNodeType.Image)
                                 {
                                     ImageRecord imgRecord = new ImageRecord();
                                     imgRecord.identifier = nodeModel.Identifier;
@@ -1168,7 +1169,7 @@ namespace MindNetCommon
             }
             catch (Exception ex)
             {
-                LogUtil.RecordException("", ex);
+                Logger.LogException("", ex);
                 throw ex;
             }
         }
@@ -1196,7 +1197,7 @@ namespace MindNetCommon
             }
             catch (Exception ex)
             {
-                LogUtil.RecordException("", ex);
+                Logger.LogException("", ex);
                 return false;
             }
         }
