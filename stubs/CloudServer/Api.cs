@@ -100,7 +100,7 @@ namespace CloudServer
                     var uris = new JObject();
                     foreach (var mapId in ids)
                         uris[mapId] = new JArray(Nodes(me, Values(nodes).Where(n => (string)n["mapIdentifier"] == mapId))
-                            .Where(n => n["imageUrl"] != null)
+                            .Where(n => (string)n["imageUrl"] != null)
                             .Select(n => new JObject { ["identifier"] = n["identifier"], ["imageUrl"] = n["imageUrl"] }));
                     return Reply("200", uris);
                 case "upload": return Upload(me, data, false);

@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Business;
+using Business.BusinessModel;
+using Business.BusinessModel.Model;
+using Business.BusinessModel.Repository;
+using Business.BusinessModel.Sync;
+using Business.Enum;
+using Business.ICloud;
+using Business.JsonData;
+using CCWin.SkinControl;
+using DAL;
+using MindNetCommon;
+using MindNetCommon.FormAndCtrls;
+using Xunit;
+
+namespace MindNet.Tests.Cloud
+{
+    /// <summary>The cloud calls of the program against the server stand-in, started anew for each test.</summary>
+    public class CloudTests : IDisposable
+    {
+        private readonly CloudServerProcess server = new CloudServerProcess();
+
+        public CloudTests()
+        {
+            TestFolders.NewDataRoot();
+            User.Instance.Email = CloudServerProcess.Email;
+            User.Instance.Password = CloudServerProcess.Password;
+            User.Instance.token = "";
+            User.Instance.isOnline = false;
+        }
+
+        public void Dispose() => server.Dispose();
+
+        private static void LogIn()
+        {
+            string state = "";
+            ServerSessionUtil.UserLogIn(ref state);
+            Assert.Equal("200", state);
+            User.Instance.isOnline = true;
+        }
+
+        /// <summary>A saved workspace whose folder holds one map: root with a, b (child c) and an image node with a local file.</summary>
+        private static WorkSpaceModel NewWorkSpace(out MapModel map, out NodeModel image, out byte[] imageBytes)
+        {
+            var workSpace = new WorkSpaceModel { identifier = Guid.NewGuid().ToString(), name = "w" };
+            var folder = new MapModel { Name = "folder", FileType = MMMapType.Group, WorkSpaceIdentifier = workSpace.identifier, WorkSpaceModel = workSpace };
+            workSpace.rootFileIdentifier = folder.Identifier;
+            workSpace.rootFileModel = folder;
+            map = new MapModel { Name = "map", FileType = MMMapType.Item };
+            new MapRepository(DatabaseType.Local).AddSubModel(map, false, folder);
+            var root = new NodeModel { NodeString = "root", NodeType = MMNodeType.Root, MapModel = map, MapIdentifier = map.Identifier };
+            map.RootNodeModel = root;
+            map.RootNodeIdentifier = root.Identifier;
+            var nodes = new NodeRepository(DatabaseType.Local);
+            nodes.AddSubModel(new NodeModel { NodeString = "a" }, null, false, root);
+            var b = new NodeModel { NodeString = "b" };
+            nodes.AddSubModel(b, null, false, root);
+            nodes.AddSubModel(new NodeModel { NodeString = "c" }, null, false, b);
+            image = new NodeModel { NodeType = MMNodeType.Image };
+            nodes.AddSubModel(image, null, false, root);
+            imageBytes = new byte[30000];
+            new Random(3).NextBytes(imageBytes);
+            Directory.CreateDirectory(LocalConfigHelper.GetRootFolder() + "Images");
+            File.WriteAllBytes(Path.Combine(LocalConfigHelper.GetRootFolder() + "Images", image.Identifier + ".png"), imageBytes);
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                new WorkSpaceRepository(DatabaseType.Local).SaveToDatabase(new List<WorkSpaceModel> { workSpace });
+                new MapRepository(DatabaseType.Local).SaveData(folder);
+            }, null);
+            Flush();
+            return workSpace;
+        }
+
+        /// <summary>Waits for the local writes queued so far.</summary>
+        private static void Flush()
+        {
+            using (var done = new ManualResetEventSlim())
+            {
+                ORMDataManager.GetInstance().RunTask(ok => done.Set(), () => { });
+                Assert.True(done.Wait(10000));
+            }
+        }
+
+        private static string Tree(NodeModel node) =>
+            (node.NodeType == MMNodeType.Image ? "image" : node.NodeString) + (node.SubNodeModels.Any() ? "(" + string.Join(",", node.SubNodeModels.Select(Tree)) + ")" : "");
+
+        private sealed class PumpedContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+
+            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
+        }
+
+        private readonly PumpedContext context = new PumpedContext();
+
+        private bool Pump(Func<bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < 15000)
+            {
+                Application.DoEvents();
+                while (context.Posted.TryDequeue(out var posted))
+                    posted();
+                Thread.Sleep(10);
+            }
+            return done();
+        }
+
+        private static T Field<T>(object o, string name) =>
+            (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        [Fact]
+        public void UserLogLogsTheSavedUserInAndMarksItOnline()
+        {
+            ConfigHelper.UpdateUserLog();
+            Util.UserLog();
+            Assert.True(User.Instance.isOnline);
+            Assert.Equal(server.Token, User.Instance.token);
+            Assert.Contains(server.Token, ConfigHelper.GetUserLog());
+
+            // a stored token takes the token check, which a stale token fails even with the right password
+            User.Instance.token = "stale";
+            ConfigHelper.UpdateUserLog();
+            Util.UserLog();
+            Assert.False(User.Instance.isOnline);
+            Assert.Equal("", User.Instance.token);
+
+            User.Instance.Password = "wrong";
+            ConfigHelper.UpdateUserLog();
+            Util.UserLog();
+            Assert.False(User.Instance.isOnline);
+
+            // no server: the failed transport ("500") leaves the user offline
+            User.Instance.Password = CloudServerProcess.Password;
+            ConfigHelper.UpdateUserLog();
+            server.Dispose();
+            Util.UserLog();
+            Assert.False(User.Instance.isOnline);
+        }
+
+        [Fact]
+        public void ChangePasswordConfirmShowsTheOldPasswordErrorOrStoresTheNewToken()
+        {
+            LogIn();
+            var oldToken = server.Token;
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                using (var form = new Form())
+                using (var closer = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    var control = new ChangePasswordForm();
+                    form.Controls.Add(control);
+                    form.ClientSize = control.Size;
+                    form.Show();
+                    // the click's await resumes through a context that Pump runs on this thread (Mono's
+                    // WinForms context posts to the thread that first used it)
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+                    var oldBox = Field<SkinTextBox>(control, "OldPasswordTextBox");
+                    var oldError = Field<Label>(control, "OldPWErrorLabel");
+                    var done = Field<SkinButton>(control, "DoneBtn");
+                    oldBox.Text = "wrong";
+                    Field<SkinTextBox>(control, "NewPasswordTextBox").Text = "pw2";
+                    Field<SkinTextBox>(control, "VerifyPWTextBox").Text = "pw2";
+                    // the text boxes' Paint hides the label again, so its showing is caught as it happens
+                    bool shown = false;
+                    oldError.VisibleChanged += (s, e) => shown |= oldError.Visible;
+                    done.PerformClick();
+                    Assert.True(Pump(() => shown), "old-password error");
+                    Assert.Equal(oldToken, server.Token);
+
+                    // the success box is closed as soon as it shows
+                    closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+                    closer.Start();
+                    oldBox.Text = CloudServerProcess.Password;
+                    done.PerformClick();
+                    Assert.True(Pump(() => server.Token != oldToken && (ConfigHelper.GetUserLog() ?? "").Contains(server.Token)), "new token");
+                    Assert.Equal(server.Token, User.Instance.token);
+                    Assert.False(oldError.Visible);
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        [Fact]
+        public async Task IncrementalUploadStampsTheMapThenDownloadBringsTheSameTreeIntoTheCloudStore()
+        {
+            LogIn();
+            var space = NewWorkSpace(out var map, out _, out _);
+            Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
+            Flush();
+            var stamped = new MapRepository(DatabaseType.Local).GetAllChildrenMapModels(space).Single(m => m.Identifier == map.Identifier);
+            var cloud = ServerSessionUtil.RequestDataInfoList(User.Instance, new List<string> { space.identifier }, out var result);
+            Assert.Equal("200", result.State);
+            Assert.False(string.IsNullOrEmpty(stamped.UploadTime));
+            Assert.Equal(cloud.tfiles.Single(f => f.identifier == map.Identifier).uploadTime, stamped.UploadTime);
+
+            var download = await ServerSessionUtil.RequestProjectData(
+                new List<ProjectListItem> { new ProjectListItem(space.name, space.identifier) }, ClientType.Cloud);
+            Assert.Equal("200", download.Item2);
+            var copy = new WorkSpaceRepository(DatabaseType.CloudClient).GetWorkSpaceModel(space.identifier, false);
+            Assert.Equal("root(a,b(c),image)", Tree(copy.rootFileModel.ChildFileModels.Single().RootNodeModel));
+        }
+
+        [Fact]
+        public void ImageUploadedWithItsMapComesBackByteForByte()
+        {
+            LogIn();
+            NewWorkSpace(out var map, out var image, out var bytes);
+            Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
+            HttpWebRequest request = null;
+            var url = ServerSessionUtil.RequestImageURIs(new List<MapModel> { map }, ref request, out _)[map.Identifier].Single().imageUrl;
+            Assert.Equal(image.Identifier, Path.GetFileNameWithoutExtension(url));
+            byte[] back = null;
+            new ServerHelp().DownloadImage(url, ref request, (progress, buffer, state) => back = progress >= 100 && state == "200" ? buffer : back);
+            Assert.Equal(bytes, back);
+            var file = Path.Combine(server.Folder, "copy.png");
+            Assert.Equal(bytes, new ServerHelp().DownloadImage(url, file));
+            Assert.Equal(bytes, File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void GetServerVersionReadsTheVersionTheServerHolds()
+        {
+            File.WriteAllText(Path.Combine(server.Folder, "versions.json"),
+                "{\"win\":{\"edition\":\"2.1.0\",\"content\":\"修复\",\"force\":\"1\",\"url\":\"http://127.0.0.1/setup.exe\"}}");
+            var info = ServerSessionUtil.GetServerVersion("win");
+            Assert.Equal("2.1.0", info.version);
+            Assert.Equal("修复", info.content);
+            Assert.True(info.forceUpdate);
+            Assert.Equal("http://127.0.0.1/setup.exe", info.downloadUrl);
+            Assert.Null(ServerSessionUtil.GetServerVersion("mac"));
+        }
+
+        [Fact]
+        public void SyncData2BackupPushesChangesAndDeletionsToTheCloud()
+        {
+            LogIn();
+            var space = NewWorkSpace(out var map, out _, out _);
+            bool? pushed = null;
+            DataInstanceManager.GetInstance().SyncData2Backup(new List<DataInfo>
+                { new DataInfo { DataType = DataInfoType.InsertOrReplace, WorkSpaceModels = { space }, MapModels = { space.rootFileModel, map } } }, ok => pushed = ok);
+            Assert.True(pushed);
+            string state = "";
+            var cloud = new ServerHelp().RequestProjectData(new List<Project> { new Project { identifier = space.identifier } }, ref state);
+            Assert.Equal(2, cloud.tfiles.Count);
+            Assert.Equal(5, cloud.tnodes.Count);
+
+            var deletion = new List<DataInfo> { new DataInfo { DataType = DataInfoType.Delete, WorkSpaceModels = { space }, DeleteMapBySpaceIDs = { space.identifier } } };
+            ORMDataManager.GetInstance().LocalChange(deletion, ok => Assert.True(ok));
+            DataInstanceManager.GetInstance().SyncData2Backup(deletion, ok => pushed = ok);
+            Assert.True(pushed);
+            Assert.Empty(ServerSessionUtil.RequestProjectList(ref state));
+            Assert.Equal(space.identifier, ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state).Single().identifier);
+        }
+    }
+}
