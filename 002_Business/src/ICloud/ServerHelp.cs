@@ -109,14 +109,7 @@ namespace Business.ICloud
             var spaces = new WorkSpaceRepository(DatabaseType.Local).GetAll().ToList();
             var mapRepository = new MapRepository(DatabaseType.Local);
             var nodeRepository = new NodeRepository(DatabaseType.Local);
-            var maps = new List<MapModel>();
-            foreach (var space in spaces)
-                foreach (var map in mapRepository.GetAllChildrenMapModels(space))
-                {
-                    if (string.IsNullOrEmpty(map.WorkSpaceIdentifier))
-                        map.WorkSpaceIdentifier = space.identifier;
-                    maps.Add(map);
-                }
+            var maps = spaces.SelectMany(mapRepository.GetAllChildrenMapModels).ToList();
             var nodes = maps.SelectMany(m => nodeRepository.GetNodeModelsByMap(m)).ToList();
             var images = ImageRecords(nodes);
             if (images.Any() && UploadImageData(User.Instance, images) != "200")
