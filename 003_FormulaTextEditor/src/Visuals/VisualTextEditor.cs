@@ -4366,6 +4366,7 @@ namespace FormulaTextEditor.Visuals
                 linkModel.LinkPath = linkInfo.LinkPath;
                 linkModel.LinkNodeId = linkInfo.LinkNodeId;
                 linkModel.LinkUri = linkInfo.LinkUri;
+                linkModel.LinkIsLost = linkInfo.Lost;
             }
             catch (Exception)
             {
