@@ -82,7 +82,6 @@ namespace FormulaTextEditor.Drawer
             layout.LinkInfos = text.LinkInfos;
             layout.ImeTempText = text.IMEText;
             layout.InsertLocation = text.InsertLocation;
-            layout.textAlignment = text.Alignment;
             layout.GlyphRunLines.Clear();
             var size = layout.GetGlyphRunLine(this, maxWidth, text.FontSize, LineGap);
             text.TotalWidth = size.Width;
@@ -156,8 +155,14 @@ namespace FormulaTextEditor.Drawer
                 for (end = start + 1; end < block.Length && isSelected(end) == selected; end++)
                 {
                 }
-                var widths = block.m_advanceWidths.Skip(start).Take(end - start).ToList();
-                var indexes = block.m_glyphIndexes.Skip(start).Take(end - start).ToList();
+                // a slot of no width has no glyph: a block begun at a link's last character or at a full block starts with one
+                var slots = Enumerable.Range(start, end - start).Where(i => block.m_advanceWidths[i] > 0).ToList();
+                if (slots.Count == 0)
+                {
+                    continue;
+                }
+                var widths = slots.Select(i => block.m_advanceWidths[i]).ToList();
+                var indexes = slots.Select(i => block.m_glyphIndexes[i]).ToList();
                 var run = new GlyphRun(block.Typeface, 0, false, fontSize, pixelsPerDip, indexes, new Point(x, origin.Y), widths, null, null, null, null, null, null);
                 dc.DrawGlyphRun(selected ? selectForeground : foreground, run);
                 x += widths.Sum();
