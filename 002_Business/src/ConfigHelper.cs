@@ -56,9 +56,12 @@ namespace Business
             return Read("SchoolInfo");
         }
 
+        /// <summary>
+        /// 公式模式，未保存过时为开启（编辑器的默认值）
+        /// </summary>
         public static bool GetFormulaMode()
         {
-            return Read("FormulaMode") == bool.TrueString;
+            return Read("FormulaMode") != bool.FalseString;
         }
 
         public static void UpdateFormulaMode(bool formulaMode)
