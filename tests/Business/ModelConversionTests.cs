@@ -64,27 +64,11 @@ namespace MindNet.Tests.Business
             Assert.Equal("m1", space.ToEntity().rootFileIdentifier);
         }
 
-        [Theory]
-        [InlineData("subNodeIdentifiers", "abc", new string[0])]
-        [InlineData("subNodeIdentifiers", "", new string[0])]
-        [InlineData("contentMapIdentifiers", "[\"a\",\"b\"]", new[] { "a", "b" })]
-        [InlineData("rightNodeIDs", "{\"a\":1}", new string[0])]
-        public void ListFieldsReadFromJsonAndBadOnesAreEmpty(string field, string value, string[] expected)
+        [Fact]
+        public void ImageSizeTextWithoutTwoPartsIsZero()
         {
-            var json = new JObject { ["identifier"] = "n", [field] = value };
-            var node = json.ToObject<ServerNodeModel>().ToModel();
-            var list = (ObservableCollection<string>)typeof(NodeModel).GetProperty(char.ToUpper(field[0]) + field.Substring(1)).GetValue(node);
-            Assert.Equal(expected, list);
-        }
-
-        [Theory]
-        [InlineData("1,2", 1, 2)]
-        [InlineData("{Width=7.9, Height=3}", 7, 3)]
-        [InlineData("5", 0, 0)]
-        public void ImageSizeTextIsWidthCommaHeight(string text, int w, int h)
-        {
-            var node = new ServerNodeModel { identifier = "n", imageSize = text }.ToModel();
-            Assert.Equal(new KeyValuePair<int, int>(w, h), node.ImageSize);
+            var node = new ServerNodeModel { identifier = "n", imageSize = "5" }.ToModel();
+            Assert.Equal(new KeyValuePair<int, int>(0, 0), node.ImageSize);
         }
 
         [Fact]

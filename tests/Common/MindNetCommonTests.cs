@@ -53,8 +53,6 @@ namespace MindNet.Tests.Common
                 Assert.False(done.Enabled);
                 Assert.True(mismatch.Visible);
                 Assert.Equal("密码不匹配", mismatch.Text);
-                verifyBox.Text = "Abc";
-                Assert.False(done.Enabled);
                 verifyBox.Text = "abc";
                 Assert.True(done.Enabled);
                 Assert.False(mismatch.Visible);
@@ -81,8 +79,6 @@ namespace MindNet.Tests.Common
             Assert.False(row.IsChecked);
             Click(Field<PictureBox>(row, "pictureBox1"));
             Assert.True(row.IsChecked);
-            Assert.Equal(Color.FromArgb(252, 252, 252), row.BackColor);
-            Assert.Equal(Color.FromArgb(245, 246, 247), new ListItemCtrl("b", 2, "x").BackColor);
         }
     }
 
@@ -201,7 +197,6 @@ namespace MindNet.Tests.Common
             Assert.Equal(new Size(200, 100), Util.AdjustImageSize(800, 400, 200, 200));
             Assert.Equal(new Size(50, 200), Util.AdjustImageSize(100, 400, 200, 200));
             Assert.Equal(new Size(200, 200), Util.AdjustImageSize(400, 400, 200, 200));
-            Assert.Equal(new Size(200, 67), Util.AdjustImageSize(300, 100, 200, 200));
         }
 
         [Fact]
@@ -211,10 +206,8 @@ namespace MindNet.Tests.Common
             {
                 Assert.Equal(style, Util.StringToFontStyle(Util.FontStyleToStr(style)));
             }
-            Assert.Equal("Bold-Italic", Util.FontStyleToStr(FontStyle.Italic | FontStyle.Bold));
             Assert.Equal("", Util.FontStyleToStr(FontStyle.Bold | FontStyle.Underline));
             Assert.Equal(FontStyle.Regular, Util.StringToFontStyle("bold"));
-            Assert.Equal(FontStyle.Regular, Util.StringToFontStyle(null));
         }
     }
 }

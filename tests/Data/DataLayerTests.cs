@@ -128,8 +128,15 @@ namespace MindNet.Tests.Data
                 }
             };
 
+            // a snapshot taken before the download no longer applies to the downloaded map
+            var before = new NodeModel { Identifier = "n2", NodeString = "y" };
+            FileModifyCheckManager.GetInstance().UpdateNodesModifyCheckPool(new MapModel { Identifier = "m1" }, new List<NodeModel> { before });
+
             var saved = Assert.Single(await download.SaveData(ClientType.Teacher));
-            Assert.Equal("x", saved.rootFileModel.ChildFileModels.Single().RootNodeModel.SubNodeModels.Single().NodeString);
+            var savedMap = saved.rootFileModel.ChildFileModels.Single();
+            Assert.Equal("x", savedMap.RootNodeModel.SubNodeModels.Single().NodeString);
+            FileModifyCheckManager.GetInstance().CheckFileModifyState(savedMap, DatabaseType.Local);
+            Assert.Equal(ModifyPriority.None, savedMap.ModifyPriority);
 
             var local = new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel(old.identifier, false);
             Assert.Equal("new", local.name);
@@ -220,6 +227,15 @@ namespace MindNet.Tests.Data
             var checker = FileModifyCheckManager.GetInstance();
             Func<ModifyPriority> stored = () => maps.GetAllChildrenMapModels(workSpace).Single(p => p.Identifier == map.Identifier).ModifyPriority;
 
+            // a fold alone is Low
+            var b = Node(map, "b");
+            checker.UpdateNodesModifyCheckPool(map, new List<NodeModel> { checker.GetPreModifiedNodeModel(b) });
+            b.HideSubNode = true;
+            checker.CheckFileModifyState(map, DatabaseType.Local);
+            Flush();
+            Assert.Equal(ModifyPriority.Low, map.ModifyPriority);
+            Assert.Equal(ModifyPriority.Low, stored());
+
             var a = Node(map, "a");
             checker.UpdateNodesModifyCheckPool(map, new List<NodeModel> { checker.GetPreModifiedNodeModel(a) });
             a.NodeString = "edited";
@@ -230,14 +246,13 @@ namespace MindNet.Tests.Data
             Assert.Equal(ModifyPriority.High, stored());
             Assert.NotNull(new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel(workSpace.identifier, true).ModifyTime);
 
-            // the next check measures from the saved state, so a fold alone is Low
-            var b = Node(map, "b");
-            checker.UpdateNodesModifyCheckPool(map, new List<NodeModel> { checker.GetPreModifiedNodeModel(b) });
-            b.HideSubNode = true;
+            // the snapshots are kept after a check: a later fold leaves the unsent edit High
+            var c = Node(map, "c");
+            checker.UpdateNodesModifyCheckPool(map, new List<NodeModel> { checker.GetPreModifiedNodeModel(c) });
+            c.HideSubNode = true;
             checker.CheckFileModifyState(map, DatabaseType.Local);
             Flush();
-            Assert.Equal(ModifyPriority.Low, map.ModifyPriority);
-            Assert.Equal(ModifyPriority.Low, stored());
+            Assert.Equal(ModifyPriority.High, stored());
         }
 
         [Fact]

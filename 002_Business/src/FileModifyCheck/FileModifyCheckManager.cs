@@ -328,16 +328,13 @@ namespace Business.FileModifyCheck
                                 mapRepository.SaveToDatabase(needSaveMaps);
                                 mapRepository.UpdateMapsWorkspaceModifyTime(mapModel, true);
                             }, null);
-                        // The rating is saved, so the snapshots are dropped and the next change of
-                        // this map is measured from its saved state.
-                        RemoveNodesFromModifiedCheckPool(map);
                     }
                 }
             }
             catch (Exception e)
             {
                 // Errors are published as a message and not rethrown. The snapshot pool entry is
-                // then left as it was.
+                // left as it was either way.
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage(this.GetType().FullName, MessageType.Exception, e, false));
             }
         }

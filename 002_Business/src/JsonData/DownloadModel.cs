@@ -199,6 +199,9 @@ public class DownloadModel
                 }, success => saved = success);
                 if (!saved)
                     throw new InvalidOperationException("downloaded data not saved");
+                // The downloaded maps replace the local ones, so their modification snapshots are dropped.
+                if (databaseType == DAL.DatabaseType.Local)
+                    mapModels.ForEach(FileModifyCheck.FileModifyCheckManager.GetInstance().RemoveNodesFromModifiedCheckPool);
                 // Links are rebuilt after the save, so only the returned objects carry the object
                 // references.
                 spaceModels = RebuildRelationship(spaceModels, mapModels, nodeModels);

@@ -203,7 +203,7 @@ namespace Business.LinkNode
 
                 // The tail is measured by running the same search on the reversed string, so iLast
                 // counts characters taken from the end.
-                string linkReverse = String.Concat(linkPath.Reverse());
+                string linkReverse = String.Concat(linkPath.ToCharArray().Reverse());
 
                 var iLast = FindPosition(linkReverse, typeface);
 
