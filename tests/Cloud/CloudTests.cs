@@ -52,22 +52,11 @@ namespace MindNet.Tests.Cloud
         /// <summary>A saved workspace whose folder holds one map: root with a, b (child c) and an image node with a local file.</summary>
         private static WorkSpaceModel NewWorkSpace(out MapModel map, out NodeModel image, out byte[] imageBytes)
         {
-            var workSpace = new WorkSpaceModel { identifier = Guid.NewGuid().ToString(), name = "w" };
-            var folder = new MapModel { Name = "folder", FileType = MMMapType.Group, WorkSpaceIdentifier = workSpace.identifier, WorkSpaceModel = workSpace };
-            workSpace.rootFileIdentifier = folder.Identifier;
-            workSpace.rootFileModel = folder;
-            map = new MapModel { Name = "map", FileType = MMMapType.Item };
-            new MapRepository(DatabaseType.Local).AddSubModel(map, false, folder);
-            var root = new NodeModel { NodeString = "root", NodeType = MMNodeType.Root, MapModel = map, MapIdentifier = map.Identifier };
-            map.RootNodeModel = root;
-            map.RootNodeIdentifier = root.Identifier;
+            var workSpace = Data.DataLayerTests.NewWorkSpace("w", out map);
+            var folder = workSpace.rootFileModel;
             var nodes = new NodeRepository(DatabaseType.Local);
-            nodes.AddSubModel(new NodeModel { NodeString = "a" }, null, false, root);
-            var b = new NodeModel { NodeString = "b" };
-            nodes.AddSubModel(b, null, false, root);
-            nodes.AddSubModel(new NodeModel { NodeString = "c" }, null, false, b);
             image = new NodeModel { NodeType = MMNodeType.Image };
-            nodes.AddSubModel(image, null, false, root);
+            nodes.AddSubModel(image, null, false, map.RootNodeModel);
             imageBytes = new byte[30000];
             new Random(3).NextBytes(imageBytes);
             Directory.CreateDirectory(LocalConfigHelper.GetRootFolder() + "Images");
@@ -77,18 +66,8 @@ namespace MindNet.Tests.Cloud
                 new WorkSpaceRepository(DatabaseType.Local).SaveToDatabase(new List<WorkSpaceModel> { workSpace });
                 new MapRepository(DatabaseType.Local).SaveData(folder);
             }, null);
-            Flush();
+            Data.DataLayerTests.Flush();
             return workSpace;
-        }
-
-        /// <summary>Waits for the local writes queued so far.</summary>
-        private static void Flush()
-        {
-            using (var done = new ManualResetEventSlim())
-            {
-                ORMDataManager.GetInstance().RunTask(ok => done.Set(), () => { });
-                Assert.True(done.Wait(10000));
-            }
         }
 
         private static string Tree(NodeModel node) =>
@@ -202,7 +181,7 @@ namespace MindNet.Tests.Cloud
             LogIn();
             var space = NewWorkSpace(out var map, out _, out _);
             Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
-            Flush();
+            Data.DataLayerTests.Flush();
             var stamped = new MapRepository(DatabaseType.Local).GetAllChildrenMapModels(space).Single(m => m.Identifier == map.Identifier);
             var cloud = ServerSessionUtil.RequestDataInfoList(User.Instance, new List<string> { space.identifier }, out var result);
             Assert.Equal("200", result.State);

@@ -24,7 +24,7 @@ namespace MindNet.Tests.Data
         /// <summary>
         /// A workspace whose root folder holds one map: root node with children a, b and b's child c.
         /// </summary>
-        private static WorkSpaceModel NewWorkSpace(string name, out MapModel map)
+        internal static WorkSpaceModel NewWorkSpace(string name, out MapModel map)
         {
             var workSpace = new WorkSpaceModel { identifier = Guid.NewGuid().ToString(), name = name };
             var folder = new MapModel { Name = "folder", FileType = MMMapType.Group, WorkSpaceIdentifier = workSpace.identifier, WorkSpaceModel = workSpace };
@@ -58,7 +58,7 @@ namespace MindNet.Tests.Data
         /// <summary>
         /// On the main thread the local writes run as background tasks, one after another: waits for those queued so far.
         /// </summary>
-        private static void Flush()
+        internal static void Flush()
         {
             using (var done = new ManualResetEventSlim())
             {
