@@ -111,7 +111,7 @@ namespace MindNet.Tests.Data
         public async Task DownloadReplacesLocalWorkSpaceAndRecyclesTheOldOne()
         {
             TestFolders.NewDataRoot();
-            var old = NewWorkSpace("old", out _);
+            var old = NewWorkSpace("old", out var oldMap);
             Assert.True(Save(old));
             var download = new DownloadModel
             {
@@ -141,6 +141,9 @@ namespace MindNet.Tests.Data
             var local = new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel(old.identifier, false);
             Assert.Equal("new", local.name);
             Assert.Equal("x", local.rootFileModel.ChildFileModels.Single().RootNodeModel.SubNodeModels.Single().NodeString);
+            // the old maps and their nodes are gone from the store
+            Assert.Equal(new[] { "f1", "m1" }, maps.GetAllChildrenMapModels(local).Select(p => p.Identifier).OrderBy(p => p));
+            Assert.Empty(nodes.GetNodeModelsByMap(oldMap));
             var recycled = new WorkSpaceRepository(DatabaseType.LocalRecycle).GetWorkSpaceModel(old.identifier, false);
             Assert.Equal("old", recycled.name);
             Assert.Equal(new[] { "a", "b" }, recycled.rootFileModel.ChildFileModels.Single().RootNodeModel.SubNodeModels.Select(p => p.NodeString));
@@ -173,12 +176,15 @@ namespace MindNet.Tests.Data
             }));
             Assert.Empty(new WorkSpaceRepository(DatabaseType.LocalRecycle).GetAll());
 
-            // a download whose nodes the store cannot take: nothing of it is written and no workspace is reported saved
-            using (var connection = new SqliteConnection("Data Source=" + rootFolder + "userdata.sqlite;Pooling=False"))
-            {
-                connection.Open();
-                new SqliteCommand("CREATE TRIGGER refuse BEFORE INSERT ON NodeTable BEGIN SELECT RAISE(ABORT, 'refused'); END", connection).ExecuteNonQuery();
-            }
+            // a download whose nodes the store (local or cloud view) cannot take: nothing of it is written and no workspace is reported saved
+            var cloudSpaces = new WorkSpaceRepository(DatabaseType.CloudClient);
+            cloudSpaces.GetAll();
+            foreach (var store in new[] { "userdata", "tempData" })
+                using (var connection = new SqliteConnection("Data Source=" + rootFolder + store + ".sqlite;Pooling=False"))
+                {
+                    connection.Open();
+                    new SqliteCommand("CREATE TRIGGER refuse BEFORE INSERT ON NodeTable BEGIN SELECT RAISE(ABORT, 'refused'); END", connection).ExecuteNonQuery();
+                }
             var download = new DownloadModel
             {
                 tworkspaces = new List<ServerSpaceModel> { new ServerSpaceModel { identifier = workSpace.identifier, name = "new" } },
@@ -187,6 +193,8 @@ namespace MindNet.Tests.Data
             };
             Assert.Empty(await download.SaveData(ClientType.Teacher));
             Assert.Equal("old", spaces.GetWorkSpaceModel(workSpace.identifier, true).name);
+            Assert.Empty(await download.SaveData(ClientType.Cloud));
+            Assert.Empty(cloudSpaces.GetAll());
         }
 
         [Fact]
@@ -216,6 +224,36 @@ namespace MindNet.Tests.Data
             Assert.Equal(4, nodes.GetNodeModelsByMap(map).Count);
             var loaded = new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel(workSpace.identifier, false);
             Assert.Empty(loaded.rootFileModel.ChildFileModels.Single().ChildsIdentifiers);
+        }
+
+        [Fact]
+        public void LostChildIsHookedBackAndStoredBeforeTheCallback()
+        {
+            TestFolders.NewDataRoot();
+            var workSpace = NewWorkSpace("w", out var map);
+            var b = Node(map, "b");
+            var c = b.SubNodeModels.Single();
+            b.SubNodeIdentifiers.Clear();
+            Assert.True(Save(workSpace));
+
+            bool? stored = null;
+            nodes.FindLostNodeById(b.Identifier, ok => stored = ok && nodes.GetNodeModelsByMap(new MapModel { Identifier = map.Identifier })
+                .Single(p => p.Identifier == b.Identifier).SubNodeIdentifiers.Contains(c.Identifier));
+            Flush();
+            Assert.True(stored);
+            nodes.FindLostNodeById(b.Identifier, ok => stored = ok);
+            Assert.False(stored);
+        }
+
+        [Fact]
+        public void CopiedBranchHasNoParentAndLeavesTheSourceInPlace()
+        {
+            NewWorkSpace("w", out var map);
+            var b = Node(map, "b");
+            var copy = nodes.CopyNodeModel(b);
+            Assert.True(copy.ParentNodeModel == null && copy.ParentIdentifier == null);
+            nodes.AddSubModel(copy, null, false, Node(map, "a"));
+            Assert.Contains(b.Identifier, map.RootNodeModel.SubNodeIdentifiers);
         }
 
         [Fact]
@@ -258,7 +296,7 @@ namespace MindNet.Tests.Data
         [Fact]
         public void FormulaGroupsListedInOrderAndDeletedWithTheirItems()
         {
-            TestFolders.NewDataRoot();
+            var rootFolder = TestFolders.NewDataRoot();
 #pragma warning disable CS0618
             var groups = new FormulaGroupRepository();
             var items = new FormulaItemRepository();
@@ -283,6 +321,16 @@ namespace MindNet.Tests.Data
             Assert.Equal(new[] { "g0", "g2" }, groups.GetAll().Select(p => p.Identifier));
             Assert.Empty(items.GetAllByGroupId("g1"));
             Assert.Single(items.GetAllByGroupId("g2"));
+            Assert.False(items.DeleteByGroupFile("g0"));
+
+            // the results say whether the store took the change
+            using (var connection = new SqliteConnection("Data Source=" + rootFolder + "formuladata.sqlite;Pooling=False"))
+            {
+                connection.Open();
+                new SqliteCommand("CREATE TRIGGER ignore BEFORE INSERT ON FormulaGroupTable BEGIN SELECT RAISE(IGNORE); END", connection).ExecuteNonQuery();
+            }
+            Assert.False(groups.SaveToDatabase(new FormulaGroupModel { Identifier = "g3" }));
+            Assert.True(items.DeleteByGroupFile("g2"));
         }
     }
 }

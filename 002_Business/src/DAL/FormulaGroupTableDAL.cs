@@ -26,8 +26,7 @@ namespace DAL
 
         public bool Save(IList<FormulaGroupTable> list)
         {
-            SQLiteHelper.Save(SQLiteHelper.FormulaStore, list);
-            return true;
+            return SQLiteHelper.Save(SQLiteHelper.FormulaStore, list) == list.Count;
         }
 
         public bool Delete(string identifier)

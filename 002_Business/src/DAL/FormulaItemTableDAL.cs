@@ -15,8 +15,7 @@ namespace DAL
 
         public bool DeleteByGroup(string groupIdentifier)
         {
-            SQLiteHelper.Execute(SQLiteHelper.FormulaStore, "DELETE FROM FormulaItemTable WHERE groupIdentifier = @p0", groupIdentifier);
-            return true;
+            return SQLiteHelper.Execute(SQLiteHelper.FormulaStore, "DELETE FROM FormulaItemTable WHERE groupIdentifier = @p0", groupIdentifier) > 0;
         }
 
         public bool Save(FormulaItemTable model)
@@ -26,8 +25,7 @@ namespace DAL
 
         public bool Save(IList<FormulaItemTable> list)
         {
-            SQLiteHelper.Save(SQLiteHelper.FormulaStore, list);
-            return true;
+            return SQLiteHelper.Save(SQLiteHelper.FormulaStore, list) == list.Count;
         }
     }
 }

@@ -117,19 +117,21 @@ namespace DAL
         }
 
         /// <summary>
-        /// 插入或替换（按identifier）T表的行，全部成功或全部不写
+        /// 插入或替换（按identifier）T表的行，全部成功或全部不写；返回存储写入的行数
         /// </summary>
-        public static void Save<T>(string storeName, IEnumerable<T> rows)
+        public static int Save<T>(string storeName, IEnumerable<T> rows)
         {
+            int count = 0;
             var properties = typeof(T).GetProperties();
             string sql = "INSERT OR REPLACE INTO " + typeof(T).Name + " (" + string.Join(", ", properties.Select(p => p.Name)) + ") VALUES (" + string.Join(", ", properties.Select((p, i) => "@p" + i)) + ")";
             InTransaction(storeName, () =>
             {
                 foreach (var row in rows)
                 {
-                    Execute(storeName, sql, properties.Select(p => p.GetValue(row)).ToArray());
+                    count += Execute(storeName, sql, properties.Select(p => p.GetValue(row)).ToArray());
                 }
             });
+            return count;
         }
 
         public static void Begin(string storeName)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Business.BusinessModel.Extension;
 
@@ -189,14 +190,18 @@ public class DownloadModel
                     });
                 }
                 // A failed save is reported through the callback and thrown here, so the catch below
-                // publishes it.
+                // publishes it. The saves are one transaction on the store; the replaced workspaces'
+                // old maps and nodes are deleted first, so only the downloaded ones stay.
                 var saved = true;
-                BusinessModel.DataInstanceManager.DataTransactionChangeAction(() =>
+                BusinessModel.DataInstanceManager.DataTransactionChangeAction(() => new DAL.TransactionManager(databaseType).ExecuteTransaction(() =>
                 {
+                    foreach (var local in localWorkspaceModels)
+                        BusinessModel.Sync.ORMDataManager.Change(databaseType, new BusinessModel.DataInfo { DataType = BusinessModel.DataInfoType.Delete,
+                            DeleteMapBySpaceIDs = { local.identifier }, DeleteNodeByMapIDs = mapRepository.GetAllChildrenMapModels(local).Select(p => p.Identifier).ToList() });
                     workSpaceRepository.SaveToDatabase(spaceModels);
                     mapRepository.SaveToDatabase(mapModels);
                     nodeRepository.SaveToDatabase(nodeModels);
-                }, success => saved = success);
+                }), success => saved = success);
                 if (!saved)
                     throw new InvalidOperationException("downloaded data not saved");
                 // The downloaded maps replace the local ones, so their modification snapshots are dropped.

@@ -127,7 +127,7 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 复制节点子树；withContentMap为false时复制品不挂子图，newIdentifier时全部换新id（图片节点记下原id以复用图片）
+        /// 复制节点子树（无父节点）；withContentMap为false时复制品不挂子图，newIdentifier时全部换新id（图片节点记下原id以复用图片）
         /// </summary>
         public NodeModel CopyNodeModel(NodeModel nodeModel, bool withContentMap = true, bool newIdentifier = false)
         {
@@ -154,6 +154,8 @@ namespace Business.BusinessModel.Repository
                     node.SubNodeModels.ToList().ForEach(p => p.ParentIdentifier = node.Identifier);
                 }
             }
+            copy.ParentNodeModel = null;
+            copy.ParentIdentifier = null;
             return copy;
         }
 
@@ -169,8 +171,6 @@ namespace Business.BusinessModel.Repository
             copy.RightNodeIDs = new ObservableCollection<string>();
             copy.LeftNodeModels = new ObservableCollection<NodeModel>();
             copy.RightNodeModels = new ObservableCollection<NodeModel>();
-            copy.ParentNodeModel = null;
-            copy.ParentIdentifier = null;
             return copy;
         }
 
@@ -277,7 +277,7 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 找回存储中以该节点为父、却不在其子节点列表里的节点，找到时挂回并回调true
+        /// 找回存储中以该节点为父、却不在其子节点列表里的节点，找到时挂回，存储存好后回调true
         /// </summary>
         public void FindLostNodeById(string identifier, Action<bool> callBack)
         {
@@ -293,9 +293,10 @@ namespace Business.BusinessModel.Repository
                     lostNode.MapIdentifier = node.MapIdentifier;
                 }
                 lostNodes.Add(node);
-                SaveToDatabase(lostNodes);
+                DataInstanceManager.DataTransactionChangeAction(() => SaveToDatabase(lostNodes), ok => callBack?.Invoke(ok));
+                return;
             }
-            callBack?.Invoke(lostNodes.Count > 0);
+            callBack?.Invoke(false);
         }
 
         public static byte[] ReadFileToByte(string fileName)
