@@ -74,11 +74,15 @@ namespace MindNetCommon
                 // The shared-account login path is taken only when the caller asks for it and the
                 // current email matches User.ShareEmail. Otherwise the normal login runs even for
                 // the shared email.
-                if (shareSwitch && User.Instance.Email == User.ShareEmail)
+                var token = shareSwitch && User.Instance.Email == User.ShareEmail
+                    ? serverHelper.ShareAccountLogIn(ref state) : serverHelper.UserLogIn(ref state);
+                // The first log-in of an account that has no data folder yet takes the guest's data.
+                var folder = LocalConfigHelper.GetUserFolder(User.Instance.Email);
+                if (state == "200" && !Directory.Exists(folder))
                 {
-                    return serverHelper.ShareAccountLogIn(ref state);
+                    Util.GuestFileCopyTo(folder);
                 }
-                return serverHelper.UserLogIn(ref state);
+                return token;
             }
             catch (Exception ex)
             {
@@ -218,7 +222,13 @@ namespace MindNetCommon
         {
             try
             {
-                return new ServerHelp().GetSchoolInfo(ref state);
+                // The info is kept in the settings, where Util.GetSchoolInfo reads it.
+                var schoolInfo = new ServerHelp().GetSchoolInfo(ref state);
+                if (state == "200")
+                {
+                    ConfigHelper.UpdateSchoolInfo(JsonConvert.SerializeObject(schoolInfo));
+                }
+                return schoolInfo;
             }
             catch (Exception ex)
             {

@@ -7,40 +7,44 @@ using Newtonsoft.Json;
 namespace Business
 {
     /// <summary>
-    /// 数据目录下user.ini中的本地设置，每行一项"键=值"
+    /// 当前账户数据目录下user.ini中的本地设置，每行一项"键=值"；保存的登录在数据目录的user.ini中，启动时从那里读取
     /// </summary>
     public static class ConfigHelper
     {
         private static readonly object fileLock = new object();
 
-        private static string IniFile => LocalConfigHelper.GetRootFolder() + "user.ini";
+        private static string IniFile => LocalConfigHelper.GetUserFolder() + "user.ini";
 
-        private static string Read(string key)
+        private static string LogFile => LocalConfigHelper.GetRootFolder() + "user.ini";
+
+        private static string Read(string key, string file = null)
         {
             lock (fileLock)
             {
-                if (!File.Exists(IniFile))
+                file = file ?? IniFile;
+                if (!File.Exists(file))
                 {
                     return null;
                 }
-                var line = File.ReadAllLines(IniFile).FirstOrDefault(l => l.StartsWith(key + "="));
+                var line = File.ReadAllLines(file).FirstOrDefault(l => l.StartsWith(key + "="));
                 return line?.Substring(key.Length + 1);
             }
         }
 
-        private static void Write(string key, string value)
+        private static void Write(string key, string value, string file = null)
         {
             lock (fileLock)
             {
-                var lines = File.Exists(IniFile) ? File.ReadAllLines(IniFile).Where(l => !l.StartsWith(key + "=")).ToList() : new List<string>();
+                file = file ?? IniFile;
+                var lines = File.Exists(file) ? File.ReadAllLines(file).Where(l => !l.StartsWith(key + "=")).ToList() : new List<string>();
                 lines.Add(key + "=" + value);
-                File.WriteAllLines(IniFile, lines);
+                File.WriteAllLines(file, lines);
             }
         }
 
         public static string GetUserLog()
         {
-            return Read("UserLog");
+            return Read("UserLog", LogFile);
         }
 
         /// <summary>
@@ -48,12 +52,20 @@ namespace Business
         /// </summary>
         public static void UpdateUserLog()
         {
-            Write("UserLog", JsonConvert.SerializeObject(User.Instance));
+            Write("UserLog", JsonConvert.SerializeObject(User.Instance), LogFile);
         }
 
         public static string GetSchoolInfo()
         {
             return Read("SchoolInfo");
+        }
+
+        /// <summary>
+        /// 保存服务器给出的学生信息（SchoolInfoModel的JSON）
+        /// </summary>
+        public static void UpdateSchoolInfo(string schoolInfo)
+        {
+            Write("SchoolInfo", schoolInfo);
         }
 
         /// <summary>

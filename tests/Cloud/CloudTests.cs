@@ -128,6 +128,32 @@ namespace MindNet.Tests.Cloud
         }
 
         [Fact]
+        public void FirstLogInGivesTheAccountItsOwnStoresAndSettingsFromTheGuestData()
+        {
+            var guest = NewWorkSpace(out _, out _, out _);
+            ConfigHelper.UpdateFormulaMode(false);
+            LogIn();
+            List<WorkSpaceModel> loaded = null;
+            DataInstanceManager.GetInstance().InitDataFromDataBase(list => loaded = list);
+            Assert.Equal(guest.identifier, Assert.Single(loaded).identifier);
+            Assert.False(ConfigHelper.GetFormulaMode());
+            ConfigHelper.UpdateFormulaMode(true);
+            new WorkSpaceRepository(DatabaseType.Local).SaveToDatabase(new List<WorkSpaceModel> { new WorkSpaceModel { identifier = "own" } });
+            Data.DataLayerTests.Flush();
+            string state = "";
+            ServerSessionUtil.GetSchoolInfo(ref state);
+            Assert.Equal(CloudServerProcess.Email, Util.GetSchoolInfo().email);
+            ConfigHelper.UpdateUserLog();
+
+            // the guest's data stay as they were, and the saved log-in is where start-up reads it
+            ORMDataManager.GetInstance().UserAccount = null;
+            Assert.Single(new WorkSpaceRepository(DatabaseType.Local).GetAll());
+            Assert.False(ConfigHelper.GetFormulaMode());
+            Assert.Null(Util.GetSchoolInfo());
+            Assert.Contains(server.Token, ConfigHelper.GetUserLog());
+        }
+
+        [Fact]
         public void ChangePasswordConfirmShowsTheOldPasswordErrorOrStoresTheNewToken()
         {
             LogIn();

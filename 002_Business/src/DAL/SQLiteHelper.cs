@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace DAL
 {
     /// <summary>
-    /// 本地SQLite存储的访问：每个存储文件一个连接，首次打开时建表，命令参与该存储上进行中的事务
+    /// 本地SQLite存储（在当前账户的数据目录中）的访问：每个存储文件一个连接，首次打开时建表，命令参与该存储上进行中的事务
     /// </summary>
     internal static class SQLiteHelper
     {
@@ -36,7 +36,7 @@ namespace DAL
 
         private static Store Open(string storeName)
         {
-            string path = Business.LocalConfigHelper.GetRootFolder() + storeName;
+            string path = Business.LocalConfigHelper.GetUserFolder() + storeName;
             lock (stores)
             {
                 Store store;

@@ -24,6 +24,9 @@ namespace Business.BusinessModel.Sync
         /// </summary>
         private Task _lastTask = Task.FromResult(true);
 
+        /// <summary>
+        /// 当前账户（邮箱）：存储与账户设置在它的数据目录中打开（LocalConfigHelper.GetUserFolder），游客为空
+        /// </summary>
         public string UserAccount { get; set; }
 
         public static ORMDataManager GetInstance()
