@@ -105,6 +105,7 @@ namespace CloudServer
                     return Reply("200", uris);
                 case "upload": return Upload(me, data, false);
                 case "uploadproject": return Upload(me, data, true);
+                case "delete": return Delete(me, data);
                 case "uploadimages":
                     foreach (var image in q["images"] ?? new JArray())
                         store.SaveImage(me, (string)image["identifier"], Path.GetExtension("x" + (string)image["extension"]), image["data"].ToObject<byte[]>());
@@ -302,11 +303,12 @@ namespace CloudServer
             }).ToList();
         }
 
-        private static JObject Owner(JObject account, JObject reply)
+        /// <summary>The reply names the account by the email as sent, which the client compares with its own.</summary>
+        private JObject Owner(JObject account, JObject reply)
         {
             reply["token"] = account["token"];
             reply["userId"] = account["userId"];
-            reply["email"] = account["email"];
+            reply["email"] = q["email"];
             return reply;
         }
 
@@ -335,13 +337,7 @@ namespace CloudServer
             if (whole)
             {
                 foreach (var gone in Values(workspaces).Where(w => !sentSpaces.Any(s => (string)s["identifier"] == (string)w["identifier"])).ToList())
-                {
-                    var goneMaps = Values(maps).Where(m => (string)m["workSpaceIdentifier"] == (string)gone["identifier"]).ToList();
-                    ((JArray)data["recycle"]).Add(new JObject { ["name"] = gone["name"], ["identifier"] = gone["identifier"],
-                        ["recycleTime"] = time, ["tworkspace"] = gone, ["tfiles"] = new JArray(goneMaps),
-                        ["tnodes"] = new JArray(NodesOf(nodes, goneMaps)), ["type"] = 0 });
-                    ((JArray)data["deleted"]).Add(new JObject { ["identifier"] = gone["identifier"], ["name"] = gone["name"], ["deleteTime"] = time });
-                }
+                    Recycle(data, gone, time);
                 workspaces.RemoveAll();
                 maps.RemoveAll();
                 nodes.RemoveAll();
@@ -352,6 +348,9 @@ namespace CloudServer
             {
                 space["uploadTime"] = time;
                 workspaces[(string)space["identifier"]] = space;
+                // a workspace uploaded again (restored from the recycle bin) is no longer deleted
+                foreach (var entry in data["recycle"].Concat(data["deleted"]).Where(r => (string)r["identifier"] == (string)space["identifier"]).ToList())
+                    entry.Remove();
             }
             foreach (var map in sentMaps)
             {
@@ -364,6 +363,42 @@ namespace CloudServer
             var reply = Owner(me, Reply("200"));
             reply["uploadTime"] = time;
             return reply;
+        }
+
+        /// <summary>A workspace goes to the recycle bin with its maps and nodes and gets a deletion record.</summary>
+        private static void Recycle(JObject data, JObject gone, string time)
+        {
+            var goneMaps = Values((JObject)data["maps"]).Where(m => (string)m["workSpaceIdentifier"] == (string)gone["identifier"]).ToList();
+            ((JArray)data["recycle"]).Add(new JObject { ["name"] = gone["name"], ["identifier"] = gone["identifier"],
+                ["recycleTime"] = time, ["tworkspace"] = gone, ["tfiles"] = new JArray(goneMaps),
+                ["tnodes"] = new JArray(NodesOf((JObject)data["nodes"], goneMaps)), ["type"] = 0 });
+            ((JArray)data["deleted"]).Add(new JObject { ["identifier"] = gone["identifier"], ["name"] = gone["name"], ["deleteTime"] = time });
+        }
+
+        /// <summary>
+        /// Deletes exactly what is named: workspaces (recycled, with their maps and nodes), the maps of spaceMaps'
+        /// workspaces, maps (with their nodes), the nodes of mapNodes' maps, and nodes.
+        /// </summary>
+        private JObject Delete(JObject me, JObject data)
+        {
+            var time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var workspaces = (JObject)data["workspaces"];
+            var maps = (JObject)data["maps"];
+            var nodes = (JObject)data["nodes"];
+            Func<string, List<string>> named = key => q[key]?.ToObject<List<string>>() ?? new List<string>();
+            foreach (var gone in Values(workspaces).Where(w => named("workspaces").Contains((string)w["identifier"])).ToList())
+            {
+                Recycle(data, gone, time);
+                workspaces.Remove((string)gone["identifier"]);
+            }
+            var spaceIds = named("workspaces").Concat(named("spaceMaps")).ToList();
+            var goneMaps = Values(maps).Where(m => spaceIds.Contains((string)m["workSpaceIdentifier"]) || named("maps").Contains((string)m["identifier"])).ToList();
+            var mapIds = goneMaps.Select(m => (string)m["identifier"]).Concat(named("mapNodes")).ToList();
+            foreach (var node in Values(nodes).Where(n => mapIds.Contains((string)n["mapIdentifier"]) || named("nodes").Contains((string)n["identifier"])).ToList())
+                nodes.Remove((string)node["identifier"]);
+            goneMaps.ForEach(m => maps.Remove((string)m["identifier"]));
+            store.SaveData(me);
+            return Owner(me, Reply("200"));
         }
     }
 }

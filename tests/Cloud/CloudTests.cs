@@ -204,6 +204,7 @@ namespace MindNet.Tests.Cloud
         [Fact]
         public async Task IncrementalUploadStampsTheMapThenDownloadBringsTheSameTreeIntoTheCloudStore()
         {
+            User.Instance.Email = "Stu@mindnet.cn";
             LogIn();
             var space = NewWorkSpace(out var map, out _, out _);
             Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
@@ -239,6 +240,23 @@ namespace MindNet.Tests.Cloud
         }
 
         [Fact]
+        public void WholeUploadCompressesOversizedImagesAndReportsAFailedImageUpload()
+        {
+            LogIn();
+            NewWorkSpace(out var map, out var image, out _);
+            File.WriteAllBytes(LocalConfigHelper.GetImageNodeResFile(image.Identifier), Common.MindNetCommonImageExportTests.Png(640, 480, true));
+            string state = "";
+            Assert.True(ServerSessionUtil.UploadProjectData(null, ref state));
+            HttpWebRequest request = null;
+            var url = ServerSessionUtil.RequestImageURIs(new List<MapModel> { map }, ref request, out _)[map.Identifier].Single().imageUrl;
+            Assert.InRange(new ServerHelp().DownloadImage(url, Path.Combine(server.Folder, "copy.png")).Length, 1, 1048576);
+
+            User.Instance.token = "stale";
+            Assert.False(ServerSessionUtil.UploadProjectData(null, ref state));
+            Assert.Equal("202", state);
+        }
+
+        [Fact]
         public void GetServerVersionReadsTheVersionTheServerHolds()
         {
             File.WriteAllText(Path.Combine(server.Folder, "versions.json"),
@@ -256,21 +274,45 @@ namespace MindNet.Tests.Cloud
         {
             LogIn();
             var space = NewWorkSpace(out var map, out _, out _);
+            var root = map.RootNodeModel;
+            // a workspace uploaded from another computer, which this one doesn't hold
+            var other = Data.DataLayerTests.NewWorkSpace("other", out _);
             bool? pushed = null;
-            DataInstanceManager.GetInstance().SyncData2Backup(new List<DataInfo>
-                { new DataInfo { DataType = DataInfoType.InsertOrReplace, WorkSpaceModels = { space }, MapModels = { space.rootFileModel, map } } }, ok => pushed = ok);
+            var change = new List<DataInfo> { new DataInfo { DataType = DataInfoType.InsertOrReplace,
+                WorkSpaceModels = { space, other }, MapModels = { space.rootFileModel, map, other.rootFileModel } } };
+            DataInstanceManager.GetInstance().SyncData2Backup(change, ok => pushed = ok);
             Assert.True(pushed);
+            Assert.Same(root, map.RootNodeModel);
             string state = "";
-            var cloud = new ServerHelp().RequestProjectData(new List<Project> { new Project { identifier = space.identifier } }, ref state);
-            Assert.Equal(2, cloud.tfiles.Count);
-            Assert.Equal(5, cloud.tnodes.Count);
+            Func<DownloadModel> cloud = () => new ServerHelp().RequestProjectData(new List<Project> { new Project { identifier = space.identifier } }, ref state);
+            Assert.Equal(2, cloud().tfiles.Count);
+            Assert.Equal(5, cloud().tnodes.Count);
+            // the upload time is stored (the next incremental upload leaves the map), unless the user went offline
+            Data.DataLayerTests.Flush();
+            Assert.Equal(cloud().tfiles.Single(f => f.identifier == map.Identifier).uploadTime,
+                new MapRepository(DatabaseType.Local).GetAllChildrenMapModels(space).Single(m => m.Identifier == map.Identifier).UploadTime);
+            User.Instance.isOnline = false;
+            DataInstanceManager.GetInstance().SyncData2Backup(change, ok => pushed = ok);
+            Assert.False(pushed);
+            User.Instance.isOnline = true;
 
+            // deletions remove exactly what was deleted
+            var c = map.GetNodeModels().Single(n => n.NodeString == "c");
+            DataInstanceManager.GetInstance().SyncData2Backup(new List<DataInfo> { new DataInfo { DataType = DataInfoType.Delete, NodeModels = { c } } }, ok => pushed = ok);
+            Assert.True(pushed);
+            Assert.Equal(4, cloud().tnodes.Count);
             var deletion = new List<DataInfo> { new DataInfo { DataType = DataInfoType.Delete, WorkSpaceModels = { space }, DeleteMapBySpaceIDs = { space.identifier } } };
             ORMDataManager.GetInstance().LocalChange(deletion, ok => Assert.True(ok));
             DataInstanceManager.GetInstance().SyncData2Backup(deletion, ok => pushed = ok);
             Assert.True(pushed);
-            Assert.Empty(ServerSessionUtil.RequestProjectList(ref state));
+            Assert.Equal(other.identifier, ServerSessionUtil.RequestProjectList(ref state).Single().identifier);
+            Assert.Empty(cloud().tfiles);
             Assert.Equal(space.identifier, ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state).Single().identifier);
+
+            // uploaded again (as after a restore), it leaves the recycle bin and the deletion records
+            DataInstanceManager.GetInstance().SyncData2Backup(change, ok => pushed = ok);
+            Assert.Empty(ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state));
+            Assert.Empty(ServerSessionUtil.RequestCloudWorkspaceDelRecords(User.Instance, ref state).data);
         }
     }
 }

@@ -112,17 +112,42 @@ namespace Business.ICloud
             var maps = spaces.SelectMany(mapRepository.GetAllChildrenMapModels).ToList();
             var nodes = maps.SelectMany(m => nodeRepository.GetNodeModelsByMap(m)).ToList();
             var images = ImageRecords(nodes);
-            if (images.Any() && UploadImageData(User.Instance, images) != "200")
+            if (images.Any() && (state = UploadImageData(User.Instance, images)) != "200")
                 return false;
             state = (string)Post("uploadproject", new { tworkspaces = spaces.ToEntityList(), tfiles = maps.ToEntityList(), tnodes = nodes.ToEntityList() })["state"];
             return state == "200";
         }
 
-        /// <summary>The local image files of the image nodes that have one.</summary>
+        /// <summary>
+        /// The local image files of the image nodes that have one; as in the incremental upload, a file over
+        /// ImageMaxSize (MB) is first compressed and written back.
+        /// </summary>
         internal static List<ImageRecord> ImageRecords(IEnumerable<NodeModel> nodes) =>
             nodes.Where(n => n.NodeType == MMNodeType.Image)
                 .Select(n => new ImageRecord { identifier = n.Identifier, imagePath = LocalConfigHelper.GetImageNodeResFile(n.Identifier) })
-                .Where(r => !string.IsNullOrEmpty(r.imagePath)).ToList();
+                .Where(r => !string.IsNullOrEmpty(r.imagePath)).Select(Compressed).ToList();
+
+        private static ImageRecord Compressed(ImageRecord record)
+        {
+            var bytes = File.ReadAllBytes(record.imagePath);
+            if (bytes.Length > 1048576 * Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]))
+                File.WriteAllBytes(record.imagePath, NodeRepository.CompressBytesToLessThanOneMB(bytes));
+            return record;
+        }
+
+        /// <summary>
+        /// Deletes in the cloud exactly what the local deletions name: the workspaces (to the cloud recycle bin) and
+        /// the maps with their nodes, the maps of the workspaces in DeleteMapBySpaceIDs, the nodes, and the nodes of the
+        /// maps in DeleteNodeByMapIDs.
+        /// </summary>
+        public bool DeleteData(List<DataInfo> deletions) => (string)Post("delete", new
+        {
+            workspaces = deletions.SelectMany(p => p.WorkSpaceModels).Select(p => p.identifier),
+            spaceMaps = deletions.SelectMany(p => p.DeleteMapBySpaceIDs),
+            maps = deletions.SelectMany(p => p.MapModels).Select(p => p.Identifier),
+            mapNodes = deletions.SelectMany(p => p.DeleteNodeByMapIDs),
+            nodes = deletions.SelectMany(p => p.NodeModels).Select(p => p.Identifier)
+        })["state"] == "200";
 
         /// <summary>增量上传: the images first, then workspaces, maps (each with all its nodes) and nodes.</summary>
         public void UploadFileData(User user, UploadDataInfo uploadDataInfo, out DataUploadResult dataUploadResult)

@@ -104,7 +104,7 @@ namespace Business.BusinessModel.Sync
 
         /// <summary>
         /// 把已存入本地的数据差异推送到云端：新增与修改的工作空间、导图（连同本地存储中它的全部节点）和节点经增量上传发送，
-        /// 有删除时整体上传本地存储；以是否成功回调
+        /// 上传时间如增量上传一样记下；删除的工作空间、导图与节点在云端逐一删除；以是否成功回调
         /// </summary>
         public void CloudChange(List<DataInfo> dataInfos, Action<bool> finished)
         {
@@ -115,23 +115,35 @@ namespace Business.BusinessModel.Sync
                 var changes = dataInfos.Where(p => p.DataType == DataInfoType.InsertOrReplace).ToList();
                 if (changes.Any())
                 {
+                    var spaces = changes.SelectMany(p => p.WorkSpaceModels).Distinct().ToList();
                     var maps = changes.SelectMany(p => p.MapModels).Distinct().ToList();
-                    var nodeRepository = new NodeRepository(DatabaseType.Local);
-                    var nodes = maps.SelectMany(nodeRepository.GetNodeModelsByMap).Concat(changes.SelectMany(p => p.NodeModels)
+                    string store = SQLiteHelper.StoreName(DatabaseType.Local);
+                    var nodes = maps.SelectMany(m => SQLiteHelper.Query<Entity.NodeTable>(store, "WHERE mapIdentifier = @p0", m.Identifier).ToModelList()).Concat(changes.SelectMany(p => p.NodeModels)
                         .Where(n => !maps.Any(m => m.Identifier == n.MapIdentifier))).Distinct().ToList();
                     var uploadDataInfo = new UploadDataInfo();
-                    uploadDataInfo.ServerSpaceModels.AddRange(changes.SelectMany(p => p.WorkSpaceModels).Distinct().ToList().ToEntityList());
+                    uploadDataInfo.ServerSpaceModels.AddRange(spaces.ToEntityList());
                     uploadDataInfo.ServerMapModels.AddRange(maps.ToEntityList());
                     uploadDataInfo.ServerNodeModels.AddRange(nodes.ToEntityList());
                     uploadDataInfo.ImageRecords.AddRange(ServerHelp.ImageRecords(nodes));
                     DataUploadResult dataUploadResult;
                     serverHelp.UploadFileData(User.Instance, uploadDataInfo, out dataUploadResult);
-                    success = !string.IsNullOrEmpty(dataUploadResult.UploadTime);
+                    // 与增量上传一样：用户仍在线且仍是上传的账户时才记下上传时间
+                    var uploadTime = dataUploadResult.UploadTime;
+                    success = !string.IsNullOrEmpty(uploadTime) && User.Instance.isOnline
+                        && (string.IsNullOrEmpty(dataUploadResult.UserEmail) || User.Instance.Email == dataUploadResult.UserEmail);
+                    if (success)
+                    {
+                        DataInstanceManager.DataTransactionChangeAction(() =>
+                        {
+                            new WorkSpaceRepository(DatabaseType.Local).SaveToDatabase(spaces, uploadTime);
+                            new MapRepository(DatabaseType.Local).SaveToDatabase(maps, uploadTime);
+                        });
+                    }
                 }
-                if (dataInfos.Any(p => p.DataType == DataInfoType.Delete))
+                var deletions = dataInfos.Where(p => p.DataType == DataInfoType.Delete).ToList();
+                if (deletions.Any())
                 {
-                    string state = "";
-                    success = serverHelp.UploadProjectData(ref state) && success;
+                    success = serverHelp.DeleteData(deletions) && success;
                 }
             }
             catch (Exception e)
