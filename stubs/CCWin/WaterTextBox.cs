@@ -1,5 +1,5 @@
 // Stands in for CSkin's inner text box of SkinTextBox: a WinForms TextBox that draws its watermark
-// text while it is empty and has no focus.
+// text while it is empty and has no focus, and keeps a password box masked.
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -15,6 +15,26 @@ namespace CCWin.SkinControl
         {
             get { return _waterText; }
             set { _waterText = value; Invalidate(); }
+        }
+
+        /// <summary>
+        /// Mono's TextBox drops the system password character when it goes multiline and doesn't
+        /// restore it when it goes single-line again: a password box is masked again then.
+        /// </summary>
+        public override bool Multiline
+        {
+            get { return base.Multiline; }
+            set
+            {
+                if (value == base.Multiline)
+                    return;
+                base.Multiline = value;
+                if (!value && UseSystemPasswordChar)
+                {
+                    UseSystemPasswordChar = false;
+                    UseSystemPasswordChar = true;
+                }
+            }
         }
 
         protected override void WndProc(ref Message m)

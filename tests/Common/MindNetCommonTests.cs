@@ -63,8 +63,14 @@ namespace MindNet.Tests.Common
                 Assert.False(mismatch.Visible);
                 oldBox.Text = "x";
                 Assert.True(done.Enabled);
-                Assert.False(oldBox.SkinTxt.Multiline);
-                Assert.True(oldBox.SkinTxt.UseSystemPasswordChar);
+                // each box is single-line and masked (the masking Mono's TextBox actually draws with)
+                Application.DoEvents();
+                foreach (var box in new[] { oldBox, newBox, verifyBox })
+                {
+                    Assert.False(box.SkinTxt.Multiline);
+                    var document = typeof(TextBoxBase).GetField("document", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box.SkinTxt);
+                    Assert.NotEqual("", document.GetType().GetProperty("PasswordChar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(document));
+                }
             }
         }
 
@@ -85,7 +91,7 @@ namespace MindNet.Tests.Common
     /// <summary>Image export of 001 (ImageMaxSize is 1 MB in the tests' App.config).</summary>
     public class MindNetCommonImageExportTests
     {
-        static byte[] Png(int w, int h, bool noise)
+        internal static byte[] Png(int w, int h, bool noise)
         {
             using (var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb))
             using (var ms = new MemoryStream())
@@ -120,9 +126,10 @@ namespace MindNet.Tests.Common
             try
             {
                 Assert.Equal("1", ConfigurationManager.AppSettings["ImageMaxSize"]);
-                byte[] big = Png(640, 480, true), small = Png(16, 16, false);
+                // an oversized image that can't be compressed (bad, with no cached file) reports failure
+                byte[] big = Png(640, 480, true), small = Png(16, 16, false), bad = new byte[1048577];
                 Assert.True(big.Length > 1048576);
-                foreach (var bytes in new[] { big, small })
+                foreach (var bytes in new[] { big, small, bad })
                 {
                     var done = new ManualResetEventSlim();
                     bool ok = false;
@@ -131,7 +138,7 @@ namespace MindNet.Tests.Common
                     task.FailedCallback = n => done.Set();
                     task.ExportImage2TargetPath();
                     Assert.True(done.Wait(20000));
-                    Assert.True(ok);
+                    Assert.Equal(bytes != bad, ok);
                 }
                 var bigOut = File.ReadAllBytes(Path.Combine(dir, big.Length.ToString()));
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, bigOut.Take(2));

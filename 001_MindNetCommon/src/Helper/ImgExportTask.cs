@@ -73,10 +73,15 @@ namespace MindNetCommon.Helper
                                 // size. With m at 2097152 and a 4194304-byte image, the quality is
                                 // 50.
                                 long compressQualityRate = m * 100 / NodeModel.ContentImage.Length;
-                                SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath ?? ImagePath);
                                 // The compressed image is written over contentImagePath, the
                                 // cached file, and that file is then copied to ImagePath; with no
-                                // cached file it is written to ImagePath directly.
+                                // cached file it is written to ImagePath directly, and a failed
+                                // compression has then written nothing.
+                                if (!SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath ?? ImagePath) && contentImagePath == null)
+                                {
+                                    FailedCallback?.Invoke(NodeModel);
+                                    return;
+                                }
                                 if (contentImagePath != null)
                                     File.Copy(contentImagePath, ImagePath, true);
                             }
