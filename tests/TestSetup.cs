@@ -12,13 +12,14 @@ namespace MindNet.Tests
         /// <summary>
         /// Points the program's data folder (LocalConfigHelper.GetRootFolder, under ApplicationData,
         /// which Mono takes from XDG_CONFIG_HOME) at a new empty temp folder and returns that folder;
-        /// the stores open there, as the guest's.
+        /// the user is the guest, whose stores open there.
         /// </summary>
         public static string NewDataRoot()
         {
             var home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mindnet-tests", System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(home);
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            global::Business.User.Instance.Email = null;
             global::Business.BusinessModel.Sync.ORMDataManager.GetInstance().UserAccount = null;
             return global::Business.LocalConfigHelper.GetRootFolder();
         }
