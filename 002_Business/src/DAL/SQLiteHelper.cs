@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace DAL
 {
     /// <summary>
-    /// 本地SQLite存储的访问：每个存储文件一个连接，首次打开时建表，命令参与该存储上进行中的事务
+    /// 本地SQLite存储（在当前账户的数据目录中）的访问：每个存储文件一个连接，首次打开时建表，命令参与该存储上进行中的事务
     /// </summary>
     internal static class SQLiteHelper
     {
@@ -36,7 +36,7 @@ namespace DAL
 
         private static Store Open(string storeName)
         {
-            string path = Business.LocalConfigHelper.GetRootFolder() + storeName;
+            string path = Business.LocalConfigHelper.GetUserFolder() + storeName;
             lock (stores)
             {
                 Store store;
@@ -117,19 +117,21 @@ namespace DAL
         }
 
         /// <summary>
-        /// 插入或替换（按identifier）T表的行，全部成功或全部不写
+        /// 插入或替换（按identifier）T表的行，全部成功或全部不写；返回存储写入的行数
         /// </summary>
-        public static void Save<T>(string storeName, IEnumerable<T> rows)
+        public static int Save<T>(string storeName, IEnumerable<T> rows)
         {
+            int count = 0;
             var properties = typeof(T).GetProperties();
             string sql = "INSERT OR REPLACE INTO " + typeof(T).Name + " (" + string.Join(", ", properties.Select(p => p.Name)) + ") VALUES (" + string.Join(", ", properties.Select((p, i) => "@p" + i)) + ")";
             InTransaction(storeName, () =>
             {
                 foreach (var row in rows)
                 {
-                    Execute(storeName, sql, properties.Select(p => p.GetValue(row)).ToArray());
+                    count += Execute(storeName, sql, properties.Select(p => p.GetValue(row)).ToArray());
                 }
             });
+            return count;
         }
 
         public static void Begin(string storeName)
