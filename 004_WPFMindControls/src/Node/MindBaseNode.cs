@@ -33,13 +33,6 @@ using DAL;
 
 namespace WPFMindControls.Node
 {
-    public enum FoldBtnPosition
-    {
-        Left = 0,
-        Right = 1,
-        Bottom = 2
-    }
-
     /// <summary>
     /// 标准节点
     /// </summary>

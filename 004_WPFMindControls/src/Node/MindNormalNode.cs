@@ -27,7 +27,6 @@ using Business.FileModifyCheck;
 using Business.Enum;
 using System.Windows.Threading;
 using Microsoft.Practices.Prism.Commands;
-using Business.BusinessEvents;
 using MindMath.Data;
 using MindMath.Controls;
 using WPFMindControls.Render;
