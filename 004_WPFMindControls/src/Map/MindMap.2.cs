@@ -359,9 +359,9 @@ namespace WPFMindControls.Map
 
             ContextMenu contextMenu = new ContextMenu();
             
-            // Three menus: background, a node when the map is not stored in SQLite (expand and
-            // collapse only), and a node in a SQLite map (full menu).
-            bool isPersonMap = DatabaseType == DatabaseType.SQLITE;
+            // Three menus: background, a node when the map is not in the local store (expand and
+            // collapse only), and a node in a local map (full menu).
+            bool isPersonMap = DatabaseType == DatabaseType.Local;
             if (node == null)
             {
                 // The background menu targets the root node, so expand, collapse and the other
@@ -417,7 +417,7 @@ namespace WPFMindControls.Map
                 contextMenu.MaxHeight = 600;
                 _currentRightClickNode = node;
 
-                if (DatabaseType == DatabaseType.SQLITE)
+                if (DatabaseType == DatabaseType.Local)
                 {
                     MenuItem createChildMap = WPFUtil.CreateMenuItem("创建子图", Item_CreateChildMap_Click);
 
@@ -484,7 +484,7 @@ namespace WPFMindControls.Map
                         createParent.Visibility = Visibility.Hidden;
                     }
                     //图片节点
-                    if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Image)
                     {
 
                         if ((node as MindImageNode).IsImageDownloading == true)
@@ -502,7 +502,7 @@ namespace WPFMindControls.Map
 
                     // Label nodes cannot have sub-maps, children or pasted content, so those
                     // entries are disabled.
-                    if (node.NodeModel.NodeType == MMNodeType.LABELNODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         createChildMap.IsEnabled = false;
                         migrateChildMap.IsEnabled = false;
@@ -524,7 +524,7 @@ namespace WPFMindControls.Map
                                 migrateChildMap.IsEnabled = false;
                             }
 
-                            if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                            if (node.NodeModel.NodeType == MMNodeType.Image)
                             {
                                 createChildMap.IsEnabled = false;
                                 migrateChildMap.IsEnabled = false;
@@ -572,7 +572,7 @@ namespace WPFMindControls.Map
                     }
                     contextMenu.Items.Add(new Separator());
                     // Sub-map entries are hidden for label nodes and in the student version.
-                    if (node.NodeModel.NodeType != MMNodeType.LABELNODE && !IsStudentVersion)
+                    if (node.NodeModel.NodeType != MMNodeType.Label && !IsStudentVersion)
                     {
                         contextMenu.Items.Add(createChildMap);
                         contextMenu.Items.Add(migrateChildMap);
@@ -594,7 +594,7 @@ namespace WPFMindControls.Map
                     contextMenu.Items.Add(mi4);
 
 
-                    if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Image)
                     {
                         contextMenu.Items.Add(new Separator());
 
@@ -669,8 +669,8 @@ namespace WPFMindControls.Map
 
         private void Item_ItemRetrive_Click(object sender, RoutedEventArgs e)
         {
-            NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLITE);
-            MapRepository mapRepository = new MapRepository(DatabaseType.SQLITE);
+            NodeRepository nodeRepository = new NodeRepository(DatabaseType.Local);
+            MapRepository mapRepository = new MapRepository(DatabaseType.Local);
             
 
             if (_currentRightClickNode != null)
@@ -692,12 +692,12 @@ namespace WPFMindControls.Map
                                 // save below does not wait for it.
                                 Task.Run(async () =>
                                 {
-                                    await LoadData(MapModel, Skin, DatabaseType.SQLITE, false);
+                                    await LoadData(MapModel, Skin, DatabaseType.Local, false);
                                 });
                                 // FORCE priority with a fresh timestamp makes the recovered nodes
                                 // the version kept when the map is saved.
-                                MapModel.FileModifyPriority = ModifyPriority.FORCE;
-                                MapModel.ModifyPriority = ModifyPriority.FORCE;
+                                MapModel.FileModifyPriority = ModifyPriority.High;
+                                MapModel.ModifyPriority = ModifyPriority.High;
                                 MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
                                 mapRepository.SaveData(MapModel);
                                 DataInstanceManager.EndTransaction(null);

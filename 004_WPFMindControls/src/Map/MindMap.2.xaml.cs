@@ -354,7 +354,7 @@ namespace WPFMindControls.Map
                 return;
             }
 
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.ImageFrame)
+            if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Image)
             {
                 return;
             }
@@ -391,7 +391,7 @@ namespace WPFMindControls.Map
                 return;
             }
 
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.ImageFrame)
+            if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Image)
             {
                 return;
             }
@@ -456,12 +456,12 @@ namespace WPFMindControls.Map
             NodeModel copyNode = new NodeRepository(0).CopyNodeModel(nodeModel,false,true);
 
             // The copied branch top becomes the root, and the child levels are renumbered from it.
-            copyNode.NodeType = MMNodeType.RootNode;
+            copyNode.NodeType = MMNodeType.Root;
             UpdateNodeTypeRecursively(copyNode);
             newMapModel.SkinIndex = oldMapModel.SkinIndex;
             newMapModel.LayoutType = oldMapModel.LayoutType;
             newMapModel.LineType = oldMapModel.LineType;
-            newMapModel.FileType = MMMapType.P2PFile;
+            newMapModel.FileType = MMMapType.Item;
             newMapModel.Name = string.IsNullOrEmpty(copyNode.NodeString) ? "未命名" : copyNode.NodeString;
             newMapModel.RootNodeModel = copyNode;
             newMapModel.RootNodeIdentifier = copyNode.Identifier;
@@ -480,21 +480,21 @@ namespace WPFMindControls.Map
         {
             foreach (NodeModel subModel in nodeModel.SubNodeModels)
             {
-                if (subModel.NodeType == MMNodeType.ImageFrame||subModel.NodeType == MMNodeType.Label)
+                if (subModel.NodeType == MMNodeType.Image||subModel.NodeType == MMNodeType.Label)
                 {
                     continue;
                 }
-                if (nodeModel.NodeType == MMNodeType.RootNode)
+                if (nodeModel.NodeType == MMNodeType.Root)
                 {
-                    subModel.NodeType = MMNodeType.Level1Node;
+                    subModel.NodeType = MMNodeType.Main;
                 }
-                else if (nodeModel.NodeType == MMNodeType.Level1Node)
+                else if (nodeModel.NodeType == MMNodeType.Main)
                 {
-                    subModel.NodeType = MMNodeType.Level2Node;
+                    subModel.NodeType = MMNodeType.Normal;
                 }
                 else
                 {
-                    subModel.NodeType = MMNodeType.Level2Node;
+                    subModel.NodeType = MMNodeType.Normal;
                 }
                 UpdateNodeTypeRecursively(subModel);
             }
@@ -651,19 +651,19 @@ namespace WPFMindControls.Map
                     double yOffset = 0;
                     switch (MapModel.LayoutType)
                     {
-                        case PageLayoutType.HorizontalLayout:
+                        case PageLayoutType.HoriLayout:
                             {
                                 xOffset = Math.Max((Width - ScrollView.ActualWidth) / 2, 0);
                                 yOffset = 0;
                                 break;
                             }
-                        case PageLayoutType.VerticalLayout:
+                        case PageLayoutType.VertiLayout:
                             {
                                 xOffset = 0;
                                 yOffset = Math.Max((Height - ScrollView.ActualHeight) / 2, 0);
                                 break;
                             }
-                        case PageLayoutType.FanShapedLayout:
+                        case PageLayoutType.Classical:
                             {
                                 yOffset = Math.Max((Height - ScrollView.ActualHeight) / 2, 0);
                                 xOffset = Math.Max((Width - ScrollView.ActualWidth) / 2, 0);
@@ -698,7 +698,7 @@ namespace WPFMindControls.Map
         void configNewBtnState()
         {
             HideNewBtn();
-            if (CurrentHoveredNode != null && CurrentHoveredNode != CurrentEditNode && CurrentHoveredNode.NodeModel.NodeType != MMNodeType.ImageFrame)
+            if (CurrentHoveredNode != null && CurrentHoveredNode != CurrentEditNode && CurrentHoveredNode.NodeModel.NodeType != MMNodeType.Image)
             {
                 Rect hoveredRect = CurrentHoveredNode.GetHoverRect();
 
@@ -860,6 +860,16 @@ namespace WPFMindControls.Map
         public bool ContainVisual(DrawingVisual visual)
         {
             return visuals.Contains(visual);
+        }
+
+        protected override int VisualChildrenCount
+        {
+            get { return visuals.Count; }
+        }
+
+        protected override Visual GetVisualChild(int index)
+        {
+            return visuals[index];
         }
 
         public void UnselectedAllNode()

@@ -346,7 +346,7 @@ namespace WPFMindControls.Map {
             {
                 var node = _currentRightClickNode.NodeModel;
                 //验证节点类型
-                if (node.NodeType != MMNodeType.image && node.NodeType != MMNodeType.note)
+                if (node.NodeType != MMNodeType.Image && node.NodeType != MMNodeType.Label)
                 {
                     // The node's pre-change state goes into the modify-check pool before the
                     // transaction starts, so the move can be detected as a change of the source
@@ -370,7 +370,7 @@ namespace WPFMindControls.Map {
                         // gets empty content-map collections so that it does not carry the source
                         // node's links to other maps.
                         NodeModel rootNode = nodeReposity.CopySelf(node);
-                        rootNode.NodeType = MMNodeType.root;
+                        rootNode.NodeType = MMNodeType.Root;
                         rootNode.MapModel = submap;
                         rootNode.ContentMapIdentifiers = new ObservableCollection<string>();
                         rootNode.ContentMapModels = new ObservableCollection<MapModel>();
@@ -380,7 +380,7 @@ namespace WPFMindControls.Map {
                         submap.Name = rootNode.NodeString;
                         submap.WorkSpaceModel = currentMap.WorkSpaceModel;
                         submap.WorkSpaceIdentifier = currentMap.WorkSpaceIdentifier;
-                        submap.FileType = MMMapType.micromind;
+                        submap.FileType = MMMapType.Item;
                         submap.SourceNodeModel = node;
                         // This links the new sub-map to the source node as one of its content
                         // maps, the same link that SourceNodeModel records from the other side.
@@ -488,14 +488,14 @@ namespace WPFMindControls.Map {
             if (_currentRightClickNode != null)
             {
                 // Note nodes never accept a paste, and the user is told why.
-                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.note)
+                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Label)
                 {
                     ShowWarning("无法粘贴至标注节点");
                     return;
                 }
                     // A system-clipboard image is tried first. Only when the node does not accept
                     // it does the normal node paste run.
-                    if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.SystemClipBorad)
+                    if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.System)
                 {
                     //尝试将剪贴板的图片粘贴到该节点
                     if (_currentRightClickNode.PasteSystemClipBoradImage())
@@ -774,7 +774,7 @@ namespace WPFMindControls.Map {
             {
                 return;
             }
-            if (_currentRightClickNode.NodeModel.NodeType != MMNodeType.image)
+            if (_currentRightClickNode.NodeModel.NodeType != MMNodeType.Image)
             {
                 return;
             }

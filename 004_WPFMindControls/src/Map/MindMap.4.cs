@@ -78,7 +78,7 @@ namespace WPFMindControls.Map
         /// </summary>
         public void PasteNode(MindBaseNode targetNode)
         {
-            if (targetNode.NodeModel.NodeType == MMNodeType.AttributeNode)
+            if (targetNode.NodeModel.NodeType == MMNodeType.Label)
             {
                 ShowWarning("无法粘贴至标注节点");
                 return;
@@ -145,9 +145,9 @@ namespace WPFMindControls.Map
 
                             // Ordinary node types are set one level below the target and capped at
                             // TemplateNode. Attribute and later types keep their own type.
-                            if (newModel.NodeType < MMNodeType.AttributeNode)
+                            if (newModel.NodeType < MMNodeType.Label)
                             {
-                                newModel.NodeType = (MMNodeType)Math.Min((int)targetNode.NodeModel.NodeType + 1, (int)MMNodeType.TemplateNode);
+                                newModel.NodeType = (MMNodeType)Math.Min((int)targetNode.NodeModel.NodeType + 1, (int)MMNodeType.Normal);
                             }
 
                             // Both actions look up the target by identifier each time they run,
@@ -179,7 +179,7 @@ namespace WPFMindControls.Map
         /// </summary>
         public bool PasteSystemClipBoradImage(MindBaseNode targetNode)
         {
-            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.BoardModel)
+            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.Custom)
                 return false;
 
             try
@@ -251,12 +251,12 @@ namespace WPFMindControls.Map
         }
 
         /// <summary>
-        /// Deletion works only for the SQLiteInformation database type. Any other type returns
+        /// Deletion works only on maps of the local store. Any other store returns
         /// silently.
         /// </summary>
         public void DeleteNode(List<MindBaseNode> deleteNodes, bool showTipWindow = true)
         {
-            if (DatabaseType != DatabaseType.SQLiteInformation)
+            if (DatabaseType != DatabaseType.Local)
             {
                 return;
             }
@@ -509,15 +509,15 @@ namespace WPFMindControls.Map
             double y = 0;
             switch (this.MapModel.LayoutType)
             {
-                case PageLayoutType.Rightward:
+                case PageLayoutType.VertiLayout:
                     x = (width - node.Width) / 2;
                     y = (height - totalSize.Height) / 2;
                     break;
-                case PageLayoutType.Balance:
+                case PageLayoutType.HoriLayout:
                     x = (width - totalSize.Width) / 2;
                     y = height / 2 - node.Height / 2;
                     break;
-                case PageLayoutType.FishBone:
+                case PageLayoutType.Classical:
                     // When the fishbone root is printed, print-mode layout is turned off and the
                     // root is centred.
                     if (node == RootNode)
@@ -651,7 +651,7 @@ namespace WPFMindControls.Map
                 return;
 
 
-            if (DatabaseType == DatabaseType.SQLiteInformation)
+            if (DatabaseType == DatabaseType.Local)
             {
                 MapModel.UndoMG.runActionInUndoTransaction(
                 () =>
@@ -676,7 +676,7 @@ namespace WPFMindControls.Map
                             {
                                 renderMap(true);
                             }
-                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.HighestPriority);
+                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.High);
                             if (needSaveData)
                             {
                                 DataInstanceManager.EndTransaction();
@@ -694,7 +694,7 @@ namespace WPFMindControls.Map
                             {
                                 renderMap(true);
                             }
-                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.HighestPriority);
+                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.High);
                             if (needSaveData)
                             {
                                 DataInstanceManager.EndTransaction();
@@ -747,7 +747,7 @@ namespace WPFMindControls.Map
                             {
                                 transaction.EndTransaction();
                             }
-                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.HighestPriority);
+                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.High);
                         }
                         );
                     }
@@ -765,7 +765,7 @@ namespace WPFMindControls.Map
                             {
                                 transaction.EndTransaction();
                             }
-                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.HighestPriority);
+                            Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(MapModel, DatabaseType, ModifyPriority.High);
                         },
                         () =>
                         {

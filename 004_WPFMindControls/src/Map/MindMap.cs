@@ -43,7 +43,7 @@ using WPFMindControls.Node;
 using MessageBox = System.Windows.MessageBox;
 
 namespace WPFMindControls.Map {
-    public partial class MindMap : FrameworkElement, FormulaTextEditor.Controls.IKeyboardOwner {
+    public partial class MindMap : FormulaTextEditor.Controls.IKeyboardOwner {
         #region 变量声明
         #region 常量
         const int A4_Width = 827;
@@ -218,7 +218,6 @@ namespace WPFMindControls.Map {
 
         #region Notice
         #region   
-        public delegate void NoArgsMapEventHandle();
         public event NoArgsMapEventHandle RenderFinished;
         //鼠标左键在地图上按下
         public event NoArgsMapEventHandle MapMouseDownEvent;
@@ -231,13 +230,10 @@ namespace WPFMindControls.Map {
         public event NoArgsMapEventHandle ShowPreview;
         public event NoArgsMapEventHandle HidePreview;
 
-        public delegate void InfoTipDele(string tip, FormulaTextEditor.Adorner.TipWindow.ShowPosition pos = FormulaTextEditor.Adorner.TipWindow.ShowPosition.PointerPosition);
-
         public event InfoTipDele WarningInfoShow;
         public event InfoTipDele ErrorInfoShow;
         public event InfoTipDele NoticeInfoShow;
 
-        public delegate void MessageBoxDele(string content);
         //打开关闭mainWindow中的对话框
         public event MessageBoxDele DeleTipShow;
         #endregion
@@ -417,13 +413,13 @@ namespace WPFMindControls.Map {
             // The layout helper is chosen from the map's layout type; any other value keeps the
             // previous helper.
             switch (MapModel.LayoutType) {
-                case PageLayoutType.Vertical:
+                case PageLayoutType.VertiLayout:
                     _layoutHelper = new VerticalLayoutHelper();
                     break;
-                case PageLayoutType.Horizental:
+                case PageLayoutType.HoriLayout:
                     _layoutHelper = new HorizentalLayoutHelper();
                     break;
-                case PageLayoutType.FreeStyle:
+                case PageLayoutType.Classical:
                     _layoutHelper = new ClassicalLayoutHelper();
                     break;
                 default:
@@ -559,7 +555,7 @@ namespace WPFMindControls.Map {
         void MindMap_MouseMove(object sender,
                                MouseEventArgs e
                                ) {
-            bool isTeacherVersion = DatabaseType == DatabaseType.TeacherDB;
+            bool isTeacherVersion = DatabaseType == DatabaseType.Local;
             var mousePosition = e.GetPosition(sender as UIElement);
             // Mouse moves are ignored after a map switch that happened while the button was held,
             // so no drag carries over into the new map.
@@ -567,7 +563,7 @@ namespace WPFMindControls.Map {
                 return;
             }
 
-            // Outside the teacher database only right-button panning is allowed; node dragging,
+            // Outside the local store only right-button panning is allowed; node dragging,
             // resizing, selection and hover tracking are all skipped.
             if (!isTeacherVersion) {
                 if (_rightMouseDrag) {

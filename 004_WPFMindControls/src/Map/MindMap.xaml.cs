@@ -2,7 +2,7 @@ namespace WPFMindControls.Map {
     /// <summary>
     /// View of the mind map.
     /// </summary>
-    public partial class MindMap : System.Windows.Controls.UserControl, FormulaTextEditor.Controls.IKeyboardOwner {
+    public partial class MindMap : FormulaTextEditor.Controls.IKeyboardOwner {
         // Map MouseLeftButtonUp callback
         private void MindMap_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             // A mouse-up that belongs to a different map than the one current at mouse-down (the
@@ -41,9 +41,9 @@ namespace WPFMindControls.Map {
             }
             this.isLeftMouseCap = false;
             this.isResizing = false;
-            // Resizing, drag-and-drop moves and link opening only happen in the desktop build.
+            // Resizing, drag-and-drop moves and link opening only happen on maps of the local store.
             // Other database types only clear the flags above and run the hit test.
-            bool be_desktop_version = DatabaseType == DAL.DatabaseType.desktop_version;
+            bool be_desktop_version = DatabaseType == DAL.DatabaseType.Local;
             if (be_desktop_version) {
                 // An image resize is started from its adorner, and the adorner's Tag holds the
                 // image node. The resize is ended here and the reference cleared, so the next
@@ -137,14 +137,14 @@ namespace WPFMindControls.Map {
                                         // The file-modify check is raised after the save, so that
                                         // a conflict with a newer copy of the map file is detected
                                         // with priority ConflictNew.
-                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.ConflictNew);
+                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
                                     }), null);
                                 }, () => {
                                     Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction((System.Action)(delegate () {
                                         targetNode.MoveToParentNode(targetNode.ParentNode, oldIndex, true);
                                         targetNode.ParentNode.SaveData();
                                         this.RenderWithFocusNode(RootNode); // resort the child nodes
-                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.ConflictNew);
+                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
                                     }), null);
                                 });
                                 // Returning here skips the cleanup below: tip hiding, resetting
@@ -260,7 +260,7 @@ namespace WPFMindControls.Map {
         private void MindMap_DragToNodeEvent(WPFMindControls.Node.MindBaseNode node) {
             // react to mouse move with left button down on node event
             // should be ignored when no node dragging
-            if (DraggingNode != null && node.NodeModel.NodeType != Business.Enum.MMNodeType.LabelNode) {
+            if (DraggingNode != null && node.NodeModel.NodeType != Business.Enum.MMNodeType.Label) {
                 this.ShowBecomeChildTip(node);
             }
         }
@@ -270,11 +270,11 @@ namespace WPFMindControls.Map {
             // happens when press and release both land on the same fold button.
             this.CurrentSelectedNode = null;
             preFoldNode = null;
-            bool be_desktop_version = DatabaseType == DAL.DatabaseType.desktop_version;
+            bool be_desktop_version = DatabaseType == DAL.DatabaseType.Local;
             System.Windows.DependencyObject hitObj = result.VisualHit;
-            // Fold and formula buttons are handled in every build. Node, adorner and empty-space
+            // Fold and formula buttons are handled for every store. Node, adorner and empty-space
             // clicks, along with the mouse capture that drives drags and resizes, are
-            // desktop-only.
+            // local-store only.
             if(be_desktop_version && hitObj.GetType() != typeof(VisualButton) ){
                 Node.MindBaseNode bn;
                 // The order matters. Node hits come before adorners, and anything else, including
@@ -396,7 +396,7 @@ namespace WPFMindControls.Map {
 
         }
         private System.Windows.Media.HitTestResultBehavior doubleClickCallback(System.Windows.Media.HitTestResult result) {
-            bool be_desktop_version = DatabaseType == DAL.DatabaseType.desktop_version;
+            bool be_desktop_version = DatabaseType == DAL.DatabaseType.Local;
             m_isEditNodeHit = false;
             if (be_desktop_version) {
                 System.Windows.DependencyObject hitObj = result.VisualHit;
@@ -413,7 +413,7 @@ namespace WPFMindControls.Map {
                 return System.Windows.Media.HitTestResultBehavior.Stop;
             }
             else {
-                // In non-desktop builds, a double-click only shows a read-only warning, and only
+                // Outside the local store, a double-click only shows a read-only warning, and only
                 // to non-teachers.
                 if (!IsTeacher)
                     ShowWarning("预览模式下无法编辑，请先下载或恢复当前文件到本地！");
@@ -490,7 +490,7 @@ namespace WPFMindControls.Map {
                 } else if (visualBtn == this.newNodeVisualBtn) {
                     WPFMindControls.Node.MindBaseNode current = this.CurrentHoveredNode;
                     // not allow to add child node to label node
-                    if (current != null && current.NodeModel.NodeType != Business.Enum.MMNodeType.LabelNode) {
+                    if (current != null && current.NodeModel.NodeType != Business.Enum.MMNodeType.Label) {
                         Infrastucture.EventNames.TrackedMessage message = new Infrastucture.EventNames.TrackedMessage("用户事件-新建子节点",
                                                     Infrastucture.EventNames.MessageType.DEBUG, null);
                         Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(message);
@@ -527,7 +527,7 @@ namespace WPFMindControls.Map {
                         }
                         // Image nodes cannot hold or gain sub-maps, so all three sub-map entries
                         // are disabled for them.
-                        if (current.NodeModel.NodeType == Business.Enum.MMNodeType.ImageNode) {
+                        if (current.NodeModel.NodeType == Business.Enum.MMNodeType.Image) {
                             item8.IsEnabled = false;
                             item9.IsEnabled = false;
                             item10.IsEnabled = false;
