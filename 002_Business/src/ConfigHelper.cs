@@ -81,5 +81,14 @@ namespace Business
         {
             Write("PageScrollPos_" + mapId, horizontalOffset + "," + verticalOffset);
         }
+
+        /// <summary>
+        /// 记录的导图页面滚动位置，没有记录时为(0,0)
+        /// </summary>
+        public static System.Windows.Point GetPageScrollPos(string mapId)
+        {
+            var pos = Read("PageScrollPos_" + mapId)?.Split(',');
+            return pos == null ? new System.Windows.Point(0, 0) : new System.Windows.Point(int.Parse(pos[0]), int.Parse(pos[1]));
+        }
     }
 }

@@ -310,6 +310,10 @@ namespace WPFMindControls.Map
 
         public void Render()
         {
+            if (renderSuspended)
+            {
+                return;
+            }
             if (RootNode != null)
             {
                 Size totalSize = _layoutHelper.GetTotalNeedsSizeForNode(RootNode);
@@ -374,6 +378,7 @@ namespace WPFMindControls.Map
                 MenuItem subItem2 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
                 MenuItem subItem3 = WPFUtil.CreateMenuItem("全选", Item_SelectAll_Click);
                 MenuItem item1 = WPFUtil.CreateMenuItem("重新载入图片", Item_ReFetchImage_Click);
+                MenuItem item4 = WPFUtil.CreateMenuItem("图片检查", Image_LocalCount);
 
                 MenuItem item2 = WPFUtil.CreateMenuItem("将所有标注节点转换成普通节点", Item_ConvertLabelToNormalNode_Click);
 
@@ -382,6 +387,7 @@ namespace WPFMindControls.Map
                 contextMenu.Items.Add(subItem2);
                 contextMenu.Items.Add(new Separator());
                 contextMenu.Items.Add(item1);
+                contextMenu.Items.Add(item4);
                 if (isPersonMap)
                 {
 
@@ -643,9 +649,9 @@ namespace WPFMindControls.Map
                         bool handled = false;
                         // A node counts as locally missing only when it has an identifier and
                         // neither resource file exists; otherwise the image is treated as present.
-                        if (!File.Exists(ImageUtil.CreateImageResPath(model.Identifier)) && !string.IsNullOrEmpty(model.Identifier))
+                        if (!File.Exists(MindNetCommon.Util.CreateImageResPath(model.Identifier)) && !string.IsNullOrEmpty(model.Identifier))
                         {
-                            if (!File.Exists(ImageUtil.GetImageNodeResFile(model.Identifier)))
+                            if (!File.Exists(MindNetCommon.Util.GetImageNodeResFile(model.Identifier)))
                                 localMissing++;
                             else
                                 handled = true;
@@ -675,8 +681,6 @@ namespace WPFMindControls.Map
 
             if (_currentRightClickNode != null)
             {
-                // The transaction is ended only in the success callback when MapModel is set, or
-                // in the catch block.
                 DataInstanceManager.BeginTransaction();
 
                 try
@@ -688,25 +692,25 @@ namespace WPFMindControls.Map
                             if (MapModel != null)
                             {
                                 nodeRepository.GetNodeModelsByMap(MapModel);
-                                // The reload runs in the background and is not awaited, so the
-                                // save below does not wait for it.
-                                Task.Run(async () =>
+                                // The reload is queued on the UI thread, which builds the node
+                                // visuals, and is not awaited, so the save below does not wait for it.
+                                Dispatcher.InvokeAsync(async () =>
                                 {
                                     await LoadData(MapModel, Skin, DatabaseType.Local, false);
                                 });
-                                // FORCE priority with a fresh timestamp makes the recovered nodes
+                                // High priority with a fresh timestamp makes the recovered nodes
                                 // the version kept when the map is saved.
                                 MapModel.FileModifyPriority = ModifyPriority.High;
                                 MapModel.ModifyPriority = ModifyPriority.High;
                                 MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
                                 mapRepository.SaveData(MapModel);
-                                DataInstanceManager.EndTransaction(null);
                             }
                         }
                         else
                         {
                             ShowWarning("没有丢失的子节点！");
                         }
+                        DataInstanceManager.EndTransaction(null);
                     });
                 }
                 catch(Exception ex)

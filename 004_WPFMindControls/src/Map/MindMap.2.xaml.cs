@@ -323,29 +323,25 @@ namespace WPFMindControls.Map
         {
             var eventAggregator = EventAggregatorRepository.GetInstance().eventAggregator;
             eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(true);
-            try
-            {
-                System.Threading.Tasks.Task.Run(new Action(() => {
-
+            System.Threading.Tasks.Task.Run(new Action(() => {
+                try
+                {
                     MindFileExport fileExport = new MindFileExport();
                     fileExport.Export(mapModel, filePath);
-                    eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(false);
-                }));
-
-
-            }
-            catch (Exception e)
-            {
-                TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
-                eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
-            }
+                }
+                catch (Exception e)
+                {
+                    TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
+                    eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+                }
+                eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(false);
+            }));
         }
 
         #region 创建节点
         /// <summary>
-        /// Only a right-clicked node that is not an image frame can take a camera photo. The new
-        /// image node is attached to CurrentSelectedNode when the photo arrives, not to the
-        /// right-clicked node.
+        /// Only a right-clicked node that is not an image can take a camera photo. The new image
+        /// node is attached to the right-clicked node when the photo arrives.
         /// </summary>
         void CreateImageNodeWithCamera()
         {
@@ -371,11 +367,11 @@ namespace WPFMindControls.Map
                         return;
                     }
 
-                    if (CurrentSelectedNode == null)
+                    if (_currentRightClickNode == null)
                     {
                         return;
                     }
-                    NewImageNode(CurrentSelectedNode, imageContent);
+                    NewImageNode(_currentRightClickNode, imageContent);
                 });
             }));
             cameraWizard.ShowDialog();
@@ -407,12 +403,12 @@ namespace WPFMindControls.Map
                         return;
                     }
 
-                    if (CurrentSelectedNode == null)
+                    if (_currentRightClickNode == null)
                     {
                         return;
                     }
                     
-                    NewImageNode(CurrentSelectedNode, imageContent);
+                    NewImageNode(_currentRightClickNode, imageContent);
                 });
             
 

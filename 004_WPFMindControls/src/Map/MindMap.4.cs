@@ -271,7 +271,7 @@ namespace WPFMindControls.Map
                 var node = deleteNodes.FirstOrDefault();
                 if (node != null && node.NodeModel.Identifier.Equals(MapModel.RootNodeModel.Identifier))
                 {
-                    ErrorInfoShow("根节点无法被删除");
+                    ErrorInfoShow?.Invoke("根节点无法被删除");
                     return;
                 }
             }
@@ -311,7 +311,7 @@ namespace WPFMindControls.Map
                         mmBaseNode.Selected = false;
                         if (!RootNode.NodeTreeContainNode(mmBaseNode))
                         {
-                            ErrorInfoShow("根节点无法被删除");
+                            ErrorInfoShow?.Invoke("根节点无法被删除");
                         }
                         else if (mmBaseNode.ParentNode != null)
                         {

@@ -637,23 +637,15 @@ namespace WPFMindControls.Map {
             NewSelectedNodes.AddRange(getNodes(square));
 
             // Nodes previously selected but no longer inside the rectangle are unselected, and
-            // nodes inside it get selected. The selection of new nodes sits inside the outer loop,
-            // so it happens only when the old selection is not empty.
+            // nodes inside it get selected.
             foreach (var node in CurrentSelectedNodes) {
-                bool isContained = false;
-
-                foreach (var newNode in NewSelectedNodes) {
-                    if (node.Equals(newNode)) {
-                        isContained = true;
-                    }
-
-                    if (!newNode.Selected) {
-                        newNode.Select();
-                    }
-                }
-
-                if (!isContained) {
+                if (!NewSelectedNodes.Contains(node)) {
                     node.UnSelect();
+                }
+            }
+            foreach (var newNode in NewSelectedNodes) {
+                if (!newNode.Selected) {
+                    newNode.Select();
                 }
             }
             // The rectangle's contents replace the previous selection entirely; the

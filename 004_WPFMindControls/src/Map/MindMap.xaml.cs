@@ -147,10 +147,6 @@ namespace WPFMindControls.Map {
                                         Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
                                     }), null);
                                 });
-                                // Returning here skips the cleanup below: tip hiding, resetting
-                                // isDragging and mouseMovePoint, and releasing the capture. It
-                                // also skips the Ctrl+click link handling for this release.
-                                return;
                             }
                             else {
                                 this.RenderWithFocusNode(RootNode);
