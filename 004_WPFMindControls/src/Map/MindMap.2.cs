@@ -10,37 +10,25 @@ using WPFMindControls.Data;
 using WPFMindControls.Layout;
 using System.Globalization;
 using System.IO;
-using Data_Transportor;
 using System.Windows.Media.Effects;
 using Common;
-using LayoutHelper;
 using System.Timers;
 using Business.Enum;
 using System.Windows.Threading;
-using Common.ScreenCapture;
-using Common.SQLite;
-using Business.BusinessModel.HelperClass;
 using System.Windows.Automation;
 using Business.BusinessModel;
-using WPFMindControls.Commons;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using Common.SystemLayer;
 using DAL;
 using Forms = System.Windows.Forms;
 using Newtonsoft.Json;
-using FormulaTextEditor.CursorHandle;
 using FormulaTextEditor.Controls;
 using FormulaCommons;
-using WPFMindControls.Node.Draw;
 using WPFControls;
-using NetworkSupport;
 using Business.BusinessModel.Repository;
 using FormulaTextEditor;
 using System.Linq.Expressions;
-using WPFMindControls.Formula;
-using WPFMindControls.Formula.MathPuzzle;
 
 namespace WPFMindControls.Map
 {

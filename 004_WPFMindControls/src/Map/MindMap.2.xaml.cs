@@ -14,18 +14,12 @@ using WPFMindControls.Render;
 using WPFMindControls.Node;
 using MindMath;
 using System.Drawing.Imaging;
-using GraphicsLayoutHelper;
 using Common;
 using Infrastucture;
 using AndroidDataTransportor;
-using Business.BusinessModel.AppStateModel;
-using WPFMindControls.Behavior;
-using Business.BusinessModel.Services;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using Common.CustomClass;
 using FormulaTextEditor.Controls;
-using Common.Message;
 
 namespace WPFMindControls.Map
 {

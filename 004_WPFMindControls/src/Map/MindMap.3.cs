@@ -8,15 +8,9 @@ using FormulaCommons;
 using FormulaTextEditor.Controls;
 using Infrastucture;
 using Infrastucture.EventNames;
-using LayoutHelper;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Win32;
 using MindNetCommon;
-using MindNetCommon.Background;
-using MindNetCommon.Common;
-using MindNetCommon.Common.Style;
-using MindNetCommon.ErrorMsg;
-using MindNetCommon.FileDownload;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -29,8 +23,6 @@ using System.Windows.Media.Imaging;
 using WPFMindControls.Data;
 using WPFMindControls.Map;
 using WPFMindControls.Node;
-using WPFMindControls.Other;
-using WPFMindControls.Styling;
 
 namespace WPFMindControls.Map {
     public partial class MindMap: IKeyboardOwner {
