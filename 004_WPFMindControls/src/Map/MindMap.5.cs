@@ -52,6 +52,15 @@ namespace WPFMindControls.Map
             backBrush = new SolidColorBrush(skin.backColor);
             progressSkinData();
             SkinChanged?.Invoke();
+            //本地存储之外的导图只能预览
+            if (databaseType == DatabaseType.Local)
+            {
+                HidePreview?.Invoke();
+            }
+            else
+            {
+                ShowPreview?.Invoke();
+            }
             if (mapModel.UndoMG == null)
             {
                 mapModel.UndoMG = new MMUndoManager();
