@@ -3,12 +3,10 @@ namespace WPFMindControls.Data
     using Business.BusinessModel;
     using Business.ICloud;
     using Common;
-    using GraphicsLayoutHelper;
     using Infrastucture;
     using Infrastucture.EventNames;
     using Microsoft.Practices.Prism.Events;
     using MindNetCommon;
-    using NetworkSupport.NetworkHelp;
     using System;
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
@@ -184,16 +182,16 @@ namespace WPFMindControls.Data
             {
                 if (!this.isClearing)
                 {
-                    string resFileB = ImageUtil.CreateImageResPath(nodeModel.Identifier);
+                    string resFileB = Util.CreateImageResPath(nodeModel.Identifier);
                     // The Identifier fallback is tried only when Identifier is non-empty; an empty
                     // identifier would give a meaningless cache file name.
                     if (!File.Exists(resFileB) && !string.IsNullOrEmpty(nodeModel.Identifier))
                     {
-                        resFileB = ImageUtil.GetImageNodeResFile(nodeModel.Identifier);
+                        resFileB = Util.GetImageNodeResFile(nodeModel.Identifier);
                     }
                     if (!File.Exists(resFileB) && !string.IsNullOrEmpty(nodeModel.SourceImageID))
                     {
-                        resFileB = ImageUtil.GetImageNodeResFile(nodeModel.SourceImageID);
+                        resFileB = Util.GetImageNodeResFile(nodeModel.SourceImageID);
                     }
                     string imageUrl = nodeModel.ContentImageUrl;
                     if ((string.IsNullOrEmpty(resFileB) || !File.Exists(resFileB)) && string.IsNullOrEmpty(imageUrl))
@@ -511,10 +509,10 @@ namespace WPFMindControls.Data
                     // Unlike LoadImage4NodeModel, this tries only the Identifier path and then
                     // SourceImageID. When the image came from SourceImageID it is saved again
                     // under this node's Identifier, so later loads find it directly.
-                    string nodeResFile = ImageUtil.CreateImageResPath(this.NodeModel.Identifier);
+                    string nodeResFile = Util.CreateImageResPath(this.NodeModel.Identifier);
                     if (!File.Exists(nodeResFile) && !string.IsNullOrEmpty(this.NodeModel.SourceImageID))
                     {
-                        nodeResFile = ImageUtil.GetImageNodeResFile(this.NodeModel.SourceImageID);
+                        nodeResFile = Util.GetImageNodeResFile(this.NodeModel.SourceImageID);
                         flag = true;
                     }
                     BitmapImage bitmapImage = null;

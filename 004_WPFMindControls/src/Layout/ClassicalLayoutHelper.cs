@@ -449,7 +449,7 @@ namespace WPFMindControls.Layout
 
                     Pen p = new Pen(lineColor, 1);
 
-                    if (node.NodeModel.NodeType == MMNodeType.Dash)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         p.DashStyle = new DashStyle(new List<double>() { 3, 6 }, 2);
                     }

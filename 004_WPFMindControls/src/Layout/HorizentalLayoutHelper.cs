@@ -139,7 +139,7 @@ namespace WPFMindControls.Layout
                     catch (Exception ex)
                     {
                         // A failure is logged and the indexes found so far are returned.
-                        LogUtil.RecordException(GetType(), ex);
+                        Logger.LogException(GetType().Name, ex);
                     }
                 }
                 //否则向下
@@ -182,7 +182,7 @@ namespace WPFMindControls.Layout
 
                     catch (Exception ex)
                     {
-                        LogUtil.RecordException(GetType(), ex);
+                        Logger.LogException(GetType().Name, ex);
                     }
                 }
             }
@@ -461,9 +461,9 @@ namespace WPFMindControls.Layout
                     var pen = new Pen(lineColor, 1);
 
                     //虚线
-                    if (node.NodeModel.NodeType == MMNodeType.ReferenceNode)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
-                        // Reference nodes get a dashed pen: dash 3 and gap 6, in units of the
+                        // Label nodes get a dashed pen: dash 3 and gap 6, in units of the
                         // pen's width of 1, with a pattern offset of 2.
                         List<double> list = new List<double>();
                         list.Add(3);

@@ -243,10 +243,10 @@ namespace WPFMindControls.Layout
                         }
                     }
 
-                    // When there are several children and the line type is not Straight, the gap
+                    // When there are several children and the line type is not Poly, the gap
                     // below the node is widened to (total child width / 2.5) / MaxDegress whenever
                     // needBiggerHeight returns true for the two half-widths and the current gap.
-                    if (node.ChildNodes.Count != 1 && node.NodeModel.MapModel.LineType != MMLineType.Straight)
+                    if (node.ChildNodes.Count != 1 && node.NodeModel.MapModel.LineType != MMLineType.Poly)
                     {
                         if (needBiggerHeight(new Point(needsWidth/2, 0), new Point(powerWith/2, gap)))
                         {
@@ -415,7 +415,7 @@ namespace WPFMindControls.Layout
                 if (node.ParentNode != null && node.Map.DraggingNode != node)
                 {
                     //虚线
-                    if (node.NodeModel.NodeType == MMNodeType.ReferenceNode)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         var list = new DoubleCollection
                         {
@@ -441,9 +441,9 @@ namespace WPFMindControls.Layout
                     AccuratePathPoints(ref startPoint, ref endPoint, true);
 
                     
-                    if (lineType == MMLineType.Straight)
+                    if (lineType == MMLineType.Poly)
                     {
-                        // Straight draws an elbow: down from the start to one third of the
+                        // Poly draws an elbow: down from the start to one third of the
                         // vertical distance, across, then down to the end. Example: a start of
                         // (100,0) and an end of (160,90) give corners at (100,30) and (160,30).
                         Point control1 = new Point(startPoint.X, (endPoint.Y - startPoint.Y)/3+startPoint.Y);

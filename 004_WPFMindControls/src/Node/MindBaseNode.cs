@@ -12,7 +12,6 @@ using System.Windows.Media.Imaging;
 
 using Business.BusinessModel;
 using Business.Enum;
-using MindMapCommon;
 
 using System.Windows.Documents;
 using System.Windows.Controls;
@@ -181,7 +180,70 @@ namespace WPFMindControls.Node
 
         public abstract void SetSkinInfo(SkinInfo skinInfo, PageLayoutType oldPageLayoutType, PageLayoutType newPageLayoutType);
 
-        public abstract MindBaseNode AddNewTextNode(bool isLabelNode = false);
+        public MindBaseNode AddNewTextNode(bool isLabelNode = false)
+        {
+            var preNodeModel = FileModifyCheckManager.GetInstance().GetPreModifiedNodeModel(NodeModel);
+            MMNodeType nodeType = MMNodeType.Normal;
+            if (isLabelNode)
+            {
+                nodeType = MMNodeType.Label;
+            }
+            else
+            {
+                // A plain child of a node of type 0 becomes a Main node. Otherwise it is a Normal node,
+                // or a Label node when requested.
+                if (GetNodeType() == 0)
+                {
+                    nodeType = MMNodeType.Main;
+                }
+            }
+            MindNormalNode newNode = null;
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                // A folded parent is unfolded first so the new child can be laid out and shown.
+                if (Folded)
+                {
+                    UnfoldSelf(false, false);
+                }
+                MapModel mapModel = this.Map.MapModel;
+                NodeModel newNodeModel = new NodeModel();
+                newNodeModel.NodeType = nodeType;
+                newNodeModel.MapModel = mapModel;
+                newNodeModel.MapIdentifier = mapModel.Identifier;
+                newNodeModel.SetFont(FontUtil.DefaultFontFamily.Source, (int)FontUtil.DefaultFontSize);
+                newNodeModel.NodeString = "";
+                if (isLabelNode)
+                {
+                    newNodeModel.Alignment = Business.Enum.MMTextAlignment.Left;
+                }
+                else
+                {
+                    newNodeModel.Alignment = Business.Enum.MMTextAlignment.Center;
+                }
+                AddChildNodeModel(newNodeModel);
+                newNode = new MindNormalNode(newNodeModel, Skin);
+                AddChildNode(newNode);
+                Map.AddNode(newNode);
+
+                CheckHasChildren();//配置当前对象，是否有孩子节点
+                Map.UnselectedAllNode();//取消其他处于编辑状态节点的编辑状态
+                Map.RenderWithFocusNode(this);
+                //调整滚动区
+                Map.ScrollNodeToVisibleRect(newNode, false);
+
+                // The pre-change snapshot was taken before the transaction but is registered only
+                // after the child exists. Both this node and the new one are then saved, because
+                // the parent's child list changed too.
+                FileModifyCheckManager.GetInstance().UpdateNodesModifyCheckPool(NodeModel?.MapModel, new List<NodeModel>() { preNodeModel });
+                this.SaveData();
+                newNode.SaveData();
+                if (Map != null && Map.DatabaseType == DatabaseType.Local)
+                {
+                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
+                }
+            });
+            return newNode;
+        }
 
         public MindBaseNode GetNodeByModel(NodeModel nodeModel)
         {
@@ -418,7 +480,7 @@ namespace WPFMindControls.Node
 
             if (FoldedBtn != null)
             {
-                if (NodeModel.MapModel.LayoutType == PageLayoutType.PortraitLayout)
+                if (NodeModel.MapModel.LayoutType == PageLayoutType.VertiLayout)
                 {
                     totalSize.Height = totalSize.Height + FoldedBtn.Size.Height;
                 }
@@ -684,7 +746,7 @@ namespace WPFMindControls.Node
             Horvered = false;
         }
 
-        protected void AddChildNodeModel(NodeModel newNodeModel, NodeIndex nodeIndex)
+        protected void AddChildNodeModel(NodeModel newNodeModel, NodeIndex nodeIndex = null)
         {
             var preModifiedNodeModel = FileModifyCheckManager.GetInstance().GetPreModifiedNodeModel(NodeModel);
             FileModifyCheckManager.GetInstance().UpdateNodesModifyCheckPool(NodeModel?.MapModel, new List<NodeModel>() { preModifiedNodeModel });
@@ -698,7 +760,7 @@ namespace WPFMindControls.Node
                         nodeRep.AddSubModel(newNodeModel, nodeIndex, false, NodeModel);
                     }
 
-                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, DatabaseType.SQLite, ModifyPriority.Normal);
+                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, DatabaseType.Local, ModifyPriority.Medium);
                 }, null);
 
             DataInstanceManager.DataTransactionChangeAction(
@@ -707,7 +769,7 @@ namespace WPFMindControls.Node
                 }, null);
         }
 
-        public void AddChildNode(MindBaseNode node, NodeIndex nodeIndex, bool needCheck = true)
+        public void AddChildNode(MindBaseNode node, NodeIndex nodeIndex = null, bool needCheck = true)
         {
             try
             {
@@ -906,10 +968,10 @@ namespace WPFMindControls.Node
 
                         SaveData();
 
-                        if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
+                        if (this.Map != null && this.Map.DatabaseType == DatabaseType.Local)
                         {
                             //持久化 或者设置状态为已改动
-                            FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Normal);
+                            FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Medium);
                         }
 
                     }, null);
@@ -1195,7 +1257,7 @@ namespace WPFMindControls.Node
                 lv++;
                 tempParent = tempParent.ParentNodeModel;
             }
-            if (this.NodeModel.NodeType == MMNodeType.Annotation)
+            if (this.NodeModel.NodeType == MMNodeType.Label)
             {
                 lv = 3;
             }
@@ -1225,10 +1287,10 @@ namespace WPFMindControls.Node
 
                     setFoldState(true, needRefreshMap, needSaveData);
 
-                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
+                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.Local)
                     {
                         //持久化 或者设置状态为已改动
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Medium);
                     }
                 }, null);
         }
@@ -1245,10 +1307,10 @@ namespace WPFMindControls.Node
 
                     setFoldState(false, needRefreshMap, needSaveData);
 
-                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
+                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.Local)
                     {
                         //持久化 或者设置状态为已改动
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Medium);
                     }
 
                 }, null);
@@ -1549,10 +1611,10 @@ namespace WPFMindControls.Node
                 nodeRep.SaveData(newModel);
 
 
-                if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
+                if (this.Map != null && this.Map.DatabaseType == DatabaseType.Local)
                 {
                     //持久化 或者设置状态为已改动
-                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Normal);
+                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Medium);
                 }
 
 
@@ -1608,7 +1670,7 @@ namespace WPFMindControls.Node
                     if (parentNode != null && this.Map != null)
                     {
                         //持久化 或者设置状态为已改动
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(parentNode?.MapModel, this.Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(parentNode?.MapModel, this.Map.DatabaseType, ModifyPriority.Medium);
                     }
 
                 }, null);
@@ -1621,18 +1683,18 @@ namespace WPFMindControls.Node
 
         public bool PasteSystemClipBoradImage()
         {
-            if (this.NodeModel.NodeType == MMNodeType.Annotation)
+            if (this.NodeModel.NodeType == MMNodeType.Label)
             {
                 if (this.Map != null)
                 {
                     this.Map.ShowWarning("无法粘贴至标注节点");
                 }
-                // Annotation nodes return true after showing a warning, so callers treat the paste
+                // Label nodes return true after showing a warning, so callers treat the paste
                 // as handled and do not try anything else.
                 return true;
             }
 
-            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.SystemClipBoard)
+            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.System)
             {
                 try
                 {

@@ -3,15 +3,12 @@ using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.FileModifyCheck;
 using Business.ICloud;
-using Business.Reference;
 using Common;
 using DAL;
 using FormulaTextEditor.Drawer;
-using GraphicsLayoutHelper;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Win32;
-using NetworkSupport;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,7 +23,6 @@ using WPFMindControls.Data;
 using WPFMindControls.Render;
 using Point = System.Windows.Point;
 using WPFMindControls.Node;
-using WPFMindControls.Util;
 using System.Windows.Input;
 
 namespace WPFMindControls.Node
@@ -183,7 +179,7 @@ namespace WPFMindControls.Node
             if (!string.IsNullOrEmpty(nodeModel.ContentImageUrl))
             {
                 ServerHelp serverHelp = new ServerHelp();
-                byte[] buffer = serverHelp.DownloadImage(nodeModel.ContentImageUrl, GraphicsLayoutHelper.Util.CreateImageResPath(nodeModel.Identifier));
+                byte[] buffer = serverHelp.DownloadImage(nodeModel.ContentImageUrl, MindNetCommon.Util.CreateImageResPath(nodeModel.Identifier));
                 if (buffer != null && buffer.Length > 0)
                 {
                     ContentImage = ByteArrayToBitmapImage(buffer);
@@ -222,10 +218,10 @@ namespace WPFMindControls.Node
             // The file is looked up by this node's identifier. When it is missing, the file of
             // SourceImageID is used instead, and needSaveImage is set so that a copy is written
             // under this node's own identifier afterwards.
-            string filePath = ImageUtil.GetImageNodeResFile(NodeModel.Identifier);
+            string filePath = MindNetCommon.Util.GetImageNodeResFile(NodeModel.Identifier);
             if (!File.Exists(filePath) && !string.IsNullOrEmpty(NodeModel.SourceImageID))
             {
-                filePath = ImageUtil.GetImageNodeResFile(NodeModel.SourceImageID);
+                filePath = MindNetCommon.Util.GetImageNodeResFile(NodeModel.SourceImageID);
                 needSaveImage = true;
             }
 
@@ -624,7 +620,7 @@ namespace WPFMindControls.Node
                 NodeRepository nodeRepository = new NodeRepository(Map.DatabaseType);
                 nodeRepository.SaveToDatabase(NodeModel);
                 Map.RenderWithFocusNode(this);
-                if (Map != null && Map.DatabaseType == DatabaseType.MapEditing)
+                if (Map != null && Map.DatabaseType == DatabaseType.Local)
                 {
                     FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.High);
                 }
@@ -633,7 +629,7 @@ namespace WPFMindControls.Node
             MapModel mapModel = NodeModel.MapModel;
             if (NodeModel != null && mapModel != null)
             {
-                FileModifyCheckManager.GetInstance().CheckFileModifyState(mapModel, DatabaseType.MapEditing, ModifyPriority.High);
+                FileModifyCheckManager.GetInstance().CheckFileModifyState(mapModel, DatabaseType.Local, ModifyPriority.High);
             }
 
             Render();
@@ -713,7 +709,7 @@ namespace WPFMindControls.Node
                 Point location = Location;
                 // When the fold button sits on the left, the content is shifted right by the
                 // button's width.
-                if (FoldBtnPosition == MindBaseNode.FoldStructType.Left && FoldedBtn != null)
+                if (FoldBtnPosition == FoldBtnPosition.Left && FoldedBtn != null)
                 {
                     location = new Point(Location.X + foldBtnSize, Location.Y);
                 }
@@ -901,7 +897,7 @@ namespace WPFMindControls.Node
             }
 
             Point location = Location;
-            if (FoldBtnPosition == FoldStructType.Left)
+            if (FoldBtnPosition == FoldBtnPosition.Left)
             {
                 location = new Point(Location.X + foldBtnSize, Location.Y);
             }
@@ -1071,12 +1067,12 @@ namespace WPFMindControls.Node
         {
             double x = 0;
             double y = 0;
-            if (Map.MapModel.LayoutType == PageLayoutType.Vertical)
+            if (Map.MapModel.LayoutType == PageLayoutType.VertiLayout)
             {
                 x = Width / 2 + Location.X;
                 y = Location.Y + Height;
             }
-            else if (Map.MapModel.LayoutType == PageLayoutType.Horizontal)
+            else if (Map.MapModel.LayoutType == PageLayoutType.HoriLayout)
             {
                 x = Location.X + Width;
                 y = Location.Y + Height / 2;
@@ -1093,12 +1089,12 @@ namespace WPFMindControls.Node
             double x = 0;
             double y = 0;
 
-            if (Map.MapModel.LayoutType == PageLayoutType.Vertical)
+            if (Map.MapModel.LayoutType == PageLayoutType.VertiLayout)
             {
                 x = Width / 2 + Location.X;
                 y = Location.Y;
             }
-            else if (Map.MapModel.LayoutType == PageLayoutType.Horizontal)
+            else if (Map.MapModel.LayoutType == PageLayoutType.HoriLayout)
             {
                 x = Location.X;
                 y = Location.Y + Height / 2;

@@ -26,7 +26,6 @@ using Infrastucture.EventNames;
 using Business.FileModifyCheck;
 using Business.Enum;
 using System.Windows.Threading;
-using Microsoft.Practices.Prism.Commands;
 using MindMath.Data;
 using MindMath.Controls;
 using WPFMindControls.Render;
@@ -352,9 +351,9 @@ namespace WPFMindControls.Node
                 {
                     // Default alignment depends on node type: label nodes are left-aligned and all
                     // other nodes are centred. Unknown values fall back to left.
-                    case Business.Enum.MMTextAlignment.Default:
+                    case Business.Enum.MMTextAlignment.Unknown:
                         {
-                            if (nodeModel.NodeType == Business.Enum.MMNodeType.LabelNode)
+                            if (nodeModel.NodeType == Business.Enum.MMNodeType.Label)
                             {
                                 _textAlignment = TextAlignment.Left;
                             }
@@ -432,7 +431,7 @@ namespace WPFMindControls.Node
 
         /// <summary>
         /// Mirrors the alignment mapping in loadContent and is used to capture the value to restore
-        /// on undo. It returns Left both for label nodes with Default alignment and for unknown
+        /// on undo. It returns Left both for label nodes with Unknown alignment and for unknown
         /// values.
         /// </summary>
         private TextAlignment LoadTexAligment(NodeModel nodeModel)
@@ -449,9 +448,9 @@ namespace WPFMindControls.Node
                 case MMTextAlignment.Center:
                     textAlignment = TextAlignment.Center;
                     break;
-                case MMTextAlignment.Default:
+                case MMTextAlignment.Unknown:
                     {
-                        if (nodeModel.NodeType != Business.Enum.MMNodeType.LabelNode)
+                        if (nodeModel.NodeType != Business.Enum.MMNodeType.Label)
                         {
                             textAlignment = TextAlignment.Center;
                         }
@@ -885,7 +884,7 @@ namespace WPFMindControls.Node
                 }
                 if (Map != null && Map.DatabaseType == DatabaseType.Local)
                 {
-                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                 }
             });
         }
@@ -927,7 +926,7 @@ namespace WPFMindControls.Node
         public string GetLayoutName()
         {
             string name = "VertiLayout";
-            if (NodeModel.MapModel.LayoutType == PageLayoutType.ClassLayout)
+            if (NodeModel.MapModel.LayoutType == PageLayoutType.Classical)
             {
                 name = "ClassicalLayout";//经典布局
             }
@@ -945,7 +944,7 @@ namespace WPFMindControls.Node
         public string GetLayoutName(PageLayoutType pageLayoutType)
         {
             string name = "VertiLayout";
-            if (pageLayoutType == PageLayoutType.ClassLayout)
+            if (pageLayoutType == PageLayoutType.Classical)
             {
                 name = "ClassicalLayout";//经典布局
             }
@@ -1009,7 +1008,7 @@ namespace WPFMindControls.Node
                 {
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 }
             });
@@ -1043,7 +1042,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
             }
@@ -1075,7 +1074,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
             }
@@ -1147,7 +1146,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
             }
@@ -1199,7 +1198,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
             }
@@ -1231,7 +1230,7 @@ namespace WPFMindControls.Node
                         break;
 
                     default:
-                        NodeModel.Alignment = MMTextAlignment.Default;
+                        NodeModel.Alignment = MMTextAlignment.Unknown;
                         break;
                 }
                 if (TextEditor != null)
@@ -1245,7 +1244,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (needCheckModifyState && Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
             }
@@ -1405,7 +1404,7 @@ namespace WPFMindControls.Node
                     SaveData();
                     if (Map != null && Map.DatabaseType == DatabaseType.Local)
                     {
-                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                        FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                     }
                 });
                 return;
@@ -1426,7 +1425,7 @@ namespace WPFMindControls.Node
                 SaveData();
                 if (Map != null && Map.DatabaseType == DatabaseType.Local)
                 {
-                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
+                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Medium);
                 }
                 // The map is renamed inside the same transaction as the node save.
                 // UpdateMapModelName itself returns unless this node is the map's root.
@@ -1540,71 +1539,6 @@ namespace WPFMindControls.Node
         {
             // Same conversion as InsertLatex: end minus start becomes the length.
             TextEditor.InsertTextWithUndo(str, new FormulaCommons.Range(replaceRange.Start, replaceRange.End - replaceRange.Start));
-        }
-
-        public override MindBaseNode AddNewTextNode(bool isLabelNode = false)
-        {
-            var preNodeModel = FileModifyCheckManager.GetInstance().GetPreModifiedNodeModel(NodeModel);
-            MMNodeType nodeType = MMNodeType.HasBorderNode;
-            if (isLabelNode)
-            {
-                nodeType = MMNodeType.LabelNode;
-            }
-            else
-            {
-                // A plain child of a node of type 0 becomes a MainNode. Otherwise it has a border,
-                // or is a label node when requested.
-                if (GetNodeType() == 0)
-                {
-                    nodeType = MMNodeType.MainNode;
-                }
-            }
-            MindNormalNode newNode = null;
-            DataInstanceManager.DataTransactionChangeAction(() =>
-            {
-                // A folded parent is unfolded first so the new child can be laid out and shown.
-                if (Folded)
-                {
-                    UnfoldSelf(false, false);
-                }
-                MapModel mapModel = this.Map.MapModel;
-                NodeModel newNodeModel = new NodeModel();
-                newNodeModel.NodeType = nodeType;
-                newNodeModel.MapModel = mapModel;
-                newNodeModel.MapIdentifier = mapModel.Identifier;
-                newNodeModel.SetFont(FontUtil.DefaultFontFamily.Source, (int)FontUtil.DefaultFontSize);
-                newNodeModel.NodeString = "";
-                if (isLabelNode)
-                {
-                    newNodeModel.Alignment = Business.Enum.MMTextAlignment.Left;
-                }
-                else
-                {
-                    newNodeModel.Alignment = Business.Enum.MMTextAlignment.Center;
-                }
-                AddChildNodeModel(newNodeModel);
-                newNode = new MindNormalNode(newNodeModel, Skin);
-                AddChildNode(newNode);
-                Map.AddNode(newNode);
-
-                CheckHasChildren();//配置当前对象，是否有孩子节点
-                Map.UnselectedAllNode();//取消其他处于编辑状态节点的编辑状态
-                Map.RenderWithFocusNode(this);
-                //调整滚动区
-                Map.ScrollNodeToVisibleRect(newNode, false);
-
-                // The pre-change snapshot was taken before the transaction but is registered only
-                // after the child exists. Both this node and the new one are then saved, because
-                // the parent's child list changed too.
-                FileModifyCheckManager.GetInstance().UpdateNodesModifyCheckPool(NodeModel?.MapModel, new List<NodeModel>() { preNodeModel });
-                this.SaveData();
-                newNode.SaveData();
-                if (Map != null && Map.DatabaseType == DatabaseType.Local)
-                {
-                    FileModifyCheckManager.GetInstance().CheckFileModifyState(NodeModel?.MapModel, Map.DatabaseType, ModifyPriority.Normal);
-                }
-            });
-            return newNode;
         }
 
         public override void Select()
