@@ -777,7 +777,9 @@ namespace WPFMindControls.Node
                 }
 
                 #region 进度条绘制
-                if (needDrawProgress)
+                // A ring under 15 px (a node side under 60 px) is not drawn; the selection frame
+                // below still is.
+                if (needDrawProgress && Math.Min(totalSize.Width, totalSize.Height) >= 60)
                 {
                     //根据长宽比绘制进度条
                     int fontSize = 16;
@@ -793,13 +795,6 @@ namespace WPFMindControls.Node
                     else
                     {
                         progressDimension = 50;
-                    }
-
-                    // Under 15 px the method returns here, still inside the drawing block, so the
-                    // selection frame and base.Render are not reached in that frame.
-                    if (progressDimension < 15)
-                    {
-                        return;
                     }
 
                     //绘制文字
