@@ -190,8 +190,8 @@ namespace WPFMindControls.Node
             }
             else
             {
-                // A plain child of a node of type 0 becomes a Main node. Otherwise it is a Normal node,
-                // or a Label node when requested.
+                // A plain child of a node of type 0 becomes a Main node. Otherwise it is a Normal
+                // node, or a Label node when requested.
                 if (GetNodeType() == 0)
                 {
                     nodeType = MMNodeType.Main;
