@@ -39,7 +39,10 @@ namespace Common
             {
                 if (_frame.Image != null)
                 {
-                    _handler?.Invoke(_frame.Image);
+                    // The caller takes the photo over (and disposes it), so the frame lets it go.
+                    Image photo = _frame.Image;
+                    _frame.Image = null;
+                    _handler?.Invoke(photo);
                     Close();
                 }
             };
