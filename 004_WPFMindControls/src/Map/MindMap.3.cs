@@ -487,7 +487,7 @@ namespace WPFMindControls.Map {
                 }
                     // A system-clipboard image is tried first. Only when the node does not accept
                     // it does the normal node paste run.
-                    if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.System)
+                    if (PasteBoard.DefaultPasteBoard().VaildPasteType == Business.BusinessModel.Model.CurrentVaildPasteType.System)
                 {
                     //尝试将剪贴板的图片粘贴到该节点
                     if (_currentRightClickNode.PasteSystemClipBoradImage())
