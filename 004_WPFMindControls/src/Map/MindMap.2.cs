@@ -298,10 +298,6 @@ namespace WPFMindControls.Map
 
         public void Render()
         {
-            if (renderSuspended)
-            {
-                return;
-            }
             if (RootNode != null)
             {
                 Size totalSize = _layoutHelper.GetTotalNeedsSizeForNode(RootNode);

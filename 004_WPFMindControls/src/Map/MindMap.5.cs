@@ -21,9 +21,6 @@ namespace WPFMindControls.Map
 {
     public partial class MindMap : IKeyboardOwner
     {
-        //renderMap(false)到renderMap(true)之间不渲染
-        bool renderSuspended = false;
-
         #region 载入导图
         /// <summary>
         /// 载入并显示一张导图：needLoadNodeModels时先从存储读出它的节点；按导图的布局类型选布局组件，
@@ -128,11 +125,10 @@ namespace WPFMindControls.Map
         }
 
         /// <summary>
-        /// false：暂停渲染；true：恢复并重新渲染
+        /// 一组改动（RunUndoTransection）开始时为false，不渲染；结束时为true，重新布局并渲染一次
         /// </summary>
         void renderMap(bool needRender)
         {
-            renderSuspended = !needRender;
             if (needRender)
             {
                 Render();
@@ -158,6 +154,7 @@ namespace WPFMindControls.Map
             }
             SelectNode(newNode);
             (newNode as MindNormalNode)?.StartEdting();
+            SetFocus();
             CreatedNewNode?.Invoke(newNode);
         }
 
