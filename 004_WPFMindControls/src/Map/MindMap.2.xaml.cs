@@ -463,8 +463,8 @@ namespace WPFMindControls.Map
             return newMapModel;
         }
         /// <summary>
-        /// Children of the root become Level1Node, and every deeper normal node becomes Level2Node.
-        /// Image frames and labels keep their type, and their subtrees are not visited.
+        /// Children of the root become Main, and every deeper node becomes Normal.
+        /// Images and labels keep their type, and their subtrees are not visited.
         /// </summary>
         void UpdateNodeTypeRecursively(NodeModel nodeModel)
         {

@@ -479,7 +479,7 @@ namespace WPFMindControls.Map {
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             if (_currentRightClickNode != null)
             {
-                // Note nodes never accept a paste, and the user is told why.
+                // Label nodes never accept a paste, and the user is told why.
                 if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Label)
                 {
                     ShowWarning("无法粘贴至标注节点");

@@ -72,7 +72,7 @@ namespace WPFMindControls.Map
         }
 
         /// <summary>
-        /// Attribute nodes cannot take children, so a paste onto one is refused with a warning. A
+        /// Label nodes cannot take children, so a paste onto one is refused with a warning. A
         /// system clipboard image is tried first, and model paste runs only when that returns
         /// false.
         /// </summary>
@@ -144,7 +144,7 @@ namespace WPFMindControls.Map
                             NodeModel newModel = nodeRepository.CopyNodeModel(pasteModel, false, true);
 
                             // Ordinary node types are set one level below the target and capped at
-                            // TemplateNode. Attribute and later types keep their own type.
+                            // Normal. Label and later types keep their own type.
                             if (newModel.NodeType < MMNodeType.Label)
                             {
                                 newModel.NodeType = (MMNodeType)Math.Min((int)targetNode.NodeModel.NodeType + 1, (int)MMNodeType.Normal);
@@ -518,7 +518,7 @@ namespace WPFMindControls.Map
                     y = height / 2 - node.Height / 2;
                     break;
                 case PageLayoutType.Classical:
-                    // When the fishbone root is printed, print-mode layout is turned off and the
+                    // When the classical root is printed, print-mode layout is turned off and the
                     // root is centred.
                     if (node == RootNode)
                     {

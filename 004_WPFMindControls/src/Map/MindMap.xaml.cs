@@ -136,7 +136,7 @@ namespace WPFMindControls.Map {
                                         this.RenderWithFocusNode(RootNode); // resort the child nodes
                                         // The file-modify check is raised after the save, so that
                                         // a conflict with a newer copy of the map file is detected
-                                        // with priority ConflictNew.
+                                        // with priority High.
                                         Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
                                     }), null);
                                 }, () => {
