@@ -788,9 +788,22 @@ namespace WPFMindControls.Map
             WarningInfoShow?.Invoke(info);
         }
 
-        public void ClearAllCustomAppearance()
+        /// <summary>
+        /// The cleared nodes are saved and the map is reloaded to show them in the skin's style, as
+        /// the label conversion does.
+        /// </summary>
+        public async void ClearAllCustomAppearance()
         {
             RootNode.ClearAllCustomAppearance();
+            List<NodeModel> changedNodeModels = RootNode.ChildNodes.Select(p => p.NodeModel).ToList();
+            changedNodeModels.Add(RootNode.NodeModel);
+            MapModel.SetHighModifyPriority(Common.Utils.GetCurrentTimeStamp());
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                new NodeRepository(DatabaseType).SaveToDatabase(changedNodeModels);
+                new MapRepository(DatabaseType).SaveToDatabase(MapModel);
+            });
+            await LoadData(MapModel, Skin, DatabaseType);
         }
 
         public void RecordScrollLocation()

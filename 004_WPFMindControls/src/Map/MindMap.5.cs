@@ -23,12 +23,15 @@ namespace WPFMindControls.Map
     {
         #region 载入导图
         /// <summary>
-        /// 载入并显示一张导图：needLoadNodeModels时先从存储读出它的节点；按导图的布局类型选布局组件，
-        /// 按皮肤设背景，建节点树，渲染并滚到记录的位置，再载入图片
+        /// 显示一张导图（其节点模型已随工作空间读出）：按导图的布局类型选布局组件，按皮肤设背景，
+        /// 建节点树，渲染并滚到记录的位置，再载入图片；后台重新载入时（showLoading为false）不显示载入提示
         /// </summary>
-        public async Task LoadData(MapModel mapModel, SkinInfo skin, DatabaseType databaseType, bool needLoadNodeModels = true)
+        public async Task LoadData(MapModel mapModel, SkinInfo skin, DatabaseType databaseType, bool showLoading = true)
         {
-            ShowLoading?.Invoke();
+            if (showLoading)
+            {
+                ShowLoading?.Invoke();
+            }
             EndEditNode(false);
             if (MapModel != null)
             {
@@ -63,16 +66,15 @@ namespace WPFMindControls.Map
                 mapModel.UndoMG = new MMUndoManager();
                 mapModel.UndoMG.ReflushUndoState += (mg) => RefreshUndoBtnState?.Invoke();
             }
-            if (needLoadNodeModels)
-            {
-                new NodeRepository(databaseType).GetNodeModelsByMap(mapModel);
-            }
 
             RootNode = await LoadNodeData(mapModel.RootNodeModel, true, false);
             RenderWithInitPoint(ConfigHelper.GetPageScrollPos(mapModel.Identifier));
             loadNodeImage();
             RefreshUndoBtnState?.Invoke();
-            HideLoading?.Invoke();
+            if (showLoading)
+            {
+                HideLoading?.Invoke();
+            }
             MapChanged?.Invoke(mapModel);
         }
 
