@@ -10,37 +10,25 @@ using WPFMindControls.Data;
 using WPFMindControls.Layout;
 using System.Globalization;
 using System.IO;
-using Data_Transportor;
 using System.Windows.Media.Effects;
 using Common;
-using LayoutHelper;
 using System.Timers;
 using Business.Enum;
 using System.Windows.Threading;
-using Common.ScreenCapture;
-using Common.SQLite;
-using Business.BusinessModel.HelperClass;
 using System.Windows.Automation;
 using Business.BusinessModel;
-using WPFMindControls.Commons;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using Common.SystemLayer;
 using DAL;
 using Forms = System.Windows.Forms;
 using Newtonsoft.Json;
-using FormulaTextEditor.CursorHandle;
 using FormulaTextEditor.Controls;
 using FormulaCommons;
-using WPFMindControls.Node.Draw;
 using WPFControls;
-using NetworkSupport;
 using Business.BusinessModel.Repository;
 using FormulaTextEditor;
 using System.Linq.Expressions;
-using WPFMindControls.Formula;
-using WPFMindControls.Formula.MathPuzzle;
 
 namespace WPFMindControls.Map
 {
@@ -359,9 +347,9 @@ namespace WPFMindControls.Map
 
             ContextMenu contextMenu = new ContextMenu();
             
-            // Three menus: background, a node when the map is not stored in SQLite (expand and
-            // collapse only), and a node in a SQLite map (full menu).
-            bool isPersonMap = DatabaseType == DatabaseType.SQLITE;
+            // Three menus: background, a node when the map is not in the local store (expand and
+            // collapse only), and a node in a local map (full menu).
+            bool isPersonMap = DatabaseType == DatabaseType.Local;
             if (node == null)
             {
                 // The background menu targets the root node, so expand, collapse and the other
@@ -374,6 +362,7 @@ namespace WPFMindControls.Map
                 MenuItem subItem2 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
                 MenuItem subItem3 = WPFUtil.CreateMenuItem("全选", Item_SelectAll_Click);
                 MenuItem item1 = WPFUtil.CreateMenuItem("重新载入图片", Item_ReFetchImage_Click);
+                MenuItem item4 = WPFUtil.CreateMenuItem("图片检查", Image_LocalCount);
 
                 MenuItem item2 = WPFUtil.CreateMenuItem("将所有标注节点转换成普通节点", Item_ConvertLabelToNormalNode_Click);
 
@@ -382,6 +371,7 @@ namespace WPFMindControls.Map
                 contextMenu.Items.Add(subItem2);
                 contextMenu.Items.Add(new Separator());
                 contextMenu.Items.Add(item1);
+                contextMenu.Items.Add(item4);
                 if (isPersonMap)
                 {
 
@@ -417,7 +407,7 @@ namespace WPFMindControls.Map
                 contextMenu.MaxHeight = 600;
                 _currentRightClickNode = node;
 
-                if (DatabaseType == DatabaseType.SQLITE)
+                if (DatabaseType == DatabaseType.Local)
                 {
                     MenuItem createChildMap = WPFUtil.CreateMenuItem("创建子图", Item_CreateChildMap_Click);
 
@@ -484,7 +474,7 @@ namespace WPFMindControls.Map
                         createParent.Visibility = Visibility.Hidden;
                     }
                     //图片节点
-                    if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Image)
                     {
 
                         if ((node as MindImageNode).IsImageDownloading == true)
@@ -502,7 +492,7 @@ namespace WPFMindControls.Map
 
                     // Label nodes cannot have sub-maps, children or pasted content, so those
                     // entries are disabled.
-                    if (node.NodeModel.NodeType == MMNodeType.LABELNODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         createChildMap.IsEnabled = false;
                         migrateChildMap.IsEnabled = false;
@@ -524,7 +514,7 @@ namespace WPFMindControls.Map
                                 migrateChildMap.IsEnabled = false;
                             }
 
-                            if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                            if (node.NodeModel.NodeType == MMNodeType.Image)
                             {
                                 createChildMap.IsEnabled = false;
                                 migrateChildMap.IsEnabled = false;
@@ -572,7 +562,7 @@ namespace WPFMindControls.Map
                     }
                     contextMenu.Items.Add(new Separator());
                     // Sub-map entries are hidden for label nodes and in the student version.
-                    if (node.NodeModel.NodeType != MMNodeType.LABELNODE && !IsStudentVersion)
+                    if (node.NodeModel.NodeType != MMNodeType.Label && !IsStudentVersion)
                     {
                         contextMenu.Items.Add(createChildMap);
                         contextMenu.Items.Add(migrateChildMap);
@@ -594,7 +584,7 @@ namespace WPFMindControls.Map
                     contextMenu.Items.Add(mi4);
 
 
-                    if (node.NodeModel.NodeType == MMNodeType.IMAGENODE)
+                    if (node.NodeModel.NodeType == MMNodeType.Image)
                     {
                         contextMenu.Items.Add(new Separator());
 
@@ -643,9 +633,9 @@ namespace WPFMindControls.Map
                         bool handled = false;
                         // A node counts as locally missing only when it has an identifier and
                         // neither resource file exists; otherwise the image is treated as present.
-                        if (!File.Exists(ImageUtil.CreateImageResPath(model.Identifier)) && !string.IsNullOrEmpty(model.Identifier))
+                        if (!File.Exists(MindNetCommon.Util.CreateImageResPath(model.Identifier)) && !string.IsNullOrEmpty(model.Identifier))
                         {
-                            if (!File.Exists(ImageUtil.GetImageNodeResFile(model.Identifier)))
+                            if (!File.Exists(MindNetCommon.Util.GetImageNodeResFile(model.Identifier)))
                                 localMissing++;
                             else
                                 handled = true;
@@ -669,14 +659,12 @@ namespace WPFMindControls.Map
 
         private void Item_ItemRetrive_Click(object sender, RoutedEventArgs e)
         {
-            NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLITE);
-            MapRepository mapRepository = new MapRepository(DatabaseType.SQLITE);
+            NodeRepository nodeRepository = new NodeRepository(DatabaseType.Local);
+            MapRepository mapRepository = new MapRepository(DatabaseType.Local);
             
 
             if (_currentRightClickNode != null)
             {
-                // The transaction is ended only in the success callback when MapModel is set, or
-                // in the catch block.
                 DataInstanceManager.BeginTransaction();
 
                 try
@@ -688,25 +676,25 @@ namespace WPFMindControls.Map
                             if (MapModel != null)
                             {
                                 nodeRepository.GetNodeModelsByMap(MapModel);
-                                // The reload runs in the background and is not awaited, so the
-                                // save below does not wait for it.
-                                Task.Run(async () =>
+                                // The reload is queued on the UI thread, which builds the node
+                                // visuals, and is not awaited, so the save below does not wait for it.
+                                Dispatcher.InvokeAsync(async () =>
                                 {
-                                    await LoadData(MapModel, Skin, DatabaseType.SQLITE, false);
+                                    await LoadData(MapModel, Skin, DatabaseType.Local, false);
                                 });
-                                // FORCE priority with a fresh timestamp makes the recovered nodes
+                                // High priority with a fresh timestamp makes the recovered nodes
                                 // the version kept when the map is saved.
-                                MapModel.FileModifyPriority = ModifyPriority.FORCE;
-                                MapModel.ModifyPriority = ModifyPriority.FORCE;
+                                MapModel.FileModifyPriority = ModifyPriority.High;
+                                MapModel.ModifyPriority = ModifyPriority.High;
                                 MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
                                 mapRepository.SaveData(MapModel);
-                                DataInstanceManager.EndTransaction(null);
                             }
                         }
                         else
                         {
                             ShowWarning("没有丢失的子节点！");
                         }
+                        DataInstanceManager.EndTransaction(null);
                     });
                 }
                 catch(Exception ex)
