@@ -1,0 +1,589 @@
+/*
+ * The main window: the menu, the map tree and the map control in a ScrollViewer. It handles the
+ * events the map control raises for its host, and its menu starts the jobs nothing else starts.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Forms.Integration;
+using System.Windows.Media;
+using Business;
+using Business.BusinessModel;
+using Business.BusinessModel.Model;
+using Business.BusinessModel.Repository;
+using Business.Enum;
+using Business.Export;
+using Business.BusinessModel.Extension;
+using Business.ICloud;
+using Business.JsonData;
+using Business.LinkNode;
+using DAL;
+using Infrastucture;
+using MindMath.Data;
+using MindNetCommon;
+using MindNetCommon.FormAndCtrls;
+using MindNetCommon.Helper;
+using MindNetForWPF.Stubs;
+using Newtonsoft.Json;
+using WPFMindControls.Data;
+using WPFMindControls.Map;
+using WPFMindControls.Node;
+
+namespace MindNetForWPF
+{
+    public class MainWindow : Window
+    {
+        private readonly MindMap mindMap = new MindMap();
+        private readonly ScrollViewer scrollViewer = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        private readonly SkinInfo skin = new SkinInfo
+        {
+            backColor = Colors.White,
+            rootNodeBackColor = Color.FromRgb(0x3A, 0x6E, 0xA5), rootNodeBorderColor = Color.FromRgb(0x3A, 0x6E, 0xA5), rootNodeTextColor = Colors.White,
+            mainNodeBackColor = Color.FromRgb(0xDD, 0xEB, 0xF7), mainNodeBorderColor = Color.FromRgb(0x3A, 0x6E, 0xA5), mainNodeTextColor = Colors.Black,
+            normalNodeBackColor = Colors.White, normalNodeBorderColor = Color.FromRgb(0x99, 0x99, 0x99), normalNodeTextColor = Colors.Black,
+            lineColor = Color.FromRgb(0x66, 0x66, 0x66)
+        };
+        private readonly MapTreeMgr treeMgr = new MapTreeMgr(new System.Windows.Forms.TreeView { Width = 220 });
+        private readonly WindowsFormsHost treeHost = new WindowsFormsHost { Width = 220 };
+        private readonly MenuItem undoItem, redoItem;
+        private readonly FormulaAssociateList associateList;
+
+        private List<WorkSpaceModel> WorkSpaces => DataInstanceManager.GetInstance().WorkSpaceModels;
+
+        public MainWindow()
+        {
+            Title = "MindNet";
+            Width = 1280;
+            Height = 800;
+            scrollViewer.Content = mindMap;
+            mindMap.ScrollView = scrollViewer;
+            treeHost.Child = treeMgr.TargetTreeView;
+            treeMgr.TargetTreeView.AfterSelect += (s, e) =>
+            {
+                var map = treeMgr.GetMapModel(e.Node);
+                if (map != null && map.FileType == MMMapType.Item)
+                {
+                    ShowMap(map);
+                }
+            };
+            associateList = new FormulaAssociateList(mindMap);
+
+            var menu = new Menu();
+            menu.Items.Add(NewMenu("文件",
+                NewItem("打开 .mindnet 文件…", OpenFile),
+                NewItem("导出图片…", ExportImages),
+                NewItem("打印…", Print)));
+            menu.Items.Add(NewMenu("编辑",
+                undoItem = NewItem("撤销", () => mindMap.Undo()),
+                redoItem = NewItem("重做", () => mindMap.Redo())));
+            menu.Items.Add(NewMenu("格式",
+                NewItem("字体…", SetFont),
+                NewItem("字号…", SetFontSize),
+                NewItem("文字颜色…", () => SetColor((node, brush) => node.SetTextColorWithUndo(brush))),
+                NewItem("背景颜色…", () => SetColor((node, brush) => node.SetBackColorWithUndo(brush))),
+                NewItem("边框颜色…", () => SetColor((node, brush) => node.SetBorderColorWithUndo(brush))),
+                NewMenu("对齐",
+                    NewItem("左对齐", () => SelectedNodes().ForEach(n => n.SetAlignmentWithUndo(TextAlignment.Left))),
+                    NewItem("居中", () => SelectedNodes().ForEach(n => n.SetAlignmentWithUndo(TextAlignment.Center))),
+                    NewItem("右对齐", () => SelectedNodes().ForEach(n => n.SetAlignmentWithUndo(TextAlignment.Right)))),
+                NewItem("清除格式", () => mindMap.ClearAllCustomAppearance())));
+            menu.Items.Add(NewMenu("布局",
+                NewItem("单向导图", () => SetLayout(PageLayoutType.VertiLayout)),
+                NewItem("横向脑图", () => SetLayout(PageLayoutType.HoriLayout)),
+                NewItem("经典脑图", () => SetLayout(PageLayoutType.Classical))));
+            menu.Items.Add(NewMenu("视图",
+                NewItem("导图树", () => treeHost.Visibility = treeHost.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible)));
+            menu.Items.Add(NewMenu("账户",
+                NewItem("登录…", () => new LogInWindow().ShowDialog()),
+                NewItem("注销", LogOut),
+                NewItem("修改密码…", ChangePassword)));
+            menu.Items.Add(NewMenu("云端",
+                NewItem("云端项目…", CloudProjects),
+                NewItem("上传修改", Upload)));
+            menu.Items.Add(NewMenu("帮助",
+                NewItem("检查更新", CheckVersion),
+                NewItem("意见反馈…", FeedBack)));
+
+            var dock = new DockPanel();
+            DockPanel.SetDock(menu, Dock.Top);
+            DockPanel.SetDock(treeHost, Dock.Left);
+            dock.Children.Add(menu);
+            dock.Children.Add(treeHost);
+            dock.Children.Add(scrollViewer);
+            Content = dock;
+
+            HandleMapEvents();
+            treeMgr.Load(WorkSpaces);
+            ShowMap(WorkSpaces.First().GetLastShowMapModel());
+        }
+
+        private static MenuItem NewMenu(string header, params MenuItem[] items)
+        {
+            var menu = new MenuItem { Header = header };
+            foreach (var item in items)
+            {
+                menu.Items.Add(item);
+            }
+            return menu;
+        }
+
+        private static MenuItem NewItem(string header, Action click)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += (s, e) => click();
+            return item;
+        }
+
+        #region 地图控件的事件
+        private void HandleMapEvents()
+        {
+            mindMap.WarningInfoShow += info => MessageBox.Show(info, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            mindMap.ErrorInfoShow += info => MessageBox.Show(info, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            mindMap.NoticeInfoShow += info => MessageBox.Show(info, "提示");
+            mindMap.DeleTipShow += () => MessageBox.Show("确定删除所选节点？", "删除", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            mindMap.GotoMap += map => ShowMap(map);
+            mindMap.GotoMainMapEvent += sourceNode => GotoNode(sourceNode);
+            mindMap.NewSubmapEvent += NewSubmap;
+            // raised inside the move's transaction: the map is shown again after it
+            mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                treeMgr.Load(WorkSpaces);
+                ShowMap(mindMap.MapModel);
+            }));
+            mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
+            mindMap.NodeLinkInsert += node => EditLink(node, false);
+            mindMap.NodeLinkEdit += node => EditLink(node, true);
+            mindMap.NodeLinkGotoEvent += GotoNode;
+            mindMap.NodeFormulaInsert += InsertFormula;
+            mindMap.UploadImageEvent += UploadImage;
+            mindMap.ReFetchImageEvent += ReFetchImages;
+            mindMap.NodeDoubleClick += node => (node as MindNormalNode)?.StartEdting();
+            mindMap.RefreshUndoBtnState += RefreshUndoItems;
+            mindMap.RenderFinished += RefreshUndoItems;
+            mindMap.ProgressAssociateTextEvent += associateList.Progress;
+            mindMap.SendEventToAssociateFormEvent += associateList.SendKey;
+        }
+
+        /// <summary>
+        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图
+        /// </summary>
+        private async Task ShowMap(MapModel map)
+        {
+            if (map == null)
+            {
+                return;
+            }
+            ImageLoader.GetInstance().CancelAllTasks();
+            map.UndoMG = map.UndoMG ?? new MMUndoManager();
+            LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
+            await mindMap.LoadData(map, skin, DatabaseType.Local);
+            Title = "MindNet - " + map.Name;
+            RefreshUndoItems();
+            var workSpace = map.WorkSpaceModel;
+            if (workSpace != null && workSpace.lastOpenFileID != map.Identifier)
+            {
+                workSpace.lastOpenFileID = map.Identifier;
+                DataInstanceManager.DataTransactionChangeAction(() => new WorkSpaceRepository(DatabaseType.Local).SaveToDatabase(new List<WorkSpaceModel> { workSpace }));
+            }
+        }
+
+        private void GotoNode(string nodeId)
+        {
+            var target = WorkSpaces.SelectMany(w => w.GetAllMaps()).SelectMany(m => m.GetNodeModels()).FirstOrDefault(n => n.Identifier == nodeId);
+            if (target == null)
+            {
+                MessageBox.Show("链接的节点已不存在");
+                return;
+            }
+            GotoNode(target);
+        }
+
+        private async void GotoNode(NodeModel target)
+        {
+            if (mindMap.MapModel != target.MapModel)
+            {
+                await ShowMap(target.MapModel);
+            }
+            var node = mindMap.RootNode?.GetNodeByModel(target);
+            if (node != null)
+            {
+                mindMap.SelectNode(node);
+                mindMap.ScrollNodeToVisibleRect(node, true);
+            }
+        }
+
+        /// <summary>
+        /// 在节点上新建子图：根节点与节点同文字
+        /// </summary>
+        private void NewSubmap(NodeModel nodeModel)
+        {
+            var submap = new MapModel { Name = nodeModel.NodeString, FileType = MMMapType.Item };
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                var mapRepository = new MapRepository(DatabaseType.Local);
+                mapRepository.AddSubModel(submap, true, nodeModel.MapModel);
+                var root = new NodeModel { NodeString = nodeModel.NodeString, NodeType = MMNodeType.Root, MapModel = submap, MapIdentifier = submap.Identifier };
+                submap.RootNodeModel = root;
+                submap.RootNodeIdentifier = root.Identifier;
+                new NodeRepository(DatabaseType.Local).AddContentMapModel(submap, nodeModel);
+                mapRepository.SaveData(submap);
+            });
+            var node = mindMap.RootNode.GetNodeByModel(nodeModel);
+            node?.CheckHasSubmap();
+            node?.Render(true);
+            treeMgr.Load(WorkSpaces);
+        }
+
+        /// <summary>
+        /// 插入或编辑链接：网址，或按文字找到的工作区节点
+        /// </summary>
+        private void EditLink(MindBaseNode baseNode, bool edit)
+        {
+            var node = baseNode as MindNormalNode;
+            if (node == null)
+            {
+                return;
+            }
+            var links = LinkNodeManager.GetInstance();
+            string text = "";
+            object choice;
+            if (!Dialogs.Ask(edit ? "编辑链接：网址或节点文字" : "插入链接：网址或节点文字", ref text,
+                t => links.CheckTargetStringIsUri(t) ? null : links.SearchNodeTextMatchedNodes(t, node.NodeModel), out choice, "BriefLinkPath"))
+            {
+                return;
+            }
+            var range = new Business.Model.Range(0, 0);
+            LinkModel link;
+            if (links.CheckTargetStringIsUri(text))
+            {
+                link = links.GenerateNodeLinkForUrl(range, text, text);
+            }
+            else if (choice is LinkAssociateModel target)
+            {
+                link = links.GenerateNodeLinkForSourceNode(range, target.NodeModel.NodeString, target.NodeModel);
+            }
+            else
+            {
+                return;
+            }
+            // a node not in editing gets the link on its whole text
+            bool editing = node.IsEditing;
+            if (!editing)
+            {
+                node.StartEdting();
+            }
+            if (edit)
+            {
+                node.TextEditor.LinkEdit(link);
+            }
+            else
+            {
+                node.TextEditor.LinkBind(link);
+            }
+            if (!editing)
+            {
+                node.EndEdting();
+            }
+        }
+
+        private void InsertFormula(MindBaseNode baseNode)
+        {
+            var node = baseNode as MindNormalNode;
+            string latex = "";
+            if (node == null || !Dialogs.Ask("插入公式（LaTeX）", ref latex) || latex.Length == 0)
+            {
+                return;
+            }
+            bool editing = node.IsEditing;
+            if (!editing)
+            {
+                node.StartEdting();
+            }
+            node.TextEditor.InsertFormulaWithUndo(new LatexInfo { Latex = latex });
+            if (!editing)
+            {
+                node.EndEdting();
+            }
+        }
+
+        private void UploadImage(NodeModel nodeModel)
+        {
+            var path = Util.GetImageNodeResFile(nodeModel.Identifier);
+            if (string.IsNullOrEmpty(path))
+            {
+                return;
+            }
+            Task.Run(() =>
+            {
+                if (ServerSessionUtil.UploadImageData(User.Instance, new List<ImageRecord> { new ImageRecord { identifier = nodeModel.Identifier, imagePath = path } }) == "200")
+                {
+                    nodeModel.NodeImageUploaded = true;
+                    DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(nodeModel));
+                }
+            });
+        }
+
+        /// <summary>
+        /// 重新取得图片地址，图片节点重新载入图片
+        /// </summary>
+        private void ReFetchImages()
+        {
+            var map = mindMap.MapModel;
+            var imageNodes = map.GetNodeModels().Where(n => n.NodeType == MMNodeType.Image).ToList();
+            Task.Run(() =>
+            {
+                HttpWebRequest request = null;
+                DataRequestResult result;
+                List<CloudImageURI> uris;
+                if (ServerSessionUtil.RequestImageURIs(new List<MapModel> { map }, ref request, out result).TryGetValue(map.Identifier, out uris))
+                {
+                    foreach (var uri in uris)
+                    {
+                        var node = imageNodes.FirstOrDefault(n => n.Identifier == uri.identifier);
+                        if (node != null)
+                        {
+                            node.ContentImageUrl = uri.imageUrl;
+                        }
+                    }
+                    DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(imageNodes));
+                }
+                Dispatcher.Invoke(() => EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<NodeImageURIUpdated>().Publish(imageNodes));
+            });
+        }
+
+        private void RefreshUndoItems()
+        {
+            undoItem.IsEnabled = mindMap.MapModel?.UndoMG?.CanUndo() == true;
+            redoItem.IsEnabled = mindMap.MapModel?.UndoMG?.CanRedo() == true;
+        }
+        #endregion
+
+        #region 菜单
+        /// <summary>
+        /// 打开.mindnet文件（MindFileExport的逆过程），存为工作区的新导图
+        /// </summary>
+        private void OpenFile()
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "MindNet|*.mindnet" };
+            var workSpace = mindMap.MapModel?.WorkSpaceModel ?? WorkSpaces.First();
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+            var map = JsonConvert.DeserializeObject<MMMapExportModel>(File.ReadAllText(dialog.FileName)).ToModel();
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                var mapRepository = new MapRepository(DatabaseType.Local);
+                mapRepository.AddSubModel(map, true, workSpace.rootFileModel);
+                map.GetAllMapModel().ForEach(m => { m.WorkSpaceIdentifier = workSpace.identifier; m.WorkSpaceModel = workSpace; });
+                mapRepository.SaveData(map);
+            });
+            treeMgr.Load(WorkSpaces);
+            ShowMap(map);
+        }
+
+        private void ExportImages()
+        {
+            var dialog = new System.Windows.Forms.FolderBrowserDialog();
+            if (mindMap.MapModel != null && dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                ImgExportProcessor.GetInstance().ExportImgForMapModel(mindMap.MapModel, dialog.SelectedPath, () => Dispatcher.Invoke(() => MessageBox.Show("图片导出完成")));
+            }
+        }
+
+        private void Print()
+        {
+            var dialog = new PrintDialog();
+            if (mindMap.MapModel == null || dialog.ShowDialog() != true)
+            {
+                return;
+            }
+            var document = new FixedDocument();
+            foreach (var image in mindMap.GetPrintImages())
+            {
+                var page = new FixedPage { Width = dialog.PrintableAreaWidth, Height = dialog.PrintableAreaHeight };
+                page.Children.Add(new Image { Source = image, Width = page.Width, Height = page.Height, Stretch = Stretch.Uniform });
+                document.Pages.Add(new PageContent { Child = page });
+            }
+            dialog.PrintDocument(document.DocumentPaginator, mindMap.MapModel.Name);
+        }
+
+        private List<MindNormalNode> SelectedNodes()
+        {
+            return mindMap.CurrentSelectedNodes.OfType<MindNormalNode>().ToList();
+        }
+
+        private void SetFont()
+        {
+            var fonts = Util.GetSystemFontNames();
+            string text = "";
+            object choice;
+            if (Dialogs.Ask("字体", ref text, t => fonts.Where(f => f.StartsWith(t, StringComparison.OrdinalIgnoreCase)).ToList(), out choice))
+            {
+                var font = new Typeface(choice as string ?? text);
+                SelectedNodes().ForEach(n => n.SetFontWithUndo(font, 0, true));
+            }
+        }
+
+        private void SetFontSize()
+        {
+            string text = "14";
+            double size;
+            if (Dialogs.Ask("字号", ref text) && double.TryParse(text, out size))
+            {
+                SelectedNodes().ForEach(n => n.SetFontSizeWithUndo(size, true));
+            }
+        }
+
+        private void SetColor(Action<MindNormalNode, SolidColorBrush> set)
+        {
+            var dialog = new System.Windows.Forms.ColorDialog();
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                var brush = new SolidColorBrush(Color.FromRgb(dialog.Color.R, dialog.Color.G, dialog.Color.B));
+                SelectedNodes().ForEach(n => set(n, brush));
+            }
+        }
+
+        /// <summary>
+        /// 切换布局；节点在各布局下的自定义宽度由SetSkinInfo带过去
+        /// </summary>
+        private void SetLayout(PageLayoutType layoutType)
+        {
+            var map = mindMap.MapModel;
+            if (map == null || map.LayoutType == layoutType)
+            {
+                return;
+            }
+            var oldLayoutType = map.LayoutType;
+            map.LayoutType = layoutType;
+            DataInstanceManager.DataTransactionChangeAction(() => new MapRepository(DatabaseType.Local).SaveToDatabase(map));
+            mindMap.RootNode.SetSkinInfo(skin, oldLayoutType, layoutType);
+            ShowMap(map);
+        }
+
+        private void LogOut()
+        {
+            ImageLoader.GetInstance().CancelAllTasks();
+            ServerSessionUtil.UserLogOut();
+            MessageBox.Show("已注销");
+        }
+
+        private void ChangePassword()
+        {
+            var form = new ChangePasswordForm();
+            var window = Dialogs.Host("修改密码", form, form.Width + 16, form.Height + 40);
+            form.CloseButtonEvent += () => window.Close();
+            window.ShowDialog();
+        }
+
+        private void CloudProjects()
+        {
+            string state = "";
+            var projects = ServerSessionUtil.RequestProjectList(ref state);
+            if (projects == null)
+            {
+                MessageBox.Show("获取云端项目失败: " + state);
+                return;
+            }
+            var form = new CloudListForm(projects.Select(p => Tuple.Create(p.name, p.identifier)));
+            form.AddButton("下载", async ids =>
+            {
+                var result = await ServerSessionUtil.RequestProjectData(projects.Where(p => ids.Contains(p.identifier)).ToList(), ClientType.Student);
+                AddWorkSpaces(result.Item1, result.Item2);
+            });
+            form.AddButton("回收站", ids => RecycleBin());
+            Dialogs.Host("云端项目", form, 420, 480).ShowDialog();
+        }
+
+        private void RecycleBin()
+        {
+            string state = "";
+            var items = ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state);
+            if (items == null)
+            {
+                MessageBox.Show("获取云端回收站失败: " + state);
+                return;
+            }
+            var form = new CloudListForm(items.Select(i => Tuple.Create(i.name, i.identifier)));
+            form.AddButton("恢复", ids =>
+            {
+                HttpWebRequest request = null;
+                ServerSessionUtil.RequestCloudRecycleFileList(ids, ref request, async (progress, downloadModel, result) =>
+                {
+                    if (progress >= 100)
+                    {
+                        var spaces = downloadModel == null ? new List<WorkSpaceModel>() : await downloadModel.SaveData(ClientType.Student);
+                        Dispatcher.Invoke(() => AddWorkSpaces(spaces, result.State));
+                    }
+                });
+            });
+            Dialogs.Host("云端回收站", form, 420, 480).ShowDialog();
+        }
+
+        /// <summary>
+        /// 下载到本地库的工作区替换同一工作区，加入导图树
+        /// </summary>
+        private void AddWorkSpaces(List<WorkSpaceModel> spaces, string state)
+        {
+            if (state != "200")
+            {
+                MessageBox.Show("下载失败: " + state);
+                return;
+            }
+            WorkSpaces.RemoveAll(w => spaces.Any(s => s.identifier == w.identifier));
+            WorkSpaces.AddRange(spaces);
+            treeMgr.Load(WorkSpaces);
+            var shown = spaces.FirstOrDefault(s => s.identifier == mindMap.MapModel?.WorkSpaceIdentifier);
+            if (shown != null)
+            {
+                ShowMap(shown.GetLastShowMapModel());
+            }
+            MessageBox.Show("下载完成");
+        }
+
+        private void Upload()
+        {
+            Task.Run(() => ServerSessionUtil.UploadFileDataIncrementaly(WorkSpaces))
+                .ContinueWith(t => Dispatcher.Invoke(() => MessageBox.Show(!t.IsFaulted && t.Result ? "上传完成" : "上传失败")));
+        }
+
+        private void CheckVersion()
+        {
+            var info = ServerSessionUtil.GetServerVersion(DownloadChannel.MindNet.ToString());
+            if (info == null || info.version == Assembly.GetExecutingAssembly().GetName().Version.ToString())
+            {
+                MessageBox.Show("已是最新版本");
+                return;
+            }
+            MessageBox.Show("新版本 " + info.version + "\n" + info.content);
+            if (!string.IsNullOrEmpty(info.downloadUrl))
+            {
+                Process.Start(info.downloadUrl);
+            }
+            if (info.forceUpdate)
+            {
+                Application.Current.Shutdown();
+            }
+        }
+
+        private void FeedBack()
+        {
+            string text = "";
+            string contact = User.Instance.Email ?? "";
+            if (Dialogs.Ask("意见反馈", ref text) && Dialogs.Ask("联系邮箱", ref contact))
+            {
+                MessageBox.Show(ServerSessionUtil.SendFeedBack2Server(text, contact) == "200" ? "反馈已发送" : "反馈未发送");
+            }
+        }
+        #endregion
+    }
+}
