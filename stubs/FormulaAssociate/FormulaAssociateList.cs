@@ -83,7 +83,10 @@ namespace MindNetForWPF.Stubs
             popup.IsOpen = false;
             if (list.SelectedItem is string latex)
             {
-                var associate = new Associate { keyword = word, latex = latex, TextRange = new Range(0, word.Length) };
+                var associate = Associate.NewAssociate();
+                associate.keyword = word;
+                associate.latex = latex;
+                associate.TextRange = new Range(0, word.Length);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<WPFControls.EventNames.AssociateEvent>().Publish(associate);
             }
         }
