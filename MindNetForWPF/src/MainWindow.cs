@@ -122,7 +122,7 @@ namespace MindNetForWPF
 
             HandleMapEvents();
             treeMgr.Load(WorkSpaces);
-            ShowMap(WorkSpaces.First().GetLastShowMapModel());
+            Loaded += (s, e) => ShowMap(WorkSpaces.First().GetLastShowMapModel());
         }
 
         private static MenuItem NewMenu(string header, params MenuItem[] items)

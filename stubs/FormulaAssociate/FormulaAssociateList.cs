@@ -59,6 +59,7 @@ namespace MindNetForWPF.Stubs
             {
                 return false;
             }
+            e.Handled = true;
             switch (e.Key)
             {
                 case Key.Up:
@@ -75,6 +76,7 @@ namespace MindNetForWPF.Stubs
                     popup.IsOpen = false;
                     return true;
             }
+            e.Handled = false;
             return false;
         }
 
