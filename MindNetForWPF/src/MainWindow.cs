@@ -182,7 +182,6 @@ namespace MindNetForWPF
                 return;
             }
             ImageLoader.GetInstance().CancelAllTasks();
-            map.UndoMG = map.UndoMG ?? new MMUndoManager();
             LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
             await mindMap.LoadData(map, skin, DatabaseType.Local);
             Title = "MindNet - " + map.Name;
