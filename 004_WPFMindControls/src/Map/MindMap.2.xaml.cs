@@ -14,18 +14,12 @@ using WPFMindControls.Render;
 using WPFMindControls.Node;
 using MindMath;
 using System.Drawing.Imaging;
-using GraphicsLayoutHelper;
 using Common;
 using Infrastucture;
 using AndroidDataTransportor;
-using Business.BusinessModel.AppStateModel;
-using WPFMindControls.Behavior;
-using Business.BusinessModel.Services;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using Common.CustomClass;
 using FormulaTextEditor.Controls;
-using Common.Message;
 
 namespace WPFMindControls.Map
 {
@@ -323,29 +317,25 @@ namespace WPFMindControls.Map
         {
             var eventAggregator = EventAggregatorRepository.GetInstance().eventAggregator;
             eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(true);
-            try
-            {
-                System.Threading.Tasks.Task.Run(new Action(() => {
-
+            System.Threading.Tasks.Task.Run(new Action(() => {
+                try
+                {
                     MindFileExport fileExport = new MindFileExport();
                     fileExport.Export(mapModel, filePath);
-                    eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(false);
-                }));
-
-
-            }
-            catch (Exception e)
-            {
-                TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
-                eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
-            }
+                }
+                catch (Exception e)
+                {
+                    TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
+                    eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+                }
+                eventAggregator.GetEvent<MindNetCommon.ExportingFileEvent>().Publish(false);
+            }));
         }
 
         #region 创建节点
         /// <summary>
-        /// Only a right-clicked node that is not an image frame can take a camera photo. The new
-        /// image node is attached to CurrentSelectedNode when the photo arrives, not to the
-        /// right-clicked node.
+        /// Only a right-clicked node that is not an image can take a camera photo. The new image
+        /// node is attached to the right-clicked node when the photo arrives.
         /// </summary>
         void CreateImageNodeWithCamera()
         {
@@ -354,7 +344,7 @@ namespace WPFMindControls.Map
                 return;
             }
 
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.ImageFrame)
+            if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Image)
             {
                 return;
             }
@@ -371,11 +361,11 @@ namespace WPFMindControls.Map
                         return;
                     }
 
-                    if (CurrentSelectedNode == null)
+                    if (_currentRightClickNode == null)
                     {
                         return;
                     }
-                    NewImageNode(CurrentSelectedNode, imageContent);
+                    NewImageNode(_currentRightClickNode, imageContent);
                 });
             }));
             cameraWizard.ShowDialog();
@@ -391,7 +381,7 @@ namespace WPFMindControls.Map
                 return;
             }
 
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.ImageFrame)
+            if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Image)
             {
                 return;
             }
@@ -407,12 +397,12 @@ namespace WPFMindControls.Map
                         return;
                     }
 
-                    if (CurrentSelectedNode == null)
+                    if (_currentRightClickNode == null)
                     {
                         return;
                     }
                     
-                    NewImageNode(CurrentSelectedNode, imageContent);
+                    NewImageNode(_currentRightClickNode, imageContent);
                 });
             
 
@@ -456,12 +446,12 @@ namespace WPFMindControls.Map
             NodeModel copyNode = new NodeRepository(0).CopyNodeModel(nodeModel,false,true);
 
             // The copied branch top becomes the root, and the child levels are renumbered from it.
-            copyNode.NodeType = MMNodeType.RootNode;
+            copyNode.NodeType = MMNodeType.Root;
             UpdateNodeTypeRecursively(copyNode);
             newMapModel.SkinIndex = oldMapModel.SkinIndex;
             newMapModel.LayoutType = oldMapModel.LayoutType;
             newMapModel.LineType = oldMapModel.LineType;
-            newMapModel.FileType = MMMapType.P2PFile;
+            newMapModel.FileType = MMMapType.Item;
             newMapModel.Name = string.IsNullOrEmpty(copyNode.NodeString) ? "未命名" : copyNode.NodeString;
             newMapModel.RootNodeModel = copyNode;
             newMapModel.RootNodeIdentifier = copyNode.Identifier;
@@ -480,21 +470,21 @@ namespace WPFMindControls.Map
         {
             foreach (NodeModel subModel in nodeModel.SubNodeModels)
             {
-                if (subModel.NodeType == MMNodeType.ImageFrame||subModel.NodeType == MMNodeType.Label)
+                if (subModel.NodeType == MMNodeType.Image||subModel.NodeType == MMNodeType.Label)
                 {
                     continue;
                 }
-                if (nodeModel.NodeType == MMNodeType.RootNode)
+                if (nodeModel.NodeType == MMNodeType.Root)
                 {
-                    subModel.NodeType = MMNodeType.Level1Node;
+                    subModel.NodeType = MMNodeType.Main;
                 }
-                else if (nodeModel.NodeType == MMNodeType.Level1Node)
+                else if (nodeModel.NodeType == MMNodeType.Main)
                 {
-                    subModel.NodeType = MMNodeType.Level2Node;
+                    subModel.NodeType = MMNodeType.Normal;
                 }
                 else
                 {
-                    subModel.NodeType = MMNodeType.Level2Node;
+                    subModel.NodeType = MMNodeType.Normal;
                 }
                 UpdateNodeTypeRecursively(subModel);
             }
@@ -651,19 +641,19 @@ namespace WPFMindControls.Map
                     double yOffset = 0;
                     switch (MapModel.LayoutType)
                     {
-                        case PageLayoutType.HorizontalLayout:
+                        case PageLayoutType.HoriLayout:
                             {
                                 xOffset = Math.Max((Width - ScrollView.ActualWidth) / 2, 0);
                                 yOffset = 0;
                                 break;
                             }
-                        case PageLayoutType.VerticalLayout:
+                        case PageLayoutType.VertiLayout:
                             {
                                 xOffset = 0;
                                 yOffset = Math.Max((Height - ScrollView.ActualHeight) / 2, 0);
                                 break;
                             }
-                        case PageLayoutType.FanShapedLayout:
+                        case PageLayoutType.Classical:
                             {
                                 yOffset = Math.Max((Height - ScrollView.ActualHeight) / 2, 0);
                                 xOffset = Math.Max((Width - ScrollView.ActualWidth) / 2, 0);
@@ -698,7 +688,7 @@ namespace WPFMindControls.Map
         void configNewBtnState()
         {
             HideNewBtn();
-            if (CurrentHoveredNode != null && CurrentHoveredNode != CurrentEditNode && CurrentHoveredNode.NodeModel.NodeType != MMNodeType.ImageFrame)
+            if (CurrentHoveredNode != null && CurrentHoveredNode != CurrentEditNode && CurrentHoveredNode.NodeModel.NodeType != MMNodeType.Image)
             {
                 Rect hoveredRect = CurrentHoveredNode.GetHoverRect();
 
@@ -860,6 +850,16 @@ namespace WPFMindControls.Map
         public bool ContainVisual(DrawingVisual visual)
         {
             return visuals.Contains(visual);
+        }
+
+        protected override int VisualChildrenCount
+        {
+            get { return visuals.Count; }
+        }
+
+        protected override Visual GetVisualChild(int index)
+        {
+            return visuals[index];
         }
 
         public void UnselectedAllNode()

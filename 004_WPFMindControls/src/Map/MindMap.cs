@@ -3,24 +3,14 @@ using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using Business.Enum;
 using Business.FileModifyCheck;
-using Business.FileModify;
-using Business.History;
-using Business.Performance;
 using MindNetCommon;
-using Business.ActionExecutor;
-using Business.ActionExecutor.CommonExecutor;
-using Business.Statistic_Class;
 using Business.JsonData;
 using DAL;
-using DAL.DBDAL;
 using FormulaCommons;
 using FormulaTextEditor.Controls;
-using FormulaTextEditor.Model;
 using Common;
-using GraphicsLayoutHelper;
 using Infrastucture;
 using Microsoft.Win32;
-using SideLayoutHelper;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -36,14 +26,12 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using WPFMindControls.Data;
-using WPFMindControls.EditNode;
 using WPFMindControls.Layout;
-using WPFMindControls.Link;
 using WPFMindControls.Node;
 using MessageBox = System.Windows.MessageBox;
 
 namespace WPFMindControls.Map {
-    public partial class MindMap : FrameworkElement, FormulaTextEditor.Controls.IKeyboardOwner {
+    public partial class MindMap : FormulaTextEditor.Controls.IKeyboardOwner {
         #region 变量声明
         #region 常量
         const int A4_Width = 827;
@@ -218,7 +206,6 @@ namespace WPFMindControls.Map {
 
         #region Notice
         #region   
-        public delegate void NoArgsMapEventHandle();
         public event NoArgsMapEventHandle RenderFinished;
         //鼠标左键在地图上按下
         public event NoArgsMapEventHandle MapMouseDownEvent;
@@ -231,13 +218,10 @@ namespace WPFMindControls.Map {
         public event NoArgsMapEventHandle ShowPreview;
         public event NoArgsMapEventHandle HidePreview;
 
-        public delegate void InfoTipDele(string tip, FormulaTextEditor.Adorner.TipWindow.ShowPosition pos = FormulaTextEditor.Adorner.TipWindow.ShowPosition.PointerPosition);
-
         public event InfoTipDele WarningInfoShow;
         public event InfoTipDele ErrorInfoShow;
         public event InfoTipDele NoticeInfoShow;
 
-        public delegate void MessageBoxDele(string content);
         //打开关闭mainWindow中的对话框
         public event MessageBoxDele DeleTipShow;
         #endregion
@@ -417,13 +401,13 @@ namespace WPFMindControls.Map {
             // The layout helper is chosen from the map's layout type; any other value keeps the
             // previous helper.
             switch (MapModel.LayoutType) {
-                case PageLayoutType.Vertical:
+                case PageLayoutType.VertiLayout:
                     _layoutHelper = new VerticalLayoutHelper();
                     break;
-                case PageLayoutType.Horizental:
+                case PageLayoutType.HoriLayout:
                     _layoutHelper = new HorizentalLayoutHelper();
                     break;
-                case PageLayoutType.FreeStyle:
+                case PageLayoutType.Classical:
                     _layoutHelper = new ClassicalLayoutHelper();
                     break;
                 default:
@@ -559,7 +543,7 @@ namespace WPFMindControls.Map {
         void MindMap_MouseMove(object sender,
                                MouseEventArgs e
                                ) {
-            bool isTeacherVersion = DatabaseType == DatabaseType.TeacherDB;
+            bool isTeacherVersion = DatabaseType == DatabaseType.Local;
             var mousePosition = e.GetPosition(sender as UIElement);
             // Mouse moves are ignored after a map switch that happened while the button was held,
             // so no drag carries over into the new map.
@@ -567,7 +551,7 @@ namespace WPFMindControls.Map {
                 return;
             }
 
-            // Outside the teacher database only right-button panning is allowed; node dragging,
+            // Outside the local store only right-button panning is allowed; node dragging,
             // resizing, selection and hover tracking are all skipped.
             if (!isTeacherVersion) {
                 if (_rightMouseDrag) {
@@ -641,23 +625,15 @@ namespace WPFMindControls.Map {
             NewSelectedNodes.AddRange(getNodes(square));
 
             // Nodes previously selected but no longer inside the rectangle are unselected, and
-            // nodes inside it get selected. The selection of new nodes sits inside the outer loop,
-            // so it happens only when the old selection is not empty.
+            // nodes inside it get selected.
             foreach (var node in CurrentSelectedNodes) {
-                bool isContained = false;
-
-                foreach (var newNode in NewSelectedNodes) {
-                    if (node.Equals(newNode)) {
-                        isContained = true;
-                    }
-
-                    if (!newNode.Selected) {
-                        newNode.Select();
-                    }
-                }
-
-                if (!isContained) {
+                if (!NewSelectedNodes.Contains(node)) {
                     node.UnSelect();
+                }
+            }
+            foreach (var newNode in NewSelectedNodes) {
+                if (!newNode.Selected) {
+                    newNode.Select();
                 }
             }
             // The rectangle's contents replace the previous selection entirely; the
