@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -367,7 +368,7 @@ namespace MindNetForWPF
 
         #region 菜单
         /// <summary>
-        /// 打开.mindnet文件（MindFileExport的逆过程），存为工作区的新导图
+        /// 打开.mindnet文件（MindFileExport的逆过程）：图片解到temp\image由ToModel读回，存为工作区的新导图
         /// </summary>
         private void OpenFile()
         {
@@ -377,7 +378,25 @@ namespace MindNetForWPF
             {
                 return;
             }
-            var map = JsonConvert.DeserializeObject<MMMapExportModel>(File.ReadAllText(dialog.FileName)).ToModel();
+            string imageFolder = Path.Combine(LocalConfigHelper.GetRootFolder(), "temp", "image");
+            Directory.CreateDirectory(imageFolder);
+            MapModel map;
+            using (var archive = new ZipArchive(File.OpenRead(dialog.FileName)))
+            {
+                foreach (var entry in archive.Entries.Where(p => p.FullName.StartsWith("image/")))
+                {
+                    using (var image = entry.Open())
+                    using (var file = File.Create(Path.Combine(imageFolder, entry.Name)))
+                    {
+                        image.CopyTo(file);
+                    }
+                }
+                using (var reader = new StreamReader(archive.GetEntry("map.json").Open()))
+                {
+                    map = JsonConvert.DeserializeObject<MMMapExportModel>(reader.ReadToEnd()).ToModel();
+                }
+            }
+            map.SaveImage();
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
                 var mapRepository = new MapRepository(DatabaseType.Local);
