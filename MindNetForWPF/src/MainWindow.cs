@@ -157,7 +157,7 @@ namespace MindNetForWPF
             mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
             {
                 treeMgr.Load(WorkSpaces);
-                ShowMap(mindMap.MapModel);
+                ShowMap(mindMap.MapModel, false);
             }));
             mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
             mindMap.NodeLinkInsert += node => EditLink(node, false);
@@ -174,9 +174,10 @@ namespace MindNetForWPF
         }
 
         /// <summary>
-        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图
+        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图；
+        /// 内存中的模型已是最新时（刚改过、刚导入）不再从存储读节点
         /// </summary>
-        private async Task ShowMap(MapModel map)
+        private async Task ShowMap(MapModel map, bool needLoadNodeModels = true)
         {
             if (map == null)
             {
@@ -184,7 +185,7 @@ namespace MindNetForWPF
             }
             ImageLoader.GetInstance().CancelAllTasks();
             LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
-            await mindMap.LoadData(map, skin, DatabaseType.Local);
+            await mindMap.LoadData(map, skin, DatabaseType.Local, needLoadNodeModels);
             Title = "MindNet - " + map.Name;
             RefreshUndoItems();
             var workSpace = map.WorkSpaceModel;
@@ -290,7 +291,7 @@ namespace MindNetForWPF
             }
             if (!editing)
             {
-                node.EndEdting();
+                mindMap.EndEditNode();
             }
         }
 
@@ -310,7 +311,7 @@ namespace MindNetForWPF
             node.TextEditor.InsertFormulaWithUndo(new LatexInfo { Latex = latex });
             if (!editing)
             {
-                node.EndEdting();
+                mindMap.EndEditNode();
             }
         }
 
@@ -405,7 +406,7 @@ namespace MindNetForWPF
                 mapRepository.SaveData(map);
             });
             treeMgr.Load(WorkSpaces);
-            ShowMap(map);
+            ShowMap(map, false);
         }
 
         private void ExportImages()
@@ -485,7 +486,7 @@ namespace MindNetForWPF
             map.LayoutType = layoutType;
             DataInstanceManager.DataTransactionChangeAction(() => new MapRepository(DatabaseType.Local).SaveToDatabase(map));
             mindMap.RootNode.SetSkinInfo(skin, oldLayoutType, layoutType);
-            ShowMap(map);
+            ShowMap(map, false);
         }
 
         private void LogOut()
