@@ -496,12 +496,16 @@ namespace MindNetForWPF
             MessageBox.Show("已注销");
         }
 
+        /// <summary>
+        /// 修改密码：控件自带标题栏（拖动ParentForm）和关闭框，放在无边框的WinForms窗口里
+        /// </summary>
         private void ChangePassword()
         {
-            var form = new ChangePasswordForm();
-            var window = Dialogs.Host("修改密码", form, form.Width + 16, form.Height + 40);
-            form.CloseButtonEvent += () => window.Close();
-            window.ShowDialog();
+            var control = new ChangePasswordForm();
+            var form = new System.Windows.Forms.Form { FormBorderStyle = System.Windows.Forms.FormBorderStyle.None, ClientSize = control.Size, StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen, ShowInTaskbar = false };
+            form.Controls.Add(control);
+            control.CloseButtonEvent += () => form.Close();
+            form.ShowDialog();
         }
 
         private void CloudProjects()
