@@ -184,8 +184,13 @@ namespace MindNetForWPF
                 return;
             }
             ImageLoader.GetInstance().CancelAllTasks();
+            // the links are checked on the nodes the map then shows: a lost link is only marked in memory
+            if (needLoadNodeModels)
+            {
+                new NodeRepository(DatabaseType.Local).GetNodeModelsByMap(map);
+            }
             LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
-            await mindMap.LoadData(map, skin, DatabaseType.Local, needLoadNodeModels);
+            await mindMap.LoadData(map, skin, DatabaseType.Local, false);
             Title = "MindNet - " + map.Name;
             RefreshUndoItems();
             var workSpace = map.WorkSpaceModel;
