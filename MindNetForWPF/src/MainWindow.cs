@@ -157,7 +157,7 @@ namespace MindNetForWPF
             mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
             {
                 treeMgr.Load(WorkSpaces);
-                ShowMap(mindMap.MapModel, false);
+                ShowMap(mindMap.MapModel);
             }));
             mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
             mindMap.NodeLinkInsert += node => EditLink(node, false);
@@ -174,23 +174,17 @@ namespace MindNetForWPF
         }
 
         /// <summary>
-        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图；
-        /// 内存中的模型已是最新时（刚改过、刚导入）不再从存储读节点
+        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图
         /// </summary>
-        private async Task ShowMap(MapModel map, bool needLoadNodeModels = true)
+        private async Task ShowMap(MapModel map)
         {
             if (map == null)
             {
                 return;
             }
             ImageLoader.GetInstance().CancelAllTasks();
-            // the links are checked on the nodes the map then shows: a lost link is only marked in memory
-            if (needLoadNodeModels)
-            {
-                new NodeRepository(DatabaseType.Local).GetNodeModelsByMap(map);
-            }
             LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
-            await mindMap.LoadData(map, skin, DatabaseType.Local, false);
+            await mindMap.LoadData(map, skin, DatabaseType.Local);
             Title = "MindNet - " + map.Name;
             RefreshUndoItems();
             var workSpace = map.WorkSpaceModel;
@@ -407,11 +401,10 @@ namespace MindNetForWPF
             {
                 var mapRepository = new MapRepository(DatabaseType.Local);
                 mapRepository.AddSubModel(map, true, workSpace.rootFileModel);
-                map.GetAllMapModel().ForEach(m => { m.WorkSpaceIdentifier = workSpace.identifier; m.WorkSpaceModel = workSpace; });
                 mapRepository.SaveData(map);
             });
             treeMgr.Load(WorkSpaces);
-            ShowMap(map, false);
+            ShowMap(map);
         }
 
         private void ExportImages()
@@ -491,7 +484,7 @@ namespace MindNetForWPF
             map.LayoutType = layoutType;
             DataInstanceManager.DataTransactionChangeAction(() => new MapRepository(DatabaseType.Local).SaveToDatabase(map));
             mindMap.RootNode.SetSkinInfo(skin, oldLayoutType, layoutType);
-            ShowMap(map, false);
+            ShowMap(map);
         }
 
         private void LogOut()
