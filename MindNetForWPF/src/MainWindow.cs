@@ -150,8 +150,10 @@ namespace MindNetForWPF
             mindMap.ErrorInfoShow += info => MessageBox.Show(info, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             mindMap.NoticeInfoShow += info => MessageBox.Show(info, "提示");
             mindMap.DeleTipShow += () => MessageBox.Show("确定删除所选节点？", "删除", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            mindMap.GotoMap += map => ShowMap(map);
-            mindMap.GotoMainMapEvent += sourceNode => GotoNode(sourceNode);
+            // the map raises these in its mouse handlers: the switch runs after them
+            mindMap.GotoMap += map => Dispatcher.BeginInvoke(new Action(() => ShowMap(map)));
+            mindMap.GotoMainMapEvent += sourceNode => Dispatcher.BeginInvoke(new Action(() => GotoNode(sourceNode)));
+            mindMap.NodeLinkGotoEvent += nodeId => Dispatcher.BeginInvoke(new Action(() => GotoNode(nodeId)));
             mindMap.NewSubmapEvent += NewSubmap;
             // raised inside the move's transaction: the map is shown again after it
             mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
@@ -162,7 +164,6 @@ namespace MindNetForWPF
             mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
             mindMap.NodeLinkInsert += node => EditLink(node, false);
             mindMap.NodeLinkEdit += node => EditLink(node, true);
-            mindMap.NodeLinkGotoEvent += GotoNode;
             mindMap.NodeFormulaInsert += InsertFormula;
             mindMap.UploadImageEvent += UploadImage;
             mindMap.ReFetchImageEvent += ReFetchImages;
