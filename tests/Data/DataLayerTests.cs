@@ -257,6 +257,22 @@ namespace MindNet.Tests.Data
         }
 
         [Fact]
+        public void RootChildGoesToTheSideAndPlaceItsIndexNames()
+        {
+            NewWorkSpace("w", out var map);
+            var root = map.RootNodeModel;
+            var a = Node(map, "a");
+            var b = Node(map, "b");
+            root.RightNodeIDs.Add(a.Identifier);
+            root.LeftNodeIDs.Add(b.Identifier);
+            nodes.AddSubModel(a, new NodeIndex(0, -1, 0), false, root);
+            Assert.Equal(new[] { a.Identifier, b.Identifier }, root.LeftNodeIDs);
+            Assert.Empty(root.RightNodeIDs);
+            nodes.AddSubModel(b, new NodeIndex(-1, 0, 1), false, root);
+            Assert.Equal((a.Identifier, b.Identifier), (root.LeftNodeIDs.Single(), root.RightNodeIDs.Single()));
+        }
+
+        [Fact]
         public void ModifyCheckRatesAnEditHighAndAFoldLowAndSavesIt()
         {
             TestFolders.NewDataRoot();

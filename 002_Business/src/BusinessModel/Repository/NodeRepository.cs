@@ -65,6 +65,18 @@ namespace Business.BusinessModel.Repository
             int index = nodeIndex == null || nodeIndex.TotalIndex < 0 || nodeIndex.TotalIndex > parentModel.SubNodeModels.Count ? parentModel.SubNodeModels.Count : nodeIndex.TotalIndex;
             parentModel.SubNodeModels.Insert(index, subModel);
             parentModel.SubNodeIdentifiers.Insert(Math.Min(index, parentModel.SubNodeIdentifiers.Count), subModel.Identifier);
+            // 根节点的子节点放到nodeIndex所指的那一边的第几个
+            if (parentModel.ParentNodeModel == null && nodeIndex != null)
+            {
+                if (nodeIndex.LeftIndex >= 0)
+                {
+                    parentModel.LeftNodeIDs.Insert(Math.Min(nodeIndex.LeftIndex, parentModel.LeftNodeIDs.Count), subModel.Identifier);
+                }
+                else if (nodeIndex.RightIndex >= 0)
+                {
+                    parentModel.RightNodeIDs.Insert(Math.Min(nodeIndex.RightIndex, parentModel.RightNodeIDs.Count), subModel.Identifier);
+                }
+            }
             subModel.ParentNodeModel = parentModel;
             subModel.ParentIdentifier = parentModel.Identifier;
             foreach (var node in subModel.GetAllNodes())
