@@ -37,6 +37,8 @@ namespace WPFMindControls.Map
             {
                 RecordScrollLocation();
             }
+            //取消未完成的图片载入，这次载入的图片节点才能重新排上
+            ImageLoader.GetInstance().CancelAllTasks();
             //移除上一张导图的节点
             RootNode?.RemoveFromMapRecusive();
             HideNewBtn();
@@ -61,13 +63,11 @@ namespace WPFMindControls.Map
             {
                 ShowPreview?.Invoke();
             }
-            if (mapModel.UndoMG == null)
-            {
-                mapModel.UndoMG = new MMUndoManager();
-                mapModel.UndoMG.ReflushUndoState += (mg) => RefreshUndoBtnState?.Invoke();
-            }
+            //每次载入都新建节点，旧的撤销记录只连着旧节点，所以从新的撤销记录开始
+            mapModel.UndoMG = new MMUndoManager();
+            mapModel.UndoMG.ReflushUndoState += (mg) => RefreshUndoBtnState?.Invoke();
 
-            RootNode = await LoadNodeData(mapModel.RootNodeModel, true, false);
+            RootNode = await LoadNodeData(mapModel.RootNodeModel, true);
             RenderWithInitPoint(ConfigHelper.GetPageScrollPos(mapModel.Identifier));
             loadNodeImage();
             RefreshUndoBtnState?.Invoke();
@@ -79,9 +79,9 @@ namespace WPFMindControls.Map
         }
 
         /// <summary>
-        /// 为节点模型及其子树建节点；showOnMap时把未被折叠的节点加到地图上，loadImage时立即载入图片节点的图片
+        /// 为节点模型及其子树建节点；showOnMap时把未被折叠的节点加到地图上
         /// </summary>
-        public async Task<MindBaseNode> LoadNodeData(NodeModel nodeModel, bool showOnMap, bool loadImage)
+        public async Task<MindBaseNode> LoadNodeData(NodeModel nodeModel, bool showOnMap)
         {
             if (nodeModel == null)
             {
@@ -90,7 +90,7 @@ namespace WPFMindControls.Map
             MindBaseNode node = nodeModel.NodeType == MMNodeType.Image ? CreateImageNode(nodeModel, DefaultImage, true) : new MindNormalNode(nodeModel, Skin);
             foreach (NodeModel subNodeModel in nodeModel.SubNodeModels)
             {
-                node.AddChildNode(await LoadNodeData(subNodeModel, showOnMap && !node.Folded, loadImage), null, false);
+                node.AddChildNode(await LoadNodeData(subNodeModel, showOnMap && !node.Folded), null, false);
             }
             //子节点都挂上后再关联地图，隐藏的节点展开时由Show加到地图上
             node.Map = this;
@@ -98,10 +98,6 @@ namespace WPFMindControls.Map
             if (showOnMap)
             {
                 AddNode(node);
-            }
-            if (loadImage && node is MindImageNode)
-            {
-                (node as MindImageNode).LoadImageAsync();
             }
             return node;
         }

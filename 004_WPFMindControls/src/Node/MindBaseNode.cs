@@ -1598,7 +1598,7 @@ namespace WPFMindControls.Node
                     mapRep.SaveData(map);
                 }
 
-                MindBaseNode copyNode = await this.Map.LoadNodeData(newModel, true, false);
+                MindBaseNode copyNode = await this.Map.LoadNodeData(newModel, true);
                 this.AddChildNode(copyNode, null);
                 if (contentMaps.Count > 0)
                 {
