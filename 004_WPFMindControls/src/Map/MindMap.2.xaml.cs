@@ -629,9 +629,9 @@ namespace WPFMindControls.Map
                 return;
             }
             // A point of (0,0) means no saved scroll position. In that case the view is centred
-            // according to the layout, where horizontal centres x, vertical centres y, and fan
-            // centres both. Example: width 3000 in a viewport 1000 wide gives x 1000. Other
-            // layouts stay at (0,0).
+            // according to the layout, where vertical (root at the top) centres x, horizontal
+            // (root at the left) centres y, and classical centres both. Example: width 3000 in a
+            // viewport 1000 wide gives x 1000. Other layouts stay at (0,0).
             if (point.X == 0 && point.Y == 0)
             {
                 if (ScrollView != null)
@@ -641,13 +641,13 @@ namespace WPFMindControls.Map
                     double yOffset = 0;
                     switch (MapModel.LayoutType)
                     {
-                        case PageLayoutType.HoriLayout:
+                        case PageLayoutType.VertiLayout:
                             {
                                 xOffset = Math.Max((Width - ScrollView.ActualWidth) / 2, 0);
                                 yOffset = 0;
                                 break;
                             }
-                        case PageLayoutType.VertiLayout:
+                        case PageLayoutType.HoriLayout:
                             {
                                 xOffset = 0;
                                 yOffset = Math.Max((Height - ScrollView.ActualHeight) / 2, 0);
