@@ -671,30 +671,33 @@ namespace WPFMindControls.Map
                 {
                     nodeRepository.FindLostNodeById(_currentRightClickNode.NodeModel.Identifier, delegate (bool success)
                     {
-                        if (success)
+                        // A repair calls back from the store's queue thread, and finding nothing
+                        // lost calls back at once on this thread.
+                        bool repaired = !Dispatcher.CheckAccess();
+                        // The whole callback runs on the UI thread, whose DataInstanceManager
+                        // state it reads and writes.
+                        Dispatcher.InvokeAsync(async () =>
                         {
-                            if (MapModel != null)
+                            if (success)
                             {
-                                nodeRepository.GetNodeModelsByMap(MapModel);
-                                // The reload is queued on the UI thread, which builds the node
-                                // visuals, and is not awaited, so the save below does not wait for it.
-                                Dispatcher.InvokeAsync(async () =>
+                                if (MapModel != null)
                                 {
+                                    nodeRepository.GetNodeModelsByMap(MapModel);
+                                    // High priority with a fresh timestamp makes the recovered
+                                    // nodes the version kept when the map is saved.
+                                    MapModel.FileModifyPriority = ModifyPriority.High;
+                                    MapModel.ModifyPriority = ModifyPriority.High;
+                                    MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
+                                    mapRepository.SaveData(MapModel);
                                     await LoadData(MapModel, Skin, DatabaseType.Local, false);
-                                });
-                                // High priority with a fresh timestamp makes the recovered nodes
-                                // the version kept when the map is saved.
-                                MapModel.FileModifyPriority = ModifyPriority.High;
-                                MapModel.ModifyPriority = ModifyPriority.High;
-                                MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
-                                mapRepository.SaveData(MapModel);
+                                }
                             }
-                        }
-                        else
-                        {
-                            ShowWarning("没有丢失的子节点！");
-                        }
-                        DataInstanceManager.EndTransaction(null);
+                            else
+                            {
+                                ShowWarning(repaired ? "找回丢失节点失败！" : "没有丢失的子节点！");
+                            }
+                            DataInstanceManager.EndTransaction(null);
+                        });
                     });
                 }
                 catch(Exception ex)
