@@ -45,20 +45,26 @@ namespace AndroidDataTransportor
 
         private void HandOver(string path)
         {
-            // The file may still be being written: try for a few seconds before giving up on it.
+            // The file appears before its copy ends. It is opened alone, which fails while the copy
+            // still has it open, so it is read whole: try for a few seconds before giving up on it.
             for (int i = 0; i < 20; i++)
             {
                 try
                 {
                     Image photo;
-                    using (Image image = Image.FromFile(path))
+                    using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                    using (var memory = new MemoryStream())
                     {
-                        photo = new Bitmap(image);
+                        file.CopyTo(memory);
+                        using (Image image = Image.FromStream(memory))
+                        {
+                            photo = new Bitmap(image);
+                        }
                     }
                     _handler?.Invoke(photo);
                     return;
                 }
-                catch (OutOfMemoryException)
+                catch (ArgumentException)
                 {
                     // not an image
                     return;

@@ -386,6 +386,10 @@ namespace WPFMindControls.Map
                 return;
             }
 
+            // A photo goes under the node the menu was opened on, found in the map shown when the
+            // photo arrives; none when that map is gone.
+            MapModel targetMap = MapModel;
+            string targetIdentifier = _currentRightClickNode.NodeModel.Identifier;
             AndroidPhotoSniffer.GetInstance().StartSniffer(new AndroidPhotoSniffer.SnifferCallbackHandler((System.Drawing.Image picImage) =>
             {
                 Application.Current.Dispatcher.Invoke(() =>
@@ -397,12 +401,13 @@ namespace WPFMindControls.Map
                         return;
                     }
 
-                    if (_currentRightClickNode == null)
+                    MindBaseNode targetNode = MapModel == targetMap ? RootNode?.GetNodeFromNodeTree(targetIdentifier) : null;
+                    if (targetNode == null)
                     {
                         return;
                     }
                     
-                    NewImageNode(_currentRightClickNode, imageContent);
+                    NewImageNode(targetNode, imageContent);
                 });
             
 
