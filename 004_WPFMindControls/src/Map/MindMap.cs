@@ -15,6 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -473,7 +474,25 @@ namespace WPFMindControls.Map {
                 source = (HwndSource)args.NewSource;
 
                 KeyboardHandler.RegisterRouteEvent(source);
+                // The window hears of each change of the system clipboard (ClipboardHook).
+                AddClipboardFormatListener(source.Handle);
+                source.AddHook(ClipboardHook);
             }
+        }
+
+        const int WM_CLIPBOARDUPDATE = 0x031D;
+
+        [DllImport("user32.dll")]
+        static extern bool AddClipboardFormatListener(IntPtr hwnd);
+
+        /// <summary>
+        /// 系统剪贴板变了（任一程序的复制）时，粘贴又取系统剪贴板
+        /// </summary>
+        IntPtr ClipboardHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {
+            if (msg == WM_CLIPBOARDUPDATE) {
+                PasteBoard.DefaultPasteBoard().ClearNodeModel();
+            }
+            return IntPtr.Zero;
         }
 
 
