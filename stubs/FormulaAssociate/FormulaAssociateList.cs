@@ -4,6 +4,8 @@
  * (FormulaItemRepository) whose LaTeX begins with it; the matches show in a small list under the
  * caret, the keys the editor forwards (Up, Down, Enter, Tab, Escape) move through it, and choosing
  * one publishes AssociateEvent, which MindMap.ReadAssociate inserts in place of the typed word.
+ * A choice with the mouse also publishes SetFocusEvent, which gives the keyboard focus back to the
+ * map. The map closes the list by passing no text (editing ended, the map clicked).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -28,7 +30,11 @@ namespace MindNetForWPF.Stubs
         public FormulaAssociateList(System.Windows.UIElement map)
         {
             popup = new Popup { Child = list, PlacementTarget = map, Placement = PlacementMode.Relative, StaysOpen = true };
-            list.MouseDoubleClick += (s, e) => Choose();
+            list.MouseDoubleClick += (s, e) =>
+            {
+                Choose();
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<WPFControls.EventNames.SetFocusEvent>().Publish(true);
+            };
         }
 
         /// <summary>

@@ -228,6 +228,8 @@ namespace WPFMindControls.Map
             }
             CurrentEditNode = null;
             editNode.EndEdting(needFocus);
+            //编辑结束，关上公式联想框
+            ProgressAssociateTextEvent?.Invoke(editNode, null, "");
         }
 
         public void SetFocus()

@@ -526,6 +526,8 @@ namespace WPFMindControls.Map {
             m_isEditNodeHit = false;
             clickPoint = e.GetPosition(sender as UIElement);
             _mapModelWhileMouseDown = this.MapModel;
+            //点了地图，关上公式联想框
+            ProgressAssociateTextEvent?.Invoke(CurrentEditNode, null, "");
 
             // Multi-select applies only when Control is the sole modifier; Ctrl+Shift does not
             // count.

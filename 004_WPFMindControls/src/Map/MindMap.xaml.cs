@@ -215,6 +215,8 @@ namespace WPFMindControls.Map {
             // detect a map switch in between.
             _mapModelWhileMouseDown = MapModel;
             this.MapMouseDownEvent?.Invoke();
+            //点了地图，关上公式联想框
+            ProgressAssociateTextEvent?.Invoke(CurrentEditNode, null, "");
             // Cleared before the hit test so that a right-click on empty space does not reuse the
             // node from an earlier right-click.
             _currentRightClickNode = null; // just to insure correct
