@@ -456,10 +456,9 @@ namespace WPFMindControls.Map
             newMapModel.RootNodeModel = copyNode;
             newMapModel.RootNodeIdentifier = copyNode.Identifier;
             copyNode.MapIdentifier = newMapModel.Identifier;
-            
-            // The copy's MapModel is set to this canvas's current map, while MapIdentifier points
-            // at the new map.
-            copyNode.MapModel = MapModel;
+            copyNode.MapModel = newMapModel;
+            // Every node of the copy belongs to the new map.
+            new NodeRepository(0).ValidateChildModel(copyNode);
             return newMapModel;
         }
         /// <summary>
