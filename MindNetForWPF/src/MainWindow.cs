@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Forms.Integration;
+using System.Windows.Input;
 using System.Windows.Media;
 using Business;
 using Business.BusinessModel;
@@ -167,11 +168,59 @@ namespace MindNetForWPF
             mindMap.NodeFormulaInsert += InsertFormula;
             mindMap.UploadImageEvent += UploadImage;
             mindMap.ReFetchImageEvent += ReFetchImages;
-            mindMap.NodeDoubleClick += node => (node as MindNormalNode)?.StartEdting();
+            // Raised in the press's hit test: the edit starts after the press, whose MapMouseDownEvent ends the open edit.
+            mindMap.NodeDoubleClick += node => Dispatcher.BeginInvoke(new Action(() => (node as MindNormalNode)?.StartEdting()));
+            // Raised on a left press outside the node being edited.
+            mindMap.MapMouseDownEvent += () => mindMap.EndEditNode();
+            // The ScrollViewer takes the keyboard focus on a press; the map takes it back, so that typing, the IME and the keys reach it.
+            scrollViewer.AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) => mindMap.SetFocus()), true);
+            scrollViewer.PreviewKeyDown += MapKeyDown;
             mindMap.RefreshUndoBtnState += RefreshUndoItems;
             mindMap.RenderFinished += RefreshUndoItems;
             mindMap.ProgressAssociateTextEvent += associateList.Progress;
             mindMap.SendEventToAssociateFormEvent += associateList.SendKey;
+        }
+
+        /// <summary>
+        /// 没有节点在编辑时，地图提示与节点菜单上写的按键作用于选中的节点（菜单的Item_*_Click还带上次右击的节点，这里不用）
+        /// </summary>
+        private void MapKeyDown(object sender, KeyEventArgs e)
+        {
+            var nodes = mindMap.CurrentSelectedNodes.ToList();
+            var node = nodes.LastOrDefault();
+            if (mindMap.CurrentEditNode != null || node == null)
+            {
+                return;
+            }
+            if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None && node.NodeModel.NodeType != MMNodeType.Label)
+            {
+                mindMap.NewTextNode(node);
+            }
+            else if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.Shift)
+            {
+                mindMap.NewTextNode(node, true);
+            }
+            else if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            {
+                mindMap.DeleteNode(nodes);
+            }
+            else if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                mindMap.CopyNode(nodes);
+            }
+            else if (e.Key == Key.X && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                mindMap.CutNode(nodes);
+            }
+            else if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                mindMap.PasteNode(node);
+            }
+            else
+            {
+                return;
+            }
+            e.Handled = true;
         }
 
         /// <summary>
@@ -255,6 +304,13 @@ namespace MindNetForWPF
             }
             var links = LinkNodeManager.GetInstance();
             string text = "";
+            // Editing starts from the node's link: its address, or the text of the node it links to.
+            var current = edit ? node.TextEditor.GetInsertLink().FirstOrDefault() : null;
+            if (current != null)
+            {
+                text = !string.IsNullOrEmpty(current.LinkUri) ? current.LinkUri
+                    : WorkSpaces.SelectMany(w => w.GetAllMaps()).SelectMany(m => m.GetNodeModels()).FirstOrDefault(n => n.Identifier == current.LinkNodeId)?.NodeString ?? "";
+            }
             object choice;
             if (!Dialogs.Ask(edit ? "编辑链接：网址或节点文字" : "插入链接：网址或节点文字", ref text,
                 t => links.CheckTargetStringIsUri(t) ? null : links.SearchNodeTextMatchedNodes(t, node.NodeModel), out choice, "BriefLinkPath"))
@@ -265,7 +321,8 @@ namespace MindNetForWPF
             LinkModel link;
             if (links.CheckTargetStringIsUri(text))
             {
-                link = links.GenerateNodeLinkForUrl(range, text, text);
+                // The map opens http, https and mailto links, so an address with no scheme (www.…) is stored with http://.
+                link = links.GenerateNodeLinkForUrl(range, text, text.StartsWith("www.") ? "http://" + text : text);
             }
             else if (choice is LinkAssociateModel target)
             {
@@ -276,23 +333,17 @@ namespace MindNetForWPF
                 return;
             }
             // a node not in editing gets the link on its whole text
-            bool editing = node.IsEditing;
-            if (!editing)
+            InEdit(node, () =>
             {
-                node.StartEdting();
-            }
-            if (edit)
-            {
-                node.TextEditor.LinkEdit(link);
-            }
-            else
-            {
-                node.TextEditor.LinkBind(link);
-            }
-            if (!editing)
-            {
-                mindMap.EndEditNode();
-            }
+                if (edit)
+                {
+                    node.TextEditor.LinkEdit(link);
+                }
+                else
+                {
+                    node.TextEditor.LinkBind(link);
+                }
+            });
         }
 
         private void InsertFormula(MindBaseNode baseNode)
@@ -303,12 +354,20 @@ namespace MindNetForWPF
             {
                 return;
             }
+            InEdit(node, () => node.TextEditor.InsertFormulaWithUndo(new LatexInfo { Latex = latex }));
+        }
+
+        /// <summary>
+        /// 在节点的编辑器上改动：不在编辑中的节点为此开始编辑（全选文字），改完结束编辑，存下文字
+        /// </summary>
+        private void InEdit(MindNormalNode node, Action change)
+        {
             bool editing = node.IsEditing;
             if (!editing)
             {
                 node.StartEdting();
             }
-            node.TextEditor.InsertFormulaWithUndo(new LatexInfo { Latex = latex });
+            change();
             if (!editing)
             {
                 mindMap.EndEditNode();
@@ -327,7 +386,8 @@ namespace MindNetForWPF
                 if (ServerSessionUtil.UploadImageData(User.Instance, new List<ImageRecord> { new ImageRecord { identifier = nodeModel.Identifier, imagePath = path } }) == "200")
                 {
                     nodeModel.NodeImageUploaded = true;
-                    DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(nodeModel));
+                    // The store's transaction (its counter and diff list) belongs to the UI thread.
+                    Dispatcher.Invoke(() => DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(nodeModel)));
                 }
             });
         }
@@ -354,7 +414,8 @@ namespace MindNetForWPF
                             node.ContentImageUrl = uri.imageUrl;
                         }
                     }
-                    DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(imageNodes));
+                    // The store's transaction (its counter and diff list) belongs to the UI thread.
+                    Dispatcher.Invoke(() => DataInstanceManager.DataTransactionChangeAction(() => new NodeRepository(DatabaseType.Local).SaveToDatabase(imageNodes)));
                 }
                 Dispatcher.Invoke(() => EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<NodeImageURIUpdated>().Publish(imageNodes));
             });
@@ -397,6 +458,19 @@ namespace MindNetForWPF
                     map = JsonConvert.DeserializeObject<MMMapExportModel>(reader.ReadToEnd()).ToModel();
                 }
             }
+            var nodeRepository = new NodeRepository(DatabaseType.Local);
+            // A map the store already holds (the same file opened again) gets new map and node ids.
+            // Its pictures are saved under the new ids by SaveImage.
+            if (WorkSpaces.SelectMany(w => w.GetAllMaps()).Any(m => m.Identifier == map.Identifier))
+            {
+                map.Identifier = Guid.NewGuid().ToString();
+                map.RootNodeModel = nodeRepository.CopyNodeModel(map.RootNodeModel, true, true);
+                map.RootNodeIdentifier = map.RootNodeModel.Identifier;
+            }
+            // Every node belongs to the opened map (a file exported before may name the source map).
+            map.RootNodeModel.MapModel = map;
+            map.RootNodeModel.MapIdentifier = map.Identifier;
+            nodeRepository.ValidateChildModel(map.RootNodeModel);
             map.SaveImage();
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
@@ -413,7 +487,8 @@ namespace MindNetForWPF
             var dialog = new System.Windows.Forms.FolderBrowserDialog();
             if (mindMap.MapModel != null && dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                ImgExportProcessor.GetInstance().ExportImgForMapModel(mindMap.MapModel, dialog.SelectedPath, () => Dispatcher.Invoke(() => MessageBox.Show("图片导出完成")));
+                // The finished callback runs inside the processor's lock, so the box is shown after it.
+                ImgExportProcessor.GetInstance().ExportImgForMapModel(mindMap.MapModel, dialog.SelectedPath, () => Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("图片导出完成"))));
             }
         }
 

@@ -162,6 +162,8 @@ namespace WPFMindControls.Map {
          * m_tempLinkInfo: 最初鼠标点击的link
          */
         bool m_isEditNodeHit = false;
+        // The press landed on the edited node's formula button, which inserts into the edit.
+        bool m_isFormulaBtnHit = false;
         LinkInfo m_tempLinkInfo;
         #endregion
 
@@ -505,6 +507,7 @@ namespace WPFMindControls.Map {
             var isLoged = MapModel.LoadTime;
 
             m_isEditNodeHit = false;
+            m_isFormulaBtnHit = false;
             clickPoint = e.GetPosition(sender as UIElement);
             _mapModelWhileMouseDown = this.MapModel;
 
@@ -529,10 +532,11 @@ namespace WPFMindControls.Map {
             }
 
             // A hit inside the node being edited is handed to its text editor instead of raising
-            // the map mouse-down event. The hit test callbacks set this flag.
+            // the map mouse-down event, and a hit on its formula button raises nothing either. The
+            // hit test callbacks set these flags.
             if (m_isEditNodeHit) {
                 CurrentEditNode.TextEditor.OnMouseLeftButtonDown(e);
-            } else {
+            } else if (!m_isFormulaBtnHit) {
                 MapMouseDownEvent?.Invoke();
             }
         }

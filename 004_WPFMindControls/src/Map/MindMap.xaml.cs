@@ -214,7 +214,8 @@ namespace WPFMindControls.Map {
             // The map current at mouse-down is recorded so that the matching left mouse-up can
             // detect a map switch in between.
             _mapModelWhileMouseDown = MapModel;
-            this.MapMouseDownEvent?.Invoke();
+            // MapMouseDownEvent (on which the host ends the edit) is the left press's: a right
+            // press ends the edit itself, or opens the edit menu on the node being edited.
             // Cleared before the hit test so that a right-click on empty space does not reuse the
             // node from an earlier right-click.
             _currentRightClickNode = null; // just to insure correct
@@ -386,6 +387,7 @@ namespace WPFMindControls.Map {
                         // The formula button inserts an empty formula at position 0 of the node
                         // currently being edited.
                         CurrentEditNode.InsertLatex("", 0, new FormulaCommons.Range());
+                        m_isFormulaBtnHit = true;
                     }
                 }
             }
