@@ -466,10 +466,10 @@ namespace MindNetForWPF
                 map.Identifier = Guid.NewGuid().ToString();
                 map.RootNodeModel = nodeRepository.CopyNodeModel(map.RootNodeModel, true, true);
                 map.RootNodeIdentifier = map.RootNodeModel.Identifier;
+                map.RootNodeModel.MapIdentifier = map.Identifier;
             }
-            // Every node belongs to the opened map (a file exported before may name the source map).
-            map.RootNodeModel.MapModel = map;
-            map.RootNodeModel.MapIdentifier = map.Identifier;
+            // Every node belongs to the opened map, as its root does (a file exported before names
+            // the source map on the other nodes).
             nodeRepository.ValidateChildModel(map.RootNodeModel);
             map.SaveImage();
             DataInstanceManager.DataTransactionChangeAction(() =>
