@@ -214,8 +214,9 @@ namespace WPFMindControls.Map {
             // The map current at mouse-down is recorded so that the matching left mouse-up can
             // detect a map switch in between.
             _mapModelWhileMouseDown = MapModel;
-            // MapMouseDownEvent (on which the host ends the edit) is the left press's: a right
-            // press ends the edit itself, or opens the edit menu on the node being edited.
+            // MapMouseDownEvent, on which the host ends the edit, is the left press's. On a right
+            // press RightMouseClickCallback ends the edit itself, or opens the edit menu on the
+            // node being edited.
             // Cleared before the hit test so that a right-click on empty space does not reuse the
             // node from an earlier right-click.
             _currentRightClickNode = null; // just to insure correct
