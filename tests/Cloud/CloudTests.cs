@@ -314,5 +314,42 @@ namespace MindNet.Tests.Cloud
             Assert.Empty(ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state));
             Assert.Empty(ServerSessionUtil.RequestCloudWorkspaceDelRecords(User.Instance, ref state).data);
         }
+
+        [Fact]
+        public async Task AnEditIsSyncedAfterTheLocalWriteButNotTheUploadTimesTheDownloadOrTheGuestsEdits()
+        {
+            LogIn();
+            var space = NewWorkSpace(out var map, out _, out _);
+            Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
+            var a = map.GetNodeModels().Single(n => n.NodeString == "a");
+            string state = "";
+            Func<DownloadModel> cloud = () => new ServerHelp().RequestProjectData(new List<Project> { new Project { identifier = space.identifier } }, ref state);
+            Action<string> edit = text =>
+            {
+                a.NodeString = text;
+                new NodeRepository(DatabaseType.Local).SaveToDatabase(a);
+                Data.DataLayerTests.Flush();
+                Data.DataLayerTests.Flush();
+            };
+            edit("a2");
+            Assert.Equal("a2", cloud().tnodes.Single(n => n.identifier == a.Identifier).nodeString);
+
+            // the server stamps whatever it is sent, so a second later an unchanged stamp means nothing was sent
+            var stamp = cloud().tfiles.Single(f => f.identifier == map.Identifier).uploadTime;
+            Thread.Sleep(1100);
+            Assert.True(ServerSessionUtil.UploadFileDataIncrementaly(null));
+            var download = await ServerSessionUtil.RequestProjectData(
+                new List<ProjectListItem> { new ProjectListItem(space.name, space.identifier) }, ClientType.Student);
+            Assert.Equal("200", download.Item2);
+            Data.DataLayerTests.Flush();
+            Data.DataLayerTests.Flush();
+            Assert.Equal(2, cloud().tfiles.Count);
+            Assert.Equal(stamp, cloud().tfiles.Single(f => f.identifier == map.Identifier).uploadTime);
+
+            // the guest (not online) makes no call, though the token would still be taken
+            User.Instance.isOnline = false;
+            edit("a3");
+            Assert.Equal("a2", cloud().tnodes.Single(n => n.identifier == a.Identifier).nodeString);
+        }
     }
 }

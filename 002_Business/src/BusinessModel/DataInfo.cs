@@ -38,6 +38,10 @@ namespace Business.BusinessModel
         /// </summary>
         public DataInfoType DataType;
 
+        /// <summary>
+        ///    云端来的数据（下载的数据、记下的上传时间）：存入本地后不再同步到云端
+        /// </summary>
+        public bool FromCloud;
 
         /// <summary>
         /// All five lists start empty, so callers and UpdateData can add to them without a null

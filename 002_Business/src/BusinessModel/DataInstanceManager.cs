@@ -472,6 +472,7 @@ namespace Business.BusinessModel
                 {
                     ORMDataManager.GetInstance().LocalChange(dataInfos, finished =>
                     {
+                        LocalChanged(dataInfos, finished);
                         commitCallBack?.Invoke(finished);
                     });
                 });
@@ -480,8 +481,21 @@ namespace Business.BusinessModel
             {
                 ORMDataManager.GetInstance().LocalChange(dataInfos, finished =>
                 {
+                    LocalChanged(dataInfos, finished);
                     commitCallBack?.Invoke(finished);
                 });
+            }
+        }
+
+        /// <summary>
+        ///     写入本地成功且用户在线时，用户的更改排在写入之后同步到云端；云端来的数据不再上传
+        /// </summary>
+        private void LocalChanged(List<DataInfo> dataInfos, bool success)
+        {
+            var edits = dataInfos.Where(p => !p.FromCloud).ToList();
+            if (success && User.Instance.isOnline && edits.Any())
+            {
+                ORMDataManager.GetInstance().RunTask(null, () => SyncData2Backup(edits));
             }
         }
 

@@ -110,9 +110,9 @@ public class DownloadModel
                 var saved = true;
                 BusinessModel.DataInstanceManager.DataTransactionChangeAction(() =>
                 {
-                    workSpaceRepository.SaveToDatabase(spaceModels);
-                    mapRepository.SaveToDatabase(mapModels);
-                    nodeRepository.SaveToDatabase(nodeModels);
+                    workSpaceRepository.SaveToDatabase(spaceModels, true);
+                    mapRepository.SaveToDatabase(mapModels, true);
+                    nodeRepository.SaveToDatabase(nodeModels, true);
                 }, success => saved = success);
                 if (!saved)
                     throw new InvalidOperationException("downloaded data not saved");
@@ -197,10 +197,10 @@ public class DownloadModel
                 {
                     foreach (var local in localWorkspaceModels)
                         BusinessModel.Sync.ORMDataManager.Change(databaseType, new BusinessModel.DataInfo { DataType = BusinessModel.DataInfoType.Delete,
-                            DeleteMapBySpaceIDs = { local.identifier }, DeleteNodeByMapIDs = mapRepository.GetAllChildrenMapModels(local).Select(p => p.Identifier).ToList() });
-                    workSpaceRepository.SaveToDatabase(spaceModels);
-                    mapRepository.SaveToDatabase(mapModels);
-                    nodeRepository.SaveToDatabase(nodeModels);
+                            DeleteMapBySpaceIDs = { local.identifier }, DeleteNodeByMapIDs = mapRepository.GetAllChildrenMapModels(local).Select(p => p.Identifier).ToList(), FromCloud = true });
+                    workSpaceRepository.SaveToDatabase(spaceModels, true);
+                    mapRepository.SaveToDatabase(mapModels, true);
+                    nodeRepository.SaveToDatabase(nodeModels, true);
                 }), success => saved = success);
                 if (!saved)
                     throw new InvalidOperationException("downloaded data not saved");

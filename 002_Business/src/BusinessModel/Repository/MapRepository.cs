@@ -25,9 +25,9 @@ namespace Business.BusinessModel.Repository
             SaveToDatabase(new List<MapModel> { mapModel });
         }
 
-        public void SaveToDatabase(List<MapModel> list)
+        public void SaveToDatabase(List<MapModel> list, bool fromCloud = false)
         {
-            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, MapModels = list.ToList() });
+            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, MapModels = list.ToList(), FromCloud = fromCloud });
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace Business.BusinessModel.Repository
         public void SaveToDatabase(List<MapModel> list, string uploadTime)
         {
             list.ForEach(p => p.UploadTime = uploadTime);
-            SaveToDatabase(list);
+            SaveToDatabase(list, true);
         }
 
         /// <summary>

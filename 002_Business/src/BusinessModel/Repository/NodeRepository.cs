@@ -34,9 +34,9 @@ namespace Business.BusinessModel.Repository
             SaveToDatabase(new List<NodeModel> { nodeModel });
         }
 
-        public void SaveToDatabase(List<NodeModel> list)
+        public void SaveToDatabase(List<NodeModel> list, bool fromCloud = false)
         {
-            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, NodeModels = list.ToList() });
+            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, NodeModels = list.ToList(), FromCloud = fromCloud });
         }
 
         /// <summary>

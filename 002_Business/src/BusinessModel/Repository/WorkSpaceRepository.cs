@@ -61,9 +61,9 @@ namespace Business.BusinessModel.Repository
             return workSpace;
         }
 
-        public void SaveToDatabase(List<WorkSpaceModel> list)
+        public void SaveToDatabase(List<WorkSpaceModel> list, bool fromCloud = false)
         {
-            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, WorkSpaceModels = list.ToList() });
+            ORMDataManager.Change(_databaseType, new DataInfo { DataType = DataInfoType.InsertOrReplace, WorkSpaceModels = list.ToList(), FromCloud = fromCloud });
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Business.BusinessModel.Repository
         public void SaveToDatabase(List<WorkSpaceModel> list, string uploadTime)
         {
             list.ForEach(p => p.UploadTime = uploadTime);
-            SaveToDatabase(list);
+            SaveToDatabase(list, true);
         }
     }
 }
