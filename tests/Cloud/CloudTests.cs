@@ -329,7 +329,6 @@ namespace MindNet.Tests.Cloud
                 a.NodeString = text;
                 new NodeRepository(DatabaseType.Local).SaveToDatabase(a);
                 Data.DataLayerTests.Flush();
-                Data.DataLayerTests.Flush();
             };
             edit("a2");
             Assert.Equal("a2", cloud().tnodes.Single(n => n.identifier == a.Identifier).nodeString);
@@ -341,7 +340,6 @@ namespace MindNet.Tests.Cloud
             var download = await ServerSessionUtil.RequestProjectData(
                 new List<ProjectListItem> { new ProjectListItem(space.name, space.identifier) }, ClientType.Student);
             Assert.Equal("200", download.Item2);
-            Data.DataLayerTests.Flush();
             Data.DataLayerTests.Flush();
             Assert.Equal(2, cloud().tfiles.Count);
             Assert.Equal(stamp, cloud().tfiles.Single(f => f.identifier == map.Identifier).uploadTime);
