@@ -55,6 +55,14 @@ namespace Business
             Write("UserLog", JsonConvert.SerializeObject(User.Instance), LogFile);
         }
 
+        /// <summary>
+        /// 删除保存的用户：下次启动不再登录
+        /// </summary>
+        public static void DeleteUserLog()
+        {
+            Write("UserLog", "", LogFile);
+        }
+
         public static string GetSchoolInfo()
         {
             return Read("SchoolInfo");

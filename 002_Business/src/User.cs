@@ -37,11 +37,16 @@ namespace Business
             isOnline = user.isOnline;
         }
 
+        /// <summary>
+        /// 注销：回到游客，不再保存用户，下次启动仍是游客
+        /// </summary>
         public void LogOut()
         {
+            Email = null;
+            Password = null;
             token = "";
             isOnline = false;
-            ConfigHelper.UpdateUserLog();
+            ConfigHelper.DeleteUserLog();
         }
     }
 }

@@ -128,6 +128,17 @@ namespace MindNet.Tests.Cloud
         }
 
         [Fact]
+        public void LogOutForgetsTheSavedUserSoTheNextStartStaysTheGuest()
+        {
+            LogIn();
+            ConfigHelper.UpdateUserLog();
+            ServerSessionUtil.UserLogOut();
+            Util.UserLog();
+            Assert.False(User.Instance.isOnline);
+            Assert.Null(User.Instance.Email);
+        }
+
+        [Fact]
         public void FirstLogInGivesTheAccountItsOwnStoresAndSettingsFromTheGuestData()
         {
             var guest = NewWorkSpace(out _, out _, out _);
