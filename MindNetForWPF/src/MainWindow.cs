@@ -26,8 +26,10 @@ using Business.BusinessModel.Extension;
 using Business.ICloud;
 using Business.JsonData;
 using Business.LinkNode;
+using Business.BusinessModel.Sync;
 using DAL;
 using Infrastucture;
+using Infrastucture.EventNames;
 using MindMath.Data;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
@@ -100,10 +102,14 @@ namespace MindNetForWPF
                 NewItem("单向导图", () => SetLayout(PageLayoutType.VertiLayout)),
                 NewItem("横向脑图", () => SetLayout(PageLayoutType.HoriLayout)),
                 NewItem("经典脑图", () => SetLayout(PageLayoutType.Classical))));
-            menu.Items.Add(NewMenu("视图",
-                NewItem("导图树", () => treeHost.Visibility = treeHost.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible)));
             menu.Items.Add(NewMenu("账户",
-                NewItem("登录…", () => new LogInWindow().ShowDialog()),
+                NewItem("登录…", () =>
+                {
+                    if (new LogInWindow().ShowDialog() == true)
+                    {
+                        Reload();
+                    }
+                }),
                 NewItem("注销", LogOut),
                 NewItem("修改密码…", ChangePassword)));
             menu.Items.Add(NewMenu("云端",
@@ -124,6 +130,22 @@ namespace MindNetForWPF
             HandleMapEvents();
             treeMgr.Load(WorkSpaces);
             Loaded += (s, e) => ShowMap(WorkSpaces.First().GetLastShowMapModel());
+        }
+
+        /// <summary>
+        /// 登录、注销后如启动时一样从当前账户的本地库重新载入：先结束编辑、取消图片加载，等排队的写入存入原账户的库
+        /// </summary>
+        private void Reload()
+        {
+            mindMap.EndEditNode();
+            ImageLoader.GetInstance().CancelAllTasks();
+            // Queued after the writes, it holds the queue while the store changes.
+            ORMDataManager.GetInstance().RunTask(null, () => Dispatcher.Invoke(() =>
+            {
+                App.LoadStore();
+                treeMgr.Load(WorkSpaces);
+                ShowMap(WorkSpaces.First().GetLastShowMapModel());
+            }));
         }
 
         private static MenuItem NewMenu(string header, params MenuItem[] items)
@@ -162,6 +184,7 @@ namespace MindNetForWPF
                 ShowMap(mindMap.MapModel);
             }));
             mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
+            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<MapNameChangedEvent>().Subscribe(treeMgr.UpdateNodeText);
             mindMap.NodeLinkInsert += node => EditLink(node, false);
             mindMap.NodeLinkEdit += node => EditLink(node, true);
             mindMap.NodeFormulaInsert += InsertFormula;
@@ -184,8 +207,17 @@ namespace MindNetForWPF
                 return;
             }
             ImageLoader.GetInstance().CancelAllTasks();
-            LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
-            await mindMap.LoadData(map, skin, DatabaseType.Local);
+            try
+            {
+                LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
+                await mindMap.LoadData(map, skin, DatabaseType.Local);
+            }
+            catch (Exception e)
+            {
+                // The callers drop the task: the failure is published, which shows and logs it.
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage("导图载入失败：" + map.Name, MessageType.Exception, e));
+                return;
+            }
             Title = "MindNet - " + map.Name;
             RefreshUndoItems();
             var workSpace = map.WorkSpaceModel;
@@ -226,16 +258,11 @@ namespace MindNetForWPF
         /// </summary>
         private void NewSubmap(NodeModel nodeModel)
         {
-            var submap = new MapModel { Name = nodeModel.NodeString, FileType = MMMapType.Item };
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
-                var mapRepository = new MapRepository(DatabaseType.Local);
-                mapRepository.AddSubModel(submap, true, nodeModel.MapModel);
-                var root = new NodeModel { NodeString = nodeModel.NodeString, NodeType = MMNodeType.Root, MapModel = submap, MapIdentifier = submap.Identifier };
-                submap.RootNodeModel = root;
-                submap.RootNodeIdentifier = root.Identifier;
+                var submap = App.NewMap(nodeModel.NodeString, nodeModel.MapModel);
                 new NodeRepository(DatabaseType.Local).AddContentMapModel(submap, nodeModel);
-                mapRepository.SaveData(submap);
+                new MapRepository(DatabaseType.Local).SaveData(submap);
             });
             var node = mindMap.RootNode.GetNodeByModel(nodeModel);
             node?.CheckHasSubmap();
@@ -490,8 +517,8 @@ namespace MindNetForWPF
 
         private void LogOut()
         {
-            ImageLoader.GetInstance().CancelAllTasks();
             ServerSessionUtil.UserLogOut();
+            Reload();
             MessageBox.Show("已注销");
         }
 
@@ -541,7 +568,8 @@ namespace MindNetForWPF
                 HttpWebRequest request = null;
                 ServerSessionUtil.RequestCloudRecycleFileList(ids, ref request, async (progress, downloadModel, result) =>
                 {
-                    if (progress >= 100)
+                    // A failed restore comes as progress 0 with no data and a state other than 200.
+                    if (progress >= 100 || result.State != "200")
                     {
                         var spaces = downloadModel == null ? new List<WorkSpaceModel>() : await downloadModel.SaveData(ClientType.Student);
                         Dispatcher.Invoke(() => AddWorkSpaces(spaces, result.State));
