@@ -16,7 +16,7 @@ namespace MindNetForWPF
         private readonly FlowLayoutPanel buttonPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36 };
         private readonly List<ListItemCtrl> rows = new List<ListItemCtrl>();
 
-        /// <param name="items">name and identifier of each row</param>
+        /// <param name="items">The name and identifier of each row.</param>
         public CloudListForm(IEnumerable<Tuple<string, string>> items)
         {
             foreach (var item in items)

@@ -15,7 +15,7 @@ namespace MindNetForWPF
         /// <summary>
         /// 输入一段文字；list不为空时列出与文字相符的项（以display属性显示），可选其中一项
         /// </summary>
-        /// <returns>false when cancelled</returns>
+        /// <returns>False when the window is cancelled.</returns>
         public static bool Ask(string title, ref string text, Func<string, IEnumerable> list, out object choice, string display = null)
         {
             var box = new TextBox { Text = text, Margin = new Thickness(8) };

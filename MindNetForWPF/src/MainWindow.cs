@@ -172,12 +172,12 @@ namespace MindNetForWPF
             mindMap.ErrorInfoShow += info => MessageBox.Show(info, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             mindMap.NoticeInfoShow += info => MessageBox.Show(info, "提示");
             mindMap.DeleTipShow += () => MessageBox.Show("确定删除所选节点？", "删除", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            // the map raises these in its mouse handlers: the switch runs after them
+            // The map raises these in its mouse handlers, so the switch runs after them.
             mindMap.GotoMap += map => Dispatcher.BeginInvoke(new Action(() => ShowMap(map)));
             mindMap.GotoMainMapEvent += sourceNode => Dispatcher.BeginInvoke(new Action(() => GotoNode(sourceNode)));
             mindMap.NodeLinkGotoEvent += nodeId => Dispatcher.BeginInvoke(new Action(() => GotoNode(nodeId)));
             mindMap.NewSubmapEvent += NewSubmap;
-            // raised inside the move's transaction: the map is shown again after it
+            // This is raised inside the move's transaction, so the map is shown again after it.
             mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
             {
                 treeMgr.Load(WorkSpaces);

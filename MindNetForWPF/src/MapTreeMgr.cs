@@ -24,7 +24,7 @@ namespace MindNetForWPF
             TargetTreeView.ExpandAll();
         }
 
-        // parents are added before their children: AddNodeToTreeView finds the parent in the node table
+        // Parents are added before their children, because AddNodeToTreeView finds the parent in the node table.
         private void AddMapTree(MapModel mapModel)
         {
             if (mapModel == null)
