@@ -27,8 +27,10 @@ using Business.BusinessModel.Extension;
 using Business.ICloud;
 using Business.JsonData;
 using Business.LinkNode;
+using Business.BusinessModel.Sync;
 using DAL;
 using Infrastucture;
+using Infrastucture.EventNames;
 using MindMath.Data;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
@@ -101,10 +103,14 @@ namespace MindNetForWPF
                 NewItem("单向导图", () => SetLayout(PageLayoutType.VertiLayout)),
                 NewItem("横向脑图", () => SetLayout(PageLayoutType.HoriLayout)),
                 NewItem("经典脑图", () => SetLayout(PageLayoutType.Classical))));
-            menu.Items.Add(NewMenu("视图",
-                NewItem("导图树", () => treeHost.Visibility = treeHost.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible)));
             menu.Items.Add(NewMenu("账户",
-                NewItem("登录…", () => new LogInWindow().ShowDialog()),
+                NewItem("登录…", () =>
+                {
+                    if (new LogInWindow().ShowDialog() == true)
+                    {
+                        Reload();
+                    }
+                }),
                 NewItem("注销", LogOut),
                 NewItem("修改密码…", ChangePassword)));
             menu.Items.Add(NewMenu("云端",
@@ -125,6 +131,22 @@ namespace MindNetForWPF
             HandleMapEvents();
             treeMgr.Load(WorkSpaces);
             Loaded += (s, e) => ShowMap(WorkSpaces.First().GetLastShowMapModel());
+        }
+
+        /// <summary>
+        /// 登录、注销后如启动时一样从当前账户的本地库重新载入：先结束编辑、取消图片加载，等排队的写入存入原账户的库
+        /// </summary>
+        private void Reload()
+        {
+            mindMap.EndEditNode();
+            ImageLoader.GetInstance().CancelAllTasks();
+            // Queued after the writes, it holds the queue while the store changes.
+            ORMDataManager.GetInstance().RunTask(null, () => Dispatcher.Invoke(() =>
+            {
+                App.LoadStore();
+                treeMgr.Load(WorkSpaces);
+                ShowMap(WorkSpaces.First().GetLastShowMapModel());
+            }));
         }
 
         private static MenuItem NewMenu(string header, params MenuItem[] items)
@@ -151,18 +173,19 @@ namespace MindNetForWPF
             mindMap.ErrorInfoShow += info => MessageBox.Show(info, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             mindMap.NoticeInfoShow += info => MessageBox.Show(info, "提示");
             mindMap.DeleTipShow += () => MessageBox.Show("确定删除所选节点？", "删除", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            // the map raises these in its mouse handlers: the switch runs after them
+            // The map raises these in its mouse handlers, so the switch runs after them.
             mindMap.GotoMap += map => Dispatcher.BeginInvoke(new Action(() => ShowMap(map)));
             mindMap.GotoMainMapEvent += sourceNode => Dispatcher.BeginInvoke(new Action(() => GotoNode(sourceNode)));
             mindMap.NodeLinkGotoEvent += nodeId => Dispatcher.BeginInvoke(new Action(() => GotoNode(nodeId)));
             mindMap.NewSubmapEvent += NewSubmap;
-            // raised inside the move's transaction: the map is shown again after it
+            // This is raised inside the move's transaction, so the map is shown again after it.
             mindMap.MoveChildIntoSubmapEvent += submap => Dispatcher.BeginInvoke(new Action(() =>
             {
                 treeMgr.Load(WorkSpaces);
                 ShowMap(mindMap.MapModel);
             }));
             mindMap.MoveFileNodeInto += map => treeMgr.Load(WorkSpaces);
+            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<MapNameChangedEvent>().Subscribe(treeMgr.UpdateNodeText);
             mindMap.NodeLinkInsert += node => EditLink(node, false);
             mindMap.NodeLinkEdit += node => EditLink(node, true);
             mindMap.NodeFormulaInsert += InsertFormula;
@@ -233,8 +256,17 @@ namespace MindNetForWPF
                 return;
             }
             ImageLoader.GetInstance().CancelAllTasks();
-            LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
-            await mindMap.LoadData(map, skin, DatabaseType.Local);
+            try
+            {
+                LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
+                await mindMap.LoadData(map, skin, DatabaseType.Local);
+            }
+            catch (Exception e)
+            {
+                // The callers drop the task: the failure is published, which shows and logs it.
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(new TrackedMessage("导图载入失败：" + map.Name, MessageType.Exception, e));
+                return;
+            }
             Title = "MindNet - " + map.Name;
             RefreshUndoItems();
             var workSpace = map.WorkSpaceModel;
@@ -275,16 +307,11 @@ namespace MindNetForWPF
         /// </summary>
         private void NewSubmap(NodeModel nodeModel)
         {
-            var submap = new MapModel { Name = nodeModel.NodeString, FileType = MMMapType.Item };
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
-                var mapRepository = new MapRepository(DatabaseType.Local);
-                mapRepository.AddSubModel(submap, true, nodeModel.MapModel);
-                var root = new NodeModel { NodeString = nodeModel.NodeString, NodeType = MMNodeType.Root, MapModel = submap, MapIdentifier = submap.Identifier };
-                submap.RootNodeModel = root;
-                submap.RootNodeIdentifier = root.Identifier;
+                var submap = App.NewMap(nodeModel.NodeString, nodeModel.MapModel);
                 new NodeRepository(DatabaseType.Local).AddContentMapModel(submap, nodeModel);
-                mapRepository.SaveData(submap);
+                new MapRepository(DatabaseType.Local).SaveData(submap);
             });
             var node = mindMap.RootNode.GetNodeByModel(nodeModel);
             node?.CheckHasSubmap();
@@ -565,8 +592,8 @@ namespace MindNetForWPF
 
         private void LogOut()
         {
-            ImageLoader.GetInstance().CancelAllTasks();
             ServerSessionUtil.UserLogOut();
+            Reload();
             MessageBox.Show("已注销");
         }
 
@@ -616,7 +643,8 @@ namespace MindNetForWPF
                 HttpWebRequest request = null;
                 ServerSessionUtil.RequestCloudRecycleFileList(ids, ref request, async (progress, downloadModel, result) =>
                 {
-                    if (progress >= 100)
+                    // A failed restore comes as progress 0 with no data and a state other than 200.
+                    if (progress >= 100 || result.State != "200")
                     {
                         var spaces = downloadModel == null ? new List<WorkSpaceModel>() : await downloadModel.SaveData(ClientType.Student);
                         Dispatcher.Invoke(() => AddWorkSpaces(spaces, result.State));
