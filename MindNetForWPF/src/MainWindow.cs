@@ -106,6 +106,8 @@ namespace MindNetForWPF
             menu.Items.Add(NewMenu("账户",
                 NewItem("登录…", () =>
                 {
+                    // The open edit is saved as the account before.
+                    mindMap.EndEditNode();
                     if (new LogInWindow().ShowDialog() == true)
                     {
                         Reload();
@@ -134,11 +136,10 @@ namespace MindNetForWPF
         }
 
         /// <summary>
-        /// 登录、注销后如启动时一样从当前账户的本地库重新载入：先结束编辑、取消图片加载，等排队的写入存入原账户的库
+        /// 登录、注销后如启动时一样从当前账户的本地库重新载入：先取消图片加载，等排队的写入存入原账户的库
         /// </summary>
         private void Reload()
         {
-            mindMap.EndEditNode();
             ImageLoader.GetInstance().CancelAllTasks();
             // Queued after the writes, it holds the queue while the store changes.
             ORMDataManager.GetInstance().RunTask(null, () => Dispatcher.Invoke(() =>
@@ -359,7 +360,7 @@ namespace MindNetForWPF
             {
                 return;
             }
-            // a node not in editing gets the link on its whole text
+            // A node not in editing gets the link on its whole text.
             InEdit(node, () =>
             {
                 if (edit)
@@ -592,6 +593,7 @@ namespace MindNetForWPF
 
         private void LogOut()
         {
+            mindMap.EndEditNode();
             ServerSessionUtil.UserLogOut();
             Reload();
             MessageBox.Show("已注销");

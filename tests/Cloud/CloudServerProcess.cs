@@ -79,7 +79,18 @@ namespace MindNet.Tests.Cloud
         }
 
         /// <summary>The session token the server holds for the account.</summary>
-        public string Token => (string)JArray.Parse(File.ReadAllText(Path.Combine(Folder, "accounts.json")))[0]["token"];
+        public string Token
+        {
+            get
+            {
+                // The server may be rewriting the file: read it again until it is whole.
+                for (int i = 0; ; i++)
+                {
+                    try { return (string)JArray.Parse(File.ReadAllText(Path.Combine(Folder, "accounts.json")))[0]["token"]; }
+                    catch (Exception) when (i < 20) { System.Threading.Thread.Sleep(50); }
+                }
+            }
+        }
 
         public void Dispose()
         {
