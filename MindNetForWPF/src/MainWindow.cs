@@ -248,7 +248,7 @@ namespace MindNetForWPF
         }
 
         /// <summary>
-        /// 显示导图：取消未完成的图片加载，检查并修复节点链接，记为工作区最后显示的导图
+        /// 显示导图：检查并修复节点链接，记为工作区最后显示的导图
         /// </summary>
         private async Task ShowMap(MapModel map)
         {
@@ -256,7 +256,6 @@ namespace MindNetForWPF
             {
                 return;
             }
-            ImageLoader.GetInstance().CancelAllTasks();
             try
             {
                 LinkNodeManager.GetInstance().ValiateAndRepairNodeLinkForMap(map);
