@@ -147,6 +147,15 @@ namespace MindNet.Tests.Data
             var recycled = new WorkSpaceRepository(DatabaseType.LocalRecycle).GetWorkSpaceModel(old.identifier, false);
             Assert.Equal("old", recycled.name);
             Assert.Equal(new[] { "a", "b" }, recycled.rootFileModel.ChildFileModels.Single().RootNodeModel.SubNodeModels.Select(p => p.NodeString));
+
+            // a download whose workspace holds only a folder comes without a node list
+            download = new DownloadModel
+            {
+                tworkspaces = new List<ServerSpaceModel> { new ServerSpaceModel { identifier = "w2", name = "empty", rootFileIdentifier = "f2" } },
+                tfiles = new List<ServerMapModel> { new ServerMapModel { identifier = "f2", type = 0, workSpaceIdentifier = "w2" } }
+            };
+            Assert.Equal("f2", Assert.Single(await download.SaveData(ClientType.Teacher)).rootFileModel.Identifier);
+            Assert.Equal("empty", new WorkSpaceRepository(DatabaseType.Local).GetWorkSpaceModel("w2", false).name);
         }
 
         [Fact]
@@ -198,6 +207,38 @@ namespace MindNet.Tests.Data
         }
 
         [Fact]
+        public void TransactionHoldsItsSavesUntilItEndsAndAFailedActionDropsOnlyItsOwn()
+        {
+            TestFolders.NewDataRoot();
+            var workSpace = NewWorkSpace("old", out var map);
+            Assert.True(Save(workSpace));
+            var spaces = new WorkSpaceRepository(DatabaseType.Local);
+
+            bool? result = null;
+            DataInstanceManager.BeginTransaction();
+            try
+            {
+                workSpace.name = "renamed";
+                DataInstanceManager.DataTransactionChangeAction(() => spaces.SaveToDatabase(new List<WorkSpaceModel> { workSpace }));
+                Flush();
+                Assert.Equal("old", spaces.GetWorkSpaceModel(workSpace.identifier, true).name);
+                DataInstanceManager.DataTransactionChangeAction(() =>
+                {
+                    nodes.SaveToDatabase(new NodeModel { NodeString = "x", MapIdentifier = map.Identifier });
+                    throw new InvalidOperationException();
+                }, ok => result = ok);
+            }
+            finally
+            {
+                DataInstanceManager.EndTransaction();
+            }
+            Flush();
+            Assert.False(result);
+            Assert.Equal("renamed", spaces.GetWorkSpaceModel(workSpace.identifier, true).name);
+            Assert.Equal(4, nodes.GetNodeModelsByMap(new MapModel { Identifier = map.Identifier }).Count);
+        }
+
+        [Fact]
         public void DeletingAMapRemovesItsNodes()
         {
             TestFolders.NewDataRoot();
@@ -236,10 +277,13 @@ namespace MindNet.Tests.Data
             b.SubNodeIdentifiers.Clear();
             Assert.True(Save(workSpace));
 
+            // as the map's retrieval does it: inside a transaction, which does not hold the repair back
             bool? stored = null;
+            DataInstanceManager.BeginTransaction();
             nodes.FindLostNodeById(b.Identifier, ok => stored = ok && nodes.GetNodeModelsByMap(new MapModel { Identifier = map.Identifier })
                 .Single(p => p.Identifier == b.Identifier).SubNodeIdentifiers.Contains(c.Identifier));
             Flush();
+            DataInstanceManager.EndTransaction();
             Assert.True(stored);
             nodes.FindLostNodeById(b.Identifier, ok => stored = ok);
             Assert.False(stored);

@@ -167,28 +167,26 @@ namespace Business.BusinessModel
             // DataTransactionChangeAction inside it sees a count above 1 and defers the flush to
             // the outermost call.
             manager.DataChangeCount++;
+            var queuedBefore = manager.currentChangedDataInfos.Count;
             try
             {
                 action.Invoke();
             }
             catch (Exception e)
             {
-                // On an exception the counter is restored and taskResult reports false. When the
-                // failed call is the outermost one, the diffs it queued are dropped, so nothing of
-                // it reaches the store.
+                // On an exception the counter is restored and taskResult reports false. The diffs
+                // this call queued are dropped, so nothing of it reaches the store, while the diffs
+                // queued before it stay.
                 manager.DataChangeCount--;
-                if (manager.DataChangeCount == 0)
-                {
-                    manager.currentChangedDataInfos.Clear();
-                }
+                manager.currentChangedDataInfos.RemoveRange(queuedBefore, manager.currentChangedDataInfos.Count - queuedBefore);
                 Logger.LogException("数据操作出错", e);
                 taskResult?.Invoke(false);
                 return;
             }
             manager.DataChangeCount--;
 
-            //事务数量为0的时候将当前的差异提交到主线程进行UI刷新和存储
-            if (manager.DataChangeCount == 0 && manager.currentChangedDataInfos != null &&
+            //事务数量为0并且没有开始的批处理的时候将当前的差异提交到主线程进行UI刷新和存储
+            if (manager.DataChangeCount == 0 && !manager.TransectionBegin && manager.currentChangedDataInfos != null &&
                 manager.currentChangedDataInfos.Any())
             {
                 // The diffs are copied before Clear(), because UserEdit2Backup may process the
@@ -202,7 +200,8 @@ namespace Business.BusinessModel
             }
             else
             {
-                // When nothing is flushed, because the call is still nested or nothing changed,
+                // When nothing is flushed, because the call is still nested, a transaction begun
+                // with BeginTransaction holds the diffs until EndTransaction, or nothing changed,
                 // the callback still reports success.
                 taskResult?.Invoke(true);
             }
@@ -224,13 +223,12 @@ namespace Business.BusinessModel
         public static void EndTransaction(CallBack taskResult = null)
         {
             var manager = GetInstance();
-            // The flag is cleared before the check, so the !TransectionBegin test below always
-            // passes. EndTransaction therefore flushes whenever diffs are pending, regardless of
-            // DataChangeCount.
+            // The diffs held since BeginTransaction are flushed here. Inside a running
+            // DataTransactionChangeAction they are left to that call, which flushes them when it ends.
             manager.TransectionBegin = false;
 
             //事务数量为0并且当前没有准备提交UI更新的时候将当前的差异提交到主线程进行UI刷新和存储
-            if (!manager.TransectionBegin && manager.currentChangedDataInfos != null &&
+            if (manager.DataChangeCount == 0 && manager.currentChangedDataInfos != null &&
                 manager.currentChangedDataInfos.Any())
             {
                 var tempList = new List<DataInfo>();

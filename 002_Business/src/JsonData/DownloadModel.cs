@@ -44,9 +44,8 @@ public class DownloadModel
         {
             await Task.Run(() =>
             {
-                // Only the case where both of these are null returns early. If just one of them,
-                // or tnodes, is null, the foreach below throws, and that exception is caught and
-                // published.
+                // Only the case where both of these are null returns early. An absent list, for
+                // example tnodes of a download without nodes, is taken as empty.
                 if (this.tworkspaces == null && this.tfiles == null)
                     return;
                 var databaseType = DAL.DatabaseType.Local;
@@ -62,15 +61,15 @@ public class DownloadModel
                 List<BusinessModel.WorkSpaceModel> spaceModels = new List<BusinessModel.WorkSpaceModel>();
                 // All conversions run before anything is written, so a conversion failure leaves
                 // both stores untouched.
-                foreach (var space in this.tworkspaces)
+                foreach (var space in this.tworkspaces ?? new List<ServerSpaceModel>())
                 {
                     spaceModels.Add(space.ToModel());
                 }
-                foreach (var file in this.tfiles)
+                foreach (var file in this.tfiles ?? new List<ServerMapModel>())
                 {
                     mapModels.Add(file.ToModel());
                 }
-                foreach (var node in this.tnodes)
+                foreach (var node in this.tnodes ?? new List<ServerNodeModel>())
                 {
                     nodeModels.Add(node.ToModel());
                 }
@@ -137,8 +136,7 @@ public class DownloadModel
         {
             var result = await Task.Run(() =>
             {
-                // Same early return as SaveToDatabase. A null list on only one side still throws
-                // inside the try.
+                // Same early return as SaveToDatabase, and an absent list is taken as empty.
                 if (this.tworkspaces == null && this.tfiles == null)
                     return new List<BusinessModel.WorkSpaceModel>();
                 var databaseType = DAL.DatabaseType.Local;
@@ -152,15 +150,15 @@ public class DownloadModel
                 List<BusinessModel.NodeModel> nodeModels = new List<BusinessModel.NodeModel>();
                 List<BusinessModel.MapModel> mapModels = new List<BusinessModel.MapModel>();
                 List<BusinessModel.WorkSpaceModel> spaceModels = new List<BusinessModel.WorkSpaceModel>();
-                foreach (var space in this.tworkspaces)
+                foreach (var space in this.tworkspaces ?? new List<ServerSpaceModel>())
                 {
                     spaceModels.Add(space.ToModel());
                 }
-                foreach (var file in this.tfiles)
+                foreach (var file in this.tfiles ?? new List<ServerMapModel>())
                 {
                     mapModels.Add(file.ToModel());
                 }
-                foreach (var node in this.tnodes)
+                foreach (var node in this.tnodes ?? new List<ServerNodeModel>())
                 {
                     nodeModels.Add(node.ToModel());
                 }

@@ -305,6 +305,12 @@ namespace Business.BusinessModel.Repository
                     lostNode.MapIdentifier = node.MapIdentifier;
                 }
                 lostNodes.Add(node);
+                // 调用方在回调中从存储读回找回的节点，所以本地存储的写入不等开始的批处理结束，立即写入
+                if (_databaseType == DatabaseType.Local)
+                {
+                    DataInstanceManager.GetInstance().UserEdit2Backup(new List<DataInfo> { new DataInfo { DataType = DataInfoType.InsertOrReplace, NodeModels = lostNodes } }, ok => callBack?.Invoke(ok));
+                    return;
+                }
                 DataInstanceManager.DataTransactionChangeAction(() => SaveToDatabase(lostNodes), ok => callBack?.Invoke(ok));
                 return;
             }
