@@ -160,6 +160,31 @@ namespace MindNet.Tests.Business
         }
 
         [Fact]
+        public void IsDifferentReportsNameTypeAndChildChanges()
+        {
+            Func<MapModel> map = () => new MapModel { Name = "Map", FileType = MMMapType.Item, ChildsIdentifiers = new ObservableCollection<string> { "a", "b" } };
+            var other = map();
+            Assert.False(map().IsDifferent(other));
+            other.Name = "Other";
+            Assert.True(map().IsDifferent(other));
+            other = map();
+            other.ChildsIdentifiers.Move(0, 1);
+            Assert.True(map().IsDifferent(other));
+        }
+
+        [Fact]
+        public void FormulaItemKeyFollowsItsSourceName()
+        {
+            var item = new FormulaItemModel { SourceName = "template3" };
+            Assert.Equal("latex_template_03DrawingImage", item.LatexResourceKey);
+            item.SourceName = "greek4";
+            Assert.Equal("latex_keyword_04DrawingImage", item.LatexResourceKey);
+            item.SourceName = "greek12";
+            Assert.Equal("latex_keyword_12DrawingImage", item.LatexResourceKey);
+            Assert.Null(new FormulaItemModel { SourceName = null }.LatexResourceKey);
+        }
+
+        [Fact]
         public void LabelNodesConvertToNormalAndBack()
         {
             var root = SampleMap().RootNodeModel;

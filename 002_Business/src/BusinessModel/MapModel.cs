@@ -913,22 +913,19 @@ namespace Business.BusinessModel
         {
             if (!mapModel.name.Equals(this.name))
             {
-                return false;
+                return true;
             }
             if (mapModel.FileType != FileType)
             {
-                return false;
+                return true;
             }
             if (mapModel.ChildsIdentifiers.Count != ChildsIdentifiers.Count)
             {
-                return false;
+                return true;
             }
-            foreach (var s in mapModel.ChildsIdentifiers)
+            for (int i = 0; i < ChildsIdentifiers.Count; i++)
             {
-                foreach (var t in ChildsIdentifiers)
-                {
-                    if (!s.Equals(t)) { return false; }
-                }
+                if (!mapModel.ChildsIdentifiers[i].Equals(ChildsIdentifiers[i])) { return true; }
             }
             return false;
         }

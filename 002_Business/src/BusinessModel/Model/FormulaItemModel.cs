@@ -41,6 +41,7 @@ namespace Business.BusinessModel.Model
             set
             {
                 sourceName = value;
+                UpdateLatexResourceKey();
             }
         }
 
@@ -57,21 +58,22 @@ namespace Business.BusinessModel.Model
         public string LatexResourceKey { get; private set; }
 
         /// <summary>
-        /// Picks a prefix from the first word that SourceName contains. The text after the prefix
-        /// length must parse as an integer. It is padded to two digits: "template3" gives
-        /// "latex_template_03DrawingImage". If it does not parse, the key is left as it was.
+        /// Picks a prefix from the first word that SourceName contains ("greek" gives the prefix
+        /// "keyword"). The text after that word must parse as an integer. It is padded to two
+        /// digits: "template3" gives "latex_template_03DrawingImage" and "greek4" gives
+        /// "latex_keyword_04DrawingImage". If it does not parse, the key is left as it was.
         /// </summary>
         private void UpdateLatexResourceKey()
         {
-            string trimName = sourceName;
+            string trimName = sourceName ?? string.Empty;
             string keyPrefix = string.Empty;
             if (trimName.Contains("template")) keyPrefix = "template";
             else if (trimName.Contains("symbol")) keyPrefix = "symbol";
-            else if (trimName.Contains("greek")) keyPrefix = "keyword";
+            else if (trimName.Contains("greek")) { keyPrefix = "keyword"; trimName = trimName.Replace("greek", keyPrefix); }
             else if (trimName.Contains("function")) keyPrefix = "function";
             if (!string.IsNullOrEmpty(keyPrefix))
             {
-                if (int.TryParse(sourceName.Substring(keyPrefix.Length, trimName.Length - keyPrefix.Length), out var indexValue))
+                if (int.TryParse(trimName.Substring(keyPrefix.Length), out var indexValue))
                 {
                     LatexResourceKey = $"latex_{keyPrefix}_{indexValue:00}DrawingImage";
                 }
