@@ -86,11 +86,13 @@ namespace Business.BusinessModel
         public void Undo()
         {
             actionManager.Undo();
+            ReflushUndoState?.Invoke(this);
         }
 
         public void Redo()
         {
             actionManager.Redo();
+            ReflushUndoState?.Invoke(this);
         }
 
         public bool CanUndo()

@@ -3,13 +3,13 @@ using System;
 namespace Business.Enum
 {
     /// <summary>
-    /// Values run 0, 1, 2 in declaration order.
+    /// Each channel has its own bit, so channels combine and test as flags.
     /// </summary>
     [Flags]
     public enum DownloadChannel
     {
-        SchoolUpdate,
-        Teacher,
-        MindNet
+        SchoolUpdate = 1,
+        Teacher = 2,
+        MindNet = 4
     }
 }
