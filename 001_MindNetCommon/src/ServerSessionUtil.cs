@@ -727,12 +727,11 @@ namespace MindNetCommon
                 {
                     DataRequestResult requestReult;
                     var cloudDataInfo = RequestDataInfoList(User.Instance, identifiers, out requestReult);
-                    // A null here means the server-500 path of RequestDataInfoList. It is treated
-                    // as success, so nothing is uploaded and the caller is not told about the
-                    // failure.
+                    // A null here means the server-500 path of RequestDataInfoList. Nothing is
+                    // uploaded, and the caller is told of the failure.
                     if (cloudDataInfo == null)
                     {
-                        return true;
+                        return false;
                     }
                     else
                     {

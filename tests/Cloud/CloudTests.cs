@@ -231,6 +231,10 @@ namespace MindNet.Tests.Cloud
             Assert.Equal("200", download.Item2);
             var copy = new WorkSpaceRepository(DatabaseType.CloudClient).GetWorkSpaceModel(space.identifier, false);
             Assert.Equal("root(a,b(c),image)", Tree(copy.rootFileModel.ChildFileModels.Single().RootNodeModel));
+
+            // with no server the upload times can't be compared, and the upload fails
+            server.Dispose();
+            Assert.False(ServerSessionUtil.UploadFileDataIncrementaly(null));
         }
 
         [Fact]
