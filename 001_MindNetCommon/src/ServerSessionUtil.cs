@@ -31,8 +31,8 @@ namespace MindNetCommon
     public class ServerSessionUtil
     {
         /// <summary>
-        /// Shared status field. The download, image and student-map helpers write to it instead of
-        /// a ref parameter, so concurrent calls overwrite each other's value.
+        /// Shared status field. The download and image helpers write to it instead of a ref
+        /// parameter, so concurrent calls overwrite each other's value.
         /// </summary>
         public static string state = "";
 
@@ -1106,7 +1106,7 @@ namespace MindNetCommon
 
         private static bool IsEmail(string value)
         {
-            return Regex.IsMatch(value, @"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+            return Regex.IsMatch(value, @"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
         }
 
         public static string SendFeedBack2Server(string feedBack, string contactInfo)
@@ -1224,13 +1224,14 @@ namespace MindNetCommon
         }
 
         /// <summary>
-        /// The callback is always invoked exactly once, with state taken from the static field.
-        /// When there is no token, the field is not set here and may carry an earlier value.
+        /// The callback is always invoked exactly once, after the request, with this call's own
+        /// state. When there is no token, the state is empty.
         /// </summary>
         public static void RequestStudentMapData(string studentId, MapModel mapModel,
             StuMapDldCallback callback)
         {
             List<NodeModel> nodeList = null;
+            string state = "";
             try
             {
                 var serverHelper = new ServerHelp();
@@ -1239,12 +1240,10 @@ namespace MindNetCommon
                     string mapid = mapModel?.Identifier;
                     if (!string.IsNullOrEmpty(studentId) && !string.IsNullOrEmpty(mapid))
                     {
-                        // The callback runs inside the try, so an exception thrown by the callback
-                        // lands in the catch. The callback is then invoked a second time below.
+                        // The callback runs below, outside the try, so an exception it throws
+                        // reaches the caller.
                         nodeList = serverHelper.DownloadStudentTfile(
                               User.Instance.token, studentId, mapid, ref state);
-                        callback(nodeList, state);
-                        return;
                     }
                     else
                     {
