@@ -68,19 +68,21 @@ namespace MindNetCommon.Helper
                         {
                             if (NodeModel.ContentImage.Length > m)
                             {
-                                Bitmap imageBitmap = ByteToBitmap(NodeModel.ContentImage);
-                                // The JPEG quality is the limit as a percentage of the current
-                                // size. With m at 2097152 and a 4194304-byte image, the quality is
-                                // 50.
-                                long compressQualityRate = m * 100 / NodeModel.ContentImage.Length;
-                                // The compressed image is written over contentImagePath, the
-                                // cached file, and that file is then copied to ImagePath; with no
-                                // cached file it is written to ImagePath directly, and a failed
-                                // compression has then written nothing.
-                                if (!SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath ?? ImagePath) && contentImagePath == null)
+                                using (Bitmap imageBitmap = ByteToBitmap(NodeModel.ContentImage))
                                 {
-                                    FailedCallback?.Invoke(NodeModel);
-                                    return;
+                                    // The JPEG quality is the limit as a percentage of the current
+                                    // size, computed in long. With m at 2097152 and a 4194304-byte
+                                    // image, the quality is 50.
+                                    long compressQualityRate = 100L * m / NodeModel.ContentImage.Length;
+                                    // The compressed image is written over contentImagePath, the
+                                    // cached file, and that file is then copied to ImagePath; with
+                                    // no cached file it is written to ImagePath directly, and a
+                                    // failed compression has then written nothing.
+                                    if (!SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath ?? ImagePath) && contentImagePath == null)
+                                    {
+                                        FailedCallback?.Invoke(NodeModel);
+                                        return;
+                                    }
                                 }
                                 if (contentImagePath != null)
                                     File.Copy(contentImagePath, ImagePath, true);
@@ -98,11 +100,15 @@ namespace MindNetCommon.Helper
                             FileInfo fi = new FileInfo(contentImagePath);
                             if (fi.Length > m)
                             {
-                                Bitmap imageBitmap = (Bitmap)Image.FromFile(contentImagePath);
-                                long compressQualityRate = m * 100 / fi.Length;
-                                // Here too the compressed JPEG replaces the cached file, and the
-                                // copy below overwrites any existing target.
-                                SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath);
+                                // The image is read from the file's bytes, so the file is not held
+                                // open while the compressed JPEG replaces it; the copy below
+                                // overwrites any existing target.
+                                using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(contentImagePath)))
+                                using (Bitmap imageBitmap = (Bitmap)Image.FromStream(stream))
+                                {
+                                    long compressQualityRate = 100L * m / fi.Length;
+                                    SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath);
+                                }
                             }
                             System.IO.File.Copy(contentImagePath, ImagePath, true);
                         }
