@@ -633,7 +633,7 @@ namespace MindNetCommon
             level)
         {
             // Encoding runs on a new Bitmap copied from oriBitmap rather than on the caller's
-            // bitmap.
+            // bitmap, and the copy is disposed after saving.
             System.Drawing.Bitmap sourceBitmap = new System.Drawing.Bitmap(oriBitmap);
             ImageCodecInfo myImageCodecInfo;
             System.Drawing.Imaging.Encoder myEncoder;
@@ -647,6 +647,7 @@ namespace MindNetCommon
             myEncoderParameter = new EncoderParameter(myEncoder, level);
             myEncoderParameters.Param[0] = myEncoderParameter;
             sourceBitmap.Save(destStream, myImageCodecInfo, myEncoderParameters);
+            sourceBitmap.Dispose();
         }
 
         public static void Compress(Bitmap srcBitMap, string destFile, long level)

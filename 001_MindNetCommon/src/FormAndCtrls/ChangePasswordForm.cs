@@ -276,11 +276,13 @@ namespace MindNetCommon.FormAndCtrls
             var state = "";
             var token = "";
             // The catch below takes exceptions from the await and from reading the result;
-            // ChangePasswordAsync returns null when the server call throws, and reading
-            // result1.token then throws as well.
+            // ChangePasswordAsync returns null when the server call throws, after publishing the
+            // error, so nothing more is shown here.
             try
             {
                 var result1 = await ChangePasswordAsync(user, state);
+                if (result1 == null)
+                    return;
                 token = result1.token;
                 state = result1.state;
             }
