@@ -31,8 +31,8 @@ namespace MindNetCommon
     public class ServerSessionUtil
     {
         /// <summary>
-        /// Shared status field. The download, image and student-map helpers write to it instead of
-        /// a ref parameter, so concurrent calls overwrite each other's value.
+        /// Shared status field. The download and image helpers write to it instead of a ref
+        /// parameter, so concurrent calls overwrite each other's value.
         /// </summary>
         public static string state = "";
 
@@ -727,12 +727,11 @@ namespace MindNetCommon
                 {
                     DataRequestResult requestReult;
                     var cloudDataInfo = RequestDataInfoList(User.Instance, identifiers, out requestReult);
-                    // A null here means the server-500 path of RequestDataInfoList. It is treated
-                    // as success, so nothing is uploaded and the caller is not told about the
-                    // failure.
+                    // A null here means the server-500 path of RequestDataInfoList. Nothing is
+                    // uploaded, and the caller is told of the failure.
                     if (cloudDataInfo == null)
                     {
-                        return true;
+                        return false;
                     }
                     else
                     {
@@ -1107,7 +1106,7 @@ namespace MindNetCommon
 
         private static bool IsEmail(string value)
         {
-            return Regex.IsMatch(value, @"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+            return Regex.IsMatch(value, @"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
         }
 
         public static string SendFeedBack2Server(string feedBack, string contactInfo)
@@ -1225,13 +1224,14 @@ namespace MindNetCommon
         }
 
         /// <summary>
-        /// The callback is always invoked exactly once, with state taken from the static field.
-        /// When there is no token, the field is not set here and may carry an earlier value.
+        /// The callback is always invoked exactly once, after the request, with this call's own
+        /// state. When there is no token, the state is empty.
         /// </summary>
         public static void RequestStudentMapData(string studentId, MapModel mapModel,
             StuMapDldCallback callback)
         {
             List<NodeModel> nodeList = null;
+            string state = "";
             try
             {
                 var serverHelper = new ServerHelp();
@@ -1240,12 +1240,10 @@ namespace MindNetCommon
                     string mapid = mapModel?.Identifier;
                     if (!string.IsNullOrEmpty(studentId) && !string.IsNullOrEmpty(mapid))
                     {
-                        // The callback runs inside the try, so an exception thrown by the callback
-                        // lands in the catch. The callback is then invoked a second time below.
+                        // The callback runs below, outside the try, so an exception it throws
+                        // reaches the caller.
                         nodeList = serverHelper.DownloadStudentTfile(
                               User.Instance.token, studentId, mapid, ref state);
-                        callback(nodeList, state);
-                        return;
                     }
                     else
                     {
