@@ -385,7 +385,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
             GlyphRunTextDrawer.GlyphInfo glyphTypeface = new GlyphRunTextDrawer.GlyphInfo(drawer.GlyphTypeface, c);
             if (c == '\r' || c == '\n')
             {
-                endofline = new TextBlock(null, index);
+                endofline = new TextBlock(null, index + startIndex);
                 endofline.Text = c.ToString();
                 endofline.Length = 1;
                 if (c == '\r' && ((index + 1) < text.Length) && text[index + 1] == '\n')
@@ -511,7 +511,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                         m_currentLine = new GlyphRunLine(FontSize, currentLine.Typeface, lineStart);
                         if (info.Typeface != null)
                         {
-                            currentLine.currentTextBlock.Typeface = info.Typeface;
+                            m_currentLine.currentTextBlock.Typeface = info.Typeface;
                         }
 
                         // Re-adds the characters and formulas up to and including the break point
@@ -522,7 +522,9 @@ namespace FormulaTextEditor.Drawer.TextLayout
                             bool hasFormula = false;
                             foreach (FormulaBlock item in currentLine.FormulaAtoms)
                             {
-                                if (item.Location + startIndex - lineStart == i)
+                                // A formula at or after the insert point was laid out shifted by
+                                // the pending input-method text.
+                                if ((item.Location >= InsertLocation ? item.Location + ImeTempText.Length : item.Location) - lineStart == i)
                                 {
                                     hasFormula = true;
                                     AddFormula(item, lineStart + i);
