@@ -218,6 +218,7 @@ namespace FormulaTextEditor.Visuals
             set
             {
                 position.X = Math.Floor(value);
+                Suspend();
                 Run();
             }
         }
@@ -234,6 +235,7 @@ namespace FormulaTextEditor.Visuals
             set
             {
                 position.Y = Math.Floor(value);
+                Suspend();
                 Run();
             }
         }
