@@ -3033,7 +3033,7 @@ namespace FormulaTextEditor.Visuals
                             // The recursive call runs inside this undo action.
                             // RunAndRegisterUndoAction sees that a transaction is already open and
                             // does not start a nested one.
-                            InsertFormulaWithUndo(linfo, false, false, insertOffset);
+                            success = InsertFormulaWithUndo(linfo, false, false, insertOffset);
                             return;
                         }
                     }
@@ -3968,9 +3968,8 @@ namespace FormulaTextEditor.Visuals
                             {
                                 Range range;
                                 // When the two characters before the caret are "\r\n", both are
-                                // removed together. The check needs insertLocation > 2, so a line
-                                // break at positions 0 and 1 is removed one character at a time.
-                                if (insertLocation > 2)
+                                // removed together.
+                                if (insertLocation >= 2)
                                 {
                                     if (m_originalText.Substring(insertLocation - 2, 2) == "\r\n")
                                     {
