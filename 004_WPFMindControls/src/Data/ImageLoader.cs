@@ -483,7 +483,7 @@ namespace WPFMindControls.Data
         /// </summary>
         public BitmapImage GetImageFromPath(string imagePath)
         {
-            BinaryReader reader = new BinaryReader(File.Open(imagePath, FileMode.Open));
+            BinaryReader reader = new BinaryReader(File.OpenRead(imagePath));
             byte[] buffer = reader.ReadBytes((int) new FileInfo(imagePath).Length);
             reader.Close();
             BitmapImage image = new BitmapImage();
