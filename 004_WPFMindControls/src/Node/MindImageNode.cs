@@ -183,6 +183,11 @@ namespace WPFMindControls.Node
                 if (buffer != null && buffer.Length > 0)
                 {
                     ContentImage = ByteArrayToBitmapImage(buffer);
+                    // Bytes that do not decode leave the node as an empty download does.
+                    if (ContentImage == null)
+                    {
+                        return;
+                    }
                     if (ContentImage.CanFreeze)
                     {
                         ContentImage.Freeze();
