@@ -304,7 +304,7 @@ namespace WPFMindControls.Map
                 // The canvas is never smaller than the viewport, and gets 600 extra width and
                 // MarginWidth extra height so there is room to scroll past the outermost nodes.
                 // Example: viewport 800 wide and layout 500 wide gives a width of 1400.
-                totalSize = new Size(Math.Max(ScrollView.ViewportWidth, totalSize.Width) + 600, Math.Max(ScrollView.ViewportHeight, totalSize.Height) + MarginWidth);
+                totalSize = new Size(Math.Max(ScrollView?.ViewportWidth ?? 0, totalSize.Width) + 600, Math.Max(ScrollView?.ViewportHeight ?? 0, totalSize.Height) + MarginWidth);
                 Width = totalSize.Width;
                 Height = totalSize.Height;
                 // Width and Height must be set before layout and before the background is drawn,
@@ -676,27 +676,40 @@ namespace WPFMindControls.Map
                         bool repaired = !Dispatcher.CheckAccess();
                         // The whole callback runs on the UI thread, whose DataInstanceManager
                         // state it reads and writes.
+                        // The transaction is ended on every path, a failure in here included.
                         Dispatcher.InvokeAsync(async () =>
                         {
-                            if (success)
+                            try
                             {
-                                if (MapModel != null)
+                                if (success)
                                 {
-                                    nodeRepository.GetNodeModelsByMap(MapModel);
-                                    // High priority with a fresh timestamp makes the recovered
-                                    // nodes the version kept when the map is saved.
-                                    MapModel.FileModifyPriority = ModifyPriority.High;
-                                    MapModel.ModifyPriority = ModifyPriority.High;
-                                    MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
-                                    mapRepository.SaveData(MapModel);
-                                    await LoadData(MapModel, Skin, DatabaseType.Local, false);
+                                    if (MapModel != null)
+                                    {
+                                        nodeRepository.GetNodeModelsByMap(MapModel);
+                                        // High priority with a fresh timestamp makes the recovered
+                                        // nodes the version kept when the map is saved.
+                                        MapModel.FileModifyPriority = ModifyPriority.High;
+                                        MapModel.ModifyPriority = ModifyPriority.High;
+                                        MapModel.ModifyTime = Utils.GetCurrentTimeStamp();
+                                        mapRepository.SaveData(MapModel);
+                                        await LoadData(MapModel, Skin, DatabaseType.Local, false);
+                                    }
+                                }
+                                else
+                                {
+                                    ShowWarning(repaired ? "找回丢失节点失败！" : "没有丢失的子节点！");
                                 }
                             }
-                            else
+                            catch (Exception ex)
                             {
-                                ShowWarning(repaired ? "找回丢失节点失败！" : "没有丢失的子节点！");
+                                ShowWarning("找回丢失节点时发生异常！");
+                                TrackedMessage message = new TrackedMessage("找回丢失节点时发生异常", MessageType.Exception, ex);
+                                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                             }
-                            DataInstanceManager.EndTransaction(null);
+                            finally
+                            {
+                                DataInstanceManager.EndTransaction(null);
+                            }
                         });
                     });
                 }
