@@ -1143,8 +1143,8 @@ namespace WPFMindControls.Node
                         // the content.
                         if (SubmapBtn != null)
                         {
-                            this.Map.RemoveVisual(SubmapBtn);
-                            this.Map.AddVisual(SubmapBtn, true);
+                            this.Map?.RemoveVisual(SubmapBtn);
+                            this.Map?.AddVisual(SubmapBtn, true);
                             this.SubmapBtn.Location = new Point(ContentRect.Right - foldBtnSize, ContentRect.Top);
                         }
                         if (this.GotoMainMapBtn != null)
@@ -1641,7 +1641,7 @@ namespace WPFMindControls.Node
         /// <param name="newModel"></param>
         public void UnpasteModel(NodeModel newModel, bool fresh)
         {
-            NodeModel parentNode = NodeModel.ParentNodeModel;
+            NodeModel parentNode = NodeModel;
             DataInstanceManager.DataTransactionChangeAction(
                 () =>
                 {
@@ -1661,7 +1661,7 @@ namespace WPFMindControls.Node
                     }
                     // The model is deleted from the database before the view node is removed from
                     // the tree, all in one transaction. The pre-modified snapshot is taken from
-                    // this node's parent.
+                    // this node, the pasted model's parent.
                     nodeRep.Delete(newModel.ParentNodeModel, newModel);
                     this.RemoveChildNode(newModel.Identifier);
 
@@ -1752,6 +1752,7 @@ namespace WPFMindControls.Node
             MemoryStream ms = new MemoryStream();
 
             bitmap.Save(ms, ImageFormat.Png);
+            ms.Position = 0;
             BitmapImage image = new BitmapImage();
             image.BeginInit();
             image.StreamSource = ms;
