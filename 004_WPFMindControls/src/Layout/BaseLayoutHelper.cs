@@ -332,13 +332,13 @@ namespace WPFMindControls.Layout
 
                     // With several children, the vertical gap is stretched once the connector
                     // slope gets too shallow. Example: wtotal 1000, first node 100, gap 30 gives
-                    // (500-50)/30 = 15 > 10, so the gap becomes 1000/2.5/10 = 40.
+                    // (500-50)/30 = 15 > 10, so the gap becomes 1000/2.5/10 = 40; it never shrinks.
                     if (node.ChildNodes.Count != 1 && node.NodeModel.MapModel.LineType != MMLineType.Poly)
                     {
                         //判断是否需要延长垂直间距
                         if (needBiggerHeight(new Point(firstNodeWidth / 2, 0), new Point(wtotal / 2, gap)))
                         {
-                            gap = wtotal / 2.5 / MaxDegress;
+                            gap = Math.Max(gap, wtotal / 2.5 / MaxDegress);
                         }
                     }
 

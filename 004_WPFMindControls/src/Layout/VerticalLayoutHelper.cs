@@ -244,13 +244,14 @@ namespace WPFMindControls.Layout
                     }
 
                     // When there are several children and the line type is not Poly, the gap
-                    // below the node is widened to (total child width / 2.5) / MaxDegress whenever
-                    // needBiggerHeight returns true for the two half-widths and the current gap.
+                    // below the node is raised to (total child width / 2.5) / MaxDegress, if that
+                    // is larger, whenever needBiggerHeight returns true for the two half-widths
+                    // and the current gap.
                     if (node.ChildNodes.Count != 1 && node.NodeModel.MapModel.LineType != MMLineType.Poly)
                     {
                         if (needBiggerHeight(new Point(needsWidth/2, 0), new Point(powerWith/2, gap)))
                         {
-                            gap = (powerWith/2.5)/MaxDegress;
+                            gap = Math.Max(gap, (powerWith/2.5)/MaxDegress);
                         }
                     }
 
