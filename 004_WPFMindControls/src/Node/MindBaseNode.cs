@@ -681,6 +681,7 @@ namespace WPFMindControls.Node
 
                 Point fmlaTextDrawLoation = new Point(rect.X + 6, rect.Y + 3);
                 context.DrawText(ft, fmlaTextDrawLoation);
+                context.Pop();
             }
 
 

@@ -826,7 +826,7 @@ namespace WPFMindControls.Node
                         y = (totalSize.Height - (progressDimension + 10 + textSize.Height)) / 2;
                     }
 
-                    drawer.DrawRoundedRectangle(new Rect(new Point(location.X + x, location.Y + y), new Size(50, 50)), _BorderRadius, Brushes.Transparent, borderPen, context);
+                    drawer.DrawRoundedRectangle(new Rect(new Point(location.X + x, location.Y + y), new Size(progressDimension, progressDimension)), _BorderRadius, Brushes.Transparent, borderPen, context);
 
                     Rect progressRect = new Rect(new Point(location.X + x, location.Y + y), new Size(progressDimension, progressDimension));
                     drawer.DrawProgress(progressRect, progress, progressBrush, context);
@@ -892,7 +892,7 @@ namespace WPFMindControls.Node
             }
 
             Point location = Location;
-            if (FoldBtnPosition == FoldBtnPosition.Left)
+            if (FoldBtnPosition == FoldBtnPosition.Left && FoldedBtn != null)
             {
                 location = new Point(Location.X + foldBtnSize, Location.Y);
             }
@@ -1224,7 +1224,7 @@ namespace WPFMindControls.Node
         }
 
         /// <summary>
-        /// Overwrites any existing file with the given bytes. Errors are swallowed.
+        /// Overwrites any existing file with the given bytes. Errors are logged and not thrown.
         /// </summary>
         private void SaveByteIntoFile(byte[] buffer, string filePath)
         {
@@ -1238,7 +1238,7 @@ namespace WPFMindControls.Node
             }
             catch (Exception ex)
             {
-
+                Logger.LogException("保存图片至本地时出错！", ex);
             }
 
         }

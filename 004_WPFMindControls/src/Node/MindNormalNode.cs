@@ -1655,6 +1655,7 @@ namespace WPFMindControls.Node
             //绘制文本编辑器
             TextEditor.Location = new Point(ContentRect.Location.X + margin.X, ContentRect.Location.Y + margin.Y);
             TextEditor.RenderInContext(context, m_contentSize);
+            context.Pop();
             base.RenderInContext(context);
         }
 
