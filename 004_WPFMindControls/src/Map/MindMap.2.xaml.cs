@@ -260,9 +260,10 @@ namespace WPFMindControls.Map
                 }
 
                 RenderWithFocusNode(_currentRightClickNode);
-                FileStream fs = File.Open(dialog.FileName, FileMode.Create);
-                encoder.Save(fs);
-                fs.Close();
+                using (FileStream fs = File.Open(dialog.FileName, FileMode.Create))
+                {
+                    encoder.Save(fs);
+                }
 
                 // 截图文件打开
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Explorer.exe",

@@ -213,8 +213,7 @@ namespace WPFMindControls.Map
                             {
                                 // A file that is not an image throws here. The catch reports it
                                 // and returns false, so files processed before it stay pasted.
-                                var bitmap = new System.Drawing.Bitmap(file);
-                                if (bitmap != null)
+                                using (var bitmap = new System.Drawing.Bitmap(file))
                                 {
                                     //transform a bitmap to bitmapSource with the same resources
                                     var surcesourceBitmap = NodeRepository.CompressBitmapToLessThanOneMB(bitmap);
