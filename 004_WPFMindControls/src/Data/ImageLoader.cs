@@ -522,10 +522,7 @@ namespace WPFMindControls.Data
                     }
                     if (bitmapImage != null)
                     {
-                        if (this.SucceedCallback != null)
-                        {
-                            this.SucceedCallback(this.NodeModel, bitmapImage, LoadType.Local);
-                        }
+                        this.SucceedCallback?.Invoke(this.NodeModel, bitmapImage, LoadType.Local);
                         if (flag)
                         {
                             this.SaveImage(bitmapImage);
@@ -614,10 +611,7 @@ namespace WPFMindControls.Data
                     new ServerHelp().DownloadImage(imageUrl, ref this.httpWebRequest, delegate (double progress, byte[] buffer, string state) {
                         if (!string.IsNullOrEmpty(state) && state.Equals("200"))
                         {
-                            if (ImageProgress != null)
-                            {
-                                ImageProgress(progress);
-                            }
+                            ImageProgress?.Invoke(progress);
                             if (progress >= 100.0)
                             {
                                 BitmapImage bitmapImage = null;
@@ -645,10 +639,7 @@ namespace WPFMindControls.Data
                                     {
                                         this.NodeModel.NodeImageUploaded = false;
                                     }
-                                    if (this.SucceedCallback != null)
-                                    {
-                                        this.SucceedCallback(this.NodeModel, bitmapImage, LoadType.Remote);
-                                    }
+                                    this.SucceedCallback?.Invoke(this.NodeModel, bitmapImage, LoadType.Remote);
                                     CompositePresentationEvent<NodeModel> nodeImageDownloaded = EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<MindNetCommon.NodeImageDownloaded>();
                                     nodeImageDownloaded.Publish(this.NodeModel);
                                 }

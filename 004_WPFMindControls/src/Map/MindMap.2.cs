@@ -538,7 +538,7 @@ namespace WPFMindControls.Map
                             }
                             else
                             {
-                                if (availableUseContentMaps.Count == 0)
+                                if (availableUseContentMaps == null || availableUseContentMaps.Count == 0)
                                 {
                                     addChildMap.IsEnabled = false;
                                 }

@@ -836,7 +836,7 @@ namespace WPFMindControls.Map {
                 // height; before that both are NaN.
                 if (!double.IsNaN(imgNode.Width) && !double.IsNaN(imgNode.Height))
                 {
-                    imageInfo.ImageSize = imgNode.Width.ToString();
+                    imageInfo.ImageSize = imgNode.Width + " x " + imgNode.Height;
                 }
                 imageInfo.ImageUrl = imgNode.NodeModel.ContentImageUrl;
             }
