@@ -702,7 +702,6 @@ namespace WPFMindControls.Map
                             }
                             catch (Exception ex)
                             {
-                                ShowWarning("找回丢失节点时发生异常！");
                                 TrackedMessage message = new TrackedMessage("找回丢失节点时发生异常", MessageType.Exception, ex);
                                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                             }
