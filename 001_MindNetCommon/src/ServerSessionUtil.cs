@@ -487,8 +487,8 @@ namespace MindNetCommon
         public delegate void StuMapDldCallback(List<NodeModel> nodeList, string state);
 
         /// <summary>
-        /// Returns the saved workspaces together with the server state. On any failure other than a
-        /// 200 state, the list is empty, never null.
+        /// Returns the saved workspaces together with the server state. On any failure the list is
+        /// empty, never null, and a failed local save gives the state "500".
         /// </summary>
         public static async Task<Tuple<List<WorkSpaceModel>, string>> RequestProjectData(
             List<ProjectListItem> items, ClientType clientType)
@@ -520,7 +520,8 @@ namespace MindNetCommon
                 {
                     if (state.Equals("200"))
                     {
-                        return new Tuple<List<WorkSpaceModel>, string>(await SaveData(downloadModel, clientType), state);
+                        var saved = await SaveData(downloadModel, clientType);
+                        return new Tuple<List<WorkSpaceModel>, string>(saved ?? new List<WorkSpaceModel>(), saved == null ? "500" : state);
                     }
                 }
                 else
@@ -555,9 +556,9 @@ namespace MindNetCommon
                     project.name = item.name;
                     projectList.Add(project);
                 }
-                // The lambda is async void from the callback's point of view. SaveToDatabase
-                // exceptions inside it are not caught by the outer try, and ServerHelp may invoke
-                // the next callback before saving finishes.
+                // The lambda is async void from the callback's point of view, so ServerHelp may
+                // invoke the next callback before saving finishes. SaveToDatabase publishes its own
+                // failure and returns false, which ends the download with the state "500".
                 serverHelper.RequestProjectData(projectList, async (progress, downloadModel, dataRequestResult) =>
                 {
                     string state = dataRequestResult.State;
@@ -577,7 +578,8 @@ namespace MindNetCommon
                             downloadCallback(progress, false, state);
                         if (downloadModel != null)
                         {
-                            await downloadModel.SaveToDatabase(clientType);
+                            if (!await downloadModel.SaveToDatabase(clientType))
+                                state = "500";
                             // Reload is requested only if the server sent at least one workspace
                             // or file. An empty download finishes with shouldReload false.
                             if ((downloadModel.tworkspaces != null && downloadModel.tworkspaces.Any())
@@ -627,6 +629,9 @@ namespace MindNetCommon
             try
             {
                 var savedWorkspaceList = await downloadModel.SaveData(clientType);
+                // DownloadModel.SaveData has published its own failure.
+                if (savedWorkspaceList == null)
+                    return null;
                 var allWorkSpaceList = new List<WorkSpaceModel>();
                 var localOnlyList = new List<WorkSpaceModel>();
                 var finalList = new List<WorkSpaceModel>();
@@ -650,9 +655,9 @@ namespace MindNetCommon
                     "保存下载数据至本地时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
-            // Reached only after an exception: the error is published and an empty list is
-            // returned, so callers never get null.
-            return new List<WorkSpaceModel>();
+            // Reached only after an exception: the error is published and null is returned, as for
+            // a failed save.
+            return null;
         }
         #endregion
 

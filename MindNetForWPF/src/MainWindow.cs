@@ -648,7 +648,8 @@ namespace MindNetForWPF
                     if (progress >= 100 || result.State != "200")
                     {
                         var spaces = downloadModel == null ? new List<WorkSpaceModel>() : await downloadModel.SaveData(ClientType.Student);
-                        Dispatcher.Invoke(() => AddWorkSpaces(spaces, result.State));
+                        // A failed local save (null) is shown as the failure "500".
+                        Dispatcher.Invoke(() => AddWorkSpaces(spaces ?? new List<WorkSpaceModel>(), spaces == null ? "500" : result.State));
                     }
                 });
             });

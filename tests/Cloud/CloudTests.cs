@@ -226,11 +226,19 @@ namespace MindNet.Tests.Cloud
             Assert.False(string.IsNullOrEmpty(stamped.UploadTime));
             Assert.Equal(cloud.tfiles.Single(f => f.identifier == map.Identifier).uploadTime, stamped.UploadTime);
 
-            var download = await ServerSessionUtil.RequestProjectData(
-                new List<ProjectListItem> { new ProjectListItem(space.name, space.identifier) }, ClientType.Cloud);
+            var items = new List<ProjectListItem> { new ProjectListItem(space.name, space.identifier) };
+            var download = await ServerSessionUtil.RequestProjectData(items, ClientType.Cloud);
             Assert.Equal("200", download.Item2);
             var copy = new WorkSpaceRepository(DatabaseType.CloudClient).GetWorkSpaceModel(space.identifier, false);
             Assert.Equal("root(a,b(c),image)", Tree(copy.rootFileModel.ChildFileModels.Single().RootNodeModel));
+
+            // a downloaded node whose font size (12.5) this program can't read fails the local save, in both forms
+            new ServerHelp().UploadFileData(User.Instance, new UploadDataInfo { ServerNodeModels = {
+                new ServerNodeModel { identifier = "odd", mapIdentifier = map.Identifier, font = "{\"size\":\"12.5\"}" } } }, out _);
+            Assert.Equal("500", (await ServerSessionUtil.RequestProjectData(items, ClientType.Cloud)).Item2);
+            var last = new TaskCompletionSource<string>();
+            ServerSessionUtil.RequestProjectData(items, ClientType.Cloud, (progress, reload, state) => { if (progress >= 100) last.TrySetResult(state); });
+            Assert.Equal("500", await last.Task);
 
             // with no server the upload times can't be compared, and the upload fails
             server.Dispose();

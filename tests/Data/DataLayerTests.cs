@@ -185,7 +185,7 @@ namespace MindNet.Tests.Data
             }));
             Assert.Empty(new WorkSpaceRepository(DatabaseType.LocalRecycle).GetAll());
 
-            // a download whose nodes the store (local or cloud view) cannot take: nothing of it is written and no workspace is reported saved
+            // a download whose nodes the store (local or cloud view) cannot take: nothing of it is written and the save reports its failure
             var cloudSpaces = new WorkSpaceRepository(DatabaseType.CloudClient);
             cloudSpaces.GetAll();
             foreach (var store in new[] { "userdata", "tempData" })
@@ -200,9 +200,9 @@ namespace MindNet.Tests.Data
                 tfiles = new List<ServerMapModel>(),
                 tnodes = new List<ServerNodeModel> { new ServerNodeModel { identifier = "n1", nodeString = "x" } }
             };
-            Assert.Empty(await download.SaveData(ClientType.Teacher));
+            Assert.Null(await download.SaveData(ClientType.Teacher));
             Assert.Equal("old", spaces.GetWorkSpaceModel(workSpace.identifier, true).name);
-            Assert.Empty(await download.SaveData(ClientType.Cloud));
+            Assert.Null(await download.SaveData(ClientType.Cloud));
             Assert.Empty(cloudSpaces.GetAll());
         }
 

@@ -35,10 +35,10 @@ public class DownloadModel
         return result;
     }
     /// <summary>
-    /// Saves the same data as SaveData but returns nothing and does not rebuild links. Any
-    /// exception is published as a tracked message instead of being thrown.
+    /// Saves the same data as SaveData but does not rebuild links, and returns whether the save
+    /// succeeded. Any exception is published as a tracked message instead of being thrown.
     /// </summary>
-    public async Task SaveToDatabase(Business.Enum.ClientType clientType)
+    public async Task<bool> SaveToDatabase(Business.Enum.ClientType clientType)
     {
         try
         {
@@ -117,18 +117,19 @@ public class DownloadModel
                     throw new InvalidOperationException("downloaded data not saved");
                 
             });
+            return true;
         }
         catch (Exception e)
         {
             var track = new Infrastucture.EventNames.TrackedMessage("downloaded data save error ！",Infrastucture.EventNames.MessageType.Exception,e);
             Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(track);
         }
-        
+        return false;
     }
     
     /// <summary>
     /// Saves the download and returns the linked workspaces. On failure it publishes the error and
-    /// returns an empty list.
+    /// returns null.
     /// </summary>
     public async Task<List<BusinessModel.WorkSpaceModel>> SaveData(Business.Enum.ClientType clientType)
     {
@@ -219,7 +220,7 @@ public class DownloadModel
         }
 
         // Reached only when an exception was caught.
-        return new List<BusinessModel.WorkSpaceModel>();
+        return null;
     }
 
     /// <summary>
