@@ -1,6 +1,7 @@
 /*
  * Collects static helpers that other parts of the mind-mapping app call one at a time; they share
- * no state apart from the current user in User.Instance and UserAccount.Account. One group works
+ * no state apart from the current user in User.Instance and UserAccount.Account, and one ToolTip
+ * for every control's tip. One group works
  * on Windows Forms controls, fonts and image sizes, and encodes bitmaps to JPEG. Another builds
  * paths under the per-user application data folder for image-node resources. A third restores the
  * saved user from ConfigHelper and then checks or renews the login. That login path runs
@@ -42,6 +43,8 @@ namespace MindNetCommon
         private const int SC_MOVE = 0xF010;
         private const int HTCAPTION = 0x0002;
 
+        private static ToolTip toolTip;
+
         /// <summary>
         /// Releasing the mouse capture first lets the system take over the drag; OR-ing SC_MOVE
         /// with HTCAPTION makes Windows move the window as if its title bar were being dragged, so
@@ -56,12 +59,16 @@ namespace MindNetCommon
 
         public static void AddToolTip(Control target, string text)
         {
-            // A new ToolTip is created on every call, and InitialDelay of 100 ms makes the text
-            // show almost at once.
-            new ToolTip
+            // One ToolTip, made on the first call, serves every control, and InitialDelay of
+            // 100 ms makes the text show almost at once.
+            if (toolTip == null)
             {
-                InitialDelay = 100
-            }.SetToolTip(target, text);
+                toolTip = new ToolTip
+                {
+                    InitialDelay = 100
+                };
+            }
+            toolTip.SetToolTip(target, text);
         }
 
         public static GraphicsPath GetRoundRectanglePath(Rectangle rect, int radius)
