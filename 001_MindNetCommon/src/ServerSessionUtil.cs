@@ -296,11 +296,7 @@ namespace MindNetCommon
         {
             try
             {
-                WorkspaceDelInfo workspaceDelInfo = new WorkspaceDelInfo();
-                // The newly created instance is discarded immediately; the server result is what
-                // gets returned.
-                workspaceDelInfo = new ServerHelp().RequestWorkspaceDelRecords(user, ref state);
-                return workspaceDelInfo;
+                return new ServerHelp().RequestWorkspaceDelRecords(user, ref state);
             }
             catch (Exception ex)
             {
@@ -327,9 +323,7 @@ namespace MindNetCommon
         {
             try
             {
-                CloudDataInfo cloudDatainfo = new CloudDataInfo();
-                cloudDatainfo = new ServerHelp().RequestDataInfoList(user, workspaceid, out dataRequestResult);
-                return cloudDatainfo;
+                return new ServerHelp().RequestDataInfoList(user, workspaceid, out dataRequestResult);
             }
             catch (Exception ex)
             {
@@ -1119,7 +1113,7 @@ namespace MindNetCommon
             try
             {
                 var serverhelp = new ServerHelp();
-                var productName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+                var productName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
                 var appVersion = "Window " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
                 // An empty feedback text, or contact info that is not email-like, returns null
                 // without contacting the server. Contact info may be left empty.
