@@ -827,7 +827,7 @@ namespace MindNetCommon
                         // ImageMaxSize is in megabytes. For example, 2 gives a limit of 2 ×
                         // 1048576 = 2097152 bytes. A missing key converts to 0, so any non-empty
                         // image counts as oversized.
-                        var size = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
+                        var imageMaxSize = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
                         foreach (var uploadMap in uploadMapList)
                         {
                             // All nodes of a changed map are sent, not just the edited ones.
@@ -845,7 +845,7 @@ namespace MindNetCommon
                                     if (fileFullName != null && fileFullName.Length > 0)
                                     {
                                         var fileBytes = NodeRepository.ReadFileToByte(fileFullName);
-                                        var maxBytesCount = 1048576 * size;
+                                        var maxBytesCount = 1048576 * imageMaxSize;
                                         if (fileBytes.Length > maxBytesCount)
                                         {
                                             // An oversized image is compressed and then written
