@@ -58,22 +58,22 @@ namespace MindNetCommon.Helper
                     {
                         string contentImagePath = GetContentImagePath(NodeModel);
                         int imageMaxSize;
-                        // A missing or non-numeric ImageMaxSize leaves imageMaxSize at 0, so the
-                        // limit m becomes 0 and every non-empty image takes the compression path.
+                        // A missing or non-numeric ImageMaxSize leaves imageMaxSize at 0, so
+                        // maxBytes becomes 0 and every non-empty image takes the compression path.
                         Int32.TryParse(ConfigurationManager.AppSettings["ImageMaxSize"], out imageMaxSize);
-                        // 1048576 is one megabyte, so m is the limit in bytes; with ImageMaxSize
-                        // 2, m is 2097152.
-                        int m = 1048576 * imageMaxSize;
+                        // 1048576 is one megabyte, so maxBytes is the limit in bytes; with
+                        // ImageMaxSize 2, maxBytes is 2097152.
+                        int maxBytes = 1048576 * imageMaxSize;
                         if (NodeModel.ContentImage != null && NodeModel.ContentImage.Length > 0)
                         {
-                            if (NodeModel.ContentImage.Length > m)
+                            if (NodeModel.ContentImage.Length > maxBytes)
                             {
                                 using (Bitmap imageBitmap = ByteToBitmap(NodeModel.ContentImage))
                                 {
                                     // The JPEG quality is the limit as a percentage of the current
-                                    // size, computed in long. With m at 2097152 and a 4194304-byte
-                                    // image, the quality is 50.
-                                    long compressQualityRate = 100L * m / NodeModel.ContentImage.Length;
+                                    // size, computed in long. With maxBytes at 2097152 and a
+                                    // 4194304-byte image, the quality is 50.
+                                    long compressQualityRate = 100L * maxBytes / NodeModel.ContentImage.Length;
                                     // The compressed image is written over contentImagePath, the
                                     // cached file, and that file is then copied to ImagePath; with
                                     // no cached file it is written to ImagePath directly, and a
@@ -98,7 +98,7 @@ namespace MindNetCommon.Helper
                         {
 
                             FileInfo fi = new FileInfo(contentImagePath);
-                            if (fi.Length > m)
+                            if (fi.Length > maxBytes)
                             {
                                 // The image is read from the file's bytes, so the file is not held
                                 // open while the compressed JPEG replaces it; the copy below
@@ -106,7 +106,7 @@ namespace MindNetCommon.Helper
                                 using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(contentImagePath)))
                                 using (Bitmap imageBitmap = (Bitmap)Image.FromStream(stream))
                                 {
-                                    long compressQualityRate = 100L * m / fi.Length;
+                                    long compressQualityRate = 100L * maxBytes / fi.Length;
                                     SaveImageWithAfterCompress(imageBitmap, compressQualityRate, contentImagePath);
                                 }
                             }
