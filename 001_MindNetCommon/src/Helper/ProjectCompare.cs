@@ -18,8 +18,7 @@ namespace MindNetCommon.Helper
             {
                 return 0;
             }
-            object identifier = obj.identifier;
-            return identifier == null ? 0 : identifier.GetHashCode();
+            return obj.identifier == null ? 0 : obj.identifier.GetHashCode();
         }
     }
 }
