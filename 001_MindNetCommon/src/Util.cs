@@ -24,7 +24,6 @@ using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
 using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
-using MindNetCommon;
 using Newtonsoft.Json;
 
 namespace MindNetCommon
@@ -109,17 +108,17 @@ namespace MindNetCommon
 
         public static MenuItem CreateMenuItem(string name, EventHandler e)
         {
-            var newClick = new MenuItem(name);
-            newClick.Click += e;
-            return newClick;
+            var menuItem = new MenuItem(name);
+            menuItem.Click += e;
+            return menuItem;
         }
 
         public static List<string> GetSystemFontNames()
         {
             var fontsList = new List<string>();
-            var SystemFonts = new System.Drawing.Text.InstalledFontCollection();
+            var installedFonts = new System.Drawing.Text.InstalledFontCollection();
             // Families are returned in the collection's order, and nameless entries are skipped.
-            foreach (FontFamily fontFamily in SystemFonts.Families)
+            foreach (FontFamily fontFamily in installedFonts.Families)
             {
                 if (!String.IsNullOrEmpty(fontFamily.Name))
                 {
@@ -200,7 +199,7 @@ namespace MindNetCommon
         {
             // The size is passed as a whole number, so a fractional size on the source font is
             // lost.
-            return new Font(orFont.FontFamily.Name, (float)fontSize, orFont.Style);
+            return new Font(orFont.FontFamily.Name, fontSize, orFont.Style);
         }
 
         public static Font CreateNewFont(Font orFont, FontStyle fontStyle)
@@ -516,7 +515,7 @@ namespace MindNetCommon
         public static bool GuestFileCopyTo(string destination)
         {
             string RootPath = LocalConfigHelper.GetRootFolder();
-            string[] FileName = { "formuladata.sqlite", "formulaKeyboardData_3.sqlite", "recycleData.sqlite", "tempData.sqlite", "userdata.sqlite", "user.ini" };
+            string[] fileNames = { "formuladata.sqlite", "formulaKeyboardData_3.sqlite", "recycleData.sqlite", "tempData.sqlite", "userdata.sqlite", "user.ini" };
 
             var source = RootPath;
             var target = destination;
@@ -533,7 +532,7 @@ namespace MindNetCommon
 
             try
             {
-                foreach (string fileName in FileName)
+                foreach (string fileName in fileNames)
                 {
                     // Paths are joined by plain concatenation, so both the root folder and
                     // destination must already end with a separator.
