@@ -280,11 +280,11 @@ namespace MindNetCommon.FormAndCtrls
             // error, so nothing more is shown here.
             try
             {
-                var result1 = await ChangePasswordAsync(user, state);
-                if (result1 == null)
+                var result = await ChangePasswordAsync(user, state);
+                if (result == null)
                     return;
-                token = result1.token;
-                state = result1.state;
+                token = result.token;
+                state = result.state;
             }
             catch (Exception ex)
             {
