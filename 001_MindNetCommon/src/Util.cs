@@ -49,10 +49,10 @@ namespace MindNetCommon
         /// with HTCAPTION makes Windows move the window as if its title bar were being dragged, so
         /// a borderless form can be moved from any area that calls this on mouse-down.
         /// </summary>
-        public static void DragForm(IntPtr handler)
+        public static void DragForm(IntPtr handle)
         {
             ReleaseCapture();
-            SendMessage(handler, WM_SYSCOMMAND, SC_MOVE
+            SendMessage(handle, WM_SYSCOMMAND, SC_MOVE
                 | HTCAPTION, 0);
         }
 
