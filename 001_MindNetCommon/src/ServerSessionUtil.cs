@@ -296,11 +296,7 @@ namespace MindNetCommon
         {
             try
             {
-                WorkspaceDelInfo workspaceDelInfo = new WorkspaceDelInfo();
-                // The newly created instance is discarded immediately; the server result is what
-                // gets returned.
-                workspaceDelInfo = new ServerHelp().RequestWorkspaceDelRecords(user, ref state);
-                return workspaceDelInfo;
+                return new ServerHelp().RequestWorkspaceDelRecords(user, ref state);
             }
             catch (Exception ex)
             {
@@ -327,9 +323,7 @@ namespace MindNetCommon
         {
             try
             {
-                CloudDataInfo cloudDatainfo = new CloudDataInfo();
-                cloudDatainfo = new ServerHelp().RequestDataInfoList(user, workspaceid, out dataRequestResult);
-                return cloudDatainfo;
+                return new ServerHelp().RequestDataInfoList(user, workspaceid, out dataRequestResult);
             }
             catch (Exception ex)
             {
@@ -833,7 +827,7 @@ namespace MindNetCommon
                         // ImageMaxSize is in megabytes. For example, 2 gives a limit of 2 ×
                         // 1048576 = 2097152 bytes. A missing key converts to 0, so any non-empty
                         // image counts as oversized.
-                        var size = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
+                        var imageMaxSize = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
                         foreach (var uploadMap in uploadMapList)
                         {
                             // All nodes of a changed map are sent, not just the edited ones.
@@ -851,7 +845,7 @@ namespace MindNetCommon
                                     if (fileFullName != null && fileFullName.Length > 0)
                                     {
                                         var fileBytes = NodeRepository.ReadFileToByte(fileFullName);
-                                        var maxBytesCount = 1048576 * size;
+                                        var maxBytesCount = 1048576 * imageMaxSize;
                                         if (fileBytes.Length > maxBytesCount)
                                         {
                                             // An oversized image is compressed and then written
@@ -1119,7 +1113,7 @@ namespace MindNetCommon
             try
             {
                 var serverhelp = new ServerHelp();
-                var productName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+                var productName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
                 var appVersion = "Window " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
                 // An empty feedback text, or contact info that is not email-like, returns null
                 // without contacting the server. Contact info may be left empty.
