@@ -109,7 +109,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                     if (block is TextBlock t)
                     {
                         var blockStart = t.Range.Start;
-                        var blockEnd = t.Range.Length;
+                        var blockLength = t.Range.Length;
                         for (int j = 0; j < t.Length; j++)
                         {
                             if (curPosition >= start + length)
@@ -119,7 +119,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
 
                             // Positions before this block stop the inner loop; positions after it
                             // let the next block take over.
-                            if (curPosition >= blockStart && curPosition < blockStart + blockEnd)
+                            if (curPosition >= blockStart && curPosition < blockStart + blockLength)
                             {
                                 var glyphIndex = curPosition - t.Range.Start;
                                 var width = t.m_advanceWidths[glyphIndex];
@@ -226,11 +226,11 @@ namespace FormulaTextEditor.Drawer.TextLayout
             double xMax = 0;
 
             var startLocation = selectRange.Start;
-            // Despite the name, this is the exclusive end of the range.
-            var length = selectRange.Start + selectRange.Length;
+            // The exclusive end of the range.
+            var end = selectRange.Start + selectRange.Length;
             // When the whole line is covered, the full width is taken and covered formulas are
             // trimmed from the left edge if they open the line, otherwise from the right.
-            if (startLocation <= Location && length >= End) {
+            if (startLocation <= Location && end >= End) {
                 xMin = X;
                 xMax = X + Width;
                 foreach (var item in FormulaAtoms)
@@ -255,7 +255,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                 foreach (var block in Blocks.OrderBy(p => p.Location).ToList())
                 {
                     // 如果这个块完全在里面；
-                    if (startLocation <= block.Location && length >= block.End)
+                    if (startLocation <= block.Location && end >= block.End)
                     {
                         if (block is FormulaBlock f)
                         {
@@ -271,10 +271,10 @@ namespace FormulaTextEditor.Drawer.TextLayout
                     else if (block is TextBlock t)
                     {
                         // 如果有交集；
-                        if (t.Location < length && t.Location + t.Length > startLocation)
+                        if (t.Location < end && t.Location + t.Length > startLocation)
                         {
                             var resultS = Math.Max(startLocation, t.Location);
-                            var resultE = Math.Min(length, t.Location + t.Length);
+                            var resultE = Math.Min(end, t.Location + t.Length);
                             var startxMin = t.X;
                             // Left edge is the block X plus the widths of glyphs before the
                             // overlap; e.g. overlap starting at offset 2 with widths 5 and 6 gives
@@ -316,7 +316,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
             double rectScale = 0.2;
             var stop = false;
             var startSelected = false;
-            List<FormulaBlock> cellProtectedList = new List<FormulaBlock>();
+            List<FormulaBlock> selectedFormulas = new List<FormulaBlock>();
             foreach (var block in Blocks)
             {
                 if (stop)
@@ -429,7 +429,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                         {
                             startSelected = true;
                         }
-                        cellProtectedList.Add(f);
+                        selectedFormulas.Add(f);
                         f.Formula.IsSelected = true;
 
                         selectRange = selectRange.AddRange(new Range(f.Location, 1));
@@ -443,7 +443,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                 }
             }
 
-            return cellProtectedList;
+            return selectedFormulas;
         }
 
         /// <summary>
