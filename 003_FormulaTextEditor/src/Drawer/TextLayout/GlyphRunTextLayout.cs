@@ -54,7 +54,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
         /// Fraction of a glyph's advance width that still puts the caret before that glyph; a click
         /// past it puts the caret after the glyph.
         /// </summary>
-        private double radio = 0.6;
+        private double ratio = 0.6;
 
         /// <summary>
         /// Rebuilds every line from the start and returns the total width and height. Input-method
@@ -102,7 +102,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                 // layoutFormula reads this, and SortFormula has just reset the next formula
                 // location.
                 m_nextFormulaIndex = 0;
-                int m_linkIndex = 0;
+                int linkIndex = 0;
 
                 LinkInfo currentLink = null;
                 linkRange = new Range();
@@ -124,9 +124,9 @@ namespace FormulaTextEditor.Drawer.TextLayout
                         }
                         else
                         {
-                            if (sortLinkInfos.Count > m_linkIndex + 1)
+                            if (sortLinkInfos.Count > linkIndex + 1)
                             {
-                                currentLink = sortLinkInfos[++m_linkIndex];
+                                currentLink = sortLinkInfos[++linkIndex];
                             }
                             else
                             {
@@ -154,9 +154,9 @@ namespace FormulaTextEditor.Drawer.TextLayout
 
                 if (haveLinks)
                 {
-                    if (sortLinkInfos.Count > m_linkIndex)
+                    if (sortLinkInfos.Count > linkIndex)
                     {
-                        currentLink = sortLinkInfos[m_linkIndex];
+                        currentLink = sortLinkInfos[linkIndex];
                     }
                 }
                 if (currentLink != null)
@@ -382,7 +382,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
         {
             bool isSpecial = false;
             TextBlock endofline = null;
-            GlyphRunTextDrawer.GlyphInfo glyphTypeface = new GlyphRunTextDrawer.GlyphInfo(drawer.GlyphTypeface, c);
+            GlyphRunTextDrawer.GlyphInfo glyphInfo = new GlyphRunTextDrawer.GlyphInfo(drawer.GlyphTypeface, c);
             if (c == '\r' || c == '\n')
             {
                 endofline = new TextBlock(null, index + startIndex);
@@ -399,11 +399,11 @@ namespace FormulaTextEditor.Drawer.TextLayout
             
             // A zero width or height means the drawer's font has no glyph for c, so fallback fonts
             // are tried. Line breaks are left out of this.
-            if (glyphTypeface.Width == 0 || glyphTypeface.Height == 0)
+            if (glyphInfo.Width == 0 || glyphInfo.Height == 0)
             {
                 if (!isSpecial)
                 {
-                    glyphTypeface = GetGlyphInfoInDefaultFont(c);
+                    glyphInfo = GetGlyphInfoInDefaultFont(c);
                 }
             }
 
@@ -416,13 +416,13 @@ namespace FormulaTextEditor.Drawer.TextLayout
             }
             // A change of font closes the current block, because each block is drawn with one
             // typeface.
-            if (glyphTypeface.Typeface != null && !m_currentLine.currentTextBlock.Typeface.Equals(glyphTypeface.Typeface))
+            if (glyphInfo.Typeface != null && !m_currentLine.currentTextBlock.Typeface.Equals(glyphInfo.Typeface))
             {
-                m_currentLine.TextBlockEnd(glyphTypeface.Typeface,ref m_curTextBlockLength, location);
+                m_currentLine.TextBlockEnd(glyphInfo.Typeface,ref m_curTextBlockLength, location);
                 m_curTextBlockLength = 0;
             }
 
-            AddGlyphInfo(glyphTypeface, drawer, endofline, startIndex, location, linkRange, linkLost);
+            AddGlyphInfo(glyphInfo, drawer, endofline, startIndex, location, linkRange, linkLost);
 
             if (endofline != null)
             {
@@ -441,19 +441,19 @@ namespace FormulaTextEditor.Drawer.TextLayout
         private GlyphRunTextDrawer.GlyphInfo GetGlyphInfoInDefaultFont(char c)
         {
             GlyphTypeface glyphTypeface = FontUtil.default_typeface;
-            GlyphRunTextDrawer.GlyphInfo glyphTypeface2 = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, c);
-            if (glyphTypeface2.Width == 0 || glyphTypeface2.Height == 0)
+            GlyphRunTextDrawer.GlyphInfo glyphInfo = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, c);
+            if (glyphInfo.Width == 0 || glyphInfo.Height == 0)
             {
                 glyphTypeface = FontUtil.final_typeface;
-                glyphTypeface2 = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, c);
+                glyphInfo = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, c);
             }
-            if (glyphTypeface2.Width == 0 || glyphTypeface2.Height == 0)
+            if (glyphInfo.Width == 0 || glyphInfo.Height == 0)
             {
                 glyphTypeface = FontUtil.final_typeface;
-                glyphTypeface2 = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, ' ');
+                glyphInfo = new GlyphRunTextDrawer.GlyphInfo(glyphTypeface, ' ');
             }
 
-            return glyphTypeface2;
+            return glyphInfo;
         }
 
         /// <summary>
@@ -551,10 +551,10 @@ namespace FormulaTextEditor.Drawer.TextLayout
                         lineStart = lineStart + indexAtLine + 1;
                         m_currentLine = new GlyphRunLine(FontSize, currentLine.Typeface, lineStart);
 
-                        int num = currentLine.End;
+                        int lineEnd = currentLine.End;
                         // Moves the rest of the word onto the next line. Then the pending glyph is
                         // added again by recursion, so it may wrap once more.
-                        for (int i = 0; i < num - lineStart; i++)
+                        for (int i = 0; i < lineEnd - lineStart; i++)
                         {
                             foreach (FormulaBlock item in currentLine.FormulaAtoms)
                             {
@@ -800,18 +800,18 @@ namespace FormulaTextEditor.Drawer.TextLayout
         internal void GetOtherLineNearestPlace(TextPlace editPlace, double caretSize, Point idealPoint, out Point resultPoint)
         {
             editPlace.IndexAtLine = 0;
-            int num = editPlace.LineNum;
-            GlyphRunLine line = GlyphRunLines[num];
+            int lineNum = editPlace.LineNum;
+            GlyphRunLine line = GlyphRunLines[lineNum];
             int count = line.Blocks.Count;
-            int lineLine = line.Location;
+            int lineLocation = line.Location;
 
-            int lastIndex = lineLine;
+            int lastIndex = lineLocation;
             Point p = editPlace.GetEditPoint(caretSize);
             double offset = idealPoint.X - p.X;
-            Point _p = p;
+            Point placePoint = p;
             TextPlace place = new TextPlace(GlyphRunLines);
             place.IndexAtLine = 0;
-            place.LineNum = num;
+            place.LineNum = lineNum;
             resultPoint = p;
             if (count != 0)
             {
@@ -826,12 +826,12 @@ namespace FormulaTextEditor.Drawer.TextLayout
 
                             if (lastIndex >= text.Location && lastIndex < text.End)
                             {
-                                place.IndexAtLine = lastIndex - lineLine;
-                                _p = place.GetEditPoint(caretSize);
-                                if (Math.Abs(_p.X - idealPoint.X) < offset)
+                                place.IndexAtLine = lastIndex - lineLocation;
+                                placePoint = place.GetEditPoint(caretSize);
+                                if (Math.Abs(placePoint.X - idealPoint.X) < offset)
                                 {
-                                    offset = Math.Abs(_p.X - idealPoint.X);
-                                    resultPoint = _p;
+                                    offset = Math.Abs(placePoint.X - idealPoint.X);
+                                    resultPoint = placePoint;
                                     editPlace.IndexAtLine = place.IndexAtLine;
                                 }
                                 if (p.X - idealPoint.X > 0)
@@ -844,12 +844,12 @@ namespace FormulaTextEditor.Drawer.TextLayout
                     }
                     else if (item is FormulaBlock)
                     {
-                        place.IndexAtLine = lastIndex - lineLine;
-                        _p = place.GetEditPoint(caretSize);
-                        if (Math.Abs(_p.X - idealPoint.X) < offset)
+                        place.IndexAtLine = lastIndex - lineLocation;
+                        placePoint = place.GetEditPoint(caretSize);
+                        if (Math.Abs(placePoint.X - idealPoint.X) < offset)
                         {
-                            offset = Math.Abs(_p.X - idealPoint.X);
-                            resultPoint = _p;
+                            offset = Math.Abs(placePoint.X - idealPoint.X);
+                            resultPoint = placePoint;
                             editPlace.IndexAtLine = place.IndexAtLine;
                         }
                         lastIndex++;
@@ -858,16 +858,16 @@ namespace FormulaTextEditor.Drawer.TextLayout
             }
             // Also tries the end of the line. A line ending in a break puts the caret before the
             // break mark.
-            _p.X = line.Width + line.X;
-            if (Math.Abs(_p.X - idealPoint.X) < offset)
+            placePoint.X = line.Width + line.X;
+            if (Math.Abs(placePoint.X - idealPoint.X) < offset)
             {
-                resultPoint = _p;
+                resultPoint = placePoint;
                 if (line.EndofLineMark != null)
                 {
-                    editPlace.IndexAtLine = line.EndofLineMark.Location - lineLine;
+                    editPlace.IndexAtLine = line.EndofLineMark.Location - lineLocation;
                     return;
                 }
-                editPlace.IndexAtLine = line.Location + line.Length - lineLine;
+                editPlace.IndexAtLine = line.Location + line.Length - lineLocation;
             }
         }
 
@@ -978,33 +978,33 @@ namespace FormulaTextEditor.Drawer.TextLayout
             {
                 return Rect.Empty;
             }
-            Point empty = new Point(0,0);
-            Point point2 = new Point(0, 0);
+            Point topLeft = new Point(0,0);
+            Point bottomRight = new Point(0, 0);
             if (startPoint.X <= endPoint.X)
             {
-                empty.X = startPoint.X;
-                point2.X = endPoint.X;
+                topLeft.X = startPoint.X;
+                bottomRight.X = endPoint.X;
             }
             else
             {
-                point2.X = startPoint.X;
-                empty.X = endPoint.X;
+                bottomRight.X = startPoint.X;
+                topLeft.X = endPoint.X;
             }
             if (startPoint.Y <= endPoint.Y)
             {
-                empty.Y = startPoint.Y;
-                point2.Y = endPoint.Y;
+                topLeft.Y = startPoint.Y;
+                bottomRight.Y = endPoint.Y;
             }
             else
             {
-                point2.Y = startPoint.Y;
-                empty.Y = endPoint.Y;
+                bottomRight.Y = startPoint.Y;
+                topLeft.Y = endPoint.Y;
             }
-            return new Rect(empty, point2);
+            return new Rect(topLeft, bottomRight);
         }
 
         /// <summary>
-        /// Maps X to a caret index inside the line. Inside a glyph, positions before radio of its
+        /// Maps X to a caret index inside the line. Inside a glyph, positions before ratio of its
         /// width go before the glyph, and positions after go after it. For a formula, the split is
         /// at half its width.
         /// </summary>
@@ -1012,10 +1012,10 @@ namespace FormulaTextEditor.Drawer.TextLayout
         {
             double x = startPoint.X;
             place.IndexAtLine = 0;
-            int lineLine = 0;
+            int lineLocation = 0;
             if (line.Blocks.Count != 0)
             {
-                lineLine = line.Location;
+                lineLocation = line.Location;
             }
             else
             {
@@ -1027,12 +1027,12 @@ namespace FormulaTextEditor.Drawer.TextLayout
 
             if (x >= last.X + last.Width)
             {
-                place.IndexAtLine = last.Location + last.Length - lineLine;
+                place.IndexAtLine = last.Location + last.Length - lineLocation;
                 return;
             }
             if (x <= first.X)
             {
-                place.IndexAtLine = first.Location - lineLine;
+                place.IndexAtLine = first.Location - lineLocation;
                 return;
             }
 
@@ -1050,14 +1050,14 @@ namespace FormulaTextEditor.Drawer.TextLayout
                             try
                             {
                                 double c = text.m_advanceWidths[j];
-                                if (x >= curX && x < curX + c * radio)
+                                if (x >= curX && x < curX + c * ratio)
                                 {
-                                    place.IndexAtLine = j + text.Range.Start - lineLine;
+                                    place.IndexAtLine = j + text.Range.Start - lineLocation;
                                     return;
                                 }
-                                if (x > curX + c * radio && x <= curX + c)
+                                if (x > curX + c * ratio && x <= curX + c)
                                 {
-                                    place.IndexAtLine = j + text.Range.Start - lineLine + 1;
+                                    place.IndexAtLine = j + text.Range.Start - lineLocation + 1;
                                     return;
                                 }
                                 curX += c;
