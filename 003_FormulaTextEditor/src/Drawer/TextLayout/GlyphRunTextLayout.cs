@@ -390,8 +390,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                 endofline.Length = 1;
                 if (c == '\r' && ((index + 1) < text.Length) && text[index + 1] == '\n')
                 {
-                    var str = "\r\n";
-                    endofline.Text = str.ToString();
+                    endofline.Text = "\r\n";
                     endofline.Length = 2;
                 }
                 isSpecial = true;
