@@ -31,12 +31,11 @@ namespace FormulaTextEditor.Visuals
         {
             // The caret takes the inverse of the background, e.g. background (200, 30, 90) gives
             // (55, 225, 165).
-            byte num = 255;
             Color foreColor = new Color();
             foreColor.A = 255;
-            foreColor.R = (byte)(num - background.R);
-            foreColor.G = (byte)(num - background.G);
-            foreColor.B = (byte)(num - background.B);
+            foreColor.R = (byte)(byte.MaxValue - background.R);
+            foreColor.G = (byte)(byte.MaxValue - background.G);
+            foreColor.B = (byte)(byte.MaxValue - background.B);
             // Falls back to black when the inverse is too close to the background in red or green
             // (under CriticalValue, 60) or its blue is below 100, e.g. mid-grey (128,128,128)
             // inverts to (127,127,127) and becomes black.
