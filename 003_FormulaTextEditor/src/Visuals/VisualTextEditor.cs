@@ -317,9 +317,9 @@ namespace FormulaTextEditor.Visuals
                 }
                 if (text != m_originalText)
                 {
-                    var orignalText = m_originalText.Length;
-                    var newText = text.Length;
-                    var range = new Range(newText, orignalText - newText);
+                    var originalLength = m_originalText.Length;
+                    var newLength = text.Length;
+                    var range = new Range(newLength, originalLength - newLength);
                     RemoveText(range);
                 }
             }
@@ -1544,23 +1544,23 @@ namespace FormulaTextEditor.Visuals
             }
             var firstRect = _SelectionRects.First();
             var lastRect = _SelectionRects.Last();
-            double disentanceToLeft = 0;
+            double distanceToLeft = 0;
             double distanceToRight = 0;
             if (firstRect.Y == lastRect.Y)
             {
-                double firstPiontX = firstRect.Left + contentOffset.X;
+                double firstPointX = firstRect.Left + contentOffset.X;
                 double lastPointX = lastRect.Right + contentOffset.X;
-                disentanceToLeft = Math.Abs(firstPiontX - mousePoint.X);
+                distanceToLeft = Math.Abs(firstPointX - mousePoint.X);
                 distanceToRight = Math.Abs(lastPointX - mousePoint.X);
             }
             else
             {
-                double firstPiontX = (firstRect.Top + firstRect.Bottom) / 2 + contentOffset.Y;
-                double lastPointX = (lastRect.Top + lastRect.Bottom) / 2 + contentOffset.Y;
-                disentanceToLeft = Math.Abs(firstPiontX - mousePoint.Y);
-                distanceToRight = Math.Abs(lastPointX - mousePoint.Y);
+                double firstPointY = (firstRect.Top + firstRect.Bottom) / 2 + contentOffset.Y;
+                double lastPointY = (lastRect.Top + lastRect.Bottom) / 2 + contentOffset.Y;
+                distanceToLeft = Math.Abs(firstPointY - mousePoint.Y);
+                distanceToRight = Math.Abs(lastPointY - mousePoint.Y);
             }
-            if (disentanceToLeft < distanceToRight)
+            if (distanceToLeft < distanceToRight)
             {
                 editPoint = new Point(firstRect.Left + contentOffset.X, (firstRect.Top + firstRect.Bottom) / 2 + contentOffset.Y);
             }
@@ -2058,7 +2058,7 @@ namespace FormulaTextEditor.Visuals
             {
                 return blockBase;
             }
-            var loca = runline.Location;
+            var lineLocation = runline.Location;
             var currentWidth = runline.X;
             if (pointX <= currentWidth)
             {
@@ -2081,9 +2081,9 @@ namespace FormulaTextEditor.Visuals
                         // indexAtLine counts characters already walked on this line. Adding the
                         // line's start location converts it to a whole-text index, so it can be
                         // compared with the text block's range.
-                        if (indexAtLine + loca >= textStart && indexAtLine <= textEnd)
+                        if (indexAtLine + lineLocation >= textStart && indexAtLine <= textEnd)
                         {
-                            int atomIndex = indexAtLine + loca - textStart;
+                            int atomIndex = indexAtLine + lineLocation - textStart;
                             // m_advanceWidths is indexed relative to the block. atomIndex is the
                             // whole-text index minus the block's start.
                             var width = textAtom.m_advanceWidths[atomIndex];
@@ -2600,8 +2600,8 @@ namespace FormulaTextEditor.Visuals
         {
             if (index < originalText.Length)
             {
-                char aa = originalText.Substring(index, 1).ToCharArray()[0];
-                if (aa >= 'a' && aa <= 'z' || (aa >= 'A' && aa <= 'Z'))
+                char character = originalText.Substring(index, 1).ToCharArray()[0];
+                if (character >= 'a' && character <= 'z' || (character >= 'A' && character <= 'Z'))
                 {
                     return true;
                 }
@@ -2777,24 +2777,24 @@ namespace FormulaTextEditor.Visuals
                         }
                         if (sameLiensRects.Count > 0)
                         {
-                            // maxx starts at the line's right edge as a high value for the minimum
+                            // minX starts at the line's right edge as a high value for the minimum
                             // search. That is safe because no rectangle on the line lies past it.
-                            var maxx = runline.X + runline.Width;
-                            var maxright = 0d;
+                            var minX = runline.X + runline.Width;
+                            var maxRight = 0d;
                             for (int j = 0; j < sameLiensRects.Count; j++)
                             {
                                 var item = sameLiensRects[j];
-                                if (item.X < maxx)
+                                if (item.X < minX)
                                 {
-                                    maxx = item.X;
+                                    minX = item.X;
                                 }
-                                if (item.X + item.Width > maxright)
+                                if (item.X + item.Width > maxRight)
                                 {
-                                    maxright = item.X + item.Width;
+                                    maxRight = item.X + item.Width;
                                 }
                             }
-                            var maxWidth = maxright - maxx;
-                            var modifyRect = new Rect(maxx, currentLineTop, maxWidth, runline.Height);
+                            var maxWidth = maxRight - minX;
+                            var modifyRect = new Rect(minX, currentLineTop, maxWidth, runline.Height);
                             modifyRects.Add(modifyRect);
                         }
                         currentLineTop += runline.Height;
@@ -2858,65 +2858,65 @@ namespace FormulaTextEditor.Visuals
 
         private bool KeyboardSelection(Key key)
         {
-            bool s_selected = false;
+            bool selected = false;
             if (_EditPlace == null)
             {
                 return false;
             }
 
             int location = _EditPlace.LocationCount();
-            int s_endLocation = location;
+            int endLocation = location;
             if (_SelectedRange.Length > 0)
             {
                 if (location == _SelectedRange.Start)
                 {
-                    s_endLocation = _SelectedRange.End;
+                    endLocation = _SelectedRange.End;
                 }
                 else
                 {
-                    s_endLocation = _SelectedRange.Start;
+                    endLocation = _SelectedRange.Start;
                 }
             }
             if (key == Key.Left)
             {
                 ClearSelectionState(false);
                 MoveEditLocationTo(MoveDirection.Left);
-                s_selected = true;
+                selected = true;
             }
             else if (key == Key.Right)
             {
                 ClearSelectionState(false);
                 MoveEditLocationTo(MoveDirection.Right);
-                s_selected = true;
+                selected = true;
             }
             else if (key == Key.Up)
             {
                 ClearSelectionState(false);
                 MoveEditLocationTo(MoveDirection.Up);
-                s_selected = true;
+                selected = true;
             }
             else if (key == Key.Down)
             {
                 ClearSelectionState(false);
                 MoveEditLocationTo(MoveDirection.Down);
-                s_selected = true;
+                selected = true;
             }
-            if (s_selected)
+            if (selected)
             {
                 location = _EditPlace.LocationCount();
                 Range range = new Range();
-                if (location > s_endLocation)
+                if (location > endLocation)
                 {
-                    range = new Range(s_endLocation, location - s_endLocation);
+                    range = new Range(endLocation, location - endLocation);
                 }
                 else
                 {
-                    range = new Range(location, s_endLocation - location);
+                    range = new Range(location, endLocation - location);
                 }
                 SelectByRange(range);
             }
 
-            return s_selected;
+            return selected;
         }
 
         private void RenderFormulaSelection(List<FormulaBlock> formulaAtoms, bool shouldInactive)
@@ -3189,8 +3189,8 @@ namespace FormulaTextEditor.Visuals
             }, editorContentInfo);
 
             //自动联想和输入
-            var location2 = _EditPlace.LocationCount();
-            if (!autoInsertFormula(inputstr, location2))
+            var caretLocation = _EditPlace.LocationCount();
+            if (!autoInsertFormula(inputstr, caretLocation))
             {
                 SendAssociate(GetAssosiateText());
             }
@@ -3255,10 +3255,10 @@ namespace FormulaTextEditor.Visuals
                     // The offset tells InsertFormulaWithUndo that a closing bracket after the
                     // caret was pulled into the formula. The replace range then extends past the
                     // caret by that amount.
-                    var ss = InsertFormulaWithUndo(linfo, false, false, offset);
+                    var inserted = InsertFormulaWithUndo(linfo, false, false, offset);
                     if (enterType == FormulaEnterType.Fraction)
                     {
-                        if (ss && null != ActiveFormula)
+                        if (inserted && null != ActiveFormula)
                         {
                             ActiveFormula.ExeReplaceAssociate();
                         }
@@ -3304,12 +3304,12 @@ namespace FormulaTextEditor.Visuals
                 // closers dominate.
                 for (int i = text.Length - 1; i >= 0; i--)
                 {
-                    var a = text[i];
-                    if (CharacterUtil.IsRightBrace(a))
+                    var c = text[i];
+                    if (CharacterUtil.IsRightBrace(c))
                     {
                         leftCount--;
                     }
-                    else if (CharacterUtil.IsLeftBrace(a))
+                    else if (CharacterUtil.IsLeftBrace(c))
                     {
                         leftCount++;
                     }
@@ -3469,7 +3469,7 @@ namespace FormulaTextEditor.Visuals
         {
             numerator = "";
             preText = "";
-            int chars = -1;
+            int numeratorStart = -1;
             if (!String.IsNullOrEmpty(targetString))
             {
                 int length = targetString.Length;
@@ -3495,7 +3495,7 @@ namespace FormulaTextEditor.Visuals
                     }
                     // If the loop runs past index 0, i is -1, and Math.Max clamps it so the whole
                     // string becomes the numerator.
-                    chars = Math.Max(i, 0);
+                    numeratorStart = Math.Max(i, 0);
                 }
                 else if (CharacterUtil.IsRightBrace(lastChar))
                 {
@@ -3534,22 +3534,22 @@ namespace FormulaTextEditor.Visuals
                         }
                         if (count == 0)
                         {
-                            chars = Math.Max(i, 0);
+                            numeratorStart = Math.Max(i, 0);
                         }
                     }
                 }
                 else if (CharacterUtil.IsLeftBrace(lastChar))
                 {
-                    // A trailing opening bracket sets chars to the full length. That fails the
+                    // A trailing opening bracket sets numeratorStart to the full length. That fails the
                     // check below, so the whole string becomes preText and the numerator is empty.
-                    chars = targetString.Length;
+                    numeratorStart = targetString.Length;
                 }
-                if (chars >= 0 && chars < targetString.Length)
+                if (numeratorStart >= 0 && numeratorStart < targetString.Length)
                 {
-                    numerator = targetString.Substring(chars);
-                    if (chars > 0)
+                    numerator = targetString.Substring(numeratorStart);
+                    if (numeratorStart > 0)
                     {
-                        preText = targetString.Substring(0, chars);
+                        preText = targetString.Substring(0, numeratorStart);
                     }
                 }
                 else
@@ -3650,7 +3650,7 @@ namespace FormulaTextEditor.Visuals
             {
                 m_originalText = str;
                 var range = GetNumOrLetterRangeBeforeInsertLocation(m_originalText.Length, 1);
-                string haha = "测试：原文-" + str + "****替换文字-";
+                string message = "测试：原文-" + str + "****替换文字-";
                 if (range.Length > 0)
                 {
                     var txt = m_originalText.Substring(range.Start, range.Length);
