@@ -561,7 +561,7 @@ namespace FormulaTextEditor.Visuals
             {
                 return;
             }
-            ChangeActiveFormula((Formula)(formula));
+            ChangeActiveFormula(formula);
         }
 
         private void Formula_NewLineEvent(string text)
@@ -779,8 +779,7 @@ namespace FormulaTextEditor.Visuals
                     ActiveFormula.HasCaret = true;
                     if (formulaAtom != moveStartBlock)
                     {
-                        var startLocatinPoint = GetFormulaBlockStartLocation(formulaAtom, direction);
-                        var startPoint = startLocatinPoint;
+                        var startPoint = GetFormulaBlockStartLocation(formulaAtom, direction);
                         ActiveFormula.OnMouseMoveWithDirection(direction, startPoint, pt);
                         ActiveFormula.Render();
                     }
@@ -1047,7 +1046,7 @@ namespace FormulaTextEditor.Visuals
             }
             if (null != ActiveFormula)
             {
-                ActiveFormula.OnMouseLeftButtonDown((UIElement)Container, e);
+                ActiveFormula.OnMouseLeftButtonDown(Container, e);
             }
 
             if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
@@ -1185,7 +1184,6 @@ namespace FormulaTextEditor.Visuals
 
         public void OnKeyUp(KeyEventArgs e)
         {
-            var key = e.Key;
         }
 
         public void OnKeyDown(KeyEventArgs e)
@@ -1592,7 +1590,6 @@ namespace FormulaTextEditor.Visuals
                 return;
             }
             _EditPlace = _formulaText.TextLayout.GetEditPlace(new Point(point.X - contentOffset.X, point.Y - contentOffset.Y));
-            var locationCount = _EditPlace.LocationCount();
             var editPoint = GetAbsolutePoint(_EditPlace.GetEditPoint(CaretSize));
             SetEditPoint(editPoint);
         }
@@ -4009,22 +4006,20 @@ namespace FormulaTextEditor.Visuals
                     var clipText = Clipboard.GetText();
                     if (!string.IsNullOrEmpty(clipText))
                     {
-                        var oldLocation = location;
-                        InsertText(clipText, oldLocation);
+                        InsertText(clipText, location);
                     }
                 }
                 else
                 {
                     string copyText = clip.TextData;
                     addTextToLines(copyText);
-                    var oldLocation = location;
                     List<FormulaBlock> copyAtoms = new List<FormulaBlock>();
                     foreach (var contentInfo in clip.Formulas)
                     {
                         var atom = new FormulaBlock(contentInfo);
                         // Pasted formulas store locations relative to the copied text, so they are
                         // moved by the paste point.
-                        atom.Location += oldLocation;
+                        atom.Location += location;
                         copyAtoms.Add(atom);
                     }
                     AddFormulaAtoms(copyAtoms);
@@ -4037,7 +4032,7 @@ namespace FormulaTextEditor.Visuals
                         foreach (var linkInfo in clip.LinkInfos)
                         {
                             var copyLink = linkInfo.Clone();
-                            copyLink.LinkRange = new Range(oldLocation + copyLink.LinkRange.Start, copyLink.LinkRange.Length);
+                            copyLink.LinkRange = new Range(location + copyLink.LinkRange.Start, copyLink.LinkRange.Length);
                             // Pasted links that would go past the current text are dropped.
                             if (copyLink.LinkRange.End <= m_originalText.Length)
                             {
