@@ -27,13 +27,13 @@ namespace FormulaTextEditor.Drawer.TextLayout
 
         public GlyphFormulaText(string text,
             double fontSize,
-            List<FormulaBlock> formulaInfos,
+            List<FormulaBlock> formulas,
             List<LinkInfo> linkInfos,
             TextAlignment alignment)
         {
             Alignment = alignment;
             Text = text;
-            Formulas = formulaInfos;
+            Formulas = formulas;
             LinkInfos = linkInfos;
             FontSize = fontSize;
             // The caret is the place the layout sets, on the layout's own line list, so it sees

@@ -533,8 +533,8 @@ namespace FormulaTextEditor.Drawer.TextLayout
                             {
                                 char c = currentLine.Text[i];
                                 bool isLost;
-                                Range linkRange2 = getLinkRangeAtIndex(i + lineStart, out isLost);
-                                AddCharToLayout(c, currentLine.Text, drawer, lineStart, ref i, linkRange2, isLost);
+                                Range charLinkRange = getLinkRangeAtIndex(i + lineStart, out isLost);
+                                AddCharToLayout(c, currentLine.Text, drawer, lineStart, ref i, charLinkRange, isLost);
                             }
                         }
                         if (info.Typeface != null)
@@ -565,8 +565,8 @@ namespace FormulaTextEditor.Drawer.TextLayout
                             char c = currentLine.Text[i + indexAtLine + 1];
 
                             bool isLost;
-                            Range linkRange2 = getLinkRangeAtIndex(lineStart + i, out isLost);
-                            AddCharToLayout(c, currentLine.Text, drawer, lineStart, ref i, linkRange2, isLost);
+                            Range charLinkRange = getLinkRangeAtIndex(lineStart + i, out isLost);
+                            AddCharToLayout(c, currentLine.Text, drawer, lineStart, ref i, charLinkRange, isLost);
                         }
                         AddGlyphInfo(info, drawer, endofline, startIndex, location, linkRange, linkLost);
                         return;

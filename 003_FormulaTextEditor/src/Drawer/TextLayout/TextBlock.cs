@@ -46,16 +46,16 @@ namespace FormulaTextEditor.Drawer.TextLayout
         }
 
         /// <summary>
-        /// True when the glyph starting at startLocation counts as covered by the span: wholly
+        /// True when the glyph starting at glyphX counts as covered by the span: wholly
         /// inside, at least half inside, or the span lies within the glyph and is wider than a
         /// third of it.
         /// </summary>
-        public bool GlyphAtIndexContainXPosition(int glyphIndex, double startLocation, double xStartPosi, double xEndPosi)
+        public bool GlyphAtIndexContainXPosition(int glyphIndex, double glyphX, double xStartPosi, double xEndPosi)
         {
             var width = m_advanceWidths[glyphIndex];
-            var c1 = startLocation >= xStartPosi && startLocation + width < xEndPosi;
-            var c2 = (startLocation + width / 2 >= xStartPosi && startLocation + width <= xEndPosi) || (startLocation >= xStartPosi && startLocation + width / 2 <= xEndPosi);
-            var c3 = (xStartPosi > startLocation && xEndPosi < startLocation + width && Math.Abs(xEndPosi - xStartPosi) > width / 3);
+            var c1 = glyphX >= xStartPosi && glyphX + width < xEndPosi;
+            var c2 = (glyphX + width / 2 >= xStartPosi && glyphX + width <= xEndPosi) || (glyphX >= xStartPosi && glyphX + width / 2 <= xEndPosi);
+            var c3 = (xStartPosi > glyphX && xEndPosi < glyphX + width && Math.Abs(xEndPosi - xStartPosi) > width / 3);
             return c1 || c2 || c3;
         }
 
