@@ -1177,7 +1177,7 @@ namespace FormulaTextEditor.Visuals
                 }
                 var position = Mouse.GetPosition(Container);
                 SetEditPosition(position);
-                selectCharacter();
+                selectWord();
             }
             return HitTestResultBehavior.Stop;
         }
@@ -2514,7 +2514,7 @@ namespace FormulaTextEditor.Visuals
             pt2 = selectedEndPoint;
         }
 
-        private void selectCharacter()
+        private void selectWord()
         {
             var currentLineNum = _EditPlace.LineNum;
             var currentRunLine = _formulaText.TextLayout.GlyphRunLines[currentLineNum];
@@ -2562,7 +2562,7 @@ namespace FormulaTextEditor.Visuals
                 // the caret.
                 for (int i = caretLocation - 1; i >= 0; i--)
                 {
-                    if (!IsCharAtTextIndex(m_originalText, i + location))
+                    if (!IsLetterAtTextIndex(m_originalText, i + location))
                         break;
 
                     start = i;
@@ -2578,7 +2578,7 @@ namespace FormulaTextEditor.Visuals
                 for (int i = caretLocation; i <= length; i++)
                 {
                     end = i;
-                    if (!IsCharAtTextIndex(m_originalText, i + location))
+                    if (!IsLetterAtTextIndex(m_originalText, i + location))
                     {
                         // At a caret at index 0 with no letter there, end is raised to 1 so that
                         // the double click still selects one character.
@@ -2593,7 +2593,7 @@ namespace FormulaTextEditor.Visuals
             return new Range(start, end - start);
         }
 
-        private bool IsCharAtTextIndex(string originalText, int index)
+        private bool IsLetterAtTextIndex(string originalText, int index)
         {
             if (index < originalText.Length)
             {
@@ -4957,12 +4957,12 @@ namespace FormulaTextEditor.Visuals
 
         #endregion Draw
 
-        public Point TranslatePoint(Point point, UIElement uIElement)
+        public Point TranslatePoint(Point point, UIElement relativeTo)
         {
             if (Container != null)
             {
                 Point pointInCanvas = new Point(point.X + Location.X, point.Y + Location.Y);
-                return Container.TranslatePoint(pointInCanvas, uIElement);
+                return Container.TranslatePoint(pointInCanvas, relativeTo);
             }
             return point;
         }
