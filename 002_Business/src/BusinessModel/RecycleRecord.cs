@@ -33,13 +33,13 @@ namespace Business.BusinessModel
         public RecycleRecord(MapModel source)
         {
             identifier = source.Identifier;
-            // A MapModel whose FileType is neither Group nor has the numeric value 1 leaves type
-            // at the enum's default value.
+            // A MapModel whose FileType is neither Group nor Item leaves type at the enum's
+            // default value.
             if (source.FileType == MMMapType.Group)
             {
                 type = RecycleRecordType.Group;
             }
-            else if (System.Convert.ToInt32(source.FileType) == 1)
+            else if (source.FileType == MMMapType.Item)
             {
                 type = RecycleRecordType.File;
             }
