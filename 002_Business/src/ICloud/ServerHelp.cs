@@ -130,7 +130,7 @@ namespace Business.ICloud
         private static ImageRecord Compressed(ImageRecord record)
         {
             var bytes = File.ReadAllBytes(record.imagePath);
-            if (bytes.Length > 1048576 * Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]))
+            if (bytes.Length > NodeRepository.OneMB * Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]))
                 File.WriteAllBytes(record.imagePath, NodeRepository.CompressBytesToLessThanOneMB(bytes));
             return record;
         }

@@ -20,7 +20,7 @@ namespace Business.BusinessModel.Repository
     /// </summary>
     public class NodeRepository
     {
-        private const int OneMB = 1048576;
+        internal const int OneMB = 1048576;
 
         private readonly DatabaseType _databaseType;
 
