@@ -239,8 +239,8 @@ namespace Business.BusinessModel.Extension
 			// Always two entries, width then height; ToModel ignores the size unless the list has
 			// exactly two.
 			exportEntity.imageSize = new List<double>();
-			exportEntity.imageSize.Add((double)source.ImageSize.Key);
-			exportEntity.imageSize.Add((double)source.ImageSize.Value);
+			exportEntity.imageSize.Add(source.ImageSize.Key);
+			exportEntity.imageSize.Add(source.ImageSize.Value);
 			if (source.ContentMapIdentifiers != null)
 			{
 				exportEntity.contentMapIdentifiers = source.ContentMapIdentifiers.ToList();
@@ -496,7 +496,7 @@ namespace Business.BusinessModel.Extension
 		private static List<double> ListFromColor(string colorStr)
 		{
 			var color = ColorUtil.HexToColor(colorStr);
-			var list = new List<double>() { (double)color.R, (double)color.G, (double)color.B, color.A };
+			var list = new List<double>() { color.R, color.G, color.B, color.A };
 
 			return list;
 		}
@@ -545,13 +545,13 @@ namespace Business.BusinessModel.Extension
 		private static byte[] ReadFileToByte(string fileName)
 		{
 			FileStream fs = null;
-			byte[] buffur = new byte[] { };
+			byte[] buffer = new byte[] { };
 			try
 			{
 				fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 				BinaryReader br = new BinaryReader(fs);
 				br.BaseStream.Seek(0, SeekOrigin.Begin);
-				buffur = br.ReadBytes((int)br.BaseStream.Length);
+				buffer = br.ReadBytes((int)br.BaseStream.Length);
 			}
 			catch (Exception ex)
 			{
@@ -565,7 +565,7 @@ namespace Business.BusinessModel.Extension
 					fs.Close();
 				}
 			}
-			return buffur;
+			return buffer;
 		}
 	}
 }
