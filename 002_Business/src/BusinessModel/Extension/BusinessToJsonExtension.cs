@@ -38,29 +38,29 @@ namespace Business.BusinessModel.Extension {
         public static ServerSpaceModel ToEntity(this WorkSpaceModel source) {
             if (source == null)
                 return null;
-            ServerSpaceModel workSpaceTable = new ServerSpaceModel {
+            ServerSpaceModel serverSpaceModel = new ServerSpaceModel {
                 identifier = source.identifier,
                 lastOpenFileID = source.lastOpenFileID,
                 name = source.name,
                 rootFileIdentifier = source.rootFileIdentifier
             };
 
-            return workSpaceTable;
+            return serverSpaceModel;
         }
 
         /// <summary>
         /// 将 List<workSpaceModel> 转为 List<ServerSpaceModel>
         /// </summary>
         public static List<ServerSpaceModel> ToEntityList(this List<WorkSpaceModel> sourcelist) {
-            List<ServerSpaceModel> ServerSpaceModels = new List<ServerSpaceModel>();
+            List<ServerSpaceModel> serverSpaceModels = new List<ServerSpaceModel>();
 
             // A null item gives a null entry, because ToEntity returns null for it. A null list
             // throws.
             foreach (var item in sourcelist) {
-                ServerSpaceModel serverSpacemodel = ToEntity(item);
-                ServerSpaceModels.Add(serverSpacemodel);
+                ServerSpaceModel serverSpaceModel = ToEntity(item);
+                serverSpaceModels.Add(serverSpaceModel);
             }
-            return ServerSpaceModels;
+            return serverSpaceModels;
         }
 
         /// <summary>
@@ -163,7 +163,6 @@ namespace Business.BusinessModel.Extension {
             // cast without a check.
             mapModel.Type = source.type;
             mapModel.SkinIndex = source.skinIndex;
-            mapModel.Type = source.type;
             mapModel.WorkSpaceIdentifier = source.workSpaceIdentifier;
             mapModel.RootNodeIdentifier = source.rootNodeIdentifier;
             mapModel.UploadTime = source.uploadTime;
@@ -265,8 +264,8 @@ namespace Business.BusinessModel.Extension {
                     }
                 } catch (Exception ex) {
                     //应对版本升级带来的数据问题出错
-                    var tackMsg = new TrackedMessage("解析节点宽度数据时出错！", MessageType.Error, ex);
-                    EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tackMsg);
+                    var trackMsg = new TrackedMessage("解析节点宽度数据时出错！", MessageType.Error, ex);
+                    EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackMsg);
                 }
                 // This accepts both "12,34" as written by SizeToString and the "{Width=12,
                 // Height=34}" form. Both give (12, 34).
@@ -302,8 +301,8 @@ namespace Business.BusinessModel.Extension {
                 
                 return nodeModel;
             } catch (Exception ex) {
-                var tackMsg = new TrackedMessage("ServerNodeModel to NodeModel 时出错！", MessageType.Error, ex, false);
-                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tackMsg);
+                var trackMsg = new TrackedMessage("ServerNodeModel to NodeModel 时出错！", MessageType.Error, ex, false);
+                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackMsg);
                 // "throw ex" resets the stack trace to this line.
                 throw ex;
             }
