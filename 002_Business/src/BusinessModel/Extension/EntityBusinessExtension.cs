@@ -284,24 +284,24 @@ namespace Business.BusinessModel.Extension
             // that, it takes the first file whose path contains the identifier.
             if (source.nodeType == (int)Enum.MMNodeType.Image)
             {
-                string NodeImagePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MindNetAPP\MindNet\1.0.0.0\Images";
+                string imageFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MindNetAPP\MindNet\1.0.0.0\Images";
 
-                string _nodeImagePath = NodeImagePath + "\\" + source.identifier + ".png";
+                string imagePath = imageFolder + "\\" + source.identifier + ".png";
 
-                if (File.Exists(_nodeImagePath))
+                if (File.Exists(imagePath))
                 {
-                    model.ContentImage = ImageToByte(_nodeImagePath);
+                    model.ContentImage = ImageToByte(imagePath);
                 }
                 else
                 {
-                    if (Directory.Exists(NodeImagePath))
+                    if (Directory.Exists(imageFolder))
                     {
                         // FirstOrDefault can return null; File.Exists(null) is false, so nothing
                         // is read then.
-                        _nodeImagePath = Directory.GetFiles(NodeImagePath).FirstOrDefault(p => p.Contains(source.identifier));
-                        if (File.Exists(_nodeImagePath))
+                        imagePath = Directory.GetFiles(imageFolder).FirstOrDefault(p => p.Contains(source.identifier));
+                        if (File.Exists(imagePath))
                         {
-                            model.ContentImage = ImageToByte(_nodeImagePath);
+                            model.ContentImage = ImageToByte(imagePath);
                         }
                     }
                 }
@@ -512,8 +512,8 @@ namespace Business.BusinessModel.Extension
             var list = new List<RecycleRecord>();
             foreach (var item in sourceList)
             {
-                var table = item.ToRecycleRecord();
-                list.Add(table);
+                var record = item.ToRecycleRecord();
+                list.Add(record);
             }
             return list;
         }
@@ -675,14 +675,14 @@ namespace Business.BusinessModel.Extension
         {
             pointStr = pointStr.Replace("{", "").Replace("}", "").Replace("LocationX=", "").Replace("LocationY=", "");
             string[] temp = System.Text.RegularExpressions.Regex.Split(pointStr, ",");
-            int width = 0;
-            int height = 0;
+            int x = 0;
+            int y = 0;
             if (temp.Length == 2)
             {
-                width = (int)Convert.ToDouble(temp[0]);
-                height = (int)Convert.ToDouble(temp[1]);
+                x = (int)Convert.ToDouble(temp[0]);
+                y = (int)Convert.ToDouble(temp[1]);
             }
-            return new KeyValuePair<int, int>(width, height);
+            return new KeyValuePair<int, int>(x, y);
         }
 
         private static string PointToString(KeyValuePair<int, int> location)
