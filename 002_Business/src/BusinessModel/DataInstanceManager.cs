@@ -212,8 +212,8 @@ namespace Business.BusinessModel
         /// </summary>
         public static void BeginTransaction()
         {
-            var task_resultManager = GetInstance();
-            task_resultManager.TransectionBegin = true;
+            var manager = GetInstance();
+            manager.TransectionBegin = true;
         }
 
         /// <summary>

@@ -972,11 +972,11 @@ namespace Business.BusinessModel
                 {
                     foreach (var item in this.ChildFileModels)
                     {
-                        MapModel item2 = item.CopyInstance();
-                        if (item2 != null)
+                        MapModel childCopy = item.CopyInstance();
+                        if (childCopy != null)
                         {
-                            childModels.Add(item2);
-                            item2.ParentFileModel = mapModel;
+                            childModels.Add(childCopy);
+                            childCopy.ParentFileModel = mapModel;
                         }
                     }
                     mapModel.ChildFileModels = new ObservableCollection<MapModel>(childModels);

@@ -174,12 +174,12 @@ namespace Business.BusinessModel
                 }
             }
 
-            foreach (MapModel mapMode in MapModels)
+            foreach (MapModel mapModel in MapModels)
             {
-                if (mapMode != null && mapMode.FileType != MMMapType.Group
-                    && mapMode.RootNodeModel != null)
+                if (mapModel != null && mapModel.FileType != MMMapType.Group
+                    && mapModel.RootNodeModel != null)
                 {
-                    return mapMode;
+                    return mapModel;
                 }
             }
 

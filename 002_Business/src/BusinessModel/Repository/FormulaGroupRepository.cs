@@ -150,8 +150,8 @@ namespace Business.BusinessModel.Repository
                 // are left alone. DeleteByGroupFile does not catch its own errors, so any
                 // exception from it is reported by the catch below.
                 new FormulaGroupTableDAL().Delete(formulaGroupModel.Identifier);
-                FormulaItemRepository FormulaItemRepository = new FormulaItemRepository();
-                FormulaItemRepository.DeleteByGroupFile(formulaGroupModel.Identifier);
+                FormulaItemRepository formulaItemRepository = new FormulaItemRepository();
+                formulaItemRepository.DeleteByGroupFile(formulaGroupModel.Identifier);
             }
             catch (Exception ex)
             {
