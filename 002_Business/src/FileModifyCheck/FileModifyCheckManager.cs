@@ -264,9 +264,8 @@ namespace Business.FileModifyCheck
                     List<NodeModel> modifiedNodeModels;
                     if (NodeModifyInfo.TryGetValue(map, out modifiedNodeModels))
                     {
-                        // These are the live nodes. In the loop below, preNodeModel holds the
-                        // current node and modifiedNode holds its snapshot, whatever the names
-                        // suggest.
+                        // These are the live nodes. In the loop below, currentNode holds the
+                        // current node and modifiedNode holds its snapshot.
                         var allNodeModels = mapModel.GetNodeModels().ToList();
 
                         // 根据修改信息判断是否引起两个版本是否一致
@@ -275,10 +274,10 @@ namespace Business.FileModifyCheck
                         {
                             // A snapshotted node that is no longer in the map is skipped here, so
                             // a deleted node adds nothing to the rating.
-                            NodeModel preNodeModel = allNodeModels.FirstOrDefault(p => p.Identifier.Equals(modifiedNode.Identifier));
-                            if (preNodeModel != null)
+                            NodeModel currentNode = allNodeModels.FirstOrDefault(p => p.Identifier.Equals(modifiedNode.Identifier));
+                            if (currentNode != null)
                             {
-                                ModifyPriority priority = this.CompareNodeWithModifiedNode(preNodeModel, modifiedNode);
+                                ModifyPriority priority = this.CompareNodeWithModifiedNode(currentNode, modifiedNode);
                                 // Keeps the highest rating found so far. This relies on the enum
                                 // order None < Low < Medium < High.
                                 if(nodeModifyPriority < priority)
@@ -373,11 +372,11 @@ namespace Business.FileModifyCheck
                     allMaps.Remove(parentMap);
                     // A map counts as changed if its rating is Low or higher, or if it still has a
                     // timestamp.
-                    var hasModifiy = allMaps.FirstOrDefault(p => p.ModifyPriority >= ModifyPriority.Low || !string.IsNullOrEmpty(p.ModifyTime));
+                    var changedMap = allMaps.FirstOrDefault(p => p.ModifyPriority >= ModifyPriority.Low || !string.IsNullOrEmpty(p.ModifyTime));
                     // A parent is reset to None only when no other map under it has changed and
                     // its own file rating is below Low. For example, child now None, sibling
                     // Medium: the parent keeps its state.
-                    if(hasModifiy == null && parentMap.FileModifyPriority < ModifyPriority.Low)
+                    if(changedMap == null && parentMap.FileModifyPriority < ModifyPriority.Low)
                     {
                         parentMap.ModifyPriority = ModifyPriority.None;
                         parentMap.ModifyTime = null;
@@ -749,11 +748,11 @@ namespace Business.FileModifyCheck
                     // while 120 against a missing key is High.
                     foreach (var key in nodeModel.customContentWidth.Keys)
                     {
-                        int valueEx;
-                        bool b = nodeModel.customContentWidth.TryGetValue(key, out valueEx);
-                        int valueFr;
-                        modifiedNode.customContentWidth.TryGetValue(key, out valueFr);
-                        if (b && valueEx != valueFr)
+                        int width;
+                        bool found = nodeModel.customContentWidth.TryGetValue(key, out width);
+                        int modifiedWidth;
+                        modifiedNode.customContentWidth.TryGetValue(key, out modifiedWidth);
+                        if (found && width != modifiedWidth)
                         {
                             return ModifyPriority.High;
                         }
