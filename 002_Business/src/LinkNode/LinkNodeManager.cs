@@ -70,13 +70,13 @@ namespace Business.LinkNode
             }
 
             // 2020-04-26 按 . 拆分
-            var AllText = text.Split('.').ToList();
+            var segments = text.Split('.').ToList();
 
             // 2020-04-26 取最后一个 作为 链接的 Text
-            var linkText = AllText.LastOrDefault();
+            var linkText = segments.LastOrDefault();
 
             // 2020-04-26 然后移除该值
-            AllText.RemoveAt(AllText.Count - 1);
+            segments.RemoveAt(segments.Count - 1);
 
 
             // The last segment only needs to be a substring, so "ab" matches nodes "abc" and
@@ -100,38 +100,36 @@ namespace Business.LinkNode
 
             // 2020-04-26 根据拆分的字符进行 ParentNODE 关联查询  重复过滤掉
 
-            if(AllText.Count > 0)
+            if(segments.Count > 0)
             {
                 // 2020-04-26 对 filterNodes 进行循环判断
-                var Templist = new List<NodeModel>(filterNodes);
+                var candidates = new List<NodeModel>(filterNodes);
 
                 // Loops over a copy because matches are removed from filterNodes inside the loop.
-                foreach (var temp in Templist)
+                foreach (var candidate in candidates)
                 {
-                    var AllTextNode = temp;
-
-                    var parentNode = AllTextNode.ParentNodeModel;
+                    var parentNode = candidate.ParentNodeModel;
 
                     // 2020-04-26 已经没有父节点了 跳出循环
                     if (parentNode == null)
                     {
                         // When ancestor segments were typed, a root node can never match them, so
                         // it is dropped.
-                        filterNodes.Remove(temp);
+                        filterNodes.Remove(candidate);
                         continue;
                     }
 
                     // Walks the segments from the one nearest the node upward. With "A.B.x", B is
                     // compared to the parent and A to the grandparent; extra ancestors above A are
                     // allowed.
-                    for(var i = AllText.Count - 1; i >= 0; i--)
+                    for(var i = segments.Count - 1; i >= 0; i--)
                     {
-                        // 2020-04-26 匹配当前节点(AllTextNode) 的内容是否和 AllText  中的 内容匹配
-                        var matchText = AllText[i];
+                        // 2020-04-26 匹配当前节点(candidate) 的内容是否和 segments  中的 内容匹配
+                        var matchText = segments[i];
 
                         if(parentNode == null)
                         {
-                            filterNodes.Remove(temp);
+                            filterNodes.Remove(candidate);
                             break;
                         }
                         
@@ -147,7 +145,7 @@ namespace Business.LinkNode
 
                         if(!matchNodeText.Equals(matchText))
                         {
-                            filterNodes.Remove(temp);
+                            filterNodes.Remove(candidate);
                             break;
                         }
 
@@ -236,10 +234,10 @@ namespace Business.LinkNode
                 int mid = (low + high) / 2; //整除的中间值
                 var str = inputString.Substring(0, mid);
 
-                var _formatedText = new FormattedText(str, Thread.CurrentThread.CurrentCulture, FlowDirection.LeftToRight, typeface, 12, NormalBrush);
+                var probeText = new FormattedText(str, Thread.CurrentThread.CurrentCulture, FlowDirection.LeftToRight, typeface, 12, NormalBrush);
 
                 // 2020-04-26 先找一个中间值 字符是固定 Move  需要算出宽度
-                if (_formatedText.Width <= 210)
+                if (probeText.Width <= 210)
                 {
                     low = mid + 1; //将理论下标下移到mid+1
                 }
