@@ -103,12 +103,12 @@ namespace Business.BusinessModel.Extension {
                 return null;
             }
 
-            ServerMapModel mapTable = new ServerMapModel();
-            mapTable.identifier = source.Identifier;
-            mapTable.layoutType = (int)source.LayoutType;
-            mapTable.lineType = (int)source.LineType;
-            mapTable.name = source.Name;
-            mapTable.parentIdentifier = source.ParentIdentifier;
+            ServerMapModel serverMapModel = new ServerMapModel();
+            serverMapModel.identifier = source.Identifier;
+            serverMapModel.layoutType = (int)source.LayoutType;
+            serverMapModel.lineType = (int)source.LineType;
+            serverMapModel.name = source.Name;
+            serverMapModel.parentIdentifier = source.ParentIdentifier;
             // A null child list is replaced on the source model itself, so the record always gets
             // "[]" at minimum.
             if (source.ChildsIdentifiers == null) {
@@ -118,21 +118,21 @@ namespace Business.BusinessModel.Extension {
             // serialising.
             RemoveEmptyString(source.ChildsIdentifiers);
             //子文件列表用Json序列化成字符串
-            mapTable.childsIdentifiers = JsonConvert.SerializeObject(source.ChildsIdentifiers);
-            mapTable.expanded = source.Expanded;
-            mapTable.type = (int)source.FileType;
-            mapTable.skinIndex = source.SkinIndex;
-            mapTable.workSpaceIdentifier = source.WorkSpaceIdentifier;
-            mapTable.rootNodeIdentifier = source.RootNodeIdentifier;
-            mapTable.uploadTime = source.UploadTime;
+            serverMapModel.childsIdentifiers = JsonConvert.SerializeObject(source.ChildsIdentifiers);
+            serverMapModel.expanded = source.Expanded;
+            serverMapModel.type = (int)source.FileType;
+            serverMapModel.skinIndex = source.SkinIndex;
+            serverMapModel.workSpaceIdentifier = source.WorkSpaceIdentifier;
+            serverMapModel.rootNodeIdentifier = source.RootNodeIdentifier;
+            serverMapModel.uploadTime = source.UploadTime;
             // Only High maps to true. Every other priority is stored as false.
             if (source.ModifyPriority == ModifyPriority.High)
-                mapTable.priority = true;
+                serverMapModel.priority = true;
             else
-                mapTable.priority = false;
+                serverMapModel.priority = false;
             
 
-            return mapTable;
+            return serverMapModel;
         }
 
         /// <summary>
@@ -177,13 +177,13 @@ namespace Business.BusinessModel.Extension {
         /// 将 List<MapModel> 转为 List<MapTable>
         /// </summary>
         public static List<ServerMapModel> ToEntityList(this List<MapModel> sourceList) {
-            List<ServerMapModel> maptables = new List<ServerMapModel>();
+            List<ServerMapModel> serverMapModels = new List<ServerMapModel>();
 
             foreach (var item in sourceList) {
-                ServerMapModel mapTable = ToEntity(item);
-                maptables.Add(mapTable);
+                ServerMapModel serverMapModel = ToEntity(item);
+                serverMapModels.Add(serverMapModel);
             }
-            return maptables;
+            return serverMapModels;
         }
 
         /// <summary>
@@ -316,13 +316,13 @@ namespace Business.BusinessModel.Extension {
             if (source == null) {
                 return null;
             }
-            ServerNodeModel nodeTable = new ServerNodeModel();
-            nodeTable.identifier = source.Identifier;
-            nodeTable.parentIdentifier = source.ParentIdentifier;
-            nodeTable.mapIdentifier = source.MapIdentifier;
-            nodeTable.nodeType = (int)source.NodeType;
-            nodeTable.hideSubNode = source.HideSubNode;
-            nodeTable.nodeString = source.NodeString;
+            ServerNodeModel serverNodeModel = new ServerNodeModel();
+            serverNodeModel.identifier = source.Identifier;
+            serverNodeModel.parentIdentifier = source.ParentIdentifier;
+            serverNodeModel.mapIdentifier = source.MapIdentifier;
+            serverNodeModel.nodeType = (int)source.NodeType;
+            serverNodeModel.hideSubNode = source.HideSubNode;
+            serverNodeModel.nodeString = source.NodeString;
             //避免相关集合为 null
             if (source.SubNodeIdentifiers == null) {
                 source.SubNodeIdentifiers = new ObservableCollection<string>();
@@ -345,11 +345,11 @@ namespace Business.BusinessModel.Extension {
             RemoveEmptyString(source.LeftNodeIDs);
             RemoveEmptyString(source.RightNodeIDs);
             
-            nodeTable.subNodeIdentifiers = JsonConvert.SerializeObject(source.SubNodeIdentifiers);
-            nodeTable.contentMapIdentifiers = JsonConvert.SerializeObject(source.ContentMapIdentifiers);
-            nodeTable.leftNodeIDs = JsonConvert.SerializeObject(source.LeftNodeIDs);
-            nodeTable.rightNodeIDs = JsonConvert.SerializeObject(source.RightNodeIDs);
-            nodeTable.link = JsonConvert.SerializeObject(source.LinkModels);
+            serverNodeModel.subNodeIdentifiers = JsonConvert.SerializeObject(source.SubNodeIdentifiers);
+            serverNodeModel.contentMapIdentifiers = JsonConvert.SerializeObject(source.ContentMapIdentifiers);
+            serverNodeModel.leftNodeIDs = JsonConvert.SerializeObject(source.LeftNodeIDs);
+            serverNodeModel.rightNodeIDs = JsonConvert.SerializeObject(source.RightNodeIDs);
+            serverNodeModel.link = JsonConvert.SerializeObject(source.LinkModels);
 
             //FontName: font["Name"], FontSize: font[size] ,FontStyle:font[style] 
             Dictionary<string, string> font = new Dictionary<string, string>();
@@ -358,33 +358,33 @@ namespace Business.BusinessModel.Extension {
             // Convert.ToInt32.
             font.Add("size", source.FontSize.ToString());
             font.Add("style", source.FontStyle.ToString());
-            nodeTable.font = JsonConvert.SerializeObject(font);
+            serverNodeModel.font = JsonConvert.SerializeObject(font);
 
             // This always writes "width,height", for example (120, 80) gives "120,80", even when
             // the size is (0,0).
-            nodeTable.imageSize = SizeToString(source.ImageSize);
-            nodeTable.alignment = (int)source.Alignment;
-            nodeTable.contentImageURL = source.ContentImageUrl;
+            serverNodeModel.imageSize = SizeToString(source.ImageSize);
+            serverNodeModel.alignment = (int)source.Alignment;
+            serverNodeModel.contentImageURL = source.ContentImageUrl;
             // Every "#" is removed, not only the leading one. A null or empty colour leaves the
             // record field unset.
             if (!string.IsNullOrEmpty(source.TextColor)) {
-                nodeTable.textColor = source.TextColor.Replace("#", "");
+                serverNodeModel.textColor = source.TextColor.Replace("#", "");
             }
             if (!string.IsNullOrEmpty(source.ContentColor)) {
-                nodeTable.contentColor = source.ContentColor.Replace("#", "");
+                serverNodeModel.contentColor = source.ContentColor.Replace("#", "");
             }
             if (!string.IsNullOrEmpty(source.BorderColor)) {
-                nodeTable.borderColor = source.BorderColor.Replace("#", "");
+                serverNodeModel.borderColor = source.BorderColor.Replace("#", "");
             }
             // An empty width dictionary is not written, so mutiContentWidth stays unset and
             // ToModel skips it.
             if (source.CustomContentWidth != null && source.CustomContentWidth.Any()) {
-                nodeTable.mutiContentWidth = JsonConvert.SerializeObject(source.CustomContentWidth);
+                serverNodeModel.mutiContentWidth = JsonConvert.SerializeObject(source.CustomContentWidth);
             }
             // This is written without a null check. A null FormulaModels serialises to the text
             // "null", which ToModel's null test lets through to deserialisation.
-            nodeTable.formulaString = JsonConvert.SerializeObject(source.FormulaModels);
-            return nodeTable;
+            serverNodeModel.formulaString = JsonConvert.SerializeObject(source.FormulaModels);
+            return serverNodeModel;
         }
 
         /// <summary>
@@ -406,13 +406,13 @@ namespace Business.BusinessModel.Extension {
         /// List<nodeModel> 转 List<nodeTable>
         /// </summary>
         public static List<ServerNodeModel> ToEntityList(this List<NodeModel> sourceList) {
-            List<ServerNodeModel> nodeTables = new List<ServerNodeModel>();
+            List<ServerNodeModel> serverNodeModels = new List<ServerNodeModel>();
 
             foreach (var item in sourceList) {
-                ServerNodeModel nodeTable = ToEntity(item);
-                nodeTables.Add(nodeTable);
+                ServerNodeModel serverNodeModel = ToEntity(item);
+                serverNodeModels.Add(serverNodeModel);
             }
-            return nodeTables;
+            return serverNodeModels;
         }
 
         /// <summary>
