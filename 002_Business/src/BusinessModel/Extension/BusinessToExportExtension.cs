@@ -52,24 +52,24 @@ namespace Business.BusinessModel.Extension
 
 		public static List<MMWorkSpaceExportModel> ToExportList(this List<WorkSpaceModel> sourcelist)
 		{
-			List<MMWorkSpaceExportModel> workSpaceTables = new List<MMWorkSpaceExportModel>();
+			List<MMWorkSpaceExportModel> exportModels = new List<MMWorkSpaceExportModel>();
 			foreach (var workSpaceModel in sourcelist)
 			{
-				var table = workSpaceModel.ToExportEntity();
-				workSpaceTables.Add(table);
+				var exportModel = workSpaceModel.ToExportEntity();
+				exportModels.Add(exportModel);
 			}
-			return workSpaceTables;
+			return exportModels;
 		}
 
-		public static List<WorkSpaceModel> ToModelList(this List<MMWorkSpaceExportModel> workSpaceTables)
+		public static List<WorkSpaceModel> ToModelList(this List<MMWorkSpaceExportModel> exportModels)
 		{
-			List<WorkSpaceModel> sourcelist = new List<WorkSpaceModel>();
-			foreach (var workSpaceTable in workSpaceTables)
+			List<WorkSpaceModel> workSpaceModels = new List<WorkSpaceModel>();
+			foreach (var exportModel in exportModels)
 			{
-				var workSpaceModel = workSpaceTable.ToModel();
-				sourcelist.Add(workSpaceModel);
+				var workSpaceModel = exportModel.ToModel();
+				workSpaceModels.Add(workSpaceModel);
 			}
-			return sourcelist;
+			return workSpaceModels;
 		}
 
 		#endregion

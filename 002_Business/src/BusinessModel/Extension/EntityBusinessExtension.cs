@@ -74,13 +74,13 @@ namespace Business.BusinessModel.Extension
             return list;
         }
 
-        public static List<WorkSpaceTable> ToTableList(this List<WorkSpaceModel> workSpaceTables)
+        public static List<WorkSpaceTable> ToTableList(this List<WorkSpaceModel> workSpaceModels)
         {
             List<WorkSpaceTable> list = new List<WorkSpaceTable>();
-            foreach (var item in workSpaceTables)
+            foreach (var item in workSpaceModels)
             {
-                var workspace = item.ToTable();
-                list.Add(workspace);
+                var table = item.ToTable();
+                list.Add(table);
             }
             return list;
         }
