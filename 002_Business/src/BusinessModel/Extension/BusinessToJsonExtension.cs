@@ -66,10 +66,10 @@ namespace Business.BusinessModel.Extension {
         /// <summary>
         /// 将 List<ServerSpaceModel> 转为 List<WorkSpaceModel>
         /// </summary>
-        public static List<WorkSpaceModel> ToModelList(this List<ServerSpaceModel> workSpaceTables) {
+        public static List<WorkSpaceModel> ToModelList(this List<ServerSpaceModel> serverSpaceModels) {
             List<WorkSpaceModel> workSpaceModels = new List<WorkSpaceModel>();
 
-            foreach (var item in workSpaceTables) {
+            foreach (var item in serverSpaceModels) {
                 WorkSpaceModel workSpaceModel = ToModel(item);
                 workSpaceModels.Add(workSpaceModel);
             }
