@@ -81,10 +81,10 @@ public class DownloadModel
                 // the download gets replaced.
                 foreach (var project in spaceModels)
                 {
-                    var pw = workSpaceRepository.GetWorkSpaceModel(project.identifier, false);
-                    if (pw != null)
+                    var localWorkspace = workSpaceRepository.GetWorkSpaceModel(project.identifier, false);
+                    if (localWorkspace != null)
                     {
-                        localWorkspaceModels.Add(pw);
+                        localWorkspaceModels.Add(localWorkspace);
                     }
                 }
                 //Recycle unable sync data
@@ -169,10 +169,10 @@ public class DownloadModel
                 List<BusinessModel.WorkSpaceModel> localWorkspaceModels = new List<BusinessModel.WorkSpaceModel>();
                 foreach (var project in spaceModels)
                 {
-                    var pw = workSpaceRepository.GetWorkSpaceModel(project.identifier, false);
-                    if (pw != null)
+                    var localWorkspace = workSpaceRepository.GetWorkSpaceModel(project.identifier, false);
+                    if (localWorkspace != null)
                     {
-                        localWorkspaceModels.Add(pw);
+                        localWorkspaceModels.Add(localWorkspace);
                     }
                 }
                 //Recycle unable sync data
@@ -287,15 +287,15 @@ public class DownloadModel
             // names a root still gets one.
             if (!string.IsNullOrEmpty(map.RootNodeIdentifier))
             {
-                var rn = nodes.Find(s => s.Identifier.Equals(map.RootNodeIdentifier));
-                if (rn == null)
+                var rootNode = nodes.Find(s => s.Identifier.Equals(map.RootNodeIdentifier));
+                if (rootNode == null)
                 {
-                    rn = new BusinessModel.NodeModel();
-                    rn.NodeString = (map.Name != null ? map.Name : "中心节点");
-                    rn.NodeType = Business.Enum.MMNodeType.Root;
+                    rootNode = new BusinessModel.NodeModel();
+                    rootNode.NodeString = (map.Name != null ? map.Name : "中心节点");
+                    rootNode.NodeType = Business.Enum.MMNodeType.Root;
                 }
-                rn.MapModel = map;
-                map.RootNodeModel = rn;
+                rootNode.MapModel = map;
+                map.RootNodeModel = rootNode;
             }
         }
 
