@@ -87,9 +87,9 @@ namespace WPFMindControls.Data
                         task.Cancel();
                     }
                     this.RemoteImageTaskPool.Clear();
-                    foreach (ImageLoadTask task2 in this.LocalImageTaskPool)
+                    foreach (ImageLoadTask task in this.LocalImageTaskPool)
                     {
-                        task2.Cancel();
+                        task.Cancel();
                     }
                     this.LocalImageTaskPool.Clear();
                 }
@@ -182,19 +182,19 @@ namespace WPFMindControls.Data
             {
                 if (!this.isClearing)
                 {
-                    string resFileB = Util.CreateImageResPath(nodeModel.Identifier);
+                    string resFile = Util.CreateImageResPath(nodeModel.Identifier);
                     // The Identifier fallback is tried only when Identifier is non-empty; an empty
                     // identifier would give a meaningless cache file name.
-                    if (!File.Exists(resFileB) && !string.IsNullOrEmpty(nodeModel.Identifier))
+                    if (!File.Exists(resFile) && !string.IsNullOrEmpty(nodeModel.Identifier))
                     {
-                        resFileB = Util.GetImageNodeResFile(nodeModel.Identifier);
+                        resFile = Util.GetImageNodeResFile(nodeModel.Identifier);
                     }
-                    if (!File.Exists(resFileB) && !string.IsNullOrEmpty(nodeModel.SourceImageID))
+                    if (!File.Exists(resFile) && !string.IsNullOrEmpty(nodeModel.SourceImageID))
                     {
-                        resFileB = Util.GetImageNodeResFile(nodeModel.SourceImageID);
+                        resFile = Util.GetImageNodeResFile(nodeModel.SourceImageID);
                     }
                     string imageUrl = nodeModel.ContentImageUrl;
-                    if ((string.IsNullOrEmpty(resFileB) || !File.Exists(resFileB)) && string.IsNullOrEmpty(imageUrl))
+                    if ((string.IsNullOrEmpty(resFile) || !File.Exists(resFile)) && string.IsNullOrEmpty(imageUrl))
                     {
                         if (failedCallback != null)
                         {
@@ -321,7 +321,7 @@ namespace WPFMindControls.Data
         {
             // Only an Add can start work here. Once all three slots are busy, queued tasks wait
             // until a Remove from the pool frees one.
-            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Add) && (this.LocalImageTaskPool.Count < 3)))
+            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Add) && (this.LocalImageTaskPool.Count < MaxConcurrentTasks)))
             {
                 ImageLoadTask localImageLoadTask = this.GetLocalImageLoadTask();
                 if (localImageLoadTask != null)
@@ -333,7 +333,7 @@ namespace WPFMindControls.Data
 
         private void LocalImageTaskPool_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Remove) && (this.LocalImageTaskPool.Count < 3)))
+            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Remove) && (this.LocalImageTaskPool.Count < MaxConcurrentTasks)))
             {
                 ImageLoadTask localImageLoadTask = this.GetLocalImageLoadTask();
                 if (localImageLoadTask != null)
@@ -350,7 +350,6 @@ namespace WPFMindControls.Data
         /// </summary>
         private ImageLoadTask GetLocalImageLoadTask()
         {
-            ImageLoadTask task2;
             lock (this.locker)
             {
                 ImageLoadTask task = this.LocalImageLoadTaskQueue.LastOrDefault<ImageLoadTask>();
@@ -368,14 +367,13 @@ namespace WPFMindControls.Data
                         this.LocalImageLoadTaskQueue.Remove(task);
                     }
                 }
-                task2 = task;
+                return task;
             }
-            return task2;
         }
 
         private void RemoteImageLoadTaskQueue_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Add) && (this.RemoteImageTaskPool.Count < 3)))
+            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Add) && (this.RemoteImageTaskPool.Count < MaxConcurrentTasks)))
             {
                 ImageLoadTask remoteImageLoadTask = this.GetRemoteImageLoadTask();
                 if (remoteImageLoadTask != null)
@@ -387,7 +385,7 @@ namespace WPFMindControls.Data
 
         private void RemoteImageTaskPool_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Remove) && (this.RemoteImageTaskPool.Count < 3)))
+            if (!this.isClearing && ((e.Action == NotifyCollectionChangedAction.Remove) && (this.RemoteImageTaskPool.Count < MaxConcurrentTasks)))
             {
                 ImageLoadTask remoteImageLoadTask = this.GetRemoteImageLoadTask();
                 if (remoteImageLoadTask != null)
@@ -399,7 +397,6 @@ namespace WPFMindControls.Data
 
         private ImageLoadTask GetRemoteImageLoadTask()
         {
-            ImageLoadTask task2;
             lock (this.locker)
             {
                 ImageLoadTask task = null;
@@ -418,9 +415,8 @@ namespace WPFMindControls.Data
                         this.RemoteImageLoadTaskQueue.Remove(task);
                     }
                 }
-                task2 = task;
+                return task;
             }
-            return task2;
         }
     }
 
@@ -505,7 +501,7 @@ namespace WPFMindControls.Data
             Task.Run(delegate {
                 try
                 {
-                    bool flag = false;
+                    bool fromSourceImage = false;
                     // Unlike LoadImage4NodeModel, this tries only the Identifier path and then
                     // SourceImageID. When the image came from SourceImageID it is saved again
                     // under this node's Identifier, so later loads find it directly.
@@ -513,7 +509,7 @@ namespace WPFMindControls.Data
                     if (!File.Exists(nodeResFile) && !string.IsNullOrEmpty(this.NodeModel.SourceImageID))
                     {
                         nodeResFile = Util.GetImageNodeResFile(this.NodeModel.SourceImageID);
-                        flag = true;
+                        fromSourceImage = true;
                     }
                     BitmapImage bitmapImage = null;
                     if (!string.IsNullOrEmpty(nodeResFile))
@@ -523,7 +519,7 @@ namespace WPFMindControls.Data
                     if (bitmapImage != null)
                     {
                         this.SucceedCallback?.Invoke(this.NodeModel, bitmapImage, LoadType.Local);
-                        if (flag)
+                        if (fromSourceImage)
                         {
                             this.SaveImage(bitmapImage);
                         }
@@ -628,10 +624,10 @@ namespace WPFMindControls.Data
                                     // The raw downloaded bytes are cached under the node's
                                     // Identifier, and only after they decode successfully.
                                     File.WriteAllBytes(localImagePath, buffer);
-                                    string path = Path.GetFileNameWithoutExtension(imageUrl);
+                                    string urlFileName = Path.GetFileNameWithoutExtension(imageUrl);
                                     // The node is marked uploaded only when the URL's file name,
                                     // without extension, equals the node Identifier.
-                                    if (path.Equals(identifier))
+                                    if (urlFileName.Equals(identifier))
                                     {
                                         this.NodeModel.NodeImageUploaded = true;
                                     }
@@ -675,14 +671,14 @@ namespace WPFMindControls.Data
         {
             try
             {
-                string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MindNetAPP\MindNet\1.0.0.0\Images";
-                string folderPath = path + @"\" + this.NodeModel.Identifier + ".png";
-                if (!Directory.Exists(path))
+                string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MindNetAPP\MindNet\1.0.0.0\Images";
+                string filePath = folderPath + @"\" + this.NodeModel.Identifier + ".png";
+                if (!Directory.Exists(folderPath))
                 {
-                    Directory.CreateDirectory(path);
+                    Directory.CreateDirectory(folderPath);
                 }
-                BitmapSource clonedBitmapSource = (BitmapSource) bitmapSource.CloneCurrentValue();
-                this.SaveBitmapImageIntoFile(clonedBitmapSource, folderPath);
+                BitmapSource clonedBitmapSource = bitmapSource.CloneCurrentValue();
+                this.SaveBitmapImageIntoFile(clonedBitmapSource, filePath);
             }
             catch (Exception exception)
             {
