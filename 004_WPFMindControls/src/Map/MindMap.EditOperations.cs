@@ -455,7 +455,7 @@ namespace WPFMindControls.Map
         public RenderTargetBitmap GetImageFromNode(MindBaseNode node, bool needRefreshMap = true, bool printMode = false)
         {
             this._layoutHelper.IsPrintMode = true;
-            bool temp = node.NeedCut;
+            bool savedNeedCut = node.NeedCut;
             node.NeedCut = false;
             var totalSize = this._layoutHelper.GetTotalNeedsSizeForNode(node);
             node.LoadAllNodeImage();
@@ -475,32 +475,32 @@ namespace WPFMindControls.Map
                 // 长大于宽
                 if (width > height)
                 {
-                    if (height / 827 * 1169 < width)
+                    if (height / A4_Width * A4_Height < width)
                     {
-                        height = width / 1169 * 827 + 1;
+                        height = width / A4_Height * A4_Width + 1;
                     }
                     else
                     {
-                        width = height / 827 * 1169 + 1;
+                        width = height / A4_Width * A4_Height + 1;
                     }
 
                     // The scale applied later is padding/ratio. With the example above, that is
                     // 1.5/1.71 ≈ 0.88, so every page comes out about 1.5×1169 wide on its long
                     // side, whatever the content size.
-                    ratio = width / 1169;
+                    ratio = width / A4_Height;
                 }
                 else
                 {
-                    if (width / 827 * 1169 < height)
+                    if (width / A4_Width * A4_Height < height)
                     {
-                        width = height / 1169 * 827 + 1;
+                        width = height / A4_Height * A4_Width + 1;
                     }
                     else
                     {
-                        height = width / 827 * 1169 + 1;
+                        height = width / A4_Width * A4_Height + 1;
                     }
 
-                    ratio = width / 827;
+                    ratio = width / A4_Width;
                 }
             }
 
@@ -593,7 +593,7 @@ namespace WPFMindControls.Map
             this._layoutHelper.IsPrintMode = false;
             var bitmap = new RenderTargetBitmap((int)visual.ContentBounds.Width, (int)visual.ContentBounds.Height, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(visual);
-            node.NeedCut = temp;
+            node.NeedCut = savedNeedCut;
             return bitmap;
         }
 
