@@ -42,7 +42,7 @@ namespace WPFMindControls.Layout
         /// <summary>
         /// 当前页面的宽高比与A4试用  大于这个值时 当某个节点分支过多时 想法
         /// </summary>
-        public static double CurRatio_Max = 1.5;
+        public static double CutRatio_Max = 1.5;
 
         /// <summary>
         /// 当前页面的宽高比与A4试用  大于这个值时说明页面太长 拆分不尽 需要自动思想分支
@@ -365,17 +365,17 @@ namespace WPFMindControls.Layout
                 if (ratio >= BaseLayoutHelper.CutRatio_Optimal)
                 {
                     //当计算出的子树整体有需要长宽比例过长的时候 计算第一级的孩子中谁最大 都没有超过过长的宽高比则随机选一个最大的 不能最大的停下计算整体
-                    if (ratio > CurRatio_Max && node.ChildNodes.Count > 0)
+                    if (ratio > CutRatio_Max && node.ChildNodes.Count > 0)
                     {
-                        MindBaseNode temp = node.ChildNodes[0];
+                        MindBaseNode biggestChild = node.ChildNodes[0];
                         foreach (MindBaseNode childNode in node.ChildNodes)
                         {
-                            temp = CompareBiggerArea(temp, childNode);
+                            biggestChild = CompareBiggerArea(biggestChild, childNode);
                         }
-                        // temp's LayoutPosiUtil was filled when its subtree was measured above.
-                        if (getPageRatio(temp.LayoutPosiUtil.TotalNeedsSize) > 0.9)
+                        // biggestChild's LayoutPosiUtil was filled when its subtree was measured above.
+                        if (getPageRatio(biggestChild.LayoutPosiUtil.TotalNeedsSize) > CutRatio_Min)
                         {
-                            mostBigNode = temp;
+                            mostBigNode = biggestChild;
                             return currSize;
                         }
                     }
