@@ -745,7 +745,7 @@ namespace WPFMindControls.Map {
             _dragNodeSourceLocation = node.Location;
             _sourceNodeIndex = node.GetNodeIndex();
             DraggingNode = node;
-            node.Horvered = false;
+            node.Hovered = false;
             //同节点Hidden互斥
             HideNewBtn();
 

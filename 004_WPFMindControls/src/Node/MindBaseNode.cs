@@ -57,7 +57,7 @@ namespace WPFMindControls.Node
 
         #region public 字段
         public bool Selected { get; set; }
-        public bool Horvered { get; set; }
+        public bool Hovered { get; set; }
         public bool HasChangeIndex { get; set; }
 
         public Point Location
@@ -736,7 +736,7 @@ namespace WPFMindControls.Node
         /// </summary>
         public virtual void Hover()
         {
-            Horvered = true;
+            Hovered = true;
         }
 
         /// <summary>
@@ -744,7 +744,7 @@ namespace WPFMindControls.Node
         /// </summary>
         public virtual void UnHover()
         {
-            Horvered = false;
+            Hovered = false;
         }
 
         protected void AddChildNodeModel(NodeModel newNodeModel, NodeIndex nodeIndex = null)
@@ -981,19 +981,19 @@ namespace WPFMindControls.Node
             //构造左右子节点对应MindBaseNode列表
             foreach (string rightNodeID in NodeModel.RightNodeIDs)
             {
-                MindBaseNode expectNodeModel = ChildNodes.Find((s) => { return s.NodeModel.Identifier.Equals(rightNodeID); });
-                if (expectNodeModel != null)
+                MindBaseNode expectNode = ChildNodes.Find((s) => { return s.NodeModel.Identifier.Equals(rightNodeID); });
+                if (expectNode != null)
                 {
-                    RightChildren.Add(expectNodeModel);
+                    RightChildren.Add(expectNode);
                 }
             }
             //构造左右子节点对应MindBaseNode列表
             foreach (string leftNodeID in NodeModel.LeftNodeIDs)
             {
-                MindBaseNode expectNodeModel = ChildNodes.Find((s) => { return s.NodeModel.Identifier.Equals(leftNodeID); });
-                if (expectNodeModel != null)
+                MindBaseNode expectNode = ChildNodes.Find((s) => { return s.NodeModel.Identifier.Equals(leftNodeID); });
+                if (expectNode != null)
                 {
-                    LeftChildren.Add(expectNodeModel);
+                    LeftChildren.Add(expectNode);
                 }
             }
         }

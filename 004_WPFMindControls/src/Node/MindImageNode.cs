@@ -677,7 +677,7 @@ namespace WPFMindControls.Node
                 MaterialDrawer drawer = _render.MaterialDrawer;
                 // The hover frame is drawn only when the node is not selected, because selection
                 // draws its own dashed frame.
-                if (Horvered && !Selected)
+                if (Hovered && !Selected)
                 {
                     double hoverGap = _hoverGap;
 

@@ -1574,7 +1574,7 @@ namespace WPFMindControls.Node
             using (DrawingContext context = RenderOpen())
             {
                 MaterialDrawer materialDrawer = NodeRender.GetInstance().MaterialDrawer;
-                if (Selected || Horvered)
+                if (Selected || Hovered)
                 {
                     double penwidth = _hoverGap;
                     Brush penBrush = null;
