@@ -175,7 +175,7 @@ namespace WPFMindControls.Node
             }
         }
 
-        public int PerferWidth { get; set; }
+        public int PreferWidth { get; set; }
         public Rect LeftEdgeArea { get; private set; }
         public Rect RightEdgeArea { get; private set; }
         #endregion
@@ -257,11 +257,11 @@ namespace WPFMindControls.Node
             return null;
         }
 
-        private void TextEditor_FormulaEditingStateChanged(bool boolean)
+        private void TextEditor_FormulaEditingStateChanged(bool editing)
         {
             if (Map != null)
             {
-                if (boolean)
+                if (editing)
                 {
                     //打开键盘
                     Map.OpenFormulaKeyboard();
@@ -434,7 +434,7 @@ namespace WPFMindControls.Node
         /// on undo. It returns Left both for label nodes with Unknown alignment and for unknown
         /// values.
         /// </summary>
-        private TextAlignment LoadTexAligment(NodeModel nodeModel)
+        private TextAlignment LoadTextAlignment(NodeModel nodeModel)
         {
             TextAlignment textAlignment = TextAlignment.Left;
             switch (nodeModel.Alignment)
@@ -1347,7 +1347,7 @@ namespace WPFMindControls.Node
             if (Map.MapModel.UndoMG != null)
             {
                 // undoColor is computed but not used by either action.
-                TextAlignment undoAligment = LoadTexAligment(NodeModel);
+                TextAlignment undoAligment = LoadTextAlignment(NodeModel);
                 SolidColorBrush undoColor = ColorBrushFromString(NodeModel.BorderColor);
                 Map.MapModel.UndoMG.RunAndRegisterUndoAction(() =>
                 {
