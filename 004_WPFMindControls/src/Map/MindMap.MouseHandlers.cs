@@ -689,7 +689,7 @@ namespace WPFMindControls.Map {
             if (visualHit is VisualAdorner) {
                 VisualAdorner va = visualHit as VisualAdorner;
                 if (va.Tag != null && va.Tag is WPFMindControls.Node.MindImageNode) {
-                    (va.Tag as WPFMindControls.Node.MindImageNode).ChangeCosur(va);
+                    (va.Tag as WPFMindControls.Node.MindImageNode).ChangeCursor(va);
                 }
             }
             System.Windows.Rect newLabelVisualBtnRect = new System.Windows.Rect(this.newLabelVisualBtn.Location, this.newLabelVisualBtn.Size);

@@ -460,7 +460,7 @@ namespace WPFMindControls.Node
         /// Picks the cursor that matches the drag direction of the handle: opposite corners share a
         /// diagonal cursor, and side handles get a horizontal or vertical cursor.
         /// </summary>
-        public void ChangeCosur(VisualAdorner adorner)
+        public void ChangeCursor(VisualAdorner adorner)
         {
             if (adorner == leftAdorner || adorner == rightAdorner)
             {
@@ -681,7 +681,7 @@ namespace WPFMindControls.Node
                 {
                     double hoverGap = _hoverGap;
 
-                    Brush brush = new SolidColorBrush(Color.FromArgb((byte)130, (byte)68, (byte)192, (byte)255));
+                    Brush brush = new SolidColorBrush(Color.FromArgb(130, 68, 192, 255));
                     if (brush.CanFreeze)
                     {
                         brush.Freeze();
@@ -728,7 +728,7 @@ namespace WPFMindControls.Node
                 // centred.
                 if (defaultImage)
                 {
-                    backgroundBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)232, (byte)232, (byte)232));
+                    backgroundBrush = new SolidColorBrush(Color.FromArgb(255, 232, 232, 232));
                     if (image.Width > imageRect.Width - 10 || image.Height > imageRect.Height - 10)
                     {
                         double height = 0;
@@ -907,7 +907,7 @@ namespace WPFMindControls.Node
             SolidColorBrush backgroundBrush = null;
             if (defaultImage)
             {
-                backgroundBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)232, (byte)232, (byte)232));
+                backgroundBrush = new SolidColorBrush(Color.FromArgb(255, 232, 232, 232));
                 if (image.Width > imageRect.Width - 10 || image.Height > imageRect.Height - 10)
                 {
                     double height = 0;
@@ -937,7 +937,7 @@ namespace WPFMindControls.Node
                 }
             }
 
-            drawer.DrawRoundedRectangle(new Rect(location, totalSize), 5, backgroundBrush, new Pen(BorderColor, 2), context);
+            drawer.DrawRoundedRectangle(new Rect(location, totalSize), _BorderRadius, backgroundBrush, new Pen(BorderColor, 2), context);
 
             if (image != null)
             {
