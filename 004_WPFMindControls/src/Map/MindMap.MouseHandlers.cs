@@ -71,13 +71,13 @@ namespace WPFMindControls.Map {
             if (be_desktop_version) {
                 // Everything that changes the model on release runs inside one data transaction,
                 // so a reparent or reorder is saved as a single change.
-                Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction((System.Action)(delegate () {
+                Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction(delegate () {
                     if (this._leftMouseDragWithoutNode) {
                         this._leftMouseDragWithoutNode = false;
                         this.isMultiSelecting = false;
                     }
                     if (DraggingNode != null) {// there has a node dragging
-                        Business.BusinessModel.NodeModel currentMapModel = DraggingNode.NodeModel;
+                        Business.BusinessModel.NodeModel draggedNodeModel = DraggingNode.NodeModel;
                         // tipShownNode is set when the "become child" tip was shown over another
                         // node. Dropping while it is set reparents the dragged node instead of
                         // reordering it.
@@ -108,7 +108,7 @@ namespace WPFMindControls.Map {
                             // The index is read before any unfolding, because UnfoldSelf can
                             // rebuild the child nodes.
                             Business.BusinessModel.Model.NodeIndex index = DraggingNode.GetNodeIndex();
-                            // if currentMapModel has subnode and is not unfolded, 
+                            // if draggedNodeModel has subnode and is not unfolded, 
                             // this may delected in unfold progress, so do it first.
                             if (!DraggingNode.NodeModel.HideSubNode) {
                                 DraggingNode.UnfoldSelf(false, false);
@@ -126,7 +126,7 @@ namespace WPFMindControls.Map {
                                 // overwritten by a later drag.
                                 Business.BusinessModel.Model.NodeIndex oldIndex = _sourceNodeIndex;
                                 MapModel.UndoMG.RunAndRegisterUndoAction(() => {
-                                    Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction((System.Action)(delegate () {
+                                    Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction(delegate () {
                                         // Each do/undo action opens its own transaction, saves the
                                         // parent and re-renders from the root. Undo and redo can
                                         // run long after this handler has returned, outside the
@@ -137,15 +137,15 @@ namespace WPFMindControls.Map {
                                         // The file-modify check is raised after the save, so that
                                         // a conflict with a newer copy of the map file is detected
                                         // with priority High.
-                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
-                                    }), null);
+                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(draggedNodeModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
+                                    }, null);
                                 }, () => {
-                                    Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction((System.Action)(delegate () {
+                                    Business.BusinessModel.DataInstanceManager.DataTransactionChangeAction(delegate () {
                                         targetNode.MoveToParentNode(targetNode.ParentNode, oldIndex, true);
                                         targetNode.ParentNode.SaveData();
                                         this.RenderWithFocusNode(RootNode); // resort the child nodes
-                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(currentMapModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
-                                    }), null);
+                                        Business.FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(draggedNodeModel?.MapModel, DatabaseType, Business.Enum.ModifyPriority.High);
+                                    }, null);
                                 });
                             }
                             else {
@@ -205,7 +205,7 @@ namespace WPFMindControls.Map {
                             }
                         }
                     }
-                }), null);
+                }, null);
             }
         }
 
@@ -461,13 +461,11 @@ namespace WPFMindControls.Map {
                                 } else {
                                     System.Windows.Controls.ContextMenu menu = new System.Windows.Controls.ContextMenu();
                                     menu.Style = null; // rm windows style
-                                    int i = 0;
                                     foreach (Business.BusinessModel.MapModel contentMap in nodeModel.ContentMapModels) {
                                         System.Windows.Controls.MenuItem item = WPFMindControls.Data.WPFUtil.CreateMenuItem(contentMap.Name, new System.Windows.RoutedEventHandler(this.Item_GotoContentMap_Click));
                                         item.Style = null; // rm windows style
                                         item.Tag = contentMap;
                                         menu.Items.Add(item);
-                                        i++;
                                     }
                                     menu.IsOpen = true;
                                 }
@@ -728,9 +726,9 @@ namespace WPFMindControls.Map {
         private void ToggleHideTip(object state) {
             // The timer fires on a thread-pool thread, so the visual work is marshalled to the UI
             // thread.
-            this.Dispatcher.Invoke((System.Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 this.HideTipBtn();
-            }));
+            });
         }
 
         // Only absolute web and mail links are handed to the shell.
@@ -754,7 +752,7 @@ namespace WPFMindControls.Map {
 
         private void ToggleShowTip(object state) {
             // The callback comes from a thread-pool timer, so the tip is built on the UI thread.
-            this.Dispatcher.Invoke((System.Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 // 防止节点只经过但还没有停留在之上时提示框踪影门
                 if (CurrentHoveredNode != null && m_tempLinkInfo != null && m_tempLinkInfo == state) {
                     // 提示框显示效果
@@ -777,7 +775,7 @@ namespace WPFMindControls.Map {
                         showTimer = null;
                     }
                 }
-            }));
+            });
         }
     }
 }

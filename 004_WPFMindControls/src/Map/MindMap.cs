@@ -690,9 +690,9 @@ namespace WPFMindControls.Map {
         public void DragAutoScroll(Point scrollPoint) {
             double width = ScrollView.ViewportWidth;
             double height = ScrollView.ViewportHeight;
-            Rect originalPoint = new Rect(0, 0, width, height);
+            Rect viewportRect = new Rect(0, 0, width, height);
 
-            if (originalPoint.Contains(scrollPoint))
+            if (viewportRect.Contains(scrollPoint))
                 return;
 
             double deltaValueX = scrollPoint.X > 0 ? Math.Max(scrollPoint.X - width, 0) : scrollPoint.X;
