@@ -150,10 +150,10 @@ namespace WPFMindControls.Map
                     MapModel.SetHighModifyPriority(priority);
                     DataInstanceManager.DataTransactionChangeAction(() =>
                     {
-                        new NodeRepository(0).SaveToDatabase(changedNodeModels);
-                        new MapRepository(0).SaveToDatabase(MapModel);
+                        new NodeRepository(DatabaseType.Local).SaveToDatabase(changedNodeModels);
+                        new MapRepository(DatabaseType.Local).SaveToDatabase(MapModel);
                     });
-                    await LoadData(MapModel, Skin, 0);
+                    await LoadData(MapModel, Skin, DatabaseType.Local);
                     NoticeInfoShow?.Invoke("转换完成");
                 }
             }
@@ -176,10 +176,10 @@ namespace WPFMindControls.Map
                     MapModel.SetHighModifyPriority(priority);
                     DataInstanceManager.DataTransactionChangeAction(() =>
                     {
-                        new NodeRepository(0).SaveToDatabase(changedNodeModels);
-                        new MapRepository(0).SaveToDatabase(MapModel);
+                        new NodeRepository(DatabaseType.Local).SaveToDatabase(changedNodeModels);
+                        new MapRepository(DatabaseType.Local).SaveToDatabase(MapModel);
                     });
-                    await LoadData(MapModel, Skin, 0);
+                    await LoadData(MapModel, Skin, DatabaseType.Local);
                     NoticeInfoShow?.Invoke("恢复完成");
                 }
             }
@@ -449,7 +449,7 @@ namespace WPFMindControls.Map
             MapModel oldMapModel = nodeModel.MapModel;
             MapModel newMapModel = new MapModel();
 
-            NodeModel copyNode = new NodeRepository(0).CopyNodeModel(nodeModel,false,true);
+            NodeModel copyNode = new NodeRepository(DatabaseType.Local).CopyNodeModel(nodeModel,false,true);
 
             // The copied branch top becomes the root, and the child levels are renumbered from it.
             copyNode.NodeType = MMNodeType.Root;
@@ -464,7 +464,7 @@ namespace WPFMindControls.Map
             copyNode.MapIdentifier = newMapModel.Identifier;
             copyNode.MapModel = newMapModel;
             // Every node of the copy belongs to the new map.
-            new NodeRepository(0).ValidateChildModel(copyNode);
+            new NodeRepository(DatabaseType.Local).ValidateChildModel(copyNode);
             return newMapModel;
         }
         /// <summary>
@@ -558,7 +558,7 @@ namespace WPFMindControls.Map
         /// Resets both flags, so the next ShowBecomeChildTip adds the visual again and draws it
         /// fresh.
         /// </summary>
-        void HideBecomeChildTop()
+        void HideBecomeChildTip()
         {
             _becomeChildTipHasShown = false;
             tipShownNode = null;

@@ -19,7 +19,7 @@ namespace WPFMindControls.Map {
                 this._leftMouseDragWithoutNode = false;
                 this.isMultiSelecting = false;
                 if (this._becomeChildTipHasShown) {
-                    this.HideBecomeChildTop();
+                    this.HideBecomeChildTip();
                 }
                 this.mouseMovePoint = new System.Windows.Point(0, 0);
                 this.ReleaseMouseCapture();
@@ -155,7 +155,7 @@ namespace WPFMindControls.Map {
                         }
                     }
                     if (this._becomeChildTipHasShown) {
-                        this.HideBecomeChildTop();
+                        this.HideBecomeChildTip();
                     }
                     this.isDragging = false;
                     this.mouseMovePoint = new System.Windows.Point(0, 0);
@@ -592,7 +592,7 @@ namespace WPFMindControls.Map {
                     DragToNodeEvent?.Invoke(dragToNode);
                 }else {
                     if (this._becomeChildTipHasShown) {
-                        this.HideBecomeChildTop();
+                        this.HideBecomeChildTip();
                     }
                 }
                 return System.Windows.Media.HitTestResultBehavior.Stop;
