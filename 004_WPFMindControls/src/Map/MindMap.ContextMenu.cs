@@ -37,7 +37,6 @@ namespace WPFMindControls.Map
         private void CreateToolTip(string text, int width)
         {
             ShowTipBtn();
-            MindBaseNode node = CurrentHoveredNode;
             SolidColorBrush foreBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(85, 85, 85));
             FormattedText ctx = new FormattedText(text, CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, ToolTipType, 12, foreBrush);
 
@@ -57,12 +56,12 @@ namespace WPFMindControls.Map
         {
             ShowTipBtn();
             SolidColorBrush foreBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(85, 85, 85));
-            SolidColorBrush foreBrush1 = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
+            SolidColorBrush tipBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
             FormattedText contentCtx = new FormattedText(contentText, CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, ToolTipType, 12, foreBrush);
             // Content is cut to one line with an ellipsis; 10 is left as inner padding. The tip
             // line below it is not trimmed.
             contentCtx.MaxTextWidth = width - 10;
-            FormattedText tipCtx = new FormattedText(tipText, CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, ToolTipType, 12, foreBrush1);
+            FormattedText tipCtx = new FormattedText(tipText, CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, ToolTipType, 12, tipBrush);
             contentCtx.Trimming = TextTrimming.CharacterEllipsis;
             contentCtx.MaxLineCount = 1;
 
@@ -550,12 +549,12 @@ namespace WPFMindControls.Map
                             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                         }
                     }
-                    bool isImageNode = node is MindNormalNode;
+                    bool isNormalNode = node is MindNormalNode;
                     contextMenu.Items.Add(item10);
                     contextMenu.Items.Add(item11);
                     contextMenu.Items.Add(item2);
                     
-                    if (!isImageNode)
+                    if (!isNormalNode)
                     {
                         contextMenu.Items.Add(mi6);
                         contextMenu.Items.Add(mi7);
@@ -621,7 +620,7 @@ namespace WPFMindControls.Map
         /// <summary>
         /// 计算子节点的图片丢失情况
         /// </summary>
-        public void CountImageInfo(MindBaseNode node, ref int localMissing, ref int noUpdatedImage, ref int noUploadImage)
+        public void CountImageInfo(MindBaseNode node, ref int localMissing, ref int notUploaded, ref int linkNotUpdated)
         {
             foreach (MindBaseNode subNode in node.ChildNodes)
             {
@@ -643,17 +642,17 @@ namespace WPFMindControls.Map
                         else
                             handled = true;
                         if (string.IsNullOrEmpty(model.ContentImageUrl))
-                            noUpdatedImage++;
+                            notUploaded++;
                         else if(!model.ContentImageUrl.Contains(model.Identifier))
                         {
-                            noUploadImage++;
+                            linkNotUpdated++;
                             if (handled)
                                 UploadImageEvent?.Invoke(model);
                         }
                     }
                 }
                 if (subNode.ChildNodes.Any())
-                    CountImageInfo(subNode, ref localMissing, ref noUpdatedImage, ref noUploadImage);
+                    CountImageInfo(subNode, ref localMissing, ref notUploaded, ref linkNotUpdated);
             }
         }
 
