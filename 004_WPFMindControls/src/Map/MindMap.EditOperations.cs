@@ -216,11 +216,11 @@ namespace WPFMindControls.Map
                                 using (var bitmap = new System.Drawing.Bitmap(file))
                                 {
                                     //transform a bitmap to bitmapSource with the same resources
-                                    var surcesourceBitmap = NodeRepository.CompressBitmapToLessThanOneMB(bitmap);
-                                    var next_image_bitmap_source = ConvertImageToBitmapImage(surcesourceBitmap);
+                                    var compressedBitmap = NodeRepository.CompressBitmapToLessThanOneMB(bitmap);
+                                    var bitmapImage = ConvertImageToBitmapImage(compressedBitmap);
 
                                     targetNode.UnfoldSelf(false, false);
-                                    NewImageNode(targetNode, next_image_bitmap_source);
+                                    NewImageNode(targetNode, bitmapImage);
                                 }
                             }
                         }
@@ -238,9 +238,9 @@ namespace WPFMindControls.Map
                     }
                 }
             }
-            catch (Exception rare)
+            catch (Exception ex)
             {
-                var tm = new TrackedMessage("从剪切板粘贴图片节点时出错！", MessageType.Error, rare);
+                var tm = new TrackedMessage("从剪切板粘贴图片节点时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
 
                 return false;
@@ -573,14 +573,14 @@ namespace WPFMindControls.Map
                     //donot use default typeFrace in MindMapParas-- its file not exist in app ,when app is building
                     var typeface = NodeRender.GetInstance().DefaultDrawer.Typeface;
                     var ft = new FormattedText($"页码{node.PrintPageIndex}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 14, Brushes.White);
-                    var right = (int)ft.Height + 1;
+                    var textHeight = (int)ft.Height + 1;
                     // The label box is the text plus 4 on each side horizontally and 3 above and
                     // below, which matches the drawing offset further down.
-                    var left = (int)ft.Width + 1 + 8;
+                    var labelWidth = (int)ft.Width + 1 + 8;
 
-                    var lastHeight = right + 6;
+                    var labelHeight = textHeight + 6;
 
-                    var rect = new Rect((int)Math.Round(width / ratio) - left - 20, 20, left, lastHeight);
+                    var rect = new Rect((int)Math.Round(width / ratio) - labelWidth - 20, 20, labelWidth, labelHeight);
                     dc.PushGuidelineSet(GenerateGuidelines(rect.Location, rect.Size));
                     dc.DrawRectangle(new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 51, 51, 51)), null, rect);
                     Point point = new Point(rect.X + 4, rect.Y + 3);

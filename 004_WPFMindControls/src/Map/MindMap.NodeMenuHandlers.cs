@@ -602,9 +602,9 @@ namespace WPFMindControls.Map {
             };
 
             openFileDialog.RestoreDirectory = true;
-            bool? hashValue = openFileDialog.ShowDialog();
+            bool? dialogResult = openFileDialog.ShowDialog();
             // Cancelling the dialog returns false, so nothing is opened.
-            if (hashValue.Value)
+            if (dialogResult.Value)
             {
 
                 if ((myStream = openFileDialog.OpenFile()) != null)
@@ -776,7 +776,7 @@ namespace WPFMindControls.Map {
                 NodeModel node = _currentRightClickNode.NodeModel;
                 // The node's state before the change is taken first, so the modify-check pool can
                 // compare it against the rotated node once the transaction has run.
-                NodeModel preNode = FileModifyCheckManager.GetInstance().GetPreModifiedNodeModel(node);;
+                NodeModel preNode = FileModifyCheckManager.GetInstance().GetPreModifiedNodeModel(node);
 
                 MindImageNode curNode = _currentRightClickNode as MindImageNode;
                 // Without a map there is nothing to record, so both modify-check steps are
