@@ -807,8 +807,8 @@ namespace WPFMindControls.Map
 
         public void RecordScrollLocation()
         {
-            // The type check also returns false for a null map, so a null map records nothing.
-            if (MapModel is MapModel)
+            // A null map records nothing.
+            if (MapModel != null)
                 ConfigHelper.UpdatePageScrollPos(MapModel.Identifier, (int)ScrollView.HorizontalOffset, (int)ScrollView.VerticalOffset);
         }
 
