@@ -78,14 +78,14 @@ namespace WPFMindControls.Layout
 
                 List<MindBaseNode> children = new List<MindBaseNode>();
                 children.AddRange(node.ParentNode.ChildNodes);
-                int pros = children.IndexOf(node);
+                int position = children.IndexOf(node);
 
                 //如果拖拽节点的位置在鼠标右侧，则向左
                 if (nodeOrPos.X - mousePosition.X > 0)
                 {
                      try
                      {
-                         if (pros==0)
+                         if (position==0)
                          {
                              return index;
                          }
@@ -94,13 +94,13 @@ namespace WPFMindControls.Layout
                          // first whose left edge lies to the right of the mouse. Example: left
                          // edges 0, 100 and 200, dragged node at index 2, mouse X 50. Index 0
                          // gives -50; index 1 gives 50, so TotalIndex becomes 1.
-                         for (var i = 0; i < pros; i++)
+                         for (var i = 0; i < position; i++)
                          {
                              MindBaseNode curNode = children[i];
                              if ((curNode.Location.X - mousePosition.X) > 0 )
                              {
                                  int currentIndex = children.IndexOf(curNode);
-                                 if (currentIndex == pros)
+                                 if (currentIndex == position)
                                  {
                                      break;
                                  }
@@ -123,7 +123,7 @@ namespace WPFMindControls.Layout
                 {
                     try
                     {
-                        if (pros == children.Count - 1)
+                        if (position == children.Count - 1)
                         {
                             return index;
                         }
@@ -133,13 +133,13 @@ namespace WPFMindControls.Layout
                         // Reaching the dragged node leaves TotalIndex unchanged. Example: left
                         // edges 0, 100 and 200, width 80, dragged node at index 0, mouse X 190.
                         // Index 2 gives 90; index 1 gives -10, so TotalIndex becomes 1.
-                        for (var i = children.Count-1; i >=pros; i--)
+                        for (var i = children.Count-1; i >=position; i--)
                         {
                             MindBaseNode curNode = children[i];
                             if ((curNode.Location.X + curNode.Width - mousePosition.X) < 0 )
                             {
                                 int currentIndex = children.IndexOf(curNode);
-                                if (currentIndex == pros)
+                                if (currentIndex == position)
                                 {
                                     break;
                                 }
@@ -188,12 +188,12 @@ namespace WPFMindControls.Layout
             LayoutPostionUtil layoutPosi = node.LayoutPosiUtil;
 
             //子级节点的宽高
-            double leftWidth = 0;
-            double leftHeight = 0;
+            double subWidth = 0;
+            double subHeight = 0;
 
             //子树所需的宽度和高度
-            double powerWith = 0;
-            double powerHeight = 0;
+            double totalWidth = 0;
+            double totalHeight = 0;
             Size needsSize = new Size(0, 0);
 
             //加上两端和当前节点的宽度
@@ -228,9 +228,9 @@ namespace WPFMindControls.Layout
             {
                 if ((!isFolded && !node.NeedCut) || node.ParentNode == null)
                 {
-                    double maxChildWidth = 0;
+                    double maxChildHeight = 0;
 
-                    // The children's subtree widths add up to the row width, and maxChildWidth
+                    // The children's subtree widths add up to the row width, and maxChildHeight
                     // holds the largest child subtree height.
                     foreach (MindBaseNode subNode in node.ChildNodes)
                     {
@@ -238,8 +238,8 @@ namespace WPFMindControls.Layout
                         {
                             Size subNodeSize = GetTotalNeedsSizeForNode(subNode);
 
-                            powerWith += subNodeSize.Width;
-                            maxChildWidth = Math.Max(maxChildWidth, subNodeSize.Height);
+                            totalWidth += subNodeSize.Width;
+                            maxChildHeight = Math.Max(maxChildHeight, subNodeSize.Height);
                         }
                     }
 
@@ -249,39 +249,39 @@ namespace WPFMindControls.Layout
                     // and the current gap.
                     if (node.ChildNodes.Count != 1 && node.NodeModel.MapModel.LineType != MMLineType.Poly)
                     {
-                        if (needBiggerHeight(new Point(needsWidth/2, 0), new Point(powerWith/2, gap)))
+                        if (needBiggerHeight(new Point(needsWidth/2, 0), new Point(totalWidth/2, gap)))
                         {
-                            gap = Math.Max(gap, (powerWith/2.5)/MaxDegress);
+                            gap = Math.Max(gap, (totalWidth/2.5)/MaxDegress);
                         }
                     }
 
                     // The subtree height is the node height plus the gap plus the tallest child
                     // subtree. SubNeedsSize records the row width and that tallest height, and it
                     // stays (0,0) for leaves and collapsed nodes.
-                    powerHeight = node.Size.Height + gap + maxChildWidth;
-                    leftHeight = maxChildWidth;
+                    totalHeight = node.Size.Height + gap + maxChildHeight;
+                    subHeight = maxChildHeight;
 
-                    leftWidth = powerWith;
+                    subWidth = totalWidth;
 
                    
                 }
                 else
                 {
-                    powerWith = node.Size.Width;
-                    powerHeight = node.Size.Height;
+                    totalWidth = node.Size.Width;
+                    totalHeight = node.Size.Height;
                 }
             }
             else
             {
-                powerWith = node.Size.Width;
-                powerHeight = node.Size.Height;
+                totalWidth = node.Size.Width;
+                totalHeight = node.Size.Height;
             }
 
             //最终需要的总宽高
-            needsSize = new Size(Math.Max(powerWith, needsWidth), powerHeight);
+            needsSize = new Size(Math.Max(totalWidth, needsWidth), totalHeight);
 
             node.LayoutPosiUtil.TotalNeedsSize = needsSize;
-            node.LayoutPosiUtil.SubNeedsSize = new Size(leftWidth, leftHeight);
+            node.LayoutPosiUtil.SubNeedsSize = new Size(subWidth, subHeight);
 
             node.LayoutPosiUtil.Gap = gap;
 
