@@ -93,11 +93,11 @@ namespace WPFMindControls.Layout
                     index.TotalIndex = parent.ChildNodes.IndexOf(node);
                 }
 
-                // Works on a copy of the parent's whole child list, so pros is the dragged node's
+                // Works on a copy of the parent's whole child list, so position is the dragged node's
                 // position among all siblings whichever side they are on.
                 List<MindBaseNode> children = new List<MindBaseNode>();
                 children.AddRange(node.ParentNode.ChildNodes);
-                int pros = children.IndexOf(node);
+                int position = children.IndexOf(node);
 
                 //如果拖拽节点的位置高于鼠标，则向上
                 if (sourcePosition.Y - mousePosition.Y > 0)
@@ -106,7 +106,7 @@ namespace WPFMindControls.Layout
                     {
                         // The node is already first among its siblings, so nothing can move it
                         // higher and the unchanged indexes are returned.
-                        if (pros==0)
+                        if (position==0)
                         {
                             return index;
                         }
@@ -116,7 +116,7 @@ namespace WPFMindControls.Layout
                         // Example: tops 0, 40 and 80, dragged node at index 2, mouse Y 30. Index 0
                         // gives -(30-0), which is negative; index 1 gives -(30-40)=10, so
                         // TotalIndex becomes 1.
-                        for (int i = 0; i < pros; i++)
+                        for (int i = 0; i < position; i++)
                         {
                             MindBaseNode curNode = children[i];
                             if (curNode != null)
@@ -125,7 +125,7 @@ namespace WPFMindControls.Layout
                                 if (-gap > 0)
                                 {
                                     int currentIndex = children.IndexOf(curNode);
-                                    if (currentIndex == pros)
+                                    if (currentIndex == position)
                                     {
                                         break;
                                     }
@@ -148,7 +148,7 @@ namespace WPFMindControls.Layout
                     try
                     {
                         // The node is already the last sibling, so it cannot move lower.
-                        if (pros == children.Count - 1)
+                        if (position == children.Count - 1)
                         {
                             return index;
                         }
@@ -158,7 +158,7 @@ namespace WPFMindControls.Layout
                         // dragged node itself leaves TotalIndex at its own position. Example: tops
                         // 0, 40 and 80, height 30, dragged node at index 0, mouse Y 75. Index 2
                         // gives 110-75=35; index 1 gives 70-75=-5, so TotalIndex becomes 1.
-                        for (int i = children.Count-1; i >=pros; i--)
+                        for (int i = children.Count-1; i >=position; i--)
                         {
                             MindBaseNode curNode = children[i];
 
@@ -168,7 +168,7 @@ namespace WPFMindControls.Layout
                                 if (gap < 0)
                                 {
                                     int currentIndex = children.IndexOf(curNode);
-                                    if (currentIndex == pros)
+                                    if (currentIndex == position)
                                     {
                                         break;
                                     }
@@ -217,8 +217,8 @@ namespace WPFMindControls.Layout
             List<MindBaseNode> childrens = node.ChildNodes;
 
             //子树所需的宽度和高度
-            double powerWith = 0;
-            double powerHeight = 0;
+            double totalWidth = 0;
+            double totalHeight = 0;
 
             //此节点需要的宽度和高度
             Size needsSize = new Size();
@@ -255,19 +255,19 @@ namespace WPFMindControls.Layout
                 // neither folded nor cut; otherwise the subtree collapses to the node's own size.
                 if ((!isFolded && !node.NeedCut) || node.ParentNode == null)
                 {
-                    double maxChildHeight = 0;
+                    double maxChildWidth = 0;
 
                     // The recursion fills every descendant's cache before this node's totals are
-                    // worked out. powerHeight adds up the children's slot heights, and
-                    // maxChildHeight holds the largest child subtree width.
+                    // worked out. totalHeight adds up the children's slot heights, and
+                    // maxChildWidth holds the largest child subtree width.
                     foreach (MindBaseNode subNode in childrens)
                     {
                         if (subNode != null)
                         {
                             Size subNodeSize = GetTotalNeedsSizeForNode(subNode);
 
-                            powerHeight += subNodeSize.Height;
-                            maxChildHeight = Math.Max(maxChildHeight, subNodeSize.Width);
+                            totalHeight += subNodeSize.Height;
+                            maxChildWidth = Math.Max(maxChildWidth, subNodeSize.Width);
                         }
                     }
 
@@ -276,23 +276,23 @@ namespace WPFMindControls.Layout
                         // The subtree width is the node plus the gap plus its widest child
                         // subtree. For example, a node 80 wide, a gap of 30 and a widest child
                         // subtree of 120 give 230.
-                        powerWith = node.Width + gap + maxChildHeight;
+                        totalWidth = node.Width + gap + maxChildWidth;
                     }
                     else
                     {
-                        powerWith = node.Width + maxChildHeight;
+                        totalWidth = node.Width + maxChildWidth;
                     }
                 }
                 else
                 {
-                    powerWith = node.Width;
-                    powerHeight = node.Height;
+                    totalWidth = node.Width;
+                    totalHeight = node.Height;
                 }
             }
             else
             {
-                powerWith = node.Width;
-                powerHeight = node.Height;
+                totalWidth = node.Width;
+                totalHeight = node.Height;
             }
 
             #endregion
@@ -301,11 +301,11 @@ namespace WPFMindControls.Layout
             // column. TotalNeedsSize raises that height to at least the node's own padded height.
             // The returned height equals TotalNeedsSize, so the parent's sum uses the padded
             // value.
-            node.LayoutPosiUtil.SubNeedsSize = new Size(powerWith, powerHeight);
-            node.LayoutPosiUtil.TotalNeedsSize = new Size(powerWith, Math.Max(powerHeight, needsHeight));
+            node.LayoutPosiUtil.SubNeedsSize = new Size(totalWidth, totalHeight);
+            node.LayoutPosiUtil.TotalNeedsSize = new Size(totalWidth, Math.Max(totalHeight, needsHeight));
 
             //最终需要的总宽高
-            needsSize.Width = powerWith;
+            needsSize.Width = totalWidth;
             needsSize.Height = node.LayoutPosiUtil.TotalNeedsSize.Height;
 
             node.LayoutPosiUtil.Gap = gap;
