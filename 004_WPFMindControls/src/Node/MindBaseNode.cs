@@ -1869,7 +1869,7 @@ namespace WPFMindControls.Node
             NodeModel.FontName = null;
             NodeModel.FontStyle = 0;
             NodeModel.FontSize = 0;
-            NodeModel.Alignment = 0;
+            NodeModel.Alignment = MMTextAlignment.Unknown;
         }
 
         protected Rect getBorderRect(double gap)
