@@ -122,24 +122,24 @@ namespace WPFMindControls.Data
         public static void InitData()
         {
             FamilyTypeface family_typeface = FontUtil.DefaultFontFamily.FamilyTypefaces[0];
-            var dumplicated_typeface = new Typeface(
+            var default_font_face = new Typeface(
                 DefaultFontFamily,
                 family_typeface.Style,
                 family_typeface.Weight,
                 family_typeface.Stretch);
             // Throws ArgumentException when the first face of the default family has no glyph
             // data, so a missing font fails here rather than later when text is drawn.
-            if (!dumplicated_typeface.TryGetGlyphTypeface(out default_typeface))
+            if (!default_font_face.TryGetGlyphTypeface(out default_typeface))
                 throw new ArgumentException("GlyphTypeface");
 
             var final_font = new FontFamily("Arial Unicode");
             family_typeface = final_font.FamilyTypefaces[0];
-            var final_dumplicated_typeface = new Typeface(
+            var final_font_face = new Typeface(
                 final_font,
                 family_typeface.Style,
                 family_typeface.Weight,
                 family_typeface.Stretch);
-            if (!final_dumplicated_typeface.TryGetGlyphTypeface(out final_typeface))
+            if (!final_font_face.TryGetGlyphTypeface(out final_typeface))
                 throw new ArgumentException("GlyphTypeface");
         }
     }
