@@ -216,11 +216,11 @@ namespace WPFMindControls.Map
                                 using (var bitmap = new System.Drawing.Bitmap(file))
                                 {
                                     //transform a bitmap to bitmapSource with the same resources
-                                    var surcesourceBitmap = NodeRepository.CompressBitmapToLessThanOneMB(bitmap);
-                                    var next_image_bitmap_source = ConvertImageToBitmapImage(surcesourceBitmap);
+                                    var compressedBitmap = NodeRepository.CompressBitmapToLessThanOneMB(bitmap);
+                                    var bitmapImage = ConvertImageToBitmapImage(compressedBitmap);
 
                                     targetNode.UnfoldSelf(false, false);
-                                    NewImageNode(targetNode, next_image_bitmap_source);
+                                    NewImageNode(targetNode, bitmapImage);
                                 }
                             }
                         }
@@ -238,9 +238,9 @@ namespace WPFMindControls.Map
                     }
                 }
             }
-            catch (Exception rare)
+            catch (Exception ex)
             {
-                var tm = new TrackedMessage("从剪切板粘贴图片节点时出错！", MessageType.Error, rare);
+                var tm = new TrackedMessage("从剪切板粘贴图片节点时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
 
                 return false;
@@ -455,7 +455,7 @@ namespace WPFMindControls.Map
         public RenderTargetBitmap GetImageFromNode(MindBaseNode node, bool needRefreshMap = true, bool printMode = false)
         {
             this._layoutHelper.IsPrintMode = true;
-            bool temp = node.NeedCut;
+            bool savedNeedCut = node.NeedCut;
             node.NeedCut = false;
             var totalSize = this._layoutHelper.GetTotalNeedsSizeForNode(node);
             node.LoadAllNodeImage();
@@ -475,32 +475,32 @@ namespace WPFMindControls.Map
                 // 长大于宽
                 if (width > height)
                 {
-                    if (height / 827 * 1169 < width)
+                    if (height / A4_Width * A4_Height < width)
                     {
-                        height = width / 1169 * 827 + 1;
+                        height = width / A4_Height * A4_Width + 1;
                     }
                     else
                     {
-                        width = height / 827 * 1169 + 1;
+                        width = height / A4_Width * A4_Height + 1;
                     }
 
                     // The scale applied later is padding/ratio. With the example above, that is
                     // 1.5/1.71 ≈ 0.88, so every page comes out about 1.5×1169 wide on its long
                     // side, whatever the content size.
-                    ratio = width / 1169;
+                    ratio = width / A4_Height;
                 }
                 else
                 {
-                    if (width / 827 * 1169 < height)
+                    if (width / A4_Width * A4_Height < height)
                     {
-                        width = height / 1169 * 827 + 1;
+                        width = height / A4_Height * A4_Width + 1;
                     }
                     else
                     {
-                        height = width / 827 * 1169 + 1;
+                        height = width / A4_Width * A4_Height + 1;
                     }
 
-                    ratio = width / 827;
+                    ratio = width / A4_Width;
                 }
             }
 
@@ -573,14 +573,14 @@ namespace WPFMindControls.Map
                     //donot use default typeFrace in MindMapParas-- its file not exist in app ,when app is building
                     var typeface = NodeRender.GetInstance().DefaultDrawer.Typeface;
                     var ft = new FormattedText($"页码{node.PrintPageIndex}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 14, Brushes.White);
-                    var right = (int)ft.Height + 1;
+                    var textHeight = (int)ft.Height + 1;
                     // The label box is the text plus 4 on each side horizontally and 3 above and
                     // below, which matches the drawing offset further down.
-                    var left = (int)ft.Width + 1 + 8;
+                    var labelWidth = (int)ft.Width + 1 + 8;
 
-                    var lastHeight = right + 6;
+                    var labelHeight = textHeight + 6;
 
-                    var rect = new Rect((int)Math.Round(width / ratio) - left - 20, 20, left, lastHeight);
+                    var rect = new Rect((int)Math.Round(width / ratio) - labelWidth - 20, 20, labelWidth, labelHeight);
                     dc.PushGuidelineSet(GenerateGuidelines(rect.Location, rect.Size));
                     dc.DrawRectangle(new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 51, 51, 51)), null, rect);
                     Point point = new Point(rect.X + 4, rect.Y + 3);
@@ -593,7 +593,7 @@ namespace WPFMindControls.Map
             this._layoutHelper.IsPrintMode = false;
             var bitmap = new RenderTargetBitmap((int)visual.ContentBounds.Width, (int)visual.ContentBounds.Height, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(visual);
-            node.NeedCut = temp;
+            node.NeedCut = savedNeedCut;
             return bitmap;
         }
 
@@ -807,8 +807,8 @@ namespace WPFMindControls.Map
 
         public void RecordScrollLocation()
         {
-            // The type check also returns false for a null map, so a null map records nothing.
-            if (MapModel is MapModel)
+            // A null map records nothing.
+            if (MapModel != null)
                 ConfigHelper.UpdatePageScrollPos(MapModel.Identifier, (int)ScrollView.HorizontalOffset, (int)ScrollView.VerticalOffset);
         }
 
